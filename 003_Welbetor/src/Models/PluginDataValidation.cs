@@ -1,0 +1,9 @@
+namespace Welbetor.Models;
+
+/// <summary>
+/// Root of the Data JSON; only the meta object is read.
+/// </summary>
+public class PluginDataValidation
+{
+    public PluginDataMeta meta { get; set; }
+}

@@ -1,0 +1,135 @@
+using Humanizer;
+using Microsoft.Data.Sqlite;
+
+namespace Welbetor.Models;
+
+public class Crawls : BaseModelObjects
+{
+	public Crawls() : base()
+	{
+	}
+
+
+	public override string ToString() => $"{{ crawls }}";
+
+
+	/// <summary>
+	/// Returns up to 100 completed crawls for the project, newest Modified first.
+	/// </summary>
+	public async Task<List<Crawl>> FilterByProject(uint id, bool includeLogs)
+	{
+		List<Crawl> crawls = new();
+
+		SqliteConnection connection = await Database.Instance.GetPooledConnection();
+		string allColumns = Crawl.SqlOrderedColumns();
+		// Dropping ", Log" leaves eight columns, and the Crawl constructor then sets Log to empty.
+		string columns = Crawl.SqlOrderedColumns().Replace(", Log", string.Empty);
+		string requestedColumns = includeLogs ? allColumns : columns;
+		string queryCommandText = @"
+                SELECT Id, " + requestedColumns + @"
+                FROM Crawls
+                WHERE 
+                    Project = @project AND
+                    Complete = @complete
+                ORDER BY Modified DESC
+                LIMIT 100
+            ;";
+		SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
+		queryCommand.Parameters.AddWithValue("@project", id);
+		queryCommand.Parameters.AddWithValue("@complete", 1);
+		// When the project has no completed crawls the result is an empty list, never null.
+		using (SqliteDataReader reader = await queryCommand.ExecuteReaderAsync())
+		{
+			if (reader.HasRows)
+			{
+				while (await reader.ReadAsync())
+				{
+					Crawl queue = new Crawl(reader);
+					crawls.Add(queue);
+				}
+			}
+
+			reader.Close();
+		}
+		Database.Instance.PutPooledConnection(connection);
+		Database.Instance.PutPooledCommand(queryCommand);
+
+		return crawls;
+	}
+
+	/// <summary>
+	/// Each call makes a fresh GUID, so the insert normally adds a new row. The lookup by GUID then
+	/// reads it back with its assigned Id.
+	/// </summary>
+	public async Task<Crawl> CreateNew(uint project)
+	{
+		Guid guid = Guid.NewGuid();
+
+		string queryCommandText = @"
+                SELECT Id, " + Crawl.SqlOrderedColumns() + @"
+                FROM Crawls
+                WHERE UniqueId=@guid
+            ;";
+
+		SqliteConnection connection = await Database.Instance.GetPooledConnection();
+
+		SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
+		queryCommand.Parameters.AddWithValue("@guid", guid.ToString());
+
+		// A new crawl starts incomplete with zero seconds, "{}" as its report, and an empty log.
+		string insertCommandText = @"
+                INSERT OR IGNORE INTO Crawls (" + Crawl.SqlOrderedColumns() + @")
+                VALUES (@project, @guid, @now, @now, @complete, @timer, @report, @log)
+            ;";
+
+		SqliteCommand insertCommand = Database.Instance.GetPooledCommand(connection, insertCommandText);
+		insertCommand.Parameters.AddWithValue("@project", project);
+		insertCommand.Parameters.AddWithValue("@guid", guid.ToString());
+		insertCommand.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
+		insertCommand.Parameters.AddWithValue("@complete", 0);
+		insertCommand.Parameters.AddWithValue("@timer", 0);
+		insertCommand.Parameters.AddWithValue("@report", "{}");
+		insertCommand.Parameters.AddWithValue("@log", string.Empty);
+
+		Crawl crawl = await GetOrCreateGeneric<Crawl>(connection, queryCommand, insertCommand);
+		Database.Instance.PutPooledConnection(connection);
+		Database.Instance.PutPooledCommand(insertCommand);
+		Database.Instance.PutPooledCommand(queryCommand);
+
+		return crawl;
+	}
+
+	/// <summary>
+	/// Returns null when no crawl has this Id. Otherwise it returns the first row read.
+	/// </summary>
+	public async Task<Crawl> GetById(uint id)
+	{
+		Crawl crawl = null;
+
+		SqliteConnection connection = await Database.Instance.GetPooledConnection();
+		string queryCommandText = @"
+                SELECT Id, " + Crawl.SqlOrderedColumns() + @"
+                FROM Crawls
+                WHERE Id = @id
+            ;";
+		SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
+		queryCommand.Parameters.AddWithValue("@id", id);
+		using (SqliteDataReader reader = await queryCommand.ExecuteReaderAsync())
+		{
+			if (reader.HasRows)
+			{
+				while (await reader.ReadAsync())
+				{
+					crawl = new Crawl(reader);
+					break;
+				}
+			}
+
+			reader.Close();
+		}
+		Database.Instance.PutPooledConnection(connection);
+		Database.Instance.PutPooledCommand(queryCommand);
+
+		return crawl;
+	}
+}
