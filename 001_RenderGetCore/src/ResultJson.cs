@@ -154,3 +154,9 @@ public class ResultResponseNavigation : ResultResponseResource
     public double loadEventEnd { get; set; }
     public double loadEventStart { get; set; }
 }
+
+[JsonSerializable(typeof(List<ResultResponseResource>))]
+public partial class ResultResponseResourceContext : JsonSerializerContext;
+
+[JsonSerializable(typeof(List<ResultResponseNavigation>))]
+public partial class ResultResponseNavigationContext : JsonSerializerContext;

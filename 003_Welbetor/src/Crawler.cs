@@ -17,7 +17,7 @@ using Welbetor.Utils;
 using Welbetor.ViewModels;
 using SkiaSharp;
 
-namespace Welbetor
+namespace Welbetor.Crawler
 {
     internal class Crawler
     {

@@ -2,8 +2,6 @@ using System.Xml;
 
 namespace Welbetor.Crawler;
 
-public enum SitemapKind { Unknown, UrlSet, Index }
-
 /// <summary>
 /// Read-only view of a parsed sitemap.xml body: its classification plus the <c>&lt;loc&gt;</c> values,
 /// capped at <see cref="SitemapParser.MaxLocs"/>.

@@ -7,15 +7,3 @@ internal enum CrawlTarget
     Analytics,
     Inspect
 }
-
-/// <summary>
-/// None is zero, so a default CrawlModeRefusal is None.
-/// </summary>
-internal enum CrawlModeRefusal
-{
-    None,
-    Invalid,
-    AlreadyRunning,
-    NotCrawled,
-    NothingToDo,
-}

@@ -16,33 +16,3 @@ public interface IUserLicense
     bool IsFeatureNaggable();
     Task<bool> PurchaseInAppSubscription();
 }
-
-/// <summary>
-/// Zero on each licence enum marks a value not yet resolved.
-/// </summary>
-public enum UserLicenseEdition
-{
-    Undefined = 0,
-    Mobile = 1,
-    Desktop = 2,
-}
-
-public enum UserLicenseLevel
-{
-    Undefined = 0,
-    Personal = 1,
-    Trial = 2,
-    Standard = 3,
-}
-
-/// <summary>
-/// Records where the licence was obtained.
-/// </summary>
-public enum UserLicenseOrigin
-{
-    Undefined = 0,
-    Local = 1,
-    MicrosoftStore = 2,
-    GooglePlay = 3,
-    AppleAppStore = 4
-}

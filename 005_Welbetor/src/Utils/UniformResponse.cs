@@ -264,17 +264,3 @@ public class UniformResponse
         return Client.GetDefaultIp(); // do not use null
     }
 }
-
-
-/// <summary>
-/// Static slot for the rendering function, registered by the host; while null, JS-enabled fetches
-/// do no rendering.
-/// </summary>
-public class RGD {
-    static Func<RenderGetOptions,ResultJson>? renderGet;
-
-    public static Func<RenderGetOptions,ResultJson>? RenderGetDelegate {
-        get { return renderGet; }
-        set { renderGet = value; }
-    }
-}

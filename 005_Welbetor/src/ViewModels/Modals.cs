@@ -11,20 +11,6 @@ using System.Text.Json.Nodes;
 
 namespace Welbetor.ViewModels
 {
-    /// <summary>
-    /// URL input for adding a project, checked by data annotations.
-    /// </summary>
-    public class ProjectForm
-    {
-        [Required(ErrorMessage = "Please enter a valid, fully qualified URL (e.g. http://example.com).")]
-        [Url(ErrorMessage = "Please enter a valid, fully qualified URL (e.g. https://example.com).")]
-        public string Url { get; set; }
-
-        public ProjectForm()
-        {
-        }
-    }
-
     public class FeedbackForm
     {
         public FeedbackForm()
@@ -114,43 +100,6 @@ namespace Welbetor.ViewModels
             {
                 Response = response;
             }
-        }
-    }
-
-    public class SearchForm
-    {
-        public SearchForm()
-        {
-            Reset();
-        }
-
-        public string Query { get; set; }
-
-        public ResourceCollection ResourceCollection { get; set; }
-
-        public bool IncludeExternal { get; set; }
-
-        public UInt32 Offset { get; set; }
-
-        public void Reset()
-        {
-            ResourceCollection = ResourceCollection.Any;
-            IncludeExternal = true;
-            Query = string.Empty;
-            Offset = 0;
-            return;
-        }
-
-        /// <summary>
-        /// Every collection except Unknown, for the picker. Single throws if Unknown is ever
-        /// removed from the enum.
-        /// </summary>
-        public List<ResourceCollection> GetResourceCollections()
-        {
-            List<ResourceCollection> collections = Enum.GetValues(typeof(ResourceCollection)).Cast<ResourceCollection>().ToList();
-            var collectionUnknown = collections.Single(r => r == ResourceCollection.Unknown);
-            collections.Remove(collectionUnknown);
-            return collections;
         }
     }
 
