@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -26,14 +27,12 @@ namespace Welbetor.Crawler
         private SemaphoreSlim docThreadsSemaphore;
         private readonly ConcurrentDictionary<string, byte> activeUrls = new ConcurrentDictionary<string, byte>();
         private readonly IProgress<CrawlUpdateEventArgs> progressUpdateInterface;
-        private readonly StopWatchWithOffset watch = new StopWatchWithOffset(TimeSpan.FromSeconds(0));
+        private readonly CrawlerProgress progress;
         private bool paused = true;
         private bool complete = false;
         private bool finalized = true;
         private Project project;
         private ProjectCounts counts;
-        private System.Threading.Timer progressTimer;
-        private RangeObservableCollection<string> crawlLogEntries = new RangeObservableCollection<string>();
         private IProgress<CrawlLogEventArgs> progressLogInterface;
         private IProgress<CrawlTimerEventArgs> progressTimerInterface;
         private Queuers queuers;
@@ -55,16 +54,11 @@ namespace Welbetor.Crawler
             docThreadsSemaphore = new SemaphoreSlim(DEFAULT_DOC_THREADS);
             CancellationSource = new CancellationTokenSource();
             CancellationToken = CancellationSource.Token;
-            // Progress<T> posts callbacks to the synchronization context captured here, or to the
-            // thread pool if there is none.
-            progressTimerInterface = new Progress<CrawlTimerEventArgs>(ReportTimerOnUpdated);
-            progressLogInterface = new Progress<CrawlLogEventArgs>(ReportLogOnUpdated);
-            progressUpdateInterface = new Progress<CrawlUpdateEventArgs>(ReportUpdateOnUpdated);
-            watch.Reset();
-            var tsInterval = TimeSpan.FromSeconds(1);
-            // The timer fires every second from the start, but TimerTick reports only while the
-            // stopwatch runs.
-            progressTimer = new System.Threading.Timer(_ => TimerTick(), null, TimeSpan.Zero, tsInterval);
+            // The progress object reports timer ticks, log lines and counts, and owns the watch.
+            progress = new CrawlerProgress(this);
+            progressTimerInterface = progress.TimerInterface;
+            progressLogInterface = progress.LogInterface;
+            progressUpdateInterface = progress.UpdateInterface;
         }
 
         public static Crawler Instance
@@ -74,6 +68,13 @@ namespace Welbetor.Crawler
                 return SingletonInstance;
             }
         }
+
+        private StopWatchWithOffset watch => progress.Watch;
+
+        /// <summary>
+        /// The crawl log, in order; a timed line replaces the pending line it completes.
+        /// </summary>
+        public CrawlLogBuffer CrawlLogEntries { get; } = new CrawlLogBuffer();
 
         public Project Project
         {
@@ -97,7 +98,7 @@ namespace Welbetor.Crawler
             {
                 return counts;
             }
-            private set
+            internal set
             {
                 counts = value;
             }
@@ -160,12 +161,7 @@ namespace Welbetor.Crawler
         /// </summary>
         public List<string> GetCrawlLogEntriesList()
         {
-            List<string> list;
-            lock (crawlLogEntries)
-            {
-                list = crawlLogEntries.ToList();
-            }
-            return list;
+            return CrawlLogEntries.ToList();
         }
 
         public void ReportCrawlProgress(CrawlLogEventArgs eva)
@@ -178,12 +174,6 @@ namespace Welbetor.Crawler
             return watch.ElapsedTimeSpan.TotalSeconds;
         }
 
-        public void ReportUpdateOnUpdated(CrawlUpdateEventArgs args)
-        {
-            Counts = args.Counts;
-            CrawlUpdate.Instance.Update(args);
-        }
-
         /// <summary>
         /// This restores the stored log lines and elapsed time, and marks the crawl complete when
         /// nothing remains queued.
@@ -193,20 +183,17 @@ namespace Welbetor.Crawler
             Project = project;
             Counts = new ProjectCounts(project);
 
-            lock (crawlLogEntries)
-            {
-                crawlLogEntries.Clear();
-            }
+            CrawlLogEntries.Clear();
 
             var p = await project.GetCrawl(false);
             if (primeLog)
             {
                 var lines = p.Log.Trim().Split("\n").ToList();
-                crawlLogEntries.AddRange(lines);
+                CrawlLogEntries.AddRange(lines);
             }
 
             watch.Reset();
-            var ts = TimeSpan.FromSeconds(p.Timer);
+            var ts = p.Elapsed;
             watch.ElapsedTimeSpan = ts;
             progressTimerInterface.Report(new CrawlTimerEventArgs(ts));
 
@@ -219,6 +206,11 @@ namespace Welbetor.Crawler
         public bool IsIndexing()
         {
             return !paused && !complete;
+        }
+
+        public bool IsIndexing(uint projectId)
+        {
+            return Project?.Id == projectId && IsIndexing();
         }
 
         public bool IsFinalized()
@@ -243,10 +235,7 @@ namespace Welbetor.Crawler
             // A fresh token source is needed because a paused crawl left the old one cancelled.
             StartOrResumeResetToken();
 
-            lock (crawlLogEntries)
-            {
-                crawlLogEntries.Clear();
-            }
+            CrawlLogEntries.Clear();
 
             await Task.Run(async () =>
             {
@@ -361,7 +350,7 @@ namespace Welbetor.Crawler
             Crawl crawl = await Project.GetCrawl(false);
             if (crawl != null)
             {
-                await crawl.Finalize();
+                await crawl.Commit(watch.ElapsedTimeSpan, string.Join("\n", GetCrawlLogEntriesList()));
             }
             watch.Stop();
             finalized = true;
@@ -384,15 +373,6 @@ namespace Welbetor.Crawler
             }
         }
 
-        private void TimerTick()
-        {
-            if (watch.IsRunning)
-            {
-                var ts = watch.ElapsedTimeSpan;
-                progressTimerInterface.Report(new CrawlTimerEventArgs(ts));
-            }
-        }
-
         private Queuers GetQueuers()
         {
             if (queuers == null)
@@ -402,94 +382,17 @@ namespace Welbetor.Crawler
             return queuers;
         }
 
-        private void ReportLogOnUpdated(CrawlLogEventArgs args)
-        {
-            if (args == null||Project?.SettingsObject == null)
-            {
-                return;
-            }
-
-            // The duplicate search looks back over the total thread count times five entries,
-            // since roughly that many workers can interleave lines; with 4 threads, only the last
-            // 20 entries are compared.
-            var searchWindowSize = Project.SettingsObject.GetTotalThreadCount() * 5;
-
-            lock (crawlLogEntries)
-            {
-                string newMessage = args.ToString();
-                int count = crawlLogEntries.Count;
-                bool foundDuplicate = false;
-                int duplicateIndex = -1;
-                
-                string newCoreMsg = ExtractCoreMessage(newMessage);
-                
-                int startSearch = Math.Max(0, count - searchWindowSize);
-                for (int i = count - 1; i >= startSearch; i--)
-                {
-                    if (ExtractCoreMessage(crawlLogEntries[i]) == newCoreMsg)
-                    {
-                        foundDuplicate = true;
-                        duplicateIndex = i;
-                        break;
-                    }
-                }
-                
-                if (foundDuplicate)
-                {
-                    // A matching entry is overwritten in place, not appended. IndexPage and
-                    // IndexAsset report the same text first with -1 and later with the elapsed
-                    // time, so the timed report replaces the pending line when the formatted texts
-                    // match on their compared part.
-                    crawlLogEntries[duplicateIndex] = newMessage;
-                }
-                else
-                {
-                    crawlLogEntries.Add(newMessage);
-                }
-                
-                // This caps the log at 262144 entries, dropping the oldest first. It runs under
-                // the same lock as the add, so readers never see the list above the cap.
-                while (crawlLogEntries.Count > 262144)
-                {
-                    crawlLogEntries.RemoveAt(0);
-                }
-            }
-            
-            CrawlLog.Instance.Update(args);
-        }
-
         /// <summary>
-        /// When an entry has at least three '·'-separated fields, only the trimmed third field is
-        /// compared, so entries that differ only in the other fields count as duplicates. For
-        /// example, "a · b · msg" compares as "msg". Entries with fewer fields are compared whole.
-        /// </summary>
-        private string ExtractCoreMessage(string logEntry)
-        {
-            var parts = logEntry.Split('·');
-            if (parts.Length >= 3)
-            {
-                return parts[2].Trim();
-            }
-            return logEntry.Trim();
-        }
-
-        private void ReportTimerOnUpdated(CrawlTimerEventArgs args)
-        {
-            CrawlTimer.Instance.Update(args);
-        }
-
-        /// <summary>
-        /// A client is reused only while it belongs to the current project and its timeout matches
-        /// the setting rounded to whole seconds. Otherwise the old client is disposed and a new one
-        /// is built.
+        /// A client is reused only while it belongs to the current project object, whose settings
+        /// (the network timeout among them) it reads for each request. Otherwise the old client is
+        /// disposed and a new one is built.
         /// </summary>
         private Client GetClient()
         {
-            var timeout = Convert.ToInt32(Project.SettingsObject.NetworkTimout);
             if (client != null)
             {
                 if (Project.Id != client?.Project?.Id ||
-                    client?.HttpClient?.Timeout.TotalSeconds != timeout)
+                    client?.Project != Project)
                 {
                     client?.Dispose();
                     client = null;
@@ -578,7 +481,7 @@ namespace Welbetor.Crawler
                 var queuers = GetQueuers();
                 // The batch size is the total thread count, so one batch never holds more work
                 // than the semaphore admits at once.
-                var batch = await queuers.GetNextBatch(Project.Id, Project.SettingsObject.GetTotalThreadCount());
+                var batch = await queuers.GetNextBatch(Project.Id, Project.SettingsObject.GetTotalThreadCount(), Project.SettingsObject.GetDocumentThreadCount(), (url, _) => !activeUrls.ContainsKey(url));
                 if (batch.Count == 0)
                 {
                     if (activeTasks.Count > 0)
@@ -683,7 +586,7 @@ namespace Welbetor.Crawler
                     }
 
                     // Update queue, even if index didn't signal for queueing
-                    await queuers.Delete(queuer.Id);
+                    await queuers.Delete(queuer);
                 }
                 finally
                 {
@@ -871,7 +774,7 @@ namespace Welbetor.Crawler
         {
             // The setting is in seconds and the elapsed time is in milliseconds; a setting of 7.5
             // gives 7500, and any request taking at least that long counts as a timeout.
-            var networkTimeout = (uint)Math.Floor(Project.SettingsObject.NetworkTimout * 1000);
+            var networkTimeout = (uint)Math.Floor(Project.SettingsObject.NetworkTimeout * 1000);
             if (timeMillis >= networkTimeout)
             {
                 await CreateDummyResource("[timeout request failure]", url.AbsoluteUri, url, collection, type, 524, external, false, false, string.Empty, 0, timeMillis);
@@ -912,7 +815,9 @@ namespace Welbetor.Crawler
                 headers,
                 string.Empty,
                 size,
+                0,
                 time,
+                new List<string>(),
                 new List<string>(),
                 new List<string>()
             );
@@ -1164,7 +1069,9 @@ namespace Welbetor.Crawler
                     headers,
                     body,
                     size,
+                    HttpUtils.GetTransferred(response, contentWithBody),
                     time,
+                    new List<string>(),
                     new List<string>(),
                     new List<string>()
                 );
@@ -1558,7 +1465,7 @@ namespace Welbetor.Crawler
                         if (hrefExistsArgs.TryGetValue(hrefNew, out Uri? hrefUri))
                         {
                             var isExtern = !hrefUri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
-                            await batcher.AddQueuer(
+                            batcher.AddQueuer(
                                 Project.Id,
                                 Project.Crawl,
                                 hrefUri,
@@ -1715,9 +1622,11 @@ namespace Welbetor.Crawler
                 response.HeadersCombined,
                 body,
                 0,
+                HttpUtils.GetTransferred(response.StatusCode, null, response.Headers, Encoding.UTF8.GetByteCount(response.Content ?? string.Empty)),
                 response.TimeMillis,
                 hrefsAll,
-                mediaAll
+                mediaAll,
+                response.IsRedirect ? [response.TerminusUri.AbsoluteUri] : []
             );
 
             sw.Stop();

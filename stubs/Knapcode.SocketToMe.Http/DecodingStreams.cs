@@ -234,4 +234,36 @@ internal static class DecodingStreams
             base.Dispose(disposing);
         }
     }
+
+    /// <summary>
+    /// Reads a stream through, telling <paramref name="counted"/> how many bytes each read gave.
+    /// </summary>
+    public static Stream Counting(Stream source, Action<int> counted) => new CountingStream(source, counted);
+
+    private sealed class CountingStream(Stream source, Action<int> counted) : ReadOnlyStream
+    {
+        public override int Read(Span<byte> buffer)
+        {
+            int read = source.Read(buffer);
+            counted(read);
+            return read;
+        }
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            int read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+            counted(read);
+            return read;
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                source.Dispose();
+            }
+
+            base.Dispose(disposing);
+        }
+    }
 }

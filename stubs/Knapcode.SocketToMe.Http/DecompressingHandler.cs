@@ -106,116 +106,144 @@ public class DecompressingHandler : DelegatingHandler
             return;
         }
 
-        response.Content = new DecodedContent(content, decodeOrder, remaining);
+        response.Content = new DecompressedContent(content, decodeOrder, remaining, HeadLengthOf(response, content));
+    }
+
+    // the bytes of the status line and header lines as they came, ending with the blank line
+    private static long HeadLengthOf(HttpResponseMessage response, HttpContent content)
+    {
+        long length = $"HTTP/{response.Version.Major}.{response.Version.Minor} {(int)response.StatusCode} {response.ReasonPhrase}\r\n\r\n".Length;
+        foreach (KeyValuePair<string, HeaderStringValues> header in response.Headers.NonValidated.Concat(content.Headers.NonValidated))
+        {
+            foreach (string value in header.Value)
+            {
+                length += header.Key.Length + 2 + value.Length + 2;
+            }
+        }
+
+        return length;
+    }
+}
+
+/// <summary>
+/// The decoded body of a response: reads the original content through the decoders, and carries
+/// the original content headers less the decoded encodings and the encoded Content-Length. It
+/// counts the encoded bytes read, and keeps the length of the response head they came with.
+/// </summary>
+public sealed class DecompressedContent : HttpContent
+{
+    private readonly HttpContent encoded;
+    private readonly IReadOnlyList<string> decodeOrder;
+    private long encodedBodySize;
+
+    internal DecompressedContent(HttpContent encoded, IReadOnlyList<string> decodeOrder, IEnumerable<string> remainingEncodings, long headLength)
+    {
+        this.encoded = encoded;
+        this.decodeOrder = decodeOrder;
+        HeadLength = headLength;
+
+        foreach (KeyValuePair<string, HeaderStringValues> header in encoded.Headers.NonValidated)
+        {
+            if (header.Key.Equals("Content-Encoding", StringComparison.OrdinalIgnoreCase)
+                || header.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            Headers.TryAddWithoutValidation(header.Key, header.Value);
+        }
+
+        if (remainingEncodings.Any())
+        {
+            Headers.TryAddWithoutValidation("Content-Encoding", remainingEncodings);
+        }
     }
 
     /// <summary>
-    /// The decoded body of a response: reads the original content through the decoders, and carries
-    /// the original content headers less the decoded encodings and the encoded Content-Length.
+    /// Bytes of the body as sent, before decoding; complete once the body has been read.
     /// </summary>
-    private sealed class DecodedContent : HttpContent
+    public long EncodedBodySize => Interlocked.Read(ref encodedBodySize);
+
+    /// <summary>
+    /// Bytes of the status line and headers the body came with.
+    /// </summary>
+    public long HeadLength { get; }
+
+    protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
     {
-        private readonly HttpContent encoded;
-        private readonly IReadOnlyList<string> decodeOrder;
+        await SerializeToStreamAsync(stream, context, CancellationToken.None).ConfigureAwait(false);
+    }
 
-        public DecodedContent(HttpContent encoded, IReadOnlyList<string> decodeOrder, IEnumerable<string> remainingEncodings)
+    protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
+    {
+        Stream decoded = await CreateContentReadStreamAsync(cancellationToken).ConfigureAwait(false);
+        await using (decoded.ConfigureAwait(false))
         {
-            this.encoded = encoded;
-            this.decodeOrder = decodeOrder;
-
-            foreach (KeyValuePair<string, HeaderStringValues> header in encoded.Headers.NonValidated)
-            {
-                if (header.Key.Equals("Content-Encoding", StringComparison.OrdinalIgnoreCase)
-                    || header.Key.Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
-                {
-                    continue;
-                }
-
-                Headers.TryAddWithoutValidation(header.Key, header.Value);
-            }
-
-            if (remainingEncodings.Any())
-            {
-                Headers.TryAddWithoutValidation("Content-Encoding", remainingEncodings);
-            }
-        }
-
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context)
-        {
-            await SerializeToStreamAsync(stream, context, CancellationToken.None).ConfigureAwait(false);
-        }
-
-        protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken cancellationToken)
-        {
-            Stream decoded = await CreateContentReadStreamAsync(cancellationToken).ConfigureAwait(false);
-            await using (decoded.ConfigureAwait(false))
-            {
-                long length = 0;
-                byte[] buffer = new byte[81920];
-                int read;
-                while ((read = await decoded.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
-                {
-                    await stream.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
-                    length += read;
-                }
-
-                SetDecodedLength(length);
-            }
-        }
-
-        protected override void SerializeToStream(Stream stream, TransportContext? context, CancellationToken cancellationToken)
-        {
-            using Stream decoded = CreateContentReadStream(cancellationToken);
             long length = 0;
             byte[] buffer = new byte[81920];
             int read;
-            while ((read = decoded.Read(buffer, 0, buffer.Length)) > 0)
+            while ((read = await decoded.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                stream.Write(buffer, 0, read);
+                await stream.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
                 length += read;
             }
 
             SetDecodedLength(length);
         }
+    }
 
-        protected override async Task<Stream> CreateContentReadStreamAsync()
+    protected override void SerializeToStream(Stream stream, TransportContext? context, CancellationToken cancellationToken)
+    {
+        using Stream decoded = CreateContentReadStream(cancellationToken);
+        long length = 0;
+        byte[] buffer = new byte[81920];
+        int read;
+        while ((read = decoded.Read(buffer, 0, buffer.Length)) > 0)
         {
-            return await CreateContentReadStreamAsync(CancellationToken.None).ConfigureAwait(false);
+            cancellationToken.ThrowIfCancellationRequested();
+            stream.Write(buffer, 0, read);
+            length += read;
         }
 
-        protected override async Task<Stream> CreateContentReadStreamAsync(CancellationToken cancellationToken)
+        SetDecodedLength(length);
+    }
+
+    protected override async Task<Stream> CreateContentReadStreamAsync()
+    {
+        return await CreateContentReadStreamAsync(CancellationToken.None).ConfigureAwait(false);
+    }
+
+    protected override async Task<Stream> CreateContentReadStreamAsync(CancellationToken cancellationToken)
+    {
+        Stream raw = await encoded.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        return DecodingStreams.Open(DecodingStreams.Counting(raw, read => Interlocked.Add(ref encodedBodySize, read)), decodeOrder);
+    }
+
+    protected override Stream CreateContentReadStream(CancellationToken cancellationToken)
+    {
+        return DecodingStreams.Open(DecodingStreams.Counting(encoded.ReadAsStream(cancellationToken), read => Interlocked.Add(ref encodedBodySize, read)), decodeOrder);
+    }
+
+    // the decoded size is known only once the body has been read through
+    protected override bool TryComputeLength(out long length)
+    {
+        length = 0;
+        return false;
+    }
+
+    private void SetDecodedLength(long length)
+    {
+        // Set once the whole body went through, so Content-Length gives the decoded size.
+        Headers.ContentLength = length;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
         {
-            Stream raw = await encoded.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-            return DecodingStreams.Open(raw, decodeOrder);
+            encoded.Dispose();
         }
 
-        protected override Stream CreateContentReadStream(CancellationToken cancellationToken)
-        {
-            return DecodingStreams.Open(encoded.ReadAsStream(cancellationToken), decodeOrder);
-        }
-
-        // the decoded size is known only once the body has been read through
-        protected override bool TryComputeLength(out long length)
-        {
-            length = 0;
-            return false;
-        }
-
-        private void SetDecodedLength(long length)
-        {
-            // Set once the whole body went through, so Content-Length gives the decoded size.
-            Headers.ContentLength = length;
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                encoded.Dispose();
-            }
-
-            base.Dispose(disposing);
-        }
+        base.Dispose(disposing);
     }
 }

@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Knapcode.SocketToMe.Http;
 using Welbetor.Events;
 using Welbetor.Models;
 using Welbetor.Utils;

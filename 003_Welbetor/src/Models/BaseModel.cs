@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace Welbetor.Models
 {
-    public class BaseModel
+    public class BaseModel : IDisposable
     {
         /// <summary>
         /// Format for Iso8601ToDateTime: the F digits allow zero to seven fraction places, and K
@@ -14,6 +14,13 @@ namespace Welbetor.Models
         protected const string Iso8601Format = "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK";
 
         public bool Freshy { get; set; } = false;
+
+        /// <summary>
+        /// A row holds nothing to release; this lets callers scope one with using.
+        /// </summary>
+        public void Dispose()
+        {
+        }
 
         public static DateTimeOffset Iso8601ToDateTime(string iso8601String)
         {

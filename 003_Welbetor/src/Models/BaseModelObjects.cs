@@ -10,8 +10,15 @@ namespace Welbetor.Models
     /// <summary>
     /// Useful methods to use in children.
     /// </summary>
-    public class BaseModelObjects
+    public class BaseModelObjects : IDisposable
     {
+        /// <summary>
+        /// Nothing is held between calls; this lets callers scope one with using.
+        /// </summary>
+        public void Dispose()
+        {
+        }
+
         /// <summary>
         /// Puts each absolute URI on its own line with no trailing newline; an empty list gives an
         /// empty string.

@@ -7,3 +7,6 @@ public class PluginDataValidation
 {
     public PluginDataMeta meta { get; set; }
 }
+
+[System.Text.Json.Serialization.JsonSerializable(typeof(PluginDataValidation))]
+public partial class PluginDataValidationContext : System.Text.Json.Serialization.JsonSerializerContext;

@@ -22,6 +22,11 @@ public class PooledCommand : IDisposable
     /// </summary>
     public SqliteCommand Command => _command ?? throw new ObjectDisposedException(nameof(PooledCommand));
 
+    /// <summary>
+    /// Lets callers that hand the raw command back through PutPooledCommand keep working with it.
+    /// </summary>
+    public static implicit operator SqliteCommand(PooledCommand pooled) => pooled.Command;
+
     public SqliteParameterCollection Parameters => Command.Parameters;
 
     public string CommandText

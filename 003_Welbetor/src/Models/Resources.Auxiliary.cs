@@ -226,7 +226,7 @@ public class ResourcesAuxiliary : BaseModelObjects
             var url = reader.GetString(1);
             // A page is indexable only when it is HTML, has status 200 and NoRobots is 0. These
             // are the same three tests as the Pages CTE in GetSynopsis, so keep the two in step.
-            var indexable = reader.GetInt32(2) == (int)ResourceType.Html && reader.GetInt32(3) == 200 && reader.GetInt32(4) == 0;
+            var indexable = reader.GetInt32(2) == (int)ResourceType.Page && reader.GetInt32(3) == 200 && reader.GetInt32(4) == 0;
             // TryAdd keeps the first row per URL, so the ORDER BY Redirect, Id in the query
             // decides which id wins. For example, a redirect row with id 3 and a non-redirect row
             // with id 7 for one URL keeps id 7.
@@ -361,7 +361,7 @@ public class ResourcesAuxiliary : BaseModelObjects
         using var queryCommand = connection.CreateCommand();
         queryCommand.CommandText = queryCommandText;
         queryCommand.Parameters.AddWithValue("@project", project);
-        queryCommand.Parameters.AddWithValue("@page", (int)ResourceType.Html);
+        queryCommand.Parameters.AddWithValue("@page", (int)ResourceType.Page);
         using var reader = await queryCommand.ExecuteReaderAsync();
         // When no row is read, the synopsis is all zeros with null dates, the same result a
         // project with no data gives.

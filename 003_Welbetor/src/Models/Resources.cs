@@ -659,7 +659,7 @@ public class Resources : BaseModelObjects
     }
 
     /// <summary>
-    /// Grades links and assets only for internal Question-collection resources whose health is
+    /// Grades links and assets only for internal Page-collection resources whose health is
     /// still Unknown. The lookup is built once up front, so pages stored after it was built are
     /// seen as Unknown targets. Every update runs in one transaction and is committed only after
     /// the reader is drained.
@@ -695,7 +695,7 @@ public class Resources : BaseModelObjects
         using var queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText, transaction);
         queryCommand.Command.Parameters.AddWithValue("@project", project.Id);
         queryCommand.Command.Parameters.AddWithValue("@external", false);
-        queryCommand.Command.Parameters.AddWithValue("@collection", (uint)ResourceCollection.Question);
+        queryCommand.Command.Parameters.AddWithValue("@collection", (uint)ResourceCollection.Page);
         queryCommand.Command.Parameters.AddWithValue("@healthUnknown", (uint)ResourceHealth.Unknown);
 
         using var updateCommand = Database.Instance.GetPooledCommand(connection, updateCommandText, transaction);

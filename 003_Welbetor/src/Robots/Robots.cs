@@ -78,27 +78,6 @@ namespace Robots
             return decisive?.Allow ?? true;
         }
 
-        /// <summary>
-        /// The Crawl-delay in whole seconds for <paramref name="userAgent"/>, a fraction rounded up;
-        /// the largest when its groups give several, and 0 when they give none.
-        /// </summary>
-        public int GetCrawlDelay(string userAgent)
-        {
-            double delay = rules.GroupsFor(userAgent)
-                .Select(group => group.CrawlDelay ?? 0)
-                .DefaultIfEmpty(0)
-                .Max();
-            return (int)Math.Min(Math.Ceiling(delay), int.MaxValue);
-        }
-
-        /// <summary>
-        /// The absolute addresses of the Sitemap lines, in file order, without repeats.
-        /// </summary>
-        public IList<string> GetSitemapUrls()
-        {
-            return rules.Sitemaps.ToList();
-        }
-
         // the path and query to test, from a path or an address
         private static string GetPath(string url, Uri? baseUri)
         {

@@ -124,15 +124,21 @@ public enum SalesChannel
 }
 
 /// <summary>
-/// Values rise from Community to Standard in declaration order, so inserting a member renumbers
-/// those after it.
+/// Values rise from Free to Professional in declaration order, so inserting a member renumbers
+/// those after it. Free, Community and IntroductoryFree are unpaid; from Plus on, a level
+/// unlocks the paid tier, and a running trial counts as one.
 /// </summary>
 public enum UserLicenseLevel
 {
     Undefined,
+    Free,
     Community,
+    IntroductoryFree,
+    Plus,
     Trial,
     Standard,
+    Pro,
+    Professional,
 }
 
 public enum UserLicenseEdition

@@ -558,3 +558,6 @@ public class LocalJsonValidation
 	public string? EntitledSource { get; set; }
 	public DateTimeOffset? EntitledOn { get; set; }
 }
+
+[JsonSerializable(typeof(LocalJsonValidation))]
+public partial class LocalJsonValidationContext : JsonSerializerContext;

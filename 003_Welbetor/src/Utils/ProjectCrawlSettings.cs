@@ -99,11 +99,11 @@ public class ProjectCrawlSettings
 
     [JsonInclude]
     [JsonPropertyName("AssetHandling")]
-    internal ProjectAssetHandling assetHandling = ProjectAssetHandling.Default;
+    internal ProjectAssetHandling assetHandling = ProjectAssetHandling.Unknown;
 
     [JsonInclude]
     [JsonPropertyName("ExternalPageHandling")]
-    internal ProjectExternalPageHandling externalPageHandling = ProjectExternalPageHandling.Default;
+    internal ProjectExternalPageHandling externalPageHandling = ProjectExternalPageHandling.Unknown;
 
     [JsonInclude]
     [JsonPropertyName("JavascriptTimeoutPostRendered")]
@@ -306,12 +306,12 @@ public class ProjectCrawlSettings
     /// </summary>
     public void UpdateProjectDefaults(Project project)
     {
-        if (assetHandling == ProjectAssetHandling.Default)
+        if (assetHandling == ProjectAssetHandling.Unknown)
         {
             defaultAssetHandling = project.Type == ProjectType.CrawledUrl ? ProjectAssetHandling.Get : ProjectAssetHandling.Ignore;
         }
 
-        if (externalPageHandling == ProjectExternalPageHandling.Default)
+        if (externalPageHandling == ProjectExternalPageHandling.Unknown)
         {
             defaultExternalPageHandling =
                 project.Type == ProjectType.CrawledUrl ? ProjectExternalPageHandling.Get : ProjectExternalPageHandling.Ignore;
@@ -323,15 +323,26 @@ public class ProjectCrawlSettings
     [JsonIgnore]
     public ProjectExternalPageHandling ExternalPageHandling
     {
-        get => externalPageHandling == ProjectExternalPageHandling.Default ? defaultExternalPageHandling : externalPageHandling;
+        get => externalPageHandling == ProjectExternalPageHandling.Unknown ? defaultExternalPageHandling : externalPageHandling;
         set => externalPageHandling = value;
     }
 
     [JsonIgnore]
     public ProjectAssetHandling AssetHandling
     {
-        get => assetHandling == ProjectAssetHandling.Default ? defaultAssetHandling : assetHandling;
+        get => assetHandling == ProjectAssetHandling.Unknown ? defaultAssetHandling : assetHandling;
         set => assetHandling = value;
+    }
+
+    /// <summary>
+    /// Whether assets sent without a Content-Length are downloaded to measure them, which is what
+    /// the GetPlus asset handling adds to Get.
+    /// </summary>
+    [JsonIgnore]
+    public bool DownloadAssetsWithoutContentLength
+    {
+        get => AssetHandling == ProjectAssetHandling.GetPlus;
+        set => AssetHandling = value ? ProjectAssetHandling.GetPlus : ProjectAssetHandling.Get;
     }
 
     [JsonIgnore]
@@ -341,7 +352,7 @@ public class ProjectCrawlSettings
         {
             // An unset model reads as Standard. It returns early, so it skips the crawl delay
             // check below and stays Standard even when a delay is set.
-            if (crawlThreadModel == ProjectCrawlThreadModel.Default)
+            if (crawlThreadModel == ProjectCrawlThreadModel.Unknown)
             {
                 return ProjectCrawlThreadModel.Standard;
             }
@@ -605,3 +616,6 @@ public class ProjectCrawlSettings
         await project.UpdateField("Settings", json);
     }
 }
+
+[JsonSerializable(typeof(ProjectCrawlSettings))]
+public partial class ProjectCrawlSettingsContext : JsonSerializerContext;

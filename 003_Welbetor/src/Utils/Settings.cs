@@ -39,7 +39,7 @@ public static class Settings
 
             string path = IsFlatpak
                 ? Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".var", "app", "com.lordanor.welbetor", "data"])
-                : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
             var installPath = Path.Combine(path, "WelbeTor");
 
             // The path is built outside the lock, so two threads racing on first access can both
@@ -79,7 +79,7 @@ public static class Settings
                 }
             }
 
-            var documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
             var appDataPath = Path.Combine(documentsPath, "WelbeTor");
             using (memoAppDataDirLock.EnterScope())
             {

@@ -43,4 +43,7 @@ namespace Welbetor.ViewModels
             return GetCategoryButtonText() != unknownCategoryText;
         }
     }
+
+    [System.Text.Json.Serialization.JsonSerializable(typeof(List<PluginItem>))]
+    public partial class PluginItemContext : System.Text.Json.Serialization.JsonSerializerContext;
 }

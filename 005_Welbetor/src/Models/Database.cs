@@ -39,12 +39,14 @@ public class Database
     /// </summary>
     private static readonly string FileNameReplacer = "welbetor.#.db";
     private static readonly string CurrentVersion = "v2";
-    private static readonly string ApplicationDataDirectory = Settings.ApplicationDataDirectory;
+    private static readonly string ApplicationDataDirectory = Settings.ApplicationLocalApplicationData;
     /// <summary>
     /// This flag is static. While it is true, the next GetPooledConnection call runs initialization
     /// and upgrades. ImportDatabase sets it back to true.
     /// </summary>
     private static bool firstRun = true;
+    private readonly SemaphoreSlim writeSemaphore = new SemaphoreSlim(1, 1);
+    private const int WriteAttempts = 5;
     
     
     public Database ()
@@ -75,7 +77,7 @@ public class Database
     /// The returned command must be handed back through PutPooledCommand. When commandText or
     /// transaction is null, the pooled command keeps the values PutPooledCommand reset.
     /// </summary>
-    public SqliteCommand GetPooledCommand(SqliteConnection connection, string? commandText = null, SqliteTransaction? transaction = null)
+    public PooledCommand GetPooledCommand(SqliteConnection connection, string? commandText = null, SqliteTransaction? transaction = null)
     {
         SqliteCommand command = commandPool.GetObject();
 
@@ -91,7 +93,7 @@ public class Database
             command.Transaction = transaction;
         }
 
-        return command;
+        return new PooledCommand(command, this);
     }
 
     /// <summary>
@@ -362,7 +364,7 @@ public class Database
     /// Returns this thread's cached connection, opened, and creates it if there is none. On the
     /// first call, or after an import, it also creates tables and runs the upgrades.
     /// </summary>
-    public async Task<SqliteConnection> GetPooledConnection()
+    public async Task<PooledConnection> GetPooledConnection()
     {
         string dbPath = Path.Combine(ApplicationDataDirectory, GetCurrentVersionedFilename());
         int currentThreadId = Environment.CurrentManagedThreadId;
@@ -444,7 +446,38 @@ public class Database
             }
         }
 
-        return connection;
+        return new PooledConnection(connection, this);
+    }
+
+    /// <summary>
+    /// Runs one unit of writing in a transaction of its own. Writers in this process take turns;
+    /// when another process holds the file locked past the busy timeout, the whole unit is rolled
+    /// back and run again, so the work must set its own state afresh on each run.
+    /// </summary>
+    public async Task Write(Func<SqliteConnection, SqliteTransaction, Task> work)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            await writeSemaphore.WaitAsync();
+            try
+            {
+                using PooledConnection connection = await GetPooledConnection();
+                using SqliteTransaction transaction = connection.Connection.BeginTransaction();
+                await work(connection.Connection, transaction);
+                transaction.Commit();
+                return;
+            }
+            catch (SqliteException e) when ((e.SqliteErrorCode == 5 || e.SqliteErrorCode == 6) && attempt < WriteAttempts)
+            {
+                // SQLITE_BUSY or SQLITE_LOCKED: try the unit again below.
+            }
+            finally
+            {
+                writeSemaphore.Release();
+            }
+
+            await Task.Delay(100 * attempt);
+        }
     }
 
     /// <summary>
@@ -555,7 +588,10 @@ public class Database
                 Queuer.SqlTableCreateCommand(),         // [FK-to-Project, FK-to-Crawl]
                 Crawl.SqlTableCreateCommand(),          // [FK-to-Project]
                 Option.SqlTableCreateCommand(),
-                Plugin.SqlTableCreateCommand()
+                Plugin.SqlTableCreateCommand(),
+                ResourceAuxiliary.SqlTableCreateCommand(),
+                ResourceInspection.SqlTableCreateCommand(),
+                ResourceRedirect.SqlTableCreateCommand()
             ];
 
             List<SqliteCommand> tableCommands = [];
@@ -579,7 +615,13 @@ public class Database
             [
                 ..Project.SqlIndexCreateCommands(),
                 ..Resource.SqlIndexCreateCommands(),
-                ..Queuer.SqlIndexCreateCommands()
+                ..Queuer.SqlIndexCreateCommands(),
+                ..Crawl.SqlIndexCreateCommands(),
+                ..Option.SqlIndexCreateCommands(),
+                ..Plugin.SqlIndexCreateCommands(),
+                ..ResourceAuxiliary.SqlIndexCreateCommands(),
+                ..ResourceInspection.SqlIndexCreateCommands(),
+                ..ResourceRedirect.SqlIndexCreateCommands()
             ];
 
             foreach (string sqlIndexCreateCommandText in sqlAllIndexCreateCommandTexts)

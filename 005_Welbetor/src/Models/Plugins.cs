@@ -102,7 +102,7 @@ public class Plugins : BaseModelObjects
             """;
         var queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
         // The query receives all parameters, including those its text does not name.
-        foreach (var p in dummyCommand.Parameters)
+        foreach (Microsoft.Data.Sqlite.SqliteParameter p in dummyCommand.Parameters)
         {
             queryCommand.Parameters.AddWithValue(p.ParameterName, p.Value);
         }
@@ -113,7 +113,7 @@ public class Plugins : BaseModelObjects
             ;
             """;
         var insertCommand = Database.Instance.GetPooledCommand(connection, insertCommandText);
-        foreach (var p in dummyCommand.Parameters)
+        foreach (Microsoft.Data.Sqlite.SqliteParameter p in dummyCommand.Parameters)
         {
             // The insert takes only the parameters its text names, and @now fills both Created and
             // Modified.
@@ -143,7 +143,7 @@ public class Plugins : BaseModelObjects
                     WHERE Id = @id;
                 """;
             var overwriteCommand = Database.Instance.GetPooledCommand(connection, updateCommandText);
-            foreach (var p in dummyCommand.Parameters)
+            foreach (Microsoft.Data.Sqlite.SqliteParameter p in dummyCommand.Parameters)
             {
                 if (updateCommandText.Contains(p.ParameterName))
                 {

@@ -47,6 +47,7 @@ namespace Welbetor.Models
             this.Time = (uint)reader.GetInt32(16);
             this.LinksHealth = (ResourceHealth)reader.GetInt32(17);
             this.AssetsHealth = (ResourceHealth)reader.GetInt32(18);
+            this.Transferred = (uint)reader.GetInt32(19);
         }
 
         public uint Id { get; }
@@ -86,6 +87,16 @@ namespace Welbetor.Models
         public ResourceHealth LinksHealth { get; set; }
 
         public ResourceHealth AssetsHealth { get; set; }
+
+        /// <summary>
+        /// Bytes that came over the wire, which differs from Size when the body was compressed.
+        /// </summary>
+        public uint Transferred { get; set; }
+
+        /// <summary>
+        /// The full-text columns of one resource, read apart from the row.
+        /// </summary>
+        public record FulltextFields(string Headers, string Content, string[] Links, string[] Assets);
 
         public string ResourceTypeLabel
         {
@@ -188,6 +199,26 @@ namespace Welbetor.Models
             }
         }
 
+        /// <summary>
+        /// The type whose short label this is, compared without case; false for "?" or an unknown
+        /// label.
+        /// </summary>
+        public static bool TryGetResourceTypeFromLabel(string label, out ResourceType type)
+        {
+            foreach (ResourceType candidate in Enum.GetValues<ResourceType>())
+            {
+                string candidateLabel = GetResourceTypeLabel(candidate);
+                if (candidateLabel != "?" && string.Equals(candidateLabel, label, StringComparison.OrdinalIgnoreCase))
+                {
+                    type = candidate;
+                    return true;
+                }
+            }
+
+            type = ResourceType.Unknown;
+            return false;
+        }
+
         public static string SqlTableCreateCommand()
         {
             // UNIQUE(Project, Href) ON CONFLICT REPLACE means inserting the same Href again in a
@@ -214,6 +245,7 @@ namespace Welbetor.Models
                 Time INTEGER NOT NULL,
                 LinksHealth INTEGER NOT NULL,
                 AssetsHealth INTEGER NOT NULL,
+                Transferred INTEGER NOT NULL DEFAULT 0,
                 UNIQUE(Project, Href) ON CONFLICT REPLACE,
                 FOREIGN KEY (Project) REFERENCES Projects(Id) ON DELETE CASCADE,
                 FOREIGN KEY (Crawl) REFERENCES Crawls(Id) ON DELETE CASCADE
@@ -255,7 +287,7 @@ namespace Welbetor.Models
         /// </summary>
         public static string SqlOrderedColumns()
         {
-            return "Project, Crawl, Created, Modified, Name, Href, Url, Collection, Type, Status, External, Redirect, NoRobots, Ip, Size, Time, LinksHealth, AssetsHealth";
+            return "Project, Crawl, Created, Modified, Name, Href, Url, Collection, Type, Status, External, Redirect, NoRobots, Ip, Size, Time, LinksHealth, AssetsHealth, Transferred";
         }
 
         public static List<Uri> SplitUris(string linedUris)
@@ -457,6 +489,11 @@ namespace Welbetor.Models
             Database.Instance.PutPooledConnection(connection);
             Database.Instance.PutPooledCommand(queryCommand);
 
+            return CleanFulltextList(links);
+        }
+
+        public static string[] CleanFulltextList(string links)
+        {
             links = links.Trim().Replace("<", string.Empty).Replace(">", string.Empty);
             // Stored lists are newline-separated and wrapped in angle brackets. An empty value
             // gives an empty array rather than one empty entry.

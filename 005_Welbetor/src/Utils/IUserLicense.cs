@@ -15,4 +15,8 @@ public interface IUserLicense
     bool IsUpgradeNaggable();
     bool IsFeatureNaggable();
     Task<bool> PurchaseInAppSubscription();
+    /// <summary>
+    /// Whether this licence, on this platform and sales channel, allows the feature.
+    /// </summary>
+    bool Supports(AppFeature feature);
 }

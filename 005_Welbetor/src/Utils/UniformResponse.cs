@@ -10,6 +10,7 @@ using System.Text;
 using HtmlAgilityPack;
 using Welbetor.Models;
 using RenderGet.Core;
+using Welbetor.Crawler;
 
 namespace Welbetor.Utils;
 
@@ -106,16 +107,17 @@ public class UniformResponse
             }
         }
 
-        RenderGetOptions options = new RenderGetOptions(
-            requestUri, 
-            outputMode, 
-            renderTimeout, 
-            true, 
-            rootRequest,
-            userAgentHeader,
-            authorizationHeader,
-            xAuthTokenHeader
-        );
+        RenderGetOptions options = new RenderGetOptions {
+            uri = requestUri, 
+            outfile = outputMode, 
+            timeoutRequest = renderTimeout, 
+            timeoutPostJsRenderedReady = settingsObject?.JavascriptTimeoutPostRendered ?? 0,
+            minimized = true, 
+            clearProfile = rootRequest,
+            userAgent = userAgentHeader,
+            authorization = authorizationHeader,
+            xAuthToken = xAuthTokenHeader
+        };
 
         if (RGD.RenderGetDelegate != null) {
             
@@ -153,7 +155,7 @@ public class UniformResponse
         
         UniformResponse response = new UniformResponse(requestUri);
         Stopwatch stopwatch = Stopwatch.StartNew();
-        HttpResponseMessage rootResponse = await client.GetResult(requestUri.AbsoluteUri);
+        HttpResponseMessage rootResponse = await client.GetResult(requestUri.AbsoluteUri, null);
         stopwatch.Stop();
         response.Time = stopwatch.Elapsed.TotalSeconds;
         response.RequestUri = requestUri;

@@ -1,4 +1,5 @@
 using Welbetor.Events;
+using Welbetor.Crawler;
 
 namespace Welbetor.ViewModels;
 
@@ -65,7 +66,7 @@ public class SiteRoboto : IDisposable
             HttpResponseMessage? response = null;
             try
             {
-                response = await httpclient.GetResult(robotsUri.AbsoluteUri);
+                response = await httpclient.GetResult(robotsUri.AbsoluteUri, null);
 
                 // A non-success response, such as 404, keeps the allow-all default.
                 if (response.IsSuccessStatusCode)
@@ -105,6 +106,6 @@ public class SiteRoboto : IDisposable
         watch.Stop();
 
         CrawlLogEventArgs e = new CrawlLogEventArgs($" 🤖 refreshed {robotsUri.Authority}{robotsUri.AbsolutePath}", watch.ElapsedMilliseconds);
-        Crawler.Instance.ReportCrawlProgress(e);
+        Crawler.Crawler.Instance.ReportCrawlProgress(e);
     }
 }
