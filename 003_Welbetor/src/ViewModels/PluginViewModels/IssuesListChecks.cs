@@ -1249,7 +1249,7 @@ internal static partial class IssuesListChecks
 	private static string StatusSentence(ResourceInfo resource) =>
 		resource.IsPlaceholder
 			? IssuesListCatalog.RequestFailures.TryGetValue(resource.Name, out var failure)
-				? failure.Message
+				? failure.Sentence
 				: "The crawler recorded it as " + resource.Name
 			: $"HTTP status is {resource.Status}";
 
@@ -1257,7 +1257,7 @@ internal static partial class IssuesListChecks
 	private static string Outcome(ResourceInfo resource) =>
 		resource.IsPlaceholder
 			? IssuesListCatalog.RequestFailures.TryGetValue(resource.Name, out var failure)
-				? failure.Outcome
+				? failure.Phrase
 				: "was recorded as " + resource.Name
 			: $"returns HTTP {resource.Status}";
 
@@ -1664,7 +1664,7 @@ internal static partial class IssuesListChecks
 
 		// search crawlers that robots.txt names, plus the wildcard group
 		var searchAgents = IssuesListCatalog.RobotsSearchAgents
-			.Where(searchAgent => searchAgent.Name == "*" || rules.Names(searchAgent.Name))
+			.Where(searchAgent => searchAgent.Value == "*" || rules.Names(searchAgent.Value))
 			.ToList();
 
 		List<string> overbroad = [];
