@@ -1,7 +1,4 @@
 using System.CommandLine;
-using Welbetor.Crawler.Helpers;
-using Welbetor.Data.Interfaces;
-using Welbetor.PluginApi;
 
 namespace Welbetor.Cli;
 
