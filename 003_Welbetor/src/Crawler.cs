@@ -220,8 +220,8 @@ namespace Welbetor.Crawler
 
         /// <summary>
         /// This does nothing unless the cached network status is up. It then wipes the project's
-        /// index and related data, resets the crawl, and indexes the root page directly, outside
-        /// the semaphores, to seed the queue.
+        /// index and related data, resets the crawl, and queues the project's seeds (and its
+        /// sitemap, where the settings enable it) for the crawl loop.
         /// </summary>
         public async Task StartCrawl()
         {
@@ -265,8 +265,8 @@ namespace Welbetor.Crawler
                     // Reset crawl before resuming
                     await Project.GetCrawl(true);
 
-                    // Index page, which will init and process queue
-                    await IndexPage(Project.Url);
+                    // Queue the project's seeds and its sitemap, which the queue then processes
+                    await GetQueuers().LoadInitialQueue(Project);
 
                     await StartOrResumeMain();
                 }
@@ -482,14 +482,14 @@ namespace Welbetor.Crawler
                 // The batch size is the total thread count, so one batch never holds more work
                 // than the semaphore admits at once.
                 var batch = await queuers.GetNextBatch(Project.Id, Project.SettingsObject.GetTotalThreadCount(), Project.SettingsObject.GetDocumentThreadCount(), (url, _) => !activeUrls.ContainsKey(url));
-                if (batch.Count == 0)
+                if (batch.Count == 0 && activeTasks.Count > 0)
                 {
-                    if (activeTasks.Count > 0)
-                    {
-                        await Task.WhenAll(activeTasks);
-                        activeTasks.Clear();
-                    }
-
+                    // The batch leaves out items in flight, which may still queue more: wait for
+                    // one of them to finish, then look again.
+                    await Task.WhenAny(activeTasks);
+                }
+                else if (batch.Count == 0)
+                {
                     // Empty batch indicates either cancellation or an emptied queuer
                     if (CancellationToken.IsCancellationRequested)
                     {
@@ -568,17 +568,22 @@ namespace Welbetor.Crawler
 
                 try
                 {
-                    if (queuer.Type == QueuerTypes.Page)
+                    if (queuer.Type is QueuerTypes.Page or QueuerTypes.PageSeedDeep or QueuerTypes.PageSeedShallow)
                     {
                         await docThreadsSemaphore.WaitAsync(CancellationToken);
                         try
                         {
-                            await IndexPage(queuer.Url);
+                            // A shallow seed is fetched for itself; its links are not followed.
+                            await IndexPage(queuer.Url, queuer.Type != QueuerTypes.PageSeedShallow);
                         }
                         finally
                         {
                             docThreadsSemaphore.Release();
                         }
+                    }
+                    else if (queuer.Type == QueuerTypes.Sitemap)
+                    {
+                        await IndexSitemap(queuer.Url);
                     }
                     else
                     {
@@ -1081,7 +1086,71 @@ namespace Welbetor.Crawler
             }
         }
 
-        private async Task IndexPage(Uri uri)
+        /// <summary>
+        /// Stores a sitemap as an asset with its XML, then queues what it lists: the pages of a url
+        /// set not yet stored, or the sitemaps of an index.
+        /// </summary>
+        private async Task IndexSitemap(Uri url)
+        {
+            CancellationToken.ThrowIfCancellationRequested();
+
+            string logMessage = $"🗺 {url}";
+            progressLogInterface.Report(new CrawlLogEventArgs(logMessage, -1));
+            var sw = Stopwatch.StartNew();
+            var childClient = GetClient();
+            using var response = await childClient.GetResult(url.AbsoluteUri, null, CancellationToken);
+            var bytes = await response.Content.ReadAsByteArrayAsync(CancellationToken);
+            var time = (uint)sw.ElapsedMilliseconds;
+            progressLogInterface.Report(new CrawlLogEventArgs(logMessage, time));
+            var body = SitemapParser.ReadBody(bytes);
+
+            var resources = GetResources();
+            await resources.CreateOrIgnoreOrUpdate(
+                Project.Id,
+                Project.Crawl,
+                Path.GetFileName(url.AbsolutePath),
+                url.AbsoluteUri,
+                response.RequestMessage?.RequestUri ?? url,
+                ResourceCollection.Asset,
+                ResourceType.Sitemap,
+                (int)response.StatusCode,
+                Project.UriIsExternal(url),
+                false,
+                false,
+                Client.GetDefaultIp(),
+                childClient.GetContentHeaders(response),
+                body,
+                (uint)bytes.Length,
+                HttpUtils.GetTransferred(response, true),
+                time,
+                new List<string>(),
+                new List<string>(),
+                new List<string>()
+            );
+
+            if (response.IsSuccessStatusCode)
+            {
+                var sitemap = SitemapParser.Parse(body);
+                var locs = sitemap.Locs
+                    .Select(loc => Uri.TryCreate(loc.Trim(), UriKind.Absolute, out Uri? locUri) && HttpUtils.UriIsHttp(locUri) ? locUri : null)
+                    .OfType<Uri>()
+                    .ToList();
+                var stored = sitemap.Kind == SitemapKind.UrlSet && locs.Count > 0
+                    ? await resources.ResourcesExistsPublically(Project.Id, locs.Select(loc => loc.AbsoluteUri).ToList())
+                    : new List<string>();
+                using var batcher = new QueuersBatchInserter();
+                foreach (var loc in locs.Where(loc => !stored.Contains(loc.AbsoluteUri)))
+                {
+                    batcher.AddQueuer(Project.Id, Project.Crawl, loc, sitemap.Kind == SitemapKind.Index ? QueuerTypes.Sitemap : QueuerTypes.Page, Project.UriIsExternal(loc));
+                }
+                await batcher.BatchInsert();
+                progressLogInterface.Report(new CrawlLogEventArgs($" ☇ processed sitemap, {locs.Count - stored.Count} queued", sw.ElapsedMilliseconds));
+            }
+
+            await UpdateCounts();
+        }
+
+        private async Task IndexPage(Uri uri, bool followLinks = true)
         {
             CancellationToken.ThrowIfCancellationRequested();
 
@@ -1462,9 +1531,19 @@ namespace Welbetor.Crawler
                     // Queue those that don't exist
                     foreach (var hrefNew in pageHrefsContinuing)
                     {
-                        if (hrefExistsArgs.TryGetValue(hrefNew, out Uri? hrefUri))
+                        if (followLinks && hrefExistsArgs.TryGetValue(hrefNew, out Uri? hrefUri))
                         {
                             var isExtern = !hrefUri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                            // External pages are requested only when the project's setting says
+                            // so; with NoRobots they are stored as not requested.
+                            if (isExtern && crawlSettings.ExternalPageHandling != ProjectExternalPageHandling.Get)
+                            {
+                                if (crawlSettings.ExternalPageHandling == ProjectExternalPageHandling.NoRobots)
+                                {
+                                    await CreateDummyResource("[external, not requested]", hrefUri.AbsoluteUri, hrefUri, ResourceCollection.Page, ResourceType.Unknown, -403, true, false, true, string.Empty, 0, 0);
+                                }
+                                continue;
+                            }
                             batcher.AddQueuer(
                                 Project.Id,
                                 Project.Crawl,
@@ -1579,8 +1658,15 @@ namespace Welbetor.Crawler
                                     if (media.Name.ToLower() == "script") type = ResourceType.Script;
                                     if (media.Name.ToLower() == "img") type = ResourceType.Image;
 
-                                    // Index newly found asset
-                                    await IndexAsset(uriHref, type);
+                                    // Index newly found asset, as the project's asset setting says
+                                    if (crawlSettings.AssetHandling is ProjectAssetHandling.Get or ProjectAssetHandling.GetPlus)
+                                    {
+                                        await IndexAsset(uriHref, type);
+                                    }
+                                    else if (crawlSettings.AssetHandling == ProjectAssetHandling.NoRobots)
+                                    {
+                                        await CreateDummyResource("[asset, not requested]", uriHref.AbsoluteUri, uriHref, ResourceCollection.Asset, type, -403, Project.UriIsExternal(uriHref), false, true, string.Empty, 0, 0);
+                                    }
 
                                     // Adjust linkHits to prevent unnecssary index
                                     linkHits.Add(uriHref.AbsoluteUri);

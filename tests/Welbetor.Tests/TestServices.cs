@@ -1,0 +1,44 @@
+using Microsoft.Extensions.DependencyInjection;
+using Welbetor.Utils;
+
+namespace Welbetor.Tests;
+
+/// <summary>
+/// The platform services the host registers, as a machine with no licence and a working network
+/// answers them: the licence is free (the program's own FeaturePolicy decides what that allows)
+/// and the network is up.
+/// </summary>
+internal static class TestServices
+{
+    private sealed class FreeLicense : IUserLicense
+    {
+        public Task<UserLicenseEdition> GetEdition() => Task.FromResult(UserLicenseEdition.Desktop);
+        public Task<UserLicenseLevel> GetLevel() => Task.FromResult(UserLicenseLevel.Free);
+        public Task<UserLicenseOrigin> GetOrigin() => Task.FromResult(UserLicenseOrigin.Local);
+        public string GetBuyUri() => string.Empty;
+        public Task<DateTime?> GetInAppSubscriptionExpiry() => Task.FromResult<DateTime?>(null);
+        public bool IsUpgradeNaggable() => false;
+        public bool IsFeatureNaggable() => false;
+        public Task<bool> PurchaseInAppSubscription() => Task.FromResult(false);
+        public bool Supports(AppFeature feature) => FeaturePolicy.Supports(feature, UserLicenseLevel.Free, false, SalesChannel.Direct);
+    }
+
+    private sealed class Online : INetworkStatus
+    {
+        public Task<bool> HasInternet() => Task.FromResult(true);
+    }
+
+    public static void Register()
+    {
+        if (ServiceHelper.Default != null)
+        {
+            return;
+        }
+
+        ServiceCollection services = new();
+        services.AddSingleton<IUserLicense, FreeLicense>();
+        services.AddSingleton<INetworkStatus, Online>();
+        ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+        NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
+    }
+}
