@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using HtmlAgilityPack;
+using Welbetor.Auxiliary;
 using Welbetor.Events;
 using Welbetor.Models;
 using Welbetor.Utils;
@@ -211,6 +212,73 @@ namespace Welbetor.Crawler
         public bool IsIndexing(uint projectId)
         {
             return Project?.Id == projectId && IsIndexing();
+        }
+
+        /// <summary>
+        /// The latest inspection run, of whichever project started it; null before the first.
+        /// </summary>
+        public InspectionRun? Inspection { get; private set; }
+
+        /// <summary>
+        /// Raised when an inspection starts, moves on or ends.
+        /// </summary>
+        public event Action? InspectionChanged;
+
+        private CancellationTokenSource? inspectionCancellation;
+
+        public bool IsInspecting(uint projectId)
+        {
+            return Inspection is { Running: true } run && run.Project == projectId;
+        }
+
+        /// <summary>
+        /// Asks the linked search service to inspect the current project's pages that are due,
+        /// reporting progress through Inspection; one run at a time.
+        /// </summary>
+        public async Task InspectMore()
+        {
+            if (Project == null || Inspection is { Running: true })
+            {
+                return;
+            }
+
+            var run = new InspectionRun(Project.Id);
+            inspectionCancellation = new CancellationTokenSource();
+            Inspection = run;
+            InspectionChanged?.Invoke();
+            AuxiliaryOutcome? outcome;
+            try
+            {
+                var loader = new Loader(Project, progressLogInterface);
+                outcome = await loader.Inspect((asked, of) =>
+                {
+                    run.Update(asked, of);
+                    InspectionChanged?.Invoke();
+                }, inspectionCancellation.Token);
+            }
+            catch (Exception exception) when (exception is AuxiliaryException or InvalidOperationException or OperationCanceledException)
+            {
+                outcome = new AuxiliaryOutcome(exception.Message, true);
+            }
+
+            run.Finish(outcome ?? new AuxiliaryOutcome("Inspection needs a linked search service that can inspect.", true));
+            InspectionChanged?.Invoke();
+        }
+
+        public void StopInspecting()
+        {
+            inspectionCancellation?.Cancel();
+        }
+
+        /// <summary>
+        /// Loads the current project's data from the linked service of one family; null when that
+        /// family brought nothing.
+        /// </summary>
+        public async Task<AuxiliaryOutcome?> RefreshAuxiliary(AuxiliaryFamily family)
+        {
+            var loader = new Loader(Project, progressLogInterface);
+            await loader.Load(CancellationToken.None, family);
+            return loader.Outcomes.GetValueOrDefault(family);
         }
 
         public bool IsFinalized()

@@ -49,7 +49,7 @@ public class Loader
 
         // Search and analytics comparison is refused for any project type other than CrawledUrl.
         // The constructor throws rather than letting a load run against the wrong kind of project.
-        if (project.Type != ProjectType.CrawledUrl && (crawlSettings.SearchType != SearchComparisonType.None || crawlSettings.AnalyticsType != AnalyticsComparisonType.None))
+        if (project.Type != ProjectType.CrawledUrl && (crawlSettings.SearchType != SearchType.None || crawlSettings.AnalyticsType != AnalyticsType.None))
         {
             throw new InvalidOperationException("are for Site/Directory projects only");
         }
@@ -138,8 +138,8 @@ public class Loader
             catch (AuxiliaryException exception)
             {
                 // The failure is logged, and its words are turned into the sentence shown on the
-                // panel. WantsToBeSeen marks it as needing the user's attention.
-                Outcomes[AuxiliaryFamily.Search] = new AuxiliaryOutcome(Sentence(LogFailure(search!.Label, exception), exception), WantsToBeSeen: true);
+                // panel. IsError marks it as needing the user's attention.
+                Outcomes[AuxiliaryFamily.Search] = new AuxiliaryOutcome(Sentence(LogFailure(search!.Label, exception), exception), IsError: true);
             }
         }
 
@@ -152,7 +152,7 @@ public class Loader
             }
             catch (AuxiliaryException exception)
             {
-                Outcomes[AuxiliaryFamily.Analytics] = new AuxiliaryOutcome(Sentence(LogFailure(analytics!.Label, exception), exception), WantsToBeSeen: true);
+                Outcomes[AuxiliaryFamily.Analytics] = new AuxiliaryOutcome(Sentence(LogFailure(analytics!.Label, exception), exception), IsError: true);
             }
         }
     }
@@ -192,7 +192,7 @@ public class Loader
         await resourcesAuxiliary.ReplaceSearch(project.Id, search.Service, [.. byUrl.Values]);
         Log("⚡ " + search.Label + ", " + tally.Logged(crawlSettings.SearchDays), stopwatch.ElapsedMilliseconds);
 
-        Outcomes[AuxiliaryFamily.Search] = new AuxiliaryOutcome(Loaded(tally, project.GetFirstValidUri(), crawlSettings.SearchDays), WantsToBeSeen: false);
+        Outcomes[AuxiliaryFamily.Search] = new AuxiliaryOutcome(Loaded(tally, project.GetFirstValidUri(), crawlSettings.SearchDays), IsError: false);
     }
 
     /// <summary>
@@ -476,14 +476,14 @@ public class Loader
         {
             var answered = counts.Asked > 0 ? $"Inspected {Pages(counts.Asked)}, Search Console's allowance is used for today." : "Search Console's allowance is used for today.";
 
-            return new AuxiliaryOutcome($"{answered} {counts.Inspected:N0} of {counts.Eligible:N0} inspected, more tomorrow.", WantsToBeSeen: false);
+            return new AuxiliaryOutcome($"{answered} {counts.Inspected:N0} of {counts.Eligible:N0} inspected, more tomorrow.", IsError: false);
         }
 
         if (stoppedBy?.Failure == AuxiliaryFailure.Quota)
         {
             var answered = counts.Asked > 0 ? $"Inspected {Pages(counts.Asked)}, Search Console asked to slow down." : "Search Console asked to slow down.";
 
-            return new AuxiliaryOutcome($"{answered} {counts.Inspected:N0} of {counts.Eligible:N0} inspected, more in a few minutes.", WantsToBeSeen: false);
+            return new AuxiliaryOutcome($"{answered} {counts.Inspected:N0} of {counts.Eligible:N0} inspected, more in a few minutes.", IsError: false);
         }
 
         if (stoppedBy is not null)
@@ -502,22 +502,22 @@ public class Loader
         // This is tested before coverage, so "0 of 0" is never shown.
         if (counts.Eligible == 0)
         {
-            return new AuxiliaryOutcome("No pages to inspect yet.", WantsToBeSeen: false);
+            return new AuxiliaryOutcome("No pages to inspect yet.", IsError: false);
         }
 
         var coverage = Coverage(counts);
 
         if (stopped)
         {
-            return new AuxiliaryOutcome($"Stopped after {Pages(counts.Asked)}. {coverage}.", WantsToBeSeen: false);
+            return new AuxiliaryOutcome($"Stopped after {Pages(counts.Asked)}. {coverage}.", IsError: false);
         }
 
         if (counts.Asked == 0)
         {
-            return new AuxiliaryOutcome(coverage + ".", WantsToBeSeen: false);
+            return new AuxiliaryOutcome(coverage + ".", IsError: false);
         }
 
-        return new AuxiliaryOutcome($"Inspected {Pages(counts.Asked)}. {coverage}.", WantsToBeSeen: false);
+        return new AuxiliaryOutcome($"Inspected {Pages(counts.Asked)}. {coverage}.", IsError: false);
     }
 
     /// <summary>Whether every page asked about has been looked at, named differently when it is the whole site.</summary>
@@ -557,7 +557,7 @@ public class Loader
         await resourcesAuxiliary.ReplaceAnalytics(project.Id, analytics.Service, [.. byUrl.Values]);
         Log("⚡ " + analytics.Label + ", " + tally.Logged(crawlSettings.AnalyticsDays), stopwatch.ElapsedMilliseconds);
 
-        Outcomes[AuxiliaryFamily.Analytics] = new AuxiliaryOutcome(Loaded(tally, project.GetFirstValidUri(), crawlSettings.AnalyticsDays), WantsToBeSeen: false);
+        Outcomes[AuxiliaryFamily.Analytics] = new AuxiliaryOutcome(Loaded(tally, project.GetFirstValidUri(), crawlSettings.AnalyticsDays), IsError: false);
     }
 
     /// <summary>What the panel is told the load brought in, the number attached rather than the number reported.</summary>

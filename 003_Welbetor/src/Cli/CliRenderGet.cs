@@ -1,4 +1,5 @@
 using RenderGet.Core;
+using Welbetor.Crawler;
 
 namespace Welbetor.Cli;
 

@@ -10,11 +10,7 @@ public interface IRenderGet
     /// Shared static hook defaults to null until assigned; invoking it before assignment throws.
     /// </summary>
     static Func<RenderGetOptions, ResultJson> RenderGetDelegate = default!;
-    /// <summary>
-    /// Static abstract members must be implemented as statics by implementing types and called
-    /// through a type parameter.
-    /// </summary>
-    static abstract bool IsAvailable();
-    static abstract Task<ResultJson> RenderGetAsync(RenderGetOptions rgo);
-    static abstract ResultJson RenderGetWrapper(RenderGetOptions rgo);
+    bool IsAvailable();
+    Task<ResultJson> RenderGetAsync(RenderGetOptions rgo);
+    ResultJson RenderGetWrapper(RenderGetOptions rgo);
 }
