@@ -175,6 +175,11 @@ namespace Welbetor.Crawler
             return watch.ElapsedTimeSpan.TotalSeconds;
         }
 
+        public TimeSpan GetWatchElapsed()
+        {
+            return watch.ElapsedTimeSpan;
+        }
+
         /// <summary>
         /// This restores the stored log lines and elapsed time, and marks the crawl complete when
         /// nothing remains queued.
