@@ -1871,8 +1871,9 @@ internal static partial class IssuesListChecks
 
 				// The subtree reader first stands on the entry element itself at depth 0, so only
 				// its direct children (depth 1) in the sitemap namespace are read; nested elements
-				// such as image or hreflang extensions are never taken for loc or lastmod.
-				while (sub.Read())
+				// such as image or hreflang extensions are never taken for loc or lastmod. Reading
+				// an element's content already moves past it, so only other nodes step on.
+				while (!sub.EOF)
 				{
 					if (sub.NodeType == XmlNodeType.Element && sub.Depth == 1 && sub.NamespaceURI == ns)
 					{
@@ -1880,13 +1881,15 @@ internal static partial class IssuesListChecks
 						{
 							case "loc":
 								loc = sub.ReadElementContentAsString().Trim();
-								break;
+								continue;
 
 							case "lastmod":
 								lastmod = sub.ReadElementContentAsString().Trim();
-								break;
+								continue;
 						}
 					}
+
+					sub.Read();
 				}
 
 				if (loc is not null)
