@@ -6,13 +6,18 @@ namespace Welbetor.Crawler;
 public static class PlaywrightBrowsers
 {
     /// <summary>
-    /// A Chromium build the installer finished: it writes its completion marker into the browser's
-    /// folder last.
+    /// Chromium and the headless shell Playwright runs it as, both finished: the installer writes
+    /// its completion marker into each browser's folder last.
     /// </summary>
     public static bool Installed(string browsersPath)
     {
+        return Finished(browsersPath, "chromium-*") && Finished(browsersPath, "chromium_headless_shell-*");
+    }
+
+    private static bool Finished(string browsersPath, string pattern)
+    {
         return Directory.Exists(browsersPath)
-            && Directory.EnumerateDirectories(browsersPath, "chromium-*")
+            && Directory.EnumerateDirectories(browsersPath, pattern)
                 .Any(directory => File.Exists(Path.Combine(directory, "INSTALLATION_COMPLETE")));
     }
 }
