@@ -210,6 +210,23 @@ namespace Welbetor.Mcp
             return fallback;
         }
 
+        /// <summary>Several of a fixed set, as a list or a single value: unknown values add to warnings and are left out. normalize, when given, opens the list (wildcards, aliases) before the check.</summary>
+        protected static List<string> ReadChoices(Arguments arguments, string name, IReadOnlyCollection<string> choices, List<string> warnings, Func<IEnumerable<string>, List<string>>? normalize = null)
+        {
+            // Lowercased and stripped of a leading '+' the same way as ReadChoice.
+            List<string> requested = arguments.GetStringList(name).Select(value => value.ToLowerInvariant().TrimStart('+')).ToList();
+            if (normalize != null)
+            {
+                requested = normalize(requested);
+            }
+            List<string> unknown = requested.Where(value => !choices.Contains(value)).ToList();
+            if (unknown.Count > 0)
+            {
+                warnings.Add($"{name} ignored ({string.Join(", ", unknown)}). Valid: {string.Join(", ", choices)}");
+            }
+            return requested.Where(choices.Contains).ToList();
+        }
+
         /// <summary>How many rows this call returns, capped at what keeps an answer readable. perpage wins over limit; 0 falls back to the default, and more than max is cut to max.</summary>
         protected static uint ReadPerPage(Arguments arguments, uint defaultPerPage, uint maxPerPage, List<string> warnings)
         {

@@ -225,8 +225,8 @@ internal sealed class ToolCrawler : ToolBase
 
 		// Several urls, one per line, make a list project.
 		ProjectType type = urls.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Length > 1
-			? ProjectType.List
-			: ProjectType.Site;
+			? ProjectType.CrawledList
+			: ProjectType.CrawledUrl;
 		var api = new ViewModels.Api();
 		JsonObject response;
 		try
@@ -367,7 +367,7 @@ internal sealed class ToolCrawler : ToolBase
 		}
 
 		// JavaScript rendering needs Chromium.
-		if (mode.Target == CrawlTarget.Site && project.SettingsObject.JavascriptEnabled && !RenderGetProxy.IsAvailable())
+		if (mode.Target == CrawlTarget.Project && project.SettingsObject.JavascriptEnabled && !Crawler.RenderGetProxy.IsAvailable())
 		{
 			warnings.Add("JavaScript rendering is configured but Chromium is unavailable, so the crawl uses " +
 				"the HTTP crawler");

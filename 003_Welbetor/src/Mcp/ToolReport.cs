@@ -376,7 +376,7 @@ namespace Welbetor.Mcp
             if (report == "cannibalization" && keywords.Count == 0)
                 return ErrorResult("cannibalization needs keywords, the phrases to check, one per entry.");
 
-            var selectors = arguments.GetStringList("selectors", required: true);
+            var selectors = arguments.GetStringList("selectors", keepQuotes: true);
 
             if (report == "scraper" && selectors.Count == 0)
                 return ErrorResult("scraper needs selectors, as type[:capture]:expression (xpath:text://h1).");

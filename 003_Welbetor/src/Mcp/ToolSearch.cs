@@ -357,7 +357,7 @@ internal sealed class ToolSearch : ToolBase
                 {
                     ["type"] = "string",
                     ["description"] = queryDescription
-                        .Replace("{types}", string.Join(", ", Resource.GetResourceTypeQueryLabels()))
+                        .Replace("{types}", string.Join(", ", Models.Resource.GetResourceTypeQueryLabels()))
                         .Replace("{auxiliary}", queryAuxiliary)
                 },
                 ["fields"] = new JsonObject
@@ -447,7 +447,7 @@ internal sealed class ToolSearch : ToolBase
         {
             return ErrorResult(unreadableQueryMessage
                 .Replace("{query}", rawQuery)
-                .Replace("{types}", string.Join(", ", Resource.GetResourceTypeQueryLabels())));
+                .Replace("{types}", string.Join(", ", Models.Resource.GetResourceTypeQueryLabels())));
         }
 
         // Names starting with + or - are left out here because the signed-terms warning already

@@ -200,6 +200,14 @@ namespace Welbetor.Models
         }
 
         /// <summary>
+        /// Every short label a type: search term takes, in the order of the types.
+        /// </summary>
+        public static List<string> GetResourceTypeQueryLabels()
+        {
+            return Enum.GetValues<ResourceType>().Select(GetResourceTypeLabel).Where(label => label != "?").ToList();
+        }
+
+        /// <summary>
         /// The type whose short label this is, compared without case; false for "?" or an unknown
         /// label.
         /// </summary>
