@@ -91,7 +91,7 @@ public class ScraperPlugin : PluginBase
 
         // Every non-redirect page is run through every query. Regex queries match here too, so
         // HTML pages get their regex rows from this pass.
-        await PaginateAll(sql, "page", appendatt: false, logQuery: false, resultFields.ToList(), async result =>
+        await PaginateAll(sql, "page", external: false, norobots: false, resultFields.ToList(), async result =>
         {
             HandleSearchResult(result, result.Content, result.ResourceType, scraperRows);
             await Task.CompletedTask;
@@ -108,7 +108,7 @@ public class ScraperPlugin : PluginBase
                 "headers: application/pdf OR headers: text/csv OR " +
                 "headers: text/tab-separated-values";
 
-            await PaginateAll(regexSql, "asset", appendatt: true, logQuery: false, resultFields.ToList(), async result =>
+            await PaginateAll(regexSql, "asset", external: true, norobots: false, resultFields.ToList(), async result =>
             {
                 HandleSearchResult(result, result.Content, result.ResourceType, scraperRows);
                 await Task.CompletedTask;

@@ -118,8 +118,8 @@ namespace Welbetor.ViewModels.PluginViewModels
       await PaginateAll(
         "headers: text/html",
         "any",
-        includeCode: false,
-        includeRedirects: false,
+        external: false,
+        norobots: false,
         ["content"],
         async (searchResult) =>
         {
