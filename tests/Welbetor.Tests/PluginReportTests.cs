@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Welbetor.Models;
+using Welbetor.Pages.Plugins;
 using Welbetor.ViewModels.PluginViewModels;
 using Xunit;
 
@@ -121,5 +123,22 @@ public class PluginReportTests
 
         HistoryReport empty = await new HistoryPlugin { ProjectId = project.Id + 1000 }.ProcessGui();
         Assert.False(empty.HasData);
+    }
+    [Fact]
+    public async Task ReportFormsAreKeptPerProjectForTheVersionThatSavedThem()
+    {
+        JsonObject defaults = new() { ["perPageStr"] = "20" };
+        PluginAutoform form = await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.1");
+        form.Set("perPageStr", "50");
+        form.SetRootStringList("ignored", ["welbetor"]);
+        await form.SaveAsync(new JsonObject { ["url"] = "/reports/spellcheck/", ["title"] = "Spell Check" });
+
+        Assert.Equal("50", (await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.1")).GetString("perPageStr", "5"));
+        Assert.Equal("20", (await PluginAutoform.LoadAsync(2, "/reports/spellcheck/", defaults, "2.0.1")).GetString("perPageStr", "5"));
+
+        // Another version starts from the defaults; the root lists serve every project and version.
+        PluginAutoform newer = await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.2");
+        Assert.Equal("20", newer.GetString("perPageStr", "5"));
+        Assert.Equal(["welbetor"], newer.GetRootStringList("ignored"));
     }
 }
