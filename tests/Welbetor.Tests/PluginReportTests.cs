@@ -17,7 +17,7 @@ public class PluginReportTests
     /// A site with one page missing its title, two pages linking to a page that isn't there, and
     /// a sitemap whose entry gives a lastmod far in the future after its loc.
     /// </summary>
-    private static TestSite FlawedSite()
+    internal static TestSite FlawedSite()
     {
         TestSite site = new();
         site.Page("/", Head + """<title>Home of the test site</title><meta name="description" content="The home page."></head><body><main><h1>Home</h1><p>Welcome to the site.</p><a href="/untitled">Untitled</a> <a href="/about">About</a> <a href="/missing">Gone</a></main></body></html>""")

@@ -193,6 +193,10 @@ namespace Welbetor.Models
                     return "pdf";
                 case ResourceType.Doc:
                     return "doc";
+                case ResourceType.Sheet:
+                    return "sheet";
+                case ResourceType.Deck:
+                    return "deck";
 
                 default:
                     return "?";

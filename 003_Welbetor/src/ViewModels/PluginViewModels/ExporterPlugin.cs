@@ -98,7 +98,7 @@ public class ExporterPlugin : PluginBase
 
         List<(int rowIndex, bool isPage, string content)>? markdownQueue = markdownColumn >= 0 ? [] : null;
 
-        await PaginateAll(Query, Collection, External, NoRobots, fieldsForQuery, (SearchResult searchResult, Resource resource) =>
+        await PaginateAll(Query, Collection, External, NoRobots, fieldsForQuery, (SearchResult searchResult, Models.Resource resource) =>
         {
             if (Target == "csv" || Target == "xlsx" || Target == "json")
             {
@@ -166,7 +166,7 @@ public class ExporterPlugin : PluginBase
         {
             if (warcParts.Count > 0)
             {
-                var projects = new Projects();
+                var projects = new Models.Projects();
                 var project = await projects.GetById(ProjectId);
                 var validUris = project.GetValidUris();
                 string rootUrl = validUris.Count > 0 ? validUris[0].ToString() : "https://unknown";
@@ -186,7 +186,7 @@ public class ExporterPlugin : PluginBase
         return result;
     }
 
-    private static string GetFieldValue(SearchResult searchResult, Resource resource, string field)
+    private static string GetFieldValue(SearchResult searchResult, Models.Resource resource, string field)
     {
         return field switch
         {

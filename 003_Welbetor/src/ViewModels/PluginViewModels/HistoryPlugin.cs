@@ -58,12 +58,12 @@ public class HistoryPlugin : PluginBase
     /// </summary>
     public async Task<HistoryReport> ProcessGui()
     {
-        List<Crawl> crawls = await new Crawls().FilterByProject(ProjectId, false);
+        List<Models.Crawl> crawls = await new Crawls().FilterByProject(ProjectId, false);
         // Newest first from the table; the trends read oldest first.
         crawls.Reverse();
 
-        List<(Crawl Crawl, JsonObject Detail)> reports = [];
-        foreach (Crawl crawl in crawls)
+        List<(Models.Crawl Crawl, JsonObject Detail)> reports = [];
+        foreach (Models.Crawl crawl in crawls)
         {
             if (JsonNode.Parse(crawl.Report)?["detail"] is JsonObject detail)
                 reports.Add((crawl, detail));
@@ -177,7 +177,7 @@ public class HistoryPlugin : PluginBase
     /// series on one scale from 0 to the largest value. Each line and its points carry the
     /// series' classes, which the page's legend and stylesheet color.
     /// </summary>
-    private static string Chart(List<(Crawl Crawl, JsonObject Detail)> reports, string section, (string Key, string Class)[] series)
+    private static string Chart(List<(Models.Crawl Crawl, JsonObject Detail)> reports, string section, (string Key, string Class)[] series)
     {
         double max = 0;
         foreach (var (_, detail) in reports)

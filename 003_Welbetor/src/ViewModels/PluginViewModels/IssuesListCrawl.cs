@@ -64,8 +64,8 @@ internal static class IssuesListCrawl
                 headersById[id] = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
 
                 HashSet<string> targets = new(StringComparer.Ordinal);
-                foreach (string target in Resource.CleanFulltextList(reader.IsDBNull(2) ? string.Empty : reader.GetString(2))
-                    .Concat(Resource.CleanFulltextList(reader.IsDBNull(3) ? string.Empty : reader.GetString(3))))
+                foreach (string target in Models.Resource.CleanFulltextList(reader.IsDBNull(2) ? string.Empty : reader.GetString(2))
+                    .Concat(Models.Resource.CleanFulltextList(reader.IsDBNull(3) ? string.Empty : reader.GetString(3))))
                 {
                     targets.Add(Uri.TryCreate(target.Trim(), UriKind.Absolute, out Uri? uri)
                         ? IssuesListChecks.WithoutFragment(uri)

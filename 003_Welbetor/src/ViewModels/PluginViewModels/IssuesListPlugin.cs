@@ -73,7 +73,7 @@ public class IssuesListPlugin : PluginBase
             RankedHeadings = new(StringComparer.OrdinalIgnoreCase) { ["LEVEL"] = levelRank },
         };
 
-        Project? project = await new Projects().GetById(ProjectId);
+        Project? project = await new Models.Projects().GetById(ProjectId);
         if (project is null)
         {
             result.Extra["error"] = $"No project has the id {ProjectId}.";
@@ -82,7 +82,7 @@ public class IssuesListPlugin : PluginBase
 
         // A crawl still running, or one that stopped short, would report its missing pages as
         // issues.
-        Crawl? crawl = project.Crawl == 0 ? null : await new Crawls().GetById(project.Crawl);
+        Models.Crawl? crawl = project.Crawl == 0 ? null : await new Crawls().GetById(project.Crawl);
         if (crawl is null || !crawl.Complete)
         {
             result.Extra["error"] = "The issues list runs on a completed crawl, and this project's crawl has not completed.";

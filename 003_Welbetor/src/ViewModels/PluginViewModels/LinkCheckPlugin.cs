@@ -107,8 +107,8 @@ public class LinkCheckPlugin : PluginBase
             while (await reader.ReadAsync())
             {
                 var source = (uint)reader.GetInt32(0);
-                var targets = Resource.CleanFulltextList(reader.IsDBNull(1) ? string.Empty : reader.GetString(1))
-                    .Concat(Resource.CleanFulltextList(reader.IsDBNull(2) ? string.Empty : reader.GetString(2)));
+                var targets = Models.Resource.CleanFulltextList(reader.IsDBNull(1) ? string.Empty : reader.GetString(1))
+                    .Concat(Models.Resource.CleanFulltextList(reader.IsDBNull(2) ? string.Empty : reader.GetString(2)));
 
                 foreach (string target in targets)
                 {

@@ -19,7 +19,7 @@ public abstract partial class PluginBase
     protected async Task<SearchResults> QueryResources(string query, string type, bool external, bool norobots,
         string[] fields, int offset, int limit)
     {
-        Project project = await new Projects().GetById(ProjectId)
+        Project project = await new Models.Projects().GetById(ProjectId)
             ?? throw new InvalidOperationException($"No project has the id {ProjectId}.");
 
         var search = new Search();
