@@ -76,6 +76,26 @@ public class PluginReportRunnerTests
     }
 
     [Fact]
+    public async Task ExporterExportsTheSearchedPagesWithTheirFields()
+    {
+        using TestSite site = PluginReportTests.FlawedSite();
+        Project project = await site.Crawl("export site");
+
+        PluginResult table = await new ExporterPlugin { ProjectId = project.Id, Target = "csv", Query = "status: 404", Fields = ["status", "type"] }.Process();
+
+        Assert.Equal(["ID", "URL", "STATUS", "TYPE"], table.Headings);
+        Assert.Equal([site.Url("/missing").AbsoluteUri, "404", "html"], Assert.Single(table.Rows)[1..]);
+
+        // A WARC archive of the pages, their headers and bodies.
+        PluginResult warc = await new ExporterPlugin { ProjectId = project.Id, Target = "html", Query = "status: 200" }.Process();
+
+        Assert.Equal("html", warc.Extra["format"]);
+        Assert.StartsWith("WARC/1.1\nWARC-Type: warcinfo", warc.Extra["warc"]);
+        Assert.Contains("WARC-Target-URI: " + site.Url("/about").AbsoluteUri, warc.Extra["warc"]);
+        Assert.Contains("<title>About the test site</title>", warc.Extra["warc"]);
+    }
+
+    [Fact]
     public async Task SpellCheckFindsTheMisspeltWordsInTheDictionaryAsked()
     {
         using TestSite site = new();
