@@ -27,7 +27,7 @@ public class PluginReportRunnerTests
     public async Task IssuesListReportsTheSitesFlawsByLevelCategoryAndKey()
     {
         using TestSite site = PluginReportTests.FlawedSite();
-        Project project = await site.Crawl("issues site", configure: settings => settings.SitemapEnabled = true);
+        Project project = await site.Crawl("issues runner site", configure: settings => settings.SitemapEnabled = true);
 
         var (_, sort, json) = await Run(new PluginReportRequest { Report = "issueslist", ProjectId = project.Id });
 
@@ -59,10 +59,21 @@ public class PluginReportRunnerTests
     }
 
     [Fact]
+    public async Task IssuesListOnAProjectWithoutACompletedCrawlIsRefused()
+    {
+        using TestSite site = PluginReportTests.FlawedSite();
+        Project project = (await new Models.Projects().GetOrCreate("never crawled, runner", ProjectType.CrawledUrl, site.Root.AbsoluteUri))!;
+
+        var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            PluginReportRunner.RunAsync(new PluginReportRequest { Report = "issueslist", ProjectId = project.Id }));
+        Assert.Contains("completed crawl", refusal.Message);
+    }
+
+    [Fact]
     public async Task LinkCheckListsEachBrokenLinkWithItsReferences()
     {
         using TestSite site = PluginReportTests.FlawedSite();
-        Project project = await site.Crawl("link site");
+        Project project = await site.Crawl("link runner site");
 
         var (_, sort, json) = await Run(new PluginReportRequest { Report = "linkcheck", ProjectId = project.Id });
 
