@@ -128,6 +128,14 @@ public class PluginReportRunnerTests
             Report = "spellcheck", ProjectId = project.Id, Language = "en_GB", IgnoreNumbers = true, IgnorePunctuation = true,
         });
         Assert.Equal(["mispeled"], Rows(british).Select(row => (string)row["term"]!));
+
+        // The user's own dictionary, which knows the misspelling and not the British word.
+        var (_, _, own) = await Run(new PluginReportRequest
+        {
+            Report = "spellcheck", ProjectId = project.Id, IgnoreNumbers = true, IgnorePunctuation = true,
+            AffFileContent = "SET UTF-8\n", DicFileContent = "9\nspelling\npage\nhas\nword\nmodel\nnamed\nanother\nhere\nmispeled\n",
+        });
+        Assert.Equal(["colour"], Rows(own).Select(row => (string)row["term"]!));
     }
 
     [Fact]
