@@ -347,7 +347,7 @@ namespace Welbetor.Crawler
             sw.Stop();
             CrawlLogEventArgs evaq = new CrawlLogEventArgs("⚡ link integrity computed", sw.ElapsedMilliseconds);
             progressLogInterface.Report(evaq);
-            Crawl crawl = await Project.GetCrawl(false);
+            Models.Crawl crawl = await Project.GetCrawl(false);
             if (crawl != null)
             {
                 await crawl.Commit(watch.ElapsedTimeSpan, string.Join("\n", GetCrawlLogEntriesList()));

@@ -17,7 +17,7 @@ public class AnalyticsGa(Http http) : Analytics
 	const int MaxRows = 1_000_000; //The most rows analyzed for any one property and query.
 
 	public AnalyticsGa(Project project)
-		: this(new(AuthGoogle.For(project.Id, AuxiliaryFamily.Analytics).GetAccessToken, null)) { }
+		: this(new Http(AuthGoogle.For(project.Id, AuxiliaryFamily.Analytics).GetAccessToken, null)) { }
 
 	public override AnalyticsType Service { get; } = AnalyticsType.Ga;
 	public override string Label { get; } = "google analytics";

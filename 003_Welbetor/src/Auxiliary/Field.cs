@@ -136,5 +136,5 @@ public sealed record Field
     public bool Search => Family == AuxiliaryFamily.Search;
 
     /// <summary>Whether the field holds a number - a count, a decimal, a duration or a size.</summary>
-    public bool Numeric => Kind is FieldKind.Number or FieldKind.Decimal or FieldKind.Milliseconds or FieldKind.Bytes;
+    public bool Numeric => Kind is FieldKind.Count or FieldKind.Rate or FieldKind.Position or FieldKind.Seconds;
 }

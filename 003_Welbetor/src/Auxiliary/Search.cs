@@ -1,5 +1,4 @@
 using Welbetor.Models;
-using Utilities;
 
 namespace Welbetor.Auxiliary;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Welbetor.Models;
-using Utilities;
 
 namespace Welbetor.Auxiliary;
 

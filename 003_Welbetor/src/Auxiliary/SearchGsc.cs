@@ -106,7 +106,7 @@ public class SearchGsc : Search
                 // The site address serves as identifier, name and resource alike, so it is what
                 // later search analytics and inspection requests are sent with.
                 properties.Add(
-                    new AuxiliaryProperty(id: siteUrl, name: siteUrl, resource: siteUrl)
+                    new AuxiliaryProperty(Id: siteUrl, Name: siteUrl, Url: siteUrl)
                 );
             }
         }

@@ -44,7 +44,7 @@ public class QueryExportSource : IExportSource
                                                    IReadOnlyCollection<string> selectedFields)
     {
         var maxResults = Export.GetMaxResults(fileType);
-        using var search = new Search();
+        using var search = new ViewModels.Search();
         search.SetProject(project);
         // The search is capped at SampleSize; the sample's Count is taken below as the full match
         // total, while its Items feed the size averages.
@@ -110,7 +110,7 @@ public class QueryExportSource : IExportSource
 
     private static long EstimateWarcBytes(ExportFileType fileType,
                                            SearchResults sample,
-                                           IReadOnlyDictionary<uint, Resource> sampleById,
+                                           IReadOnlyDictionary<uint, Models.Resource> sampleById,
                                            uint exportRows)
     {
         long totalSampleBytes = 0;
@@ -154,7 +154,7 @@ public class QueryExportSource : IExportSource
     }
 
     private static long EstimateCsvBytes(SearchResults sample,
-                                          IReadOnlyDictionary<uint, Resource> sampleById,
+                                          IReadOnlyDictionary<uint, Models.Resource> sampleById,
                                           IReadOnlyCollection<string> selectedFields,
                                           uint exportRows)
     {

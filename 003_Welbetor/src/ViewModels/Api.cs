@@ -565,7 +565,7 @@ namespace Welbetor.ViewModels
                 return f == "origin" || f == "created" || f == "modified" || f == "size" || f == "transferred";
             });
             bool needsRedirectsText = fields?.Contains("redirects") == true;
-            Dictionary<uint, Resource> headerResources = new();
+            Dictionary<uint, Models.Resource> headerResources = new();
             Dictionary<uint, List<ResourceRedirect>> headerRedirects = new();
 
             // Only public aux fields are kept, and they are deduplicated, so a repeated name is
@@ -665,7 +665,7 @@ namespace Welbetor.ViewModels
 
                 if (needDeepData)
                 {
-                    Resource headerResourceModel;
+                    Models.Resource headerResourceModel;
                     // When no redirect-backed field was requested, headerResources is empty.
                     // TryGetValue then leaves the model null and those keys come out null.
                     headerResources.TryGetValue(q.Id, out headerResourceModel);

@@ -145,7 +145,7 @@ namespace Welbetor.ViewModels
                 {
                     try
                     {
-                        HttpResponseMessage? result = await client.GetResult(feedUrl);
+                        HttpResponseMessage? result = await client.GetResult(feedUrl, null);
                         if (result != null && result.IsSuccessStatusCode)
                         {
                             feed = await result.Content.ReadAsStringAsync();
@@ -229,7 +229,7 @@ namespace Welbetor.ViewModels
 
             return new NewsItem
             {
-                Type = IsPromoNode(node) ? NewsItemType.Promotion : NewsItemType.News,
+                Type = IsPromoNode(node) ? NewsItemType.Promotion : NewsItemType.Story,
                 Title = title,
                 Description = description,
                 Url = link,

@@ -602,7 +602,7 @@ internal sealed class ProjectUpdateRequest
 			}
 
 			// Chromium is needed only to turn rendering on. Turning it off is accepted without it.
-			if (javascriptEnabled && !RenderGetProxy.IsAvailable())
+			if (javascriptEnabled && !Crawler.RenderGetProxy.IsAvailable())
 			{
 				return "JavaScript rendering requires Chromium, not currently installed. Install it in the WelbeTor GUI.";
 			}

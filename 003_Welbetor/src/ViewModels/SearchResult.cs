@@ -101,6 +101,6 @@ namespace Welbetor.ViewModels
         public string TimeInSecondsCssClass => Time >= 1000 ? "slow" : String.Empty;
         public override string ToString() => "{ search result " + Href + " }";
         private static readonly Regex whitespaceRegex = new(@"\s+", RegexOptions.Compiled);
-        public async Task<Resource> GetResource() => await new Resources().GetById(Id);
+        public async Task<Models.Resource> GetResource() => await new Resources().GetById(Id);
     }
 }

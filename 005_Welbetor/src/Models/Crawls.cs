@@ -58,6 +58,70 @@ public class Crawls : BaseModelObjects
 	}
 
 	/// <summary>
+	/// Up to 100 crawls of the project in the given state, newest Modified first.
+	/// </summary>
+	public async Task<List<Crawl>> FilterByProject(uint id, CrawlCompleteStatus complete, bool includeLogs)
+	{
+		return await FilterByProject(id, complete, includeLogs, 0, 100, CrawlSortField.Modified, CrawlSortDirection.Descending);
+	}
+
+	/// <summary>
+	/// One page of the project's crawls in the given state, in the order asked for, the crawl id
+	/// breaking ties.
+	/// </summary>
+	public async Task<List<Crawl>> FilterByProject(uint id, CrawlCompleteStatus complete, bool includeLogs, uint offset, uint perpage,
+		CrawlSortField sortField, CrawlSortDirection sortDirection)
+	{
+		List<Crawl> crawls = new();
+		// Timer is the sort's name for the Time column.
+		string sortColumn = sortField switch
+		{
+			CrawlSortField.Created => "Created",
+			CrawlSortField.Modified => "Modified",
+			CrawlSortField.Complete => "Complete",
+			CrawlSortField.Timer => "Time",
+			_ => "Id"
+		};
+		string direction = sortDirection == CrawlSortDirection.Descending ? "DESC" : "ASC";
+		string columns = includeLogs ? Crawl.SqlOrderedColumns() : Crawl.SqlOrderedColumns().Replace(", Log", string.Empty);
+
+		using var connection = await Database.Instance.GetPooledConnection();
+		using var queryCommand = Database.Instance.GetPooledCommand(connection, @"
+                SELECT Id, " + columns + @"
+                FROM Crawls
+                WHERE Project = @project " + CompleteSql(complete) + @"
+                ORDER BY " + sortColumn + " " + direction + @", Id " + direction + @"
+                LIMIT @limit OFFSET @offset
+            ;");
+		queryCommand.Parameters.AddWithValue("@project", id);
+		queryCommand.Parameters.AddWithValue("@limit", perpage);
+		queryCommand.Parameters.AddWithValue("@offset", offset);
+		using SqliteDataReader reader = await queryCommand.ExecuteReaderAsync();
+		while (await reader.ReadAsync())
+		{
+			crawls.Add(new Crawl(reader));
+		}
+
+		return crawls;
+	}
+
+	public async Task<uint> CountByProject(uint id, CrawlCompleteStatus complete)
+	{
+		using var connection = await Database.Instance.GetPooledConnection();
+		using var queryCommand = Database.Instance.GetPooledCommand(connection,
+			"SELECT COUNT(*) FROM Crawls WHERE Project = @project " + CompleteSql(complete) + ";");
+		queryCommand.Parameters.AddWithValue("@project", id);
+		return Convert.ToUInt32(await queryCommand.ExecuteScalarAsync());
+	}
+
+	private static string CompleteSql(CrawlCompleteStatus complete) => complete switch
+	{
+		CrawlCompleteStatus.Complete => "AND Complete > 0",
+		CrawlCompleteStatus.Incomplete => "AND Complete = 0",
+		_ => string.Empty
+	};
+
+	/// <summary>
 	/// Each call makes a fresh GUID, so the insert normally adds a new row. The lookup by GUID then
 	/// reads it back with its assigned Id.
 	/// </summary>

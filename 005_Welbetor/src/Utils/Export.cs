@@ -21,6 +21,209 @@ public class Export
     private readonly uint maxResults = 100000;
 
     /// <summary>
+    /// The resource columns a search export offers, key and what it holds, in the order they are
+    /// written; the linked services' fields follow for the families the project has data of.
+    /// </summary>
+    private static readonly List<KeyValuePair<string, string>> resourceFields =
+    [
+        new("name", "page/file name"),
+        new("type", "resource type, html, pdf, image, etc."),
+        new("status", "HTTP status code"),
+        new("time", "response time, in milliseconds"),
+        new("size", "body size, in bytes"),
+        new("transferred", "bytes over the wire, 0 when unknown"),
+        new("created", "ISO 8601 date/time, resource created"),
+        new("modified", "ISO 8601 date/time, resource modified"),
+        new("origin", "the URL as linked, when the request redirected"),
+        new("norobots", "excluded by robots rules"),
+        new("links", "outbound links (HTML only)"),
+        new("assets", "assets the page loads (HTML only)"),
+        new("headers", "HTTP headers"),
+        new("content", "page/file contents"),
+        new("markdown", "page contents as markdown (HTML only)"),
+    ];
+
+    public static List<KeyValuePair<string, string>> GetResourceFields(bool auxiliarySearch, bool auxiliaryAnalytics)
+    {
+        return [.. resourceFields, .. Auxiliary.Fields.Available(auxiliarySearch, auxiliaryAnalytics).Select(field => KeyValuePair.Create(field.Key, field.Synopsis))];
+    }
+
+    /// <summary>
+    /// What the columns of the report tables hold, by heading, for the export dialog's field list.
+    /// </summary>
+    public static readonly IReadOnlyDictionary<string, string> TableFieldDescriptions = new Dictionary<string, string>
+    {
+        ["ID"] = "resource id",
+        ["URL"] = "resource URL",
+        ["STATUS"] = "HTTP status code",
+        ["TIME"] = "response time, in milliseconds",
+        ["SIZE"] = "body size, in bytes",
+        ["TYPE"] = "resource or selector type",
+        ["TERM"] = "word not in the dictionary",
+        ["CNT"] = "times on this page",
+        ["TOT"] = "times across the site",
+        ["CONTEXT"] = "text around the word",
+        ["TF"] = "term frequency",
+        ["TF-IDF"] = "term frequency, inverse document frequency",
+        ["RANK"] = "normalized score, 0-1",
+        ["KEYWORDS"] = "keywords matched",
+        ["SELECTOR"] = "selector that matched",
+        ["VALUE"] = "value the selector found",
+        ["CAPTURE"] = "text or html",
+        ["LEVEL"] = "issue severity",
+        ["ISSUE"] = "issue found",
+        ["URLS"] = "pages with the issue",
+        ["DESCRIPTION"] = "what the issue is",
+        ["FIX"] = "how to fix it",
+        ["KEY"] = "issue key",
+        ["CATEGORY"] = "issue category",
+    };
+
+    /// <summary>
+    /// The most rows an export of the given format takes; the search export has always stopped at
+    /// 100000 rows.
+    /// </summary>
+    public static uint GetMaxResults(ExportFileType fileType)
+    {
+        return 100000;
+    }
+
+    /// <summary>
+    /// Runs the search as the search page does, in its order, and writes it to a timestamped file
+    /// in the temp folder, returning the file's path. CSV and xlsx get an id and a url column then
+    /// the selected fields; the web-archive formats get one record a resource with stored headers:
+    /// the HTTP response as crawled (WarcHtml), or its text, a page as Markdown (WarcText).
+    /// </summary>
+    public async Task<string> GenerateResults(Project project, string query, ResourceCollection collection, bool external,
+        bool noRobots, ResourceSortField sortField, ResourceSortDirection sortDirection, ExportFileType fileType,
+        IReadOnlyCollection<string> selectedFields)
+    {
+        bool warc = fileType is ExportFileType.WarcHtml or ExportFileType.WarcText;
+        List<string> fields = warc ? [] : GetResourceFields(true, true).Select(field => field.Key).Where(selectedFields.Contains).ToList();
+        List<string> included = warc
+            ? ["headers", "content"]
+            : [.. fields.Where(field => field is "headers" or "content" or "links" or "assets"), .. fields.Contains("markdown") ? ["content"] : Array.Empty<string>()];
+
+        using var search = new ViewModels.Search();
+        search.SetSearchLimits(GetMaxResults(fileType), 0);
+        search.SetProject(project);
+        var results = await search.GetResults(query, collection, external, noRobots, sortField, sortDirection, included);
+
+        var ids = results.Items.Select(item => item.Id).ToList();
+        var resourcesById = await new Resources().FilterByIds(ids);
+
+        if (warc)
+        {
+            var warcPath = Path.Combine(Path.GetTempPath(), $"welbetor.{DateTime.Now:yyyyMMddHHmmss}.warc");
+            await File.WriteAllTextAsync(warcPath, BuildWarc(project, results.Items, resourcesById, fileType == ExportFileType.WarcText), new UTF8Encoding(false));
+            return warcPath;
+        }
+
+        var auxiliaryById = fields.Any(Auxiliary.Fields.IsAuxiliary)
+            ? await new ResourcesAuxiliary().FilterByResources(ids)
+            : new Dictionary<uint, ResourceAuxiliary>();
+        string[] markdowns = fields.Contains("markdown")
+            ? await Markdown.DeriveMarkdown([.. results.Items.Select(item => (item.Type == ResourceType.Page, item.Content))])
+            : [];
+
+        var rows = new List<List<string>>();
+        for (int i = 0; i < results.Items.Count; i++)
+        {
+            var item = results.Items[i];
+            resourcesById.TryGetValue(item.Id, out var resource);
+            auxiliaryById.TryGetValue(item.Id, out var auxiliary);
+            List<string> row = [item.Id.ToString(), item.Url];
+            foreach (var field in fields)
+            {
+                row.Add(field switch
+                {
+                    "name" => item.Name,
+                    "type" => item.ResourceType,
+                    "status" => item.Status >= 100 ? item.Status.ToString() : string.Empty,
+                    "time" => item.Time.ToString(),
+                    "size" => resource?.Size.ToString() ?? string.Empty,
+                    "transferred" => resource?.Transferred.ToString() ?? string.Empty,
+                    "created" => resource?.Created.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") ?? string.Empty,
+                    "modified" => resource?.Modified.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") ?? string.Empty,
+                    "origin" => resource is { Redirect: true } ? resource.Href : string.Empty,
+                    "norobots" => item.NoRobots ? "1" : "0",
+                    "links" => string.Join(", ", item.Links),
+                    "assets" => string.Join(", ", item.Assets),
+                    "headers" => item.Headers,
+                    "content" => item.Content,
+                    "markdown" => markdowns[i],
+                    _ => Auxiliary.Fields.GetValue(auxiliary, field)
+                });
+            }
+            rows.Add(row);
+        }
+
+        var headers = new List<string> { "ID", "URL" };
+        headers.AddRange(fields.Select(field => field.ToUpperInvariant()));
+        return GenerateFromJson(new ExportedReport(fileType == ExportFileType.Excel ? "xlsx" : "csv", headers, rows));
+    }
+
+    /// <summary>
+    /// A WARC 1.1 file: a warcinfo record naming the crawl, then a record a resource that has
+    /// stored headers, each block followed by a blank line as the format asks.
+    /// </summary>
+    private static string BuildWarc(Project project, List<SearchResult> items, Dictionary<uint, Models.Resource> resourcesById, bool text)
+    {
+        var warc = new StringBuilder();
+        string info = "software: WelbeTor\r\n"
+            + $"hostname: {project.Url.Host}\r\n"
+            + $"description: crawl of {project.GetDisplayUrl()}\r\n"
+            + "format: WARC File Format 1.1\r\n";
+        AppendWarcRecord(warc, "warcinfo", null, DateTimeOffset.UtcNow, "application/warc-fields", info);
+
+        foreach (var item in items)
+        {
+            if (string.IsNullOrEmpty(item.Headers))
+                continue;
+
+            resourcesById.TryGetValue(item.Id, out var resource);
+            DateTimeOffset date = resource?.Created ?? DateTimeOffset.UtcNow;
+            // Lines a server sent that look like WARC fields are left out, so they can't be read
+            // as the record's own.
+            var headerLines = item.Headers.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                .Where(line => !line.TrimStart().StartsWith("WARC", StringComparison.OrdinalIgnoreCase))
+                .ToList();
+
+            if (text)
+            {
+                bool page = item.Type == ResourceType.Page;
+                string body = page ? Markdown.FromHtml(item.Content) : item.Content;
+                string contentType = page ? "text/markdown" : headerLines
+                    .Where(line => line.StartsWith("Content-Type:", StringComparison.OrdinalIgnoreCase))
+                    .Select(line => line["Content-Type:".Length..].Trim())
+                    .FirstOrDefault() ?? "text/plain";
+                AppendWarcRecord(warc, "conversion", item.Url, date, contentType, body);
+            }
+            else
+            {
+                string reason = new System.Net.Http.HttpResponseMessage((System.Net.HttpStatusCode)item.Status).ReasonPhrase ?? string.Empty;
+                string http = $"HTTP/1.1 {item.Status} {reason}\r\n" + string.Join(string.Empty, headerLines.Select(line => line + "\r\n")) + "\r\n" + item.Content;
+                AppendWarcRecord(warc, "response", item.Url, date, "application/http;msgtype=response", http);
+            }
+        }
+
+        return warc.ToString();
+    }
+
+    private static void AppendWarcRecord(StringBuilder warc, string type, string? targetUri, DateTimeOffset date, string contentType, string block)
+    {
+        warc.Append("WARC/1.1\r\n");
+        warc.Append($"WARC-Type: {type}\r\n");
+        if (targetUri != null)
+            warc.Append($"WARC-Target-URI: {targetUri}\r\n");
+        warc.Append($"WARC-Date: {date.UtcDateTime:yyyy-MM-ddTHH:mm:ssZ}\r\n");
+        warc.Append($"WARC-Record-ID: <urn:uuid:{Guid.NewGuid()}>\r\n");
+        warc.Append($"Content-Type: {contentType}\r\n");
+        warc.Append($"Content-Length: {Encoding.UTF8.GetByteCount(block)}\r\n");
+        warc.Append("\r\n").Append(block).Append("\r\n\r\n");
+    }
+
+    /// <summary>
     /// Runs the query against the project and writes the results to a timestamped CSV or xlsx file
     /// in the temp folder. Returns that file's path.
     /// </summary>
@@ -35,7 +238,7 @@ public class Export
         var tempFilePath = Path.Combine(Path.GetTempPath(), filename);
 
 
-        using (var search = new Search())
+        using (var search = new ViewModels.Search())
         {
             // Search results are capped at maxResults, which is 100000 rows.
             search.SetSearchLimits(maxResults, 0);
@@ -193,9 +396,9 @@ public class Export
                 var exportedRow = new List<string>();
                 foreach (var resultField in resultRow)
                 {
-                    // A field holding a quote or a comma is wrapped in quotes, and its own quotes
-                    // are doubled. For example, a"b,c becomes "a""b,c".
-                    var safeField = resultField.IndexOfAny("\",".ToCharArray()) != -1
+                    // A field holding a quote, a comma or a line break is wrapped in quotes, and
+                    // its own quotes are doubled. For example, a"b,c becomes "a""b,c".
+                    var safeField = resultField.IndexOfAny("\",\r\n".ToCharArray()) != -1
                         ? $"\"{resultField.Replace("\"", "\"\"")}\""
                         : resultField;
 

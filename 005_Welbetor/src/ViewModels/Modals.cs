@@ -74,7 +74,7 @@ namespace Welbetor.ViewModels
             bodyMessage += $"System: {systemInfo}\n";
 
             var client = new HttpClient();
-            client.DefaultRequestHeaders.Add("User-Agent", Client.UserAgent);
+            client.DefaultRequestHeaders.Add("User-Agent", Crawler.Client.UserAgent);
             var requestUri = new Uri("https://feedback.example/api/feedback/");
             var formContent = new FormUrlEncodedContent(new Dictionary<string, string>
             {

@@ -11,7 +11,9 @@ namespace Welbetor.ViewModels
     {
         private const double CrawlDelayDefault = 0.0;
         private const double NetworkTimoutDefault = 15.0;
-        private const bool DarkModeDefault = true;
+        private const DarkModeOption DarkModeDefault = DarkModeOption.System;
+        private const bool SendCrashDataDefault = true;
+        private static Welbetor.Utils.IThemeProvider? themeProvider;
         /// <summary>
         /// Created on first use of the type; its constructor reads the options database.
         /// </summary>
@@ -34,9 +36,28 @@ namespace Welbetor.ViewModels
         }
 
         /// <summary>
-        /// Whether the user has enabled dark mode (true) or not (false).
+        /// Dark, light, or as the system is (System).
         /// </summary>
-        public bool DarkMode { get; set; }
+        public DarkModeOption DarkMode { get; set; }
+
+        /// <summary>
+        /// Whether crash summaries go to the maker.
+        /// </summary>
+        public bool SendCrashData { get; set; } = SendCrashDataDefault;
+
+        /// <summary>
+        /// Whether pages are drawn dark now: chosen so, or following a system that is dark.
+        /// </summary>
+        public bool IsDarkMode => DarkMode == DarkModeOption.Dark
+            || (DarkMode == DarkModeOption.System && (themeProvider?.GetSystemThemeIsDark() ?? false));
+
+        /// <summary>
+        /// The host's view of the system theme, which System follows.
+        /// </summary>
+        public static void SetThemeProvider(Welbetor.Utils.IThemeProvider provider)
+        {
+            themeProvider = provider;
+        }
 
         /// <summary>
         /// Save options settings to the disk and in-memory.
@@ -48,6 +69,8 @@ namespace Welbetor.ViewModels
             // The value is stored as "True" or "False", which Convert.ToBoolean reads back on
             // load.
             await option.UpdateValue(DarkMode.ToString());
+            Models.Option crashOption = await dbOption.GetOrCreate("SendCrashData");
+            await crashOption.UpdateValue(SendCrashData.ToString());
 
             await LoadConfiguration();
         }
@@ -85,17 +108,20 @@ namespace Welbetor.ViewModels
                 dictionary.Add(item.Key, item.Value);
             }
 
-            // A missing or empty DarkMode setting falls back to the default, dark mode on.
-            if (dictionary.ContainsKey("DarkMode") && dictionary["DarkMode"] != "")
+            // A missing, empty or unknown DarkMode setting falls back to the default, following the
+            // system.
+            if (dictionary.ContainsKey("DarkMode") && Enum.TryParse(dictionary["DarkMode"], out DarkModeOption darkMode))
             {
-                // Convert.ToBoolean throws FormatException for anything other than "true" or
-                // "false" in any case.
-                this.DarkMode = Convert.ToBoolean(dictionary["DarkMode"]?.ToString());
+                this.DarkMode = darkMode;
             }
             else
             {
                 this.DarkMode = DarkModeDefault;
             }
+
+            this.SendCrashData = dictionary.TryGetValue("SendCrashData", out string? sendCrashData) && bool.TryParse(sendCrashData, out bool send)
+                ? send
+                : SendCrashDataDefault;
         }
     }
 }

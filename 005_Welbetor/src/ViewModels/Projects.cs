@@ -11,6 +11,7 @@ namespace Welbetor.ViewModels
     public class ProjectCreateException : Exception
     {
         public ProjectCreateException(string message) : base(message) { }
+        public ProjectCreateException(string message, Exception innerException) : base(message, innerException) { }
     }
 
     public class Projects : IDisposable
@@ -103,15 +104,15 @@ namespace Welbetor.ViewModels
 
                 try
                 {
-                    Client client = new ();
-                    HttpClient httpClient = client.GetPooledHttpClient();
+                    Crawler.Client client = new ();
+                    HttpClient httpClient = client.CreateHttpClient();
                         httpClient.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
 
                         // Resulting URI could be different from input URI (http redirection).
-                        response = await client.GetResult(url.AbsoluteUri);
+                        response = await client.GetResult(url.AbsoluteUri, null);
                         if (response.RequestMessage != null)
                         {
-                            Uri requestUri = Client.SanitizeUri(response.RequestMessage.RequestUri);
+                            Uri requestUri = Crawler.Client.SanitizeUri(response.RequestMessage.RequestUri);
 
                             // On the same host, the redirected URI is used only if the path is
                             // unchanged; a same-host redirect to another path keeps the original
@@ -136,7 +137,7 @@ namespace Welbetor.ViewModels
                         return null;
                     }
 
-                    client.PutPooledHttpClient(httpClient);
+                    httpClient.Dispose();
                 }
                 catch (Exception)
                 {
@@ -181,6 +182,77 @@ namespace Welbetor.ViewModels
                 // Here url is null because TryCreate failed, so the message shows no address.
                 throw new ProjectCreateException($"Could not connect to {url}. Check that the URL is formatted correctly."); 
             }
+
+            return project;
+        }
+
+        public async Task<Models.Project?> GetById(uint id)
+        {
+            return await new Models.Projects().GetById(id);
+        }
+
+        public async Task<List<Models.Project>> All()
+        {
+            return await new Models.Projects().All();
+        }
+
+        public async Task<List<Models.Project>> FilterByIds(List<uint> ids)
+        {
+            return await new Models.Projects().FilterByIds(ids);
+        }
+
+        /// <summary>
+        /// Creates a site (one URL) or list (one URL a line) project under the given name. A site's
+        /// URL is requested first, as CreateProject(inUrl) does: an address that can't be reached
+        /// is refused, and a redirect to another host, or to the same path, is taken as the
+        /// project's URL. A project that already has this name or these URLs is returned as it is.
+        /// </summary>
+        public async Task<Models.Project?> CreateProject(string name, ProjectType type, string urls)
+        {
+            List<Uri> valid = urls.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(line => System.Uri.TryCreate(line.TrimEnd('*'), UriKind.Absolute, out Uri? uri) ? uri : null)
+                .Where(uri => uri != null && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                .Select(uri => uri!)
+                .ToList();
+            if (valid.Count == 0)
+            {
+                throw new ProjectCreateException($"Could not connect to {urls.Trim()}. Check that the URL is formatted correctly.");
+            }
+
+            Stopwatch sw = Stopwatch.StartNew();
+            if (type == ProjectType.CrawledUrl)
+            {
+                Uri url = valid[0];
+                using Crawler.Client client = new();
+                HttpResponseMessage response = await client.GetResult(url.AbsoluteUri, null);
+                // The client answers a failure with a response carrying the reason in X-WelbeTor,
+                // and without the request it was sent for.
+                if (response.RequestMessage == null)
+                {
+                    string badness = response.Headers.TryGetValues("X-WelbeTor", out IEnumerable<string>? err) ? err.First() : string.Empty;
+                    badness = badness.Replace("but no data of the requested type was found", "but the host did not respond");
+                    badness = badness.Replace("No such host is known.", "Hostname DNS could not be resolved. This means either you're not connected to the internet, or the host is not in DNS.");
+                    badness = badness.Replace("System.Threading.Tasks.TaskCanceledException", "The server did not respond within the time allotted. You may increase the network timeout in options.");
+                    throw new ProjectCreateException(badness != string.Empty ? badness : "Error connecting. Check that the URL is valid, and internet is available.");
+                }
+
+                Uri requestUri = Crawler.Client.SanitizeUri(response.RequestMessage.RequestUri!);
+                if (requestUri.Host != url.Host || requestUri.AbsolutePath == url.AbsolutePath)
+                {
+                    url = requestUri;
+                }
+                urls = url.AbsoluteUri;
+            }
+
+            Models.Project? project = await new Models.Projects().GetOrCreate(name, type, urls);
+            if (project == null)
+            {
+                throw new ProjectCreateException($"Could not connect to {urls.Trim()}. Check that the URL is formatted correctly.");
+            }
+
+            ClearCache();
+            sw.Stop();
+            DebugLog.Instance.Update("created project, " + project.Name, sw.ElapsedMilliseconds);
 
             return project;
         }

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using Welbetor.Auxiliary;
 using Welbetor.Models;
 using Welbetor.Utils;
 using Math = System.Math;
@@ -29,6 +30,36 @@ public class Resource : INotifyPropertyChanged, IDisposable
     public string DisplayPivotAssetsNote { get; set; } = "";
     public string DisplayPivotInlinksNote { get; set; } = "";
     public string DisplayPivotOutlinksNote { get; set; } = "";
+    /// <summary>
+    /// The bytes that came over the wire, empty when the crawl did not learn them.
+    /// </summary>
+    public string DisplayTransferred { get; set; } = "";
+    /// <summary>
+    /// The addresses the request was redirected through, in order, ending where it landed.
+    /// </summary>
+    public List<string> DisplayRedirectChain { get; set; } = [];
+    /// <summary>
+    /// The linked services' values for this resource, a service a group.
+    /// </summary>
+    public List<AuxiliaryDisplayService> DisplayAuxiliary { get; set; } = [];
+    /// <summary>
+    /// The stored body: the document's text, or the HTML of a page.
+    /// </summary>
+    public string FulltextBody { get; set; } = "";
+    public bool HasStoredDocument => FulltextBody != string.Empty;
+    public bool StoredDocumentIsHtml => resource?.Type == ResourceType.Page;
+    /// <summary>
+    /// The file extension the stored body is saved under, null where it is only text.
+    /// </summary>
+    public string? StoredDocumentExtension => resource?.Type switch
+    {
+        ResourceType.Page => "html",
+        ResourceType.CSS => "css",
+        ResourceType.Script => "js",
+        ResourceType.Feed or ResourceType.Sitemap => "xml",
+        _ => null
+    };
+    public IEnumerable<string> DisplayHeadersLines => DisplayHeaders.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     public ICommand SearchInlinksCommand { get; protected set; }
     public ICommand SearchOutlinksCommand { get; protected set; }
@@ -240,6 +271,32 @@ public class Resource : INotifyPropertyChanged, IDisposable
         NotifyPropertyChanged(nameof(DisplayRedirect));
         NotifyPropertyChanged(nameof(NavigableUrl));
 
+        // Transferred is 0 when the server's byte count was not learned.
+        DisplayTransferred = resource.Transferred > 0 ? resource.Transferred.Bytes().ToString(resource.Transferred > 1000 * 1000 ? "MB" : "KB").ToLower() : string.Empty;
+        NotifyPropertyChanged(nameof(DisplayTransferred));
+
+        var redirects = await new ResourcesRedirects().FilterByResources([resource.Id]);
+        DisplayRedirectChain = redirects.TryGetValue(resource.Id, out var chain) ? chain.Select(step => step.Url.AbsoluteUri).ToList() : [];
+        NotifyPropertyChanged(nameof(DisplayRedirectChain));
+
+        DisplayAuxiliary = [];
+        var auxiliaries = await new ResourcesAuxiliary().FilterByResources([resource.Id]);
+        if (auxiliaries.TryGetValue(resource.Id, out var auxiliary))
+        {
+            if (auxiliary.HasSearch || auxiliary.HasInspection)
+            {
+                DisplayAuxiliary.Add(new AuxiliaryDisplayService(Services.Glyph(auxiliary.SearchFamilyService), Services.Name(auxiliary.SearchFamilyService), AuxiliaryRows(auxiliary, AuxiliaryFamily.Search)));
+            }
+            if (auxiliary.HasAnalytics)
+            {
+                DisplayAuxiliary.Add(new AuxiliaryDisplayService(Services.Glyph(auxiliary.AnalyticsService), Services.Name(auxiliary.AnalyticsService), AuxiliaryRows(auxiliary, AuxiliaryFamily.Analytics)));
+            }
+        }
+        NotifyPropertyChanged(nameof(DisplayAuxiliary));
+
+        FulltextBody = await resource.GetBodyFromFulltext();
+        NotifyPropertyChanged(nameof(FulltextBody));
+
         // Headers are read after the other fields are published, so the rest of the view updates
         // without waiting on this lookup.
         DisplayHeaders = await resource.GetHeadersFromFulltext();
@@ -252,6 +309,18 @@ public class Resource : INotifyPropertyChanged, IDisposable
             DisplaySize += "; content-length not provided";
             NotifyPropertyChanged(nameof(DisplaySize));
         }
+    }
+
+    /// <summary>
+    /// The family's fields that hold a value for the resource, as "synopsis: value".
+    /// </summary>
+    private static List<KeyValuePair<string, string>> AuxiliaryRows(ResourceAuxiliary auxiliary, AuxiliaryFamily family)
+    {
+        return Fields.All
+            .Where(field => field.Family == family)
+            .Select(field => KeyValuePair.Create(field.Synopsis, Fields.GetValue(auxiliary, field.Key)))
+            .Where(row => row.Value != string.Empty)
+            .ToList();
     }
 
     private void NotifyPropertyChanged([CallerMemberName] string propertyName = "")

@@ -72,6 +72,49 @@ namespace Welbetor.ViewModels
             MemoizedCounts.Clear();
         }
 
+        /// <summary>
+        /// Empties the cached totals shared by every Search, for callers that hold no instance: a
+        /// crawl or a linked-service refresh changes what the totals count.
+        /// </summary>
+        public static void ClearCacheAll()
+        {
+            lock (MemoizedCounts)
+            {
+                MemoizedCounts.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Whether totals are cached between searches. A long-running process that searches while
+        /// a crawl writes (the MCP server) turns it off, so every total is counted afresh.
+        /// </summary>
+        public static bool CountMemoEnabled { get; set; } = true;
+
+        /// <summary>
+        /// Puts a url: or href: query into the form the index stores addresses in: an address is
+        /// stored percent-encoded, so a letter outside ASCII is written as the %XX of its UTF-8
+        /// bytes, the way Uri writes it. "/café/" becomes "/caf%C3%A9/". Everything else is left
+        /// as typed, since the exploded search ignores punctuation and case.
+        /// </summary>
+        public static string NormalizeExplodedPathQuery(string query)
+        {
+            var normalized = new System.Text.StringBuilder(query.Length);
+            foreach (var rune in query.EnumerateRunes())
+            {
+                if (rune.IsAscii)
+                {
+                    normalized.Append((char)rune.Value);
+                    continue;
+                }
+
+                Span<byte> bytes = stackalloc byte[4];
+                int length = rune.EncodeToUtf8(bytes);
+                for (int i = 0; i < length; i++)
+                    normalized.Append('%').Append(bytes[i].ToString("X2"));
+            }
+            return normalized.ToString();
+        }
+
         private System.IProgress<SearchResultsEventArgs> searchResultsInterface;
 
         private Project? project;
@@ -99,7 +142,7 @@ namespace Welbetor.ViewModels
         /// limit must be above zero before GetResults or GetPagination run, because GetPagination
         /// divides by it.
         /// </summary>
-        public void SetSearchLimits(uint limit, uint offset)
+        public void SetSearchLimits(uint limit, uint offset = 0)
         {
             this.limit = limit;
             this.offset = offset;
@@ -288,7 +331,7 @@ namespace Welbetor.ViewModels
                         var resources = new Resources();
                         // Surrounding quotes and % signs are stripped, so the stored href is
                         // looked up as it stands.
-                        var referent = await resources.GetByHref(p.Value.Trim(new char[] { '"', '%' }));
+                        var referent = await resources.GetByHref(project?.Id ?? 0, p.Value.Trim(new char[] { '"', '%' }));
                         if (referent != null)
                         {
                             var links = await referent.GetLinksFromFulltext();
@@ -379,6 +422,200 @@ namespace Welbetor.ViewModels
             var searchResults = new SearchResults(results, pagination, count, this.limit, this.offset);
             this.searchResultsInterface.Report(new SearchResultsEventArgs(searchResults));
             return searchResults;
+        }
+
+        /// <summary>
+        /// Reads the query with SearchQueryParser, so AND, OR, NOT, parentheses, field terms and
+        /// comparators all apply, then counts the matches, fetches the page set by
+        /// SetSearchLimits in the order asked for, reports the results and returns them.
+        /// includedFields names the stored text to attach to each result ("content", "headers",
+        /// "links", "assets"). indexId keeps only the resources of that crawl. Without
+        /// includeRedirectDestinations the resources reached through a redirect are left out.
+        /// </summary>
+        public async Task<SearchResults> GetResults(string queryText, ResourceCollection collection, bool includeExternal,
+            bool includeNoRobots, ResourceSortField sortField, ResourceSortDirection sortDirection,
+            List<string>? includedFields = null, uint? indexId = null, bool includeRedirectDestinations = true)
+        {
+            using var pooledConnection = await Database.Instance.GetPooledConnection();
+            SqliteConnection connection = pooledConnection.Connection;
+            var results = new List<SearchResult>();
+            uint count = 0;
+
+            var partials = new SearchQueryParser().Parse(queryText ?? string.Empty);
+
+            // from: names a page; its outbound links go to a temporary table on this connection,
+            // and the term becomes a qhref: membership test against that table.
+            for (int i = 0; i < partials.Count; i++)
+            {
+                var p = partials[i];
+                if (p.Field != SearchField.LinkedFrom)
+                    continue;
+
+                var referent = await new Resources().GetByHref(project?.Id ?? 0, (p.RawValue ?? p.Value).Trim('"', '%', ' '));
+                string value = string.Empty;
+                if (referent != null)
+                {
+                    var links = await referent.GetLinksFromFulltext();
+                    string tableName = $"LinkedFromTemporary_{p.Id}";
+                    Database.Instance.BuildSimpleTemporaryTable(connection, tableName, links.ToList());
+                    value = $"(SELECT Item FROM {tableName})";
+                }
+                partials[i] = new SearchQueryPartial(p.Id, SearchField.QHref, SearchFieldType.Field, SearchOperator.In, p.Boolean, value, p.RawValue)
+                {
+                    GroupsOpen = p.GroupsOpen,
+                    GroupsClose = p.GroupsClose
+                };
+            }
+
+            string whereSql = GetResultsWhereSql(partials, collection, includeExternal, includeNoRobots, indexId, includeRedirectDestinations);
+
+            // Booleans and groups are part of the key, so "a OR b" and "a AND b" are counted apart.
+            string memoKey = string.Join("~", partials.Select(p => $"{p.Boolean}{new string('(', p.GroupsOpen)}{p}{new string(')', p.GroupsClose)}"))
+                + $"|{collection}|{includeExternal}|{includeNoRobots}|{includeRedirectDestinations}|{indexId}|{project?.Id ?? 0}";
+
+            bool memoized = false;
+            if (CountMemoEnabled)
+            {
+                lock (MemoizedCounts)
+                {
+                    memoized = MemoizedCounts.TryGetValue(memoKey, out count);
+                }
+            }
+
+            try
+            {
+                if (!memoized)
+                {
+                    using var countCommand = Database.Instance.GetPooledCommand(connection, $"SELECT COUNT(*) FROM Resources WHERE {whereSql};");
+                    BindResultsParameters(countCommand.Command, partials, collection, indexId);
+                    count = Convert.ToUInt32(await countCommand.ExecuteScalarAsync());
+                    if (CountMemoEnabled)
+                    {
+                        lock (MemoizedCounts)
+                        {
+                            MemoizedCounts[memoKey] = count;
+                        }
+                    }
+                }
+
+                using var pageCommand = Database.Instance.GetPooledCommand(connection,
+                    $@"SELECT Id, Name, Url, Href, Type, Status, NoRobots, Time, LinksHealth, AssetsHealth
+                    FROM Resources
+                    WHERE {whereSql}
+                    ORDER BY {GetResultsOrderSql(sortField, sortDirection)}
+                    LIMIT @limit OFFSET @offset;");
+                BindResultsParameters(pageCommand.Command, partials, collection, indexId);
+                pageCommand.Parameters.AddWithValue("@limit", this.limit);
+                pageCommand.Parameters.AddWithValue("@offset", this.offset);
+                using (SqliteDataReader reader = await pageCommand.ExecuteReaderAsync())
+                {
+                    while (await reader.ReadAsync())
+                        results.Add(new SearchResult(reader));
+                }
+            }
+            catch (SqliteException)
+            {
+                // A term the full-text index can't read (punctuation only, say) finds nothing.
+                results.Clear();
+            }
+
+            if (includedFields is { Count: > 0 } && results.Count > 0)
+            {
+                var fulltext = await new Resources().GetFulltextFields(results.Select(r => r.Id).ToList(),
+                    includedFields.Contains("headers"), includedFields.Contains("content"),
+                    includedFields.Contains("links"), includedFields.Contains("assets"));
+                foreach (var result in results)
+                {
+                    if (!fulltext.TryGetValue(result.Id, out var fields))
+                        continue;
+                    result.Headers = fields.Headers;
+                    result.Content = fields.Content;
+                    result.Links = fields.Links;
+                    result.Assets = fields.Assets;
+                }
+            }
+
+            var pagination = GetPagination(count, this.limit, this.offset);
+            var searchResults = new SearchResults(results, pagination, count, this.limit, this.offset);
+            this.searchResultsInterface.Report(new SearchResultsEventArgs(searchResults));
+            return searchResults;
+        }
+
+        /// <summary>
+        /// The WHERE clause of GetResults: the project and the switches, then the partials joined
+        /// by their booleans. A group's parentheses open before its first partial's NOT, so the NOT
+        /// stays on that one partial.
+        /// </summary>
+        private string GetResultsWhereSql(List<SearchQueryPartial> partials, ResourceCollection collection, bool includeExternal,
+            bool includeNoRobots, uint? indexId, bool includeRedirectDestinations)
+        {
+            var sql = new List<string> { "Project = @project" };
+            if (collection != ResourceCollection.Any)
+                sql.Add("AND Collection = @collection");
+            if (!includeExternal)
+                sql.Add("AND External = 0");
+            if (!includeNoRobots)
+                sql.Add("AND NoRobots = 0");
+            if (!includeRedirectDestinations)
+                sql.Add("AND Redirect = 0");
+            if (indexId != null)
+                sql.Add("AND Crawl = @indexId");
+
+            if (partials.Count > 0)
+            {
+                sql.Add("AND (");
+                for (int i = 0; i < partials.Count; i++)
+                {
+                    var partial = partials[i];
+                    if (i > 0)
+                        sql.Add(partial.Boolean is SearchBoolean.Or or SearchBoolean.OrNot ? "OR" : "AND");
+                    sql.Add(new string('(', partial.GroupsOpen));
+                    if (partial.Boolean is SearchBoolean.Not or SearchBoolean.OrNot)
+                        sql.Add("NOT");
+                    sql.Add("(" + partial.GetConditionSql() + ")");
+                    sql.Add(new string(')', partial.GroupsClose));
+                }
+                sql.Add(")");
+            }
+
+            return string.Join(" ", sql.Where(part => part.Length > 0));
+        }
+
+        private void BindResultsParameters(SqliteCommand command, List<SearchQueryPartial> partials, ResourceCollection collection, uint? indexId)
+        {
+            command.Parameters.AddWithValue("@project", project?.Id ?? 0);
+            if (collection != ResourceCollection.Any)
+                command.Parameters.AddWithValue("@collection", (int)collection);
+            if (indexId != null)
+                command.Parameters.AddWithValue("@indexId", indexId.Value);
+
+            foreach (var partial in partials)
+            {
+                command.Parameters.AddWithValue(partial.GetTokenNameString(),
+                    partial.Type == SearchFieldType.Search ? partial.GetMatchSearch() : partial.GetTokenValueString());
+                command.Parameters.AddWithValue(partial.GetTokenNameNumeric(), partial.GetTokenValueNumeric());
+            }
+        }
+
+        /// <summary>
+        /// Id is crawl order and breaks every tie; url sorts ordinally; a linked-service field
+        /// sorts by its stored value. Random ignores the field.
+        /// </summary>
+        private static string GetResultsOrderSql(ResourceSortField sortField, ResourceSortDirection sortDirection)
+        {
+            if (sortDirection == ResourceSortDirection.Random)
+                return "RANDOM()";
+
+            string direction = sortDirection == ResourceSortDirection.Descending ? "DESC" : "ASC";
+            string? column = sortField switch
+            {
+                ResourceSortField.Time => "Time",
+                ResourceSortField.Status => "Status",
+                ResourceSortField.Url => "Url",
+                _ => Auxiliary.Fields.ForSort(sortField)?.Query?.ValueSql
+            };
+
+            return column == null ? $"Id {direction}" : $"{column} {direction}, Id ASC";
         }
 
         /// <summary>

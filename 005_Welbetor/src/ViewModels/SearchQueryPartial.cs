@@ -108,7 +108,7 @@ namespace Welbetor.ViewModels
 
                     string harmonisedValue;
                     if (Field == SearchField.NameExploded || Field == SearchField.HrefExploded)
-                        harmonisedValue = new string(Value.Where(c => !char.IsPunctuation(c) || Resource.FtsNonstandardTokens.Contains(c)).ToArray());
+                        harmonisedValue = new string(Value.Where(c => !char.IsPunctuation(c) || Models.Resource.FtsNonstandardTokens.Contains(c)).ToArray());
                     else
                         harmonisedValue = Value;
 
@@ -132,12 +132,37 @@ namespace Welbetor.ViewModels
             }
         }
 
+        /// <summary>
+        /// A term SearchQueryParser has already read: field, type, operator, link and value come
+        /// resolved, so nothing is parsed here. rawValue is the value as it was typed; without
+        /// one the resolved value stands for it.
+        /// </summary>
+        public SearchQueryPartial(int id, SearchField field, SearchFieldType type, SearchOperator op, SearchBoolean boolean, string value, string? rawValue = null)
+        {
+            Id = id;
+            Field = field;
+            Type = type;
+            Op = op;
+            Boolean = boolean;
+            Value = value;
+            RawValue = rawValue ?? value;
+        }
+
         public SearchBoolean Boolean { get; set; }
         public SearchOperator Op { get; }
         public SearchField Field { get; }
         public SearchFieldType Type { get; }
         public String Value { get; }
         public int Id { get; set; }
+        /// <summary>
+        /// The value as the query gave it, before it was resolved into Value.
+        /// </summary>
+        public string? RawValue { get; }
+        /// <summary>
+        /// How many parenthesised groups open before this term and close after it.
+        /// </summary>
+        public int GroupsOpen { get; set; }
+        public int GroupsClose { get; set; }
 
         public string ResolveLinkStatusFromText(string statusQuery)
         {
@@ -263,6 +288,78 @@ namespace Welbetor.ViewModels
             statement.Add(")");
 
             return string.Join(" ", statement);
+        }
+
+        /// <summary>
+        /// The condition on a Resources row this term stands for, without its AND, OR or NOT. A
+        /// search term looks its value up in the full-text index (the MATCH text is
+        /// GetMatchSearch); a value of nothing but quotes and asterisks matches every row.
+        /// </summary>
+        public string GetConditionSql()
+        {
+            var op = new Dictionary<SearchOperator, string>
+            {
+                { SearchOperator.Equals, "=" },
+                { SearchOperator.NotEquals, "!=" },
+                { SearchOperator.GreaterThanOrEqual, ">=" },
+                { SearchOperator.LessThanOrEqual, "<=" },
+                { SearchOperator.GreaterThan, ">" },
+                { SearchOperator.LessThan, "<" },
+            };
+
+            switch (Field)
+            {
+                case SearchField.Unparseable:
+                    return "0";
+                case SearchField.QHref:
+                    var regexQHrefAsTemporaryTable = new Regex(@"^\(SELECT Item FROM (?<table>\w+)\)$", RegexOptions.IgnoreCase);
+                    Match qhrefMatch = regexQHrefAsTemporaryTable.Match(GetTokenValueString());
+                    return qhrefMatch.Success ? $"Href IN (SELECT Item FROM {qhrefMatch.Groups["table"].Value})" : "0";
+                case SearchField.Id:
+                case SearchField.Type:
+                case SearchField.Status:
+                case SearchField.Size:
+                case SearchField.Time:
+                case SearchField.NoRobots:
+                case SearchField.Redirect:
+                case SearchField.AssetsHealth:
+                case SearchField.LinksHealth:
+                    return $"{Field} {op[Op]} @{GetTokenNameNumeric()}";
+            }
+
+            if (Type != SearchFieldType.Search)
+            {
+                // The linked-service fields: a fractional one compares the typed number, the rest
+                // the whole number.
+                var query = Auxiliary.Fields.QueryFor(Field);
+                if (query == null)
+                    return "0";
+                return query.Condition(op[Op], "@" + (query.Fractional ? GetTokenNameString() : GetTokenNameNumeric()));
+            }
+
+            if (Value.Replace("\"", string.Empty).Replace("*", string.Empty).Trim() == string.Empty)
+                return "1";
+
+            return $"Id IN (SELECT Id FROM ResourcesFullText WHERE ResourcesFullText MATCH @{GetTokenNameString()})";
+        }
+
+        /// <summary>
+        /// The full-text expression of a search term: its value as one phrase, a trailing * making
+        /// the last word a prefix, limited to the columns the field covers. Bare words look in the
+        /// title, the addresses, the headers, the content and the outbound links.
+        /// </summary>
+        public string GetMatchSearch()
+        {
+            string phrase = Value.Trim();
+            bool prefix = phrase.EndsWith('*');
+            string term = "\"" + phrase.TrimEnd('*') + "\"" + (prefix ? " *" : string.Empty);
+
+            return Field switch
+            {
+                SearchField.Fulltext => "{Name Href Url Headers Content Links} : " + term,
+                SearchField.LinkedTo => "{Links Assets} : " + term,
+                _ => $"{Field} : {term}",
+            };
         }
 
         public string GetTokenValueString()
