@@ -1,18 +1,28 @@
+using RenderGet.Core;
 using Welbetor.Utils;
 
 namespace Welbetor.Crawler;
 
 /// <summary>
-/// The headless renderer inside this process, which JavaScript rendering goes through.
+/// The in-process entry to the headless renderer: hands each render to the IRenderGet the host
+/// registers, once its browser is installed.
 /// </summary>
-public static partial class RenderGetProxy
+internal static class RenderGetProxy
 {
+    private static IRenderGet? Renderer => ServiceHelper.Default?.GetService<IRenderGet>();
+
     /// <summary>
-    /// Whether pages can be rendered here: the renderer's browser (Chromium) is installed, as the
-    /// program's render dependencies report it. Without them nothing can render.
+    /// A renderer is registered, it can render here, and its browser is installed.
     /// </summary>
     public static bool IsAvailable()
     {
-        return ServiceHelper.Default?.GetService<IRenderGetDependencies>()?.Installed() ?? false;
+        return Renderer?.IsAvailable() == true
+            && ServiceHelper.Default?.GetService<IRenderGetDependencies>()?.Installed() != false;
+    }
+
+    public static ResultJson Invoke(RenderGetOptions options)
+    {
+        IRenderGet renderer = Renderer ?? throw new InvalidOperationException("No renderer is registered.");
+        return renderer.RenderGetWrapper(options);
     }
 }
