@@ -77,7 +77,7 @@ internal static class CrawlSession
             // Only inspections and refreshes are reported here. A plain crawl falls through to the
             // last recorded service outcome.
             if (running is { IsCompleted: false } && RunningProjectId == projectId
-                && RunningMode is { Target: not CrawlTarget.Crawl } mode)
+                && RunningMode is { Target: not CrawlTarget.Project } mode)
             {
                 string message = mode.Target == CrawlTarget.Inspect
                     ? Crawler.Crawler.Instance.Inspection?.Message ?? "Inspecting."
@@ -221,7 +221,7 @@ internal static class CrawlSession
         {
             Crawler.Crawler.Instance.StopInspecting();
         }
-        else if (mode?.Target == CrawlTarget.Crawl)
+        else if (mode?.Target == CrawlTarget.Project)
         {
             Crawler.Crawler.Instance.PauseCrawl();
         }
@@ -243,7 +243,7 @@ internal static class CrawlSession
         {
             // A resumed or fresh crawl keeps no outcome of its own. Its failures show only through
             // lastError.
-            if (mode.Target != CrawlTarget.Crawl)
+            if (mode.Target != CrawlTarget.Project)
             {
                 AuxiliaryOutcome outcome = await mode.RunServiceAsync(crawler);
 

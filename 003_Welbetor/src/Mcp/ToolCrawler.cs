@@ -367,7 +367,7 @@ internal sealed class ToolCrawler : ToolBase
 		}
 
 		// JavaScript rendering needs Chromium.
-		if (mode.Target == CrawlTarget.Site && project.SettingsObject.JavascriptEnabled && !RenderGetProxy.IsAvailable())
+		if (mode.Target == CrawlTarget.Project && project.SettingsObject.JavascriptEnabled && !RenderGetProxy.IsAvailable())
 		{
 			warnings.Add("JavaScript rendering is configured but Chromium is unavailable, so the crawl uses " +
 				"the HTTP crawler");

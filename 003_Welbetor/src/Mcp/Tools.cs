@@ -264,7 +264,7 @@ internal sealed class ToolCrawls : ToolBase
             CrawlMode? mode = CrawlSession.RunningMode;
             // A running mode with Target None is an ordinary crawl and falls through to the
             // counts, which give crawling, paused or complete.
-            if (mode is not null && mode.Target != CrawlTarget.None)
+            if (mode is not null && mode.Target != CrawlTarget.Project)
             {
                 return mode.Target == CrawlTarget.Inspect ? "inspecting" : "refreshing " + mode.Name;
             }

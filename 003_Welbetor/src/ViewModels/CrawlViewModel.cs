@@ -6,11 +6,4 @@ internal enum CrawlTarget
     Search,
     Analytics,
     Inspect,
-    // Other names callers give the same targets: the full crawl, and the two services.
-    Crawl = Project,
-    Store = Project,
-    Site = Project,
-    None = Project,
-    Gsc = Search,
-    Ga = Analytics,
 }

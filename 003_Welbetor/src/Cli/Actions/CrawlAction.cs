@@ -48,7 +48,7 @@ internal static class CrawlAction
         // including error rows, must be written before RunAsync exits.
         using var logger = new CrawlLogger(verb.Log);
 
-        if (mode.Target != CrawlTarget.Store)
+        if (mode.Target != CrawlTarget.Project)
             return await RunServiceAsync(verb, project, mode, crawler, logger, stopwatch);
 
         // ── Store (full crawl): streaming progress display ──

@@ -928,7 +928,7 @@ public class LinkedServices : ComponentBase, IDisposable
         this.StateHasChanged();
 
         var run = new CrawlMode(
-            family == AuxiliaryFamily.Search ? CrawlTarget.Gsc : CrawlTarget.Ga,
+            family == AuxiliaryFamily.Search ? CrawlTarget.Search : CrawlTarget.Analytics,
             false);
 
         // The outcome's message replaces "Loading." even when the run reports an error, and Busy
