@@ -520,7 +520,12 @@ namespace Welbetor.Crawler
         /// </summary>
         private async Task StartOrResumeMain()
         {
+            // The linked services are confirmed before the crawl and loaded once it has run, before
+            // the log is stored (Loader's own order); only site projects can link them.
+            var loader = Project.Type == ProjectType.CrawledUrl ? new Loader(Project, progressLogInterface) : null;
+            if (loader is { Linked: true }) await loader.Verify(CancellationToken);
             await AdvanceCrawl();
+            if (loader is { Linked: true }) await loader.Load(CancellationToken);
             await FinalizeCrawl();
 
             var crawlEntity = await Project.GetCrawl(false);

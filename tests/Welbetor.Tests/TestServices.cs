@@ -28,6 +28,21 @@ internal static class TestServices
         public Task<bool> HasInternet() => Task.FromResult(true);
     }
 
+    /// <summary>
+    /// A browser as the program launches one: it returns at once, and then follows the address and
+    /// its redirects, so a sign-in page that sends it back to the program's loopback address does.
+    /// </summary>
+    private sealed class Browser : IOpenInBrowser
+    {
+        private static readonly HttpClient Client = new();
+
+        public Task Open(Uri uri)
+        {
+            _ = Task.Run(async () => (await Client.GetAsync(uri)).Dispose());
+            return Task.CompletedTask;
+        }
+    }
+
     public static void Register()
     {
         if (ServiceHelper.Default != null)
@@ -38,6 +53,7 @@ internal static class TestServices
         ServiceCollection services = new();
         services.AddSingleton<IUserLicense, FreeLicense>();
         services.AddSingleton<INetworkStatus, Online>();
+        services.AddSingleton<IOpenInBrowser, Browser>();
         ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }

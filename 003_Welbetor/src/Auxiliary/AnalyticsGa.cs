@@ -29,7 +29,7 @@ public class AnalyticsGa(Http http) : Analytics
 	/// Runs a request against the Data API to verify the analytics connection.
 	/// </summary>
 	public async Task CheckDataApi(CancellationToken cancellationToken) =>
-		await http.Get($"{DataUrl}/properties/0/metadata", cancellationToken);
+		await http.Get(Welbetor.Utils.Settings.AtRemoteServices($"{DataUrl}/properties/0/metadata"), cancellationToken);
 
 	public override async Task<List<AuxiliaryProperty>> GetProperties(CancellationToken cancellationToken)
 	{
@@ -40,9 +40,9 @@ public class AnalyticsGa(Http http) : Analytics
 		{
 			// The first request carries no pageToken. Each later request repeats the page size
 			// with the token from the previous response.
-			string url = pageToken == string.Empty
+			string url = Welbetor.Utils.Settings.AtRemoteServices(pageToken == string.Empty
 				? AccountSummariesUrl
-				: $"{AccountSummariesUrl}&pageToken={Uri.EscapeDataString(pageToken)}";
+				: $"{AccountSummariesUrl}&pageToken={Uri.EscapeDataString(pageToken)}");
 			JsonNode summaries = await http.Get(url, cancellationToken);
 
 			//The label is the display name followed by the property ID.
@@ -78,7 +78,7 @@ public class AnalyticsGa(Http http) : Analytics
 		Uri projectUri, DateOnly start, DateOnly end, CancellationToken cancellationToken)
 	{
 		//GA reports paths per hostname; resources are addressed by full URL, so combine them.
-		string reportUrl = $"{DataUrl}/properties/{Uri.EscapeDataString(property)}:runReport";
+		string reportUrl = Welbetor.Utils.Settings.AtRemoteServices($"{DataUrl}/properties/{Uri.EscapeDataString(property)}:runReport");
 		Dictionary<string, ResourceAuxiliaryAnalytics> pagesByUrl = [];
 		int offset = 0;
 
@@ -196,7 +196,7 @@ public class AnalyticsGa(Http http) : Analytics
 		foreach (AuxiliaryProperty property in properties.Take(25))
 		{
 			JsonNode response = await http.Get(
-				$"{AdminUrl}/properties/{Uri.EscapeDataString(property.Id)}/dataStreams", cancellationToken);
+				Welbetor.Utils.Settings.AtRemoteServices($"{AdminUrl}/properties/{Uri.EscapeDataString(property.Id)}/dataStreams"), cancellationToken);
 
 			if (response["dataStreams"] is not JsonArray dataStreams)
 				continue;

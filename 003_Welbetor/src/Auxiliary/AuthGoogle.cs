@@ -165,7 +165,7 @@ public class AuthGoogle
 		}
 
 		await Openers.ExternalUrl(
-			$"{AuthorizeUrl}?client_id={Uri.EscapeDataString(Settings.GoogleOAuthClientId)}&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=code&scope={Uri.EscapeDataString(Scope)}&state={state}&code_challenge={codeChallenge}&code_challenge_method=S256&access_type=offline&prompt={Uri.EscapeDataString("consent select_account")}");
+			$"{Settings.AtRemoteServices(AuthorizeUrl)}?client_id={Uri.EscapeDataString(Settings.GoogleOAuthClientId)}&redirect_uri={Uri.EscapeDataString(redirectUri)}&response_type=code&scope={Uri.EscapeDataString(Scope)}&state={state}&code_challenge={codeChallenge}&code_challenge_method=S256&access_type=offline&prompt={Uri.EscapeDataString("consent select_account")}");
 
 		string code;
 		try
@@ -344,7 +344,7 @@ public class AuthGoogle
 	private static async Task<JsonNode> RequestToken(Dictionary<string, string> form, CancellationToken cancellationToken, string refused = "Google sign in expired or was revoked")
 	{
 		(HttpStatusCode status, string body) = await Http.SendOnce(TokenClient,
-			new HttpRequestMessage(HttpMethod.Post, TokenUrl) { Content = new FormUrlEncodedContent(form) },
+			new HttpRequestMessage(HttpMethod.Post, Settings.AtRemoteServices(TokenUrl)) { Content = new FormUrlEncodedContent(form) },
 			cancellationToken, "Google sign in is unreachable.", "Google sign in timed out.");
 		JsonNode? parsed = null;
 		try

@@ -139,7 +139,7 @@ public class SearchBing : Search
 		for (var attempt = 1; ; attempt++)
 		{
 			// The url is built once outside the loop, so the retry sends the same request.
-			var (status, body) = await Http.SendOnce(client, new HttpRequestMessage(HttpMethod.Get, $"{ApiUrl}{method}?{query}"), cancellationToken, "network error", "request timed out");
+			var (status, body) = await Http.SendOnce(client, new HttpRequestMessage(HttpMethod.Get, Welbetor.Utils.Settings.AtRemoteServices($"{ApiUrl}{method}?{query}")), cancellationToken, "network error", "request timed out");
 			var code = (int)status;
 			JsonNode parsed = null;
 			// An empty body parses to null, so a success with no body returns null rather than

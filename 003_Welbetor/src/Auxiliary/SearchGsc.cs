@@ -80,7 +80,7 @@ public class SearchGsc : Search
         // The site list is one unpaged response, so a single request returns every site the grant
         // can see.
         JsonNode response = await this.http
-            .Get(SitesUrl, cancellationToken)
+            .Get(Welbetor.Utils.Settings.AtRemoteServices(SitesUrl), cancellationToken)
 
         ;
 
@@ -131,7 +131,7 @@ public class SearchGsc : Search
     {
         // The property is escaped whole, since domain properties hold a colon and prefix
         // properties hold slashes that would otherwise split the path.
-        string queryUrl = $"{SitesUrl}/{Uri.EscapeDataString(property)}/searchAnalytics/query";
+        string queryUrl = $"{Welbetor.Utils.Settings.AtRemoteServices(SitesUrl)}/{Uri.EscapeDataString(property)}/searchAnalytics/query";
 
         List<ResourceAuxiliarySearch> pages = [];
 
@@ -214,7 +214,7 @@ public class SearchGsc : Search
             ["siteUrl"] = property
         };
 
-        JsonNode response = await this.http.Post(InspectUrl, body, cancellationToken);
+        JsonNode response = await this.http.Post(Welbetor.Utils.Settings.AtRemoteServices(InspectUrl), body, cancellationToken);
 
         // Any missing level in the answer leaves status null, and every field below then falls
         // back to empty or null.

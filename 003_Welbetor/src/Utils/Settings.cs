@@ -139,6 +139,20 @@ public static class Settings
     public static string GoogleOAuthClientId => GetMemoizedAppSetting("GoogleOAuthClientId");
     public static string GoogleOAuthClientSecret => GetMemoizedAppSetting("GoogleOAuthClientSecret");
 
+    /// <summary>
+    /// Empty by default. When set (for example http://127.0.0.1:5055), the fixed remote hosts the
+    /// linked services call are replaced by it, so their requests go to a local stand-in.
+    /// </summary>
+    public static string RemoteServicesUrl => GetMemoizedAppSetting("RemoteServicesUrl");
+
+    /// <summary>
+    /// A fixed remote address as it is sent: unchanged, or with its scheme and host replaced by
+    /// RemoteServicesUrl when that is set.
+    /// </summary>
+    public static string AtRemoteServices(string url) => RemoteServicesUrl == string.Empty
+        ? url
+        : RemoteServicesUrl.TrimEnd('/') + url[url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3)..];
+
     public static IConfigurationRoot GetConfiguration()
     {
         // The resource name is the namespace plus the file name, so renaming or moving
@@ -148,6 +162,7 @@ public static class Settings
 
         return new ConfigurationBuilder()
             .AddJsonStream(stream)
+            .AddEnvironmentVariables("WELBETOR_")
             .Build();
     }
 

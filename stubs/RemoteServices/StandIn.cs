@@ -1,0 +1,41 @@
+// Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
+// themselves: one server on this machine that answers, at one address, the paths the program sends to
+// oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, and a Matomo index.php.
+// The program is pointed at it by its RemoteServicesUrl setting (see the README).
+
+namespace RemoteServices;
+
+public static class StandIn
+{
+    public const string DefaultUrl = "http://127.0.0.1:5055";
+
+    /// <summary>
+    /// The server, answering from the data file named by <paramref name="dataFile"/>; the arguments
+    /// are the host's own (--urls, logging), with 127.0.0.1:5055 when no address is given.
+    /// </summary>
+    public static WebApplication Create(string dataFile, string[] args, bool quiet = false)
+    {
+        DataFile file = new(dataFile);
+        // Read once now, so a missing or broken file is said at the start rather than at the first request.
+        _ = file.Current;
+
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+        {
+            builder.WebHost.UseUrls(DefaultUrl);
+        }
+        if (quiet)
+        {
+            builder.Logging.ClearProviders();
+        }
+
+        WebApplication app = builder.Build();
+        GoogleSignIn.Map(app, file);
+        SearchConsole.Map(app, file);
+        Analytics.Map(app, file);
+        BingWebmaster.Map(app, file);
+        Matomo.Map(app, file);
+        return app;
+    }
+}
