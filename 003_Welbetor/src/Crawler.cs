@@ -420,7 +420,7 @@ namespace Welbetor.Crawler
             sw.Stop();
             CrawlLogEventArgs evaq = new CrawlLogEventArgs("⚡ link integrity computed", sw.ElapsedMilliseconds);
             progressLogInterface.Report(evaq);
-            Crawl crawl = await Project.GetCrawl(false);
+            Models.Crawl crawl = await Project.GetCrawl(false);
             if (crawl != null)
             {
                 await crawl.Commit(watch.ElapsedTimeSpan, string.Join("\n", GetCrawlLogEntriesList()));
@@ -525,7 +525,12 @@ namespace Welbetor.Crawler
         /// </summary>
         private async Task StartOrResumeMain()
         {
+            // The linked services are confirmed before the crawl and loaded once it has run, before
+            // the log is stored (Loader's own order); only site projects can link them.
+            var loader = Project.Type == ProjectType.CrawledUrl ? new Loader(Project, progressLogInterface) : null;
+            if (loader is { Linked: true }) await loader.Verify(CancellationToken);
             await AdvanceCrawl();
+            if (loader is { Linked: true }) await loader.Load(CancellationToken);
             await FinalizeCrawl();
 
             var crawlEntity = await Project.GetCrawl(false);

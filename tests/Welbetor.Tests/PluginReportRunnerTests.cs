@@ -90,7 +90,7 @@ public class PluginReportRunnerTests
     public async Task ExporterExportsTheSearchedPagesWithTheirFields()
     {
         using TestSite site = PluginReportTests.FlawedSite();
-        Project project = await site.Crawl("export site");
+        Project project = await site.Crawl("exporter report site");
 
         PluginResult table = await new ExporterPlugin { ProjectId = project.Id, Target = "csv", Query = "status: 404", Fields = ["status", "type"] }.Process();
 

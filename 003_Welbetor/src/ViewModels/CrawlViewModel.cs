@@ -5,5 +5,5 @@ internal enum CrawlTarget
     Project,
     Search,
     Analytics,
-    Inspect
+    Inspect,
 }
