@@ -187,7 +187,7 @@ public class Exporter : ComponentBase
 
     private async Task HandleSubmit()
     {
-        var projects = new Projects();
+        var projects = new Models.Projects();
         var project = await projects.GetById((uint)ProjectId);
         // An unknown project ends the submit silently, before the busy state is set.
         if (project == null) return;
