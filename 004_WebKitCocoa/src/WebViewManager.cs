@@ -79,7 +79,10 @@ internal sealed class WebViewManager : Microsoft.AspNetCore.Components.WebView.W
         string requested = uri.AbsolutePath == "/"
             ? uri.ToString() + relativeHostPath
             : uri!.ToString();
-        return TryGetResponseContent(requested, allowFallbackOnHostPage: false,
+        // A page route loaded in full (Settings… sets window.location to /options/, Reload reloads
+        // the current route) has no file of its own: a path without a file extension falls back
+        // to the host page, which routes it; a missing file (with an extension) is still a 404.
+        return TryGetResponseContent(requested, allowFallbackOnHostPage: true,
             out statusCode, out statusMessage, out content, out headers);
     }
 

@@ -21,6 +21,9 @@ internal static class TestServices
         public bool IsFeatureNaggable() => false;
         public Task<bool> PurchaseInAppSubscription() => Task.FromResult(false);
         public bool Supports(AppFeature feature) => FeaturePolicy.Supports(feature, UserLicenseLevel.Free, false, SalesChannel.Direct);
+        public SalesChannel GetSalesChannel() => SalesChannel.Direct;
+        public Task SetLevel(UserLicenseLevel level) => Task.CompletedTask;
+        public Task<bool> RequestStoreReview() => Task.FromResult(false);
     }
 
     private sealed class Online : INetworkStatus

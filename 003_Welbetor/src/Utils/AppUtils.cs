@@ -9,6 +9,7 @@ public enum PlatformGroup
     Undefined,
     Desktop,
     Mobile,
+    Apple,
 }
 
 /// <summary>
@@ -146,6 +147,7 @@ public enum UserLicenseEdition
     Undefined,
     Mobile,
     Desktop,
+    ValueAdd,
 }
 
 public enum UserLicenseOrigin
@@ -154,7 +156,8 @@ public enum UserLicenseOrigin
     Local,
     MicrosoftStore,
     GooglePlay,
-    AppleAppStore
+    AppleAppStore,
+    StoreAssisted,
 }
 
 public interface IPlatform
@@ -171,6 +174,7 @@ public enum PluginBridgeGate
     None,
     Native,
     PageScript,
+    WebKit,
 }
 
 public interface ISecretVault

@@ -11,5 +11,6 @@ public enum MenuNavigationType
     Search,
     Resource,
     Reports,
-    Options
+    Options,
+    Unknown,
 }

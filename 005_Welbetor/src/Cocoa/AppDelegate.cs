@@ -158,7 +158,7 @@ internal sealed class AppDelegate : NSApplicationDelegate
         webView = new(host!.Services);
         // Developer extras follow the license, checked once when the window is built.
         webView.SetDeveloperExtrasEnabled(
-            host.Services.GetRequiredService<IUserLicense>().Supports(AppFeature.DeveloperExtras));
+            host.Services.GetRequiredService<IUserLicense>().Supports(AppFeature.DeveloperTools));
 
         window.ContentView = webView;
         window.Center();
