@@ -12,5 +12,5 @@ public enum MenuNavigationType
     Resource,
     Reports,
     Options,
-    Unknown,
+    Unknown
 }

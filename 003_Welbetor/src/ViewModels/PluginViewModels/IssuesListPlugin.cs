@@ -82,7 +82,7 @@ public class IssuesListPlugin : PluginBase
 
         // A crawl still running, or one that stopped short, would report its missing pages as
         // issues.
-        Crawl? crawl = project.Crawl == 0 ? null : await new Crawls().GetById(project.Crawl);
+        Models.Crawl? crawl = project.Crawl == 0 ? null : await new Crawls().GetById(project.Crawl);
         if (crawl is null || !crawl.Complete)
         {
             result.Extra["error"] = "The issues list runs on a completed crawl, and this project's crawl has not completed.";
