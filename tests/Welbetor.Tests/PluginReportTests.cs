@@ -1,4 +1,6 @@
+using System.Text.Json.Nodes;
 using Welbetor.Models;
+using Welbetor.Pages.Plugins;
 using Welbetor.ViewModels.PluginViewModels;
 using Xunit;
 
@@ -15,7 +17,7 @@ public class PluginReportTests
     /// A site with one page missing its title, two pages linking to a page that isn't there, and
     /// a sitemap whose entry gives a lastmod far in the future after its loc.
     /// </summary>
-    private static TestSite FlawedSite()
+    internal static TestSite FlawedSite()
     {
         TestSite site = new();
         site.Page("/", Head + """<title>Home of the test site</title><meta name="description" content="The home page."></head><body><main><h1>Home</h1><p>Welcome to the site.</p><a href="/untitled">Untitled</a> <a href="/about">About</a> <a href="/missing">Gone</a></main></body></html>""")
@@ -27,75 +29,6 @@ public class PluginReportTests
 
     private static Task<Project> CrawlWithSitemap(TestSite site, string name) =>
         site.Crawl(name, configure: settings => settings.SitemapEnabled = true);
-
-    private static string Cell(PluginResult result, List<string> row, string heading) => row[result.Headings.IndexOf(heading)];
-
-    [Fact]
-    public async Task IssuesListReportsTheSitesFlaws()
-    {
-        using TestSite site = FlawedSite();
-        Project project = await CrawlWithSitemap(site, "issues site");
-
-        PluginResult result = await new IssuesListPlugin { ProjectId = project.Id }.Process();
-
-        Assert.False(result.Extra.ContainsKey("error"));
-        var found = result.Rows.Select(row => (Key: Cell(result, row, "KEY"), Url: Cell(result, row, "URL"), Row: row)).ToList();
-        Assert.Contains(found, f => f.Key == "page.title.missing" && f.Url == site.Url("/untitled").AbsoluteUri);
-        var broken = Assert.Single(found, f => f.Key == "crawl.http.not_found");
-        Assert.Equal(site.Url("/missing").AbsoluteUri, broken.Url);
-        // Two pages link to it: the weight counts them and the level is the catalog's.
-        Assert.Equal("2", Cell(result, broken.Row, "CNT"));
-        Assert.Equal("medium", Cell(result, broken.Row, "LEVEL"));
-        Assert.Equal("crawl", Cell(result, broken.Row, "CATEGORY"));
-        // The lastmod that follows the loc is read.
-        var lastmod = Assert.Single(found, f => f.Key == "index.sitemap.lastmod_invalid");
-        Assert.Contains("2999-01-01", Cell(result, lastmod.Row, "DETAIL"));
-        Assert.DoesNotContain(found, f => f.Url == site.Url("/about").AbsoluteUri && f.Key.StartsWith("page.title", StringComparison.Ordinal));
-
-        // Levels and categories narrow the rows to what they name.
-        PluginResult content = await new IssuesListPlugin
-        {
-            ProjectId = project.Id,
-            Categories = [IssueCategory.Content],
-            Levels = [IssueLevel.Medium, IssueLevel.High],
-        }.Process();
-
-        Assert.NotEmpty(content.Rows);
-        Assert.All(content.Rows, row => Assert.Equal("content", Cell(content, row, "CATEGORY")));
-        Assert.All(content.Rows, row => Assert.Contains(Cell(content, row, "LEVEL"), new[] { "medium", "high" }));
-        Assert.Contains(content.Rows, row => Cell(content, row, "KEY") == "page.title.missing");
-    }
-
-    [Fact]
-    public async Task IssuesListRefusesAProjectWithoutACompletedCrawl()
-    {
-        using TestSite site = FlawedSite();
-        Project project = (await new Projects().GetOrCreate("never crawled", ProjectType.CrawledUrl, site.Root.AbsoluteUri))!;
-
-        PluginResult result = await new IssuesListPlugin { ProjectId = project.Id }.Process();
-
-        Assert.Contains("completed crawl", result.Extra["error"]);
-        Assert.Empty(result.Rows);
-    }
-
-    [Fact]
-    public async Task LinkCheckListsEachBrokenLinkWithItsReferences()
-    {
-        using TestSite site = FlawedSite();
-        Project project = await CrawlWithSitemap(site, "link site");
-
-        PluginResult all = await new LinkCheckPlugin { ProjectId = project.Id }.Process();
-
-        Assert.Equal(["ID", "STATUS", "URL", "REFERENCE"], all.Headings);
-        Assert.Equal(2, all.Rows.Count);
-        Assert.All(all.Rows, row => Assert.Equal([site.Url("/missing").AbsoluteUri, "404"], [Cell(all, row, "URL"), Cell(all, row, "STATUS")]));
-        Assert.Equal([site.Url("/").AbsoluteUri, site.Url("/about").AbsoluteUri], all.Rows.Select(row => Cell(all, row, "REFERENCE")).Order());
-
-        PluginResult distinct = await new LinkCheckPlugin { ProjectId = project.Id, Distinct = true }.Process();
-
-        var row = Assert.Single(distinct.Rows);
-        Assert.Equal(site.Url("/missing").AbsoluteUri, Cell(distinct, row, "URL"));
-    }
 
     [Fact]
     public async Task HistoryFollowsTwoCompletedCrawls()
@@ -121,5 +54,22 @@ public class PluginReportTests
 
         HistoryReport empty = await new HistoryPlugin { ProjectId = project.Id + 1000 }.ProcessGui();
         Assert.False(empty.HasData);
+    }
+    [Fact]
+    public async Task ReportFormsAreKeptPerProjectForTheVersionThatSavedThem()
+    {
+        JsonObject defaults = new() { ["perPageStr"] = "20" };
+        PluginAutoform form = await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.1");
+        form.Set("perPageStr", "50");
+        form.SetRootStringList("ignored", ["welbetor"]);
+        await form.SaveAsync(new JsonObject { ["url"] = "/reports/spellcheck/", ["title"] = "Spell Check" });
+
+        Assert.Equal("50", (await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.1")).GetString("perPageStr", "5"));
+        Assert.Equal("20", (await PluginAutoform.LoadAsync(2, "/reports/spellcheck/", defaults, "2.0.1")).GetString("perPageStr", "5"));
+
+        // Another version starts from the defaults; the root lists serve every project and version.
+        PluginAutoform newer = await PluginAutoform.LoadAsync(1, "/reports/spellcheck/", defaults, "2.0.2");
+        Assert.Equal("20", newer.GetString("perPageStr", "5"));
+        Assert.Equal(["welbetor"], newer.GetRootStringList("ignored"));
     }
 }

@@ -110,7 +110,7 @@ internal sealed class ToolCrawler : ToolBase
 
 	public override async Task<JsonObject> GetSchema(CancellationToken cancellationToken)
 	{
-		var projects = await new Projects().All();
+		var projects = await new Models.Projects().All();
 		JsonObject optionProperties = new()
 		{
 			["action"] = new JsonObject { ["enum"] = ToJsonArray(actions), ["description"] = actionDescription },
@@ -332,7 +332,7 @@ internal sealed class ToolCrawler : ToolBase
 		}
 
 		// The name may have changed, re-read the project before reporting it back with the config.
-		Project updated = await new Projects().GetById(project.Id) ?? project;
+		Project updated = await new Models.Projects().GetById(project.Id) ?? project;
 		var result = await ProjectWithConfig(api, updated);
 		if (applied.Connected.Count > 0 && result["results"] is JsonArray results && results.Count > 0)
 		{

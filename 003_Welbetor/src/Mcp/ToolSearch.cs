@@ -300,7 +300,7 @@ internal sealed class ToolSearch : ToolBase
     /// </summary>
     public override async Task<JsonObject> GetSchema(CancellationToken cancellationToken)
     {
-        var projects = await new Projects().All();
+        var projects = await new Models.Projects().All();
         var (search, analytics) = await GetAuxiliaryFamilies(projects);
 
         var fields = InputChoices.ApiResourcesFields
