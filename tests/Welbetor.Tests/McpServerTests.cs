@@ -204,4 +204,21 @@ public class McpServerTests
         await using Connection connection = await Connection.Open();
         await ExchangeEveryTool(connection.Client, site);
     }
+    /// <summary>
+    /// A crawl that asks for the sitemap stores it as a sitemap, and the search tool's own words
+    /// (type: sitemap) find it.
+    /// </summary>
+    [Fact]
+    public async Task SearchFindsTheSitemapByItsType()
+    {
+        using TestSite site = Site();
+        site.Add("/sitemap.xml", 200, "application/xml", $"""<?xml version="1.0"?><urlset xmlns="http://www.sitemaps.org/schemas/sitemap/0.9"><url><loc>{site.Root}</loc></url></urlset>""");
+        Project project = await site.Crawl("mcp sitemap site", configure: settings => settings.SitemapEnabled = true);
+        await using Connection connection = await Connection.Open();
+
+        JsonObject found = await Ok(connection.Client, "welbetor_search", new() { ["project"] = project.Id, ["query"] = "type: sitemap" });
+
+        Assert.Equal([site.Url("/sitemap.xml").AbsoluteUri], found["results"]!.AsArray().Select(row => row!["url"]!.GetValue<string>()));
+        Assert.Equal("sitemap", found["results"]![0]!["type"]!.GetValue<string>());
+    }
 }

@@ -197,6 +197,8 @@ namespace Welbetor.Models
                     return "sheet";
                 case ResourceType.Deck:
                     return "deck";
+                case ResourceType.Sitemap:
+                    return "sitemap";
 
                 default:
                     return "?";
