@@ -76,7 +76,7 @@ public class Report : ComponentBase, IDisposable
         routeKey = (ProjectId, PluginSlug);
 
         // Get dark/light mode value from storage
-        string isDarkMode = Options.Instance.IsDarkMode ? "1" : "0";
+        string isDarkMode = ViewModels.Options.Instance.IsDarkMode ? "1" : "0";
 
         // Compute a parent-origin hint passed along to the plugin frame.
         string parentOrigin = string.Empty;

@@ -16,9 +16,9 @@ namespace Welbetor.Pages
     public class Reports : ComponentBase
     {
         private Project project;
-        private Search view;
+        private ViewModels.Search view;
         private List<Plugin> pluginList = new List<Plugin>();
-        private Projects projects;
+        private Models.Projects projects;
         private List<PluginItem> pluginDirectoryList = new List<PluginItem>();
         private ReportForm newReportModel = new ReportForm();
         private EditContext reportForm;
@@ -89,9 +89,9 @@ namespace Welbetor.Pages
         }
         [CascadingParameter] Shared.MainLayout? mainLayout { get; set; }
         [Parameter] public int ProjectId { get; set; }
-        [Inject] private Search searchView { get; set; } = default!;
+        [Inject] private ViewModels.Search searchView { get; set; } = default!;
         [Inject] private News news { get; set; } = default!;
-        [Inject] private Crawl crawlView { get; set; } = default!;
+        [Inject] private ViewModels.Crawl crawlView { get; set; } = default!;
         [Inject] private Utils.IPlatform platform { get; set; } = default!;
         [Inject] private SearchForm searchForm { get; set; } = default!;
         [Inject] private NavigationManager navigationManager { get; set; } = default!;
@@ -112,12 +112,12 @@ namespace Welbetor.Pages
             // EditForm requires either an EditContext or a Model. This context wraps
             // newReportModel, so the InputText binding and validation share one object.
             reportForm = new EditContext(newReportModel);
-            pluginList = await new Plugins().GetThirdPartyInstalled();
+            pluginList = await new Models.Plugins().GetThirdPartyInstalled();
             // Sort plugins, alphabetically by title(lower case)
             pluginList = pluginList.OrderBy(p => p.GetTitle().ToLower()).ToList();
             mainLayout.SetMainClass("reports");
-            view = new Search();
-            projects = new Projects();
+            view = new ViewModels.Search();
+            projects = new Models.Projects();
             // A negative route value wraps when cast to uint, for example -1 becomes 4294967295.
             project = await projects.GetById((uint)ProjectId);
             view.SetProject(project);
@@ -138,7 +138,7 @@ namespace Welbetor.Pages
             {
                 // The client is disposed when the method exits, which happens after the document
                 // has been parsed and before or regardless of navigation.
-                using var client = new Crawler.Client();
+                using var client = new Welbetor.Crawler.Client();
                 Uri uri = new Uri(url);
                 System.Net.Http.HttpResponseMessage response = await client.GetResult(url, uri);
                 HtmlDocument document = await client.GetContentDocument(response);
@@ -158,7 +158,7 @@ namespace Welbetor.Pages
                 return;
             }
             string encodedUri = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(url));
-            int isDark = Convert.ToInt32(Options.Instance.IsDarkMode);
+            int isDark = Convert.ToInt32(ViewModels.Options.Instance.IsDarkMode);
             string reportUrl = $"/reports/{ProjectId}/{encodedUri}/";
             navigationManager.NavigateTo(reportUrl);
         }
@@ -179,7 +179,7 @@ namespace Welbetor.Pages
         /// </summary>
         private async Task<bool> DeletePluginBySrc(string pluginSrc)
         {
-            Plugins plugins = new Plugins();
+            Models.Plugins plugins = new Models.Plugins();
             ApiPluginSource plugin = new ApiPluginSource(pluginSrc);
             Plugin? existing = await plugins.GetBySrc(plugin);
             if (existing == null)
