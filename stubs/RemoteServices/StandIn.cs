@@ -1,7 +1,8 @@
 // Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
-// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, and a Matomo index.php.
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
+// crash-report form endpoints, and a Matomo index.php.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -35,6 +36,7 @@ public static class StandIn
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
+        Feedback.Map(app);
         Matomo.Map(app, file);
         return app;
     }

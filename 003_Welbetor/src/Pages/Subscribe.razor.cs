@@ -116,7 +116,7 @@ public class Subscribe : ComponentBase
         subExpires = await userLicense.GetInAppSubscriptionExpiry();
 
         // Pro or higher users are sent home, so the page is only reachable without a paid level.
-        if ((await userLicense.GetLevel()) >= UserLevel.Pro)
+        if ((await userLicense.GetLevel()) >= UserLicenseLevel.Pro)
         {
             navigationManager.NavigateTo("/");
         }

@@ -158,6 +158,7 @@ public enum UserLicenseOrigin
     GooglePlay,
     AppleAppStore,
     StoreAssisted,
+    None,
 }
 
 public interface IPlatform

@@ -105,6 +105,12 @@ public static class Settings
         : MicrosoftStorePricePerpetual;
 
     /// <summary>
+    /// The yearly subscription price, chosen by platform as the perpetual price is.
+    /// </summary>
+    public static string CurrentPlatformPriceAnnual => GetMemoizedAppSetting(
+        OperatingSystem.IsAndroid() ? "GooglePlayPriceAnnual" : IsAppleStorePlatform ? "AppleAppStorePriceAnnual" : "MicrosoftStorePriceAnnual");
+
+    /// <summary>
     /// Without a registered license service this falls back to the website buy page. Otherwise the
     /// link follows the store the license came from, and any origin other than Google Play or the
     /// App Store gets the website.

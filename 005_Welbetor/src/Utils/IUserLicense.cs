@@ -23,6 +23,22 @@ public interface IUserLicense
     /// A licence with no in-app store behind it buys nothing: false.
     /// </summary>
     Task<bool> PurchaseInAppPerpetual() => Task.FromResult(false);
+    /// <summary>
+    /// The name of the store the licence comes from, as the licence text shows it; origins that
+    /// are no single store are named "Store".
+    /// </summary>
+    async Task<string> GetOriginStoreName() => await GetOrigin() switch
+    {
+        UserLicenseOrigin.MicrosoftStore => "Microsoft Store",
+        UserLicenseOrigin.GooglePlay => "Google Play",
+        UserLicenseOrigin.AppleAppStore => "App Store",
+        _ => "Store",
+    };
+    /// <summary>
+    /// The store's own current prices; a licence with no in-app store behind it has none: null,
+    /// and the prices in the settings stand.
+    /// </summary>
+    Task<StorePrices?> GetLivePrices() => Task.FromResult<StorePrices?>(null);
     SalesChannel GetSalesChannel();
     Task SetLevel(UserLicenseLevel level);
     /// <summary>
@@ -47,3 +63,8 @@ public interface IUserLicense
     /// </summary>
     bool Supports(AppFeature feature);
 }
+
+/// <summary>
+/// Prices as a store quotes them, formatted for display.
+/// </summary>
+public record StorePrices(string Perpetual);

@@ -75,7 +75,7 @@ namespace Welbetor.ViewModels
 
             var client = new HttpClient();
             client.DefaultRequestHeaders.Add("User-Agent", Crawler.Client.UserAgent);
-            var requestUri = new Uri("https://feedback.example/api/feedback/");
+            var requestUri = new Uri(Settings.AtRemoteServices("https://feedback.example/api/feedback/"));
             var formContent = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 { "email", email },

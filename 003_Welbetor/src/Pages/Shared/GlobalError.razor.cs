@@ -20,7 +20,7 @@ public class GlobalError: ComponentBase
 	/// </summary>
 	public async Task ProcessError(Exception ex)
 	{
-		if (Options.Instance.SendCrashData == false)
+		if (ViewModels.Options.Instance.SendCrashData == false)
 			return;
 
 		while (ex.InnerException is not null)
@@ -46,7 +46,7 @@ public class GlobalError: ComponentBase
 		var client = new HttpClient();
 		client.DefaultRequestHeaders.Add("User-Agent", Welbetor.Crawler.Client.UserAgent);
 
-		var uri = new Uri("https://crash-reports.example/api/error/");
+		var uri = new Uri(Welbetor.Utils.Settings.AtRemoteServices("https://crash-reports.example/api/error/"));
 
 		var kvp = new Dictionary<string, string>
 		{
