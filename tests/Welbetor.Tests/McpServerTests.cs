@@ -1,5 +1,6 @@
 using System.IO.Pipelines;
 using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -54,6 +55,9 @@ public class McpServerTests
         }
     }
 
+    /// <summary>A file of the program's data as it lies under another HOME.</summary>
+    internal static string InHome(string home, string path) => Path.Combine(home, Path.GetRelativePath(TestHome.Path, path));
+
     internal static string Text(CallToolResult result) => Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
 
     internal static async Task<JsonObject> Ok(McpClient client, string tool, Dictionary<string, object?> arguments)
@@ -89,9 +93,9 @@ public class McpServerTests
     /// Every tool, listed with its schema and called as an assistant would: projects created,
     /// configured, crawled in the background, paused and crawled to the end; listed, searched,
     /// reported on; a write refused while another writer holds the database; service data and
-    /// the project deleted.
+    /// the project deleted. home is the HOME the server keeps its data under.
     /// </summary>
-    internal static async Task ExchangeEveryTool(McpClient client, TestSite site)
+    internal static async Task ExchangeEveryTool(McpClient client, TestSite site, string home)
     {
         IList<McpClientTool> tools = await client.ListToolsAsync();
         Assert.Equal(["welbetor_projects", "welbetor_crawls", "welbetor_report", "welbetor_search", "welbetor_crawler", "welbetor_delete"], tools.Select(tool => tool.Name));
@@ -106,9 +110,10 @@ public class McpServerTests
         JsonNode list = (await Ok(client, "welbetor_crawler", new() { ["action"] = "create", ["name"] = "mcp list", ["urls"] = new[] { site.Url("/about").AbsoluteUri, site.Url("/blog/post-one").AbsoluteUri } }))["results"]![0]!;
         Assert.Equal("CrawledList", list["type"]!.GetValue<string>());
         Assert.Equal(2, list["urls"]!.AsArray().Count);
-        using (var connection = await Database.Instance.GetPooledConnection())
-        using (var command = Database.Instance.GetPooledCommand(connection, "UPDATE Projects SET Created = @created WHERE Id = @id;"))
+        using (SqliteConnection connection = new("Data Source=" + InHome(home, Database.DatabaseFile)))
         {
+            await connection.OpenAsync();
+            using SqliteCommand command = new("UPDATE Projects SET Created = @created WHERE Id = @id;", connection);
             command.Parameters.AddWithValue("@created", DateTime.UtcNow.AddMinutes(-5).ToString("o"));
             command.Parameters.AddWithValue("@id", id);
             await command.ExecuteNonQueryAsync();
@@ -162,18 +167,14 @@ public class McpServerTests
             Assert.Contains(expected, rows["results"]!.ToJsonString());
         }
 
-        // A write waits its turn while another writer holds the database; a read doesn't.
-        Assert.Null(DatabaseWriteLock.TryAcquire("to hold the database for the test"));
-        try
+        // A write waits its turn while another writer holds the database (the lock file the app
+        // holds open); a read doesn't.
+        using (new FileStream(InHome(home, Path.Combine(Settings.ApplicationDocumentsDirectory, ".lock")), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
         {
             Assert.Contains("The database is in use", await Refused(client, "welbetor_crawler", new() { ["action"] = "update", ["project"] = id, ["crawler-crawl-delay"] = 1 }));
             Assert.Contains("The database is in use", await Refused(client, "welbetor_delete", new() { ["project"] = id }));
             Assert.Contains("The database is in use", await Refused(client, "welbetor_crawler", new() { ["action"] = "crawl", ["project"] = id }));
             await Ok(client, "welbetor_crawler", new() { ["action"] = "update", ["project"] = id });
-        }
-        finally
-        {
-            DatabaseWriteLock.Release();
         }
 
         // delete: a linked service's data, loaded by a search crawl from the stand-in's Search
@@ -202,7 +203,7 @@ public class McpServerTests
     {
         using TestSite site = Site();
         await using Connection connection = await Connection.Open();
-        await ExchangeEveryTool(connection.Client, site);
+        await ExchangeEveryTool(connection.Client, site, TestHome.Path);
     }
     /// <summary>
     /// A crawl that asks for the sitemap stores it as a sitemap, and the search tool's own words

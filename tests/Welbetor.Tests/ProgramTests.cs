@@ -15,7 +15,7 @@ public class ProgramTests
     /// 005_Welbetor/bin/&lt;configuration&gt;/net10.0/welbetor, built in the same configuration as
     /// this test assembly (bin/&lt;configuration&gt;/net10.0 of the test project).
     /// </summary>
-    private static readonly string Binary = FindBinary();
+    internal static readonly string Binary = FindBinary();
 
     private static string FindBinary()
     {
