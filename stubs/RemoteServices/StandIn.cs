@@ -1,7 +1,9 @@
 // Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
-// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, and a Matomo index.php.
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, a Matomo index.php, and
+// the maker's news feed (app-feeds.example/inapp/feed/) from the RSS file given with --news-feed, and the
+// connectivity probe the window's network status sends (www.gstatic.com/generate_204).
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -30,7 +32,14 @@ public static class StandIn
             builder.Logging.ClearProviders();
         }
 
+        // Read at each request, so the feed can be edited while the stand-in runs.
+        string? newsFeed = builder.Configuration["news-feed"];
+
         WebApplication app = builder.Build();
+        app.MapGet("/inapp/feed/", () => newsFeed is not null && File.Exists(newsFeed)
+            ? Results.File(Path.GetFullPath(newsFeed), "application/rss+xml")
+            : Results.NotFound("no news feed: start the stand-in with --news-feed <RSS file>"));
+        app.MapGet("/generate_204", () => Results.StatusCode(204));
         GoogleSignIn.Map(app, file);
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);

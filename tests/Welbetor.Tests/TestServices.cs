@@ -46,6 +46,14 @@ internal static class TestServices
         }
     }
 
+    /// <summary>The licence, network and browser as above.</summary>
+    public static void AddPlatform(IServiceCollection services)
+    {
+        services.AddSingleton<IUserLicense, FreeLicense>();
+        services.AddSingleton<INetworkStatus, Online>();
+        services.AddSingleton<IOpenInBrowser, Browser>();
+    }
+
     public static void Register()
     {
         if (ServiceHelper.Default != null)
@@ -54,9 +62,7 @@ internal static class TestServices
         }
 
         ServiceCollection services = new();
-        services.AddSingleton<IUserLicense, FreeLicense>();
-        services.AddSingleton<INetworkStatus, Online>();
-        services.AddSingleton<IOpenInBrowser, Browser>();
+        AddPlatform(services);
         ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }

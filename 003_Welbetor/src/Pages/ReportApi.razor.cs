@@ -68,7 +68,7 @@ public class ReportApi : ComponentBase
     public static async Task<JsonObject> GetVersion()
     {
         ApiPluginSource pluginApi = new(ApiPluginSource.defaultApiSrc);
-        Api api = new();
+        ViewModels.Api api = new();
         return await api.GetVersionSuccess(pluginApi, Settings.ApplicationVersion);
     }
 
@@ -116,7 +116,7 @@ public class ReportApi : ComponentBase
         await fsd.Save(tempFilePath);
 
         ApiPluginSource pluginApi = new(ApiPluginSource.defaultApiSrc);
-        Api api = new();
+        ViewModels.Api api = new();
         return await api.GetSheetSuccess(pluginApi, true);
     }
 
@@ -187,7 +187,7 @@ public class ReportApi : ComponentBase
         }
 
         ApiPluginSource pluginApi = new(ApiPluginSource.defaultApiSrc);
-        Api api = new();
+        ViewModels.Api api = new();
         return await api.GetDataUriSuccess(pluginApi, success);
     }
 
@@ -213,7 +213,7 @@ public class ReportApi : ComponentBase
         await fsd.Save(fn);
 
         ApiPluginSource pluginApi = new("https://app.example/reports/");
-        Api api = new();
+        ViewModels.Api api = new();
         return await api.GetSheetSuccess(pluginApi, true);
     }
 
@@ -222,7 +222,7 @@ public class ReportApi : ComponentBase
     {
         (ResourceSortField field, ResourceSortDirection direction) = SearchSortHelper.GetSortableSplitProperties(compoundSort);
 
-        Api api = new();
+        ViewModels.Api api = new();
 
         // An empty API URL is passed through unchanged to the resource query.
         string apiUrl = string.Empty;
@@ -233,7 +233,7 @@ public class ReportApi : ComponentBase
     [JSInvokable]
     public static async Task<JsonObject> GetCrawls(uint projectId, string complete, string[] fields)
     {
-        Api api = new();
+        ViewModels.Api api = new();
         string apiUrl = string.Empty;
         // Any unrecognised value, including null, is treated as "any".
         CrawlCompleteStatus completeStatus = complete switch
@@ -250,7 +250,7 @@ public class ReportApi : ComponentBase
     [JSInvokable]
     public static async Task<JsonObject> GetProjects(int[] ids, string[] fields)
     {
-        Api api = new();
+        ViewModels.Api api = new();
         // Negative ids wrap to large unsigned values rather than being rejected.
         List<uint> projectIds = ids.ToList().Select(i => (uint)i).ToList();
         return await api.GetProjects(projectIds, fields.ToList());
@@ -278,7 +278,7 @@ public class ReportApi : ComponentBase
             iframeUrl = baseUrl;
         }
 
-        Api api = new();
+        ViewModels.Api api = new();
         ApiPluginSource pluginApi = GetApiPluginSource(iframeUrl);
         return await api.GetPluginData(pluginApi);
     }
@@ -300,7 +300,7 @@ public class ReportApi : ComponentBase
             pluginSrc = baseUrl;
         }
 
-        Api api = new();
+        ViewModels.Api api = new();
         ApiPluginSource pluginApi = GetApiPluginSource(pluginSrc);
 
         string json = JsonSerializer.Serialize(data);

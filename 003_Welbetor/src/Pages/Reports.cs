@@ -138,7 +138,7 @@ namespace Welbetor.Pages
             {
                 // The client is disposed when the method exits, which happens after the document
                 // has been parsed and before or regardless of navigation.
-                using var client = new Crawler.Client();
+                using var client = new Welbetor.Crawler.Client();
                 Uri uri = new Uri(url);
                 System.Net.Http.HttpResponseMessage response = await client.GetResult(url, uri);
                 HtmlDocument document = await client.GetContentDocument(response);

@@ -821,7 +821,7 @@ namespace Welbetor.Pages
                 return;
             }
 
-            Projects projects = new Projects();
+            Models.Projects projects = new Models.Projects();
             Project project = await projects.GetById(this.project?.Id ?? 0);
 
             QueryExportSource exportSource = new QueryExportSource(

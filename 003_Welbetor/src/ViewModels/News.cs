@@ -52,7 +52,7 @@ namespace Welbetor.ViewModels
                 getRetrieved: () => newsItemsRetrieved,
                 setRetrieved: v => newsItemsRetrieved = v,
                 gate: newsLock,
-                feedUrl: "https://app-feeds.example/inapp/feed/",
+                feedUrl: Settings.AtRemoteServices("https://app-feeds.example/inapp/feed/"),
                 onFeedRetrieved: feed =>
                 {
                     // Cleared before parsing. If the XML fails to load, the list is left empty

@@ -116,6 +116,15 @@ namespace Welbetor.Models
             }
         }
 
+        /// <summary>
+        /// Http and https URLs show as stored; an "error" scheme falls back to Href; anything else
+        /// gives an empty string.
+        /// </summary>
+        public string FormattedUrl =>
+            this.Url?.Scheme == Uri.UriSchemeHttp || this.Url?.Scheme == Uri.UriSchemeHttps
+                ? this.Url.OriginalString
+                : this.Url?.Scheme == "error" ? this.Href : string.Empty;
+
         public string TruncatedName
         {
             get

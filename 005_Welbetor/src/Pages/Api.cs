@@ -23,7 +23,7 @@ namespace Welbetor.Pages
         [Inject] private NavigationManager navigationManager { get; set; } = null!;
         [CascadingParameter] private Shared.MainLayout? mainLayout { get; set; }
 
-        private Options options = Options.Instance;
+        private ViewModels.Options options = ViewModels.Options.Instance;
 
         private MarkupString jsonAsHtml = new MarkupString("");
         private string resultsMessage = "awaiting request...";
@@ -408,7 +408,7 @@ namespace Welbetor.Pages
             // The API result is parsed and re-serialized with indentation, so the highlighter
             // always sees one token per line in a predictable layout whatever form the API
             // returned.
-            string json = JToken.Parse((await api.GetProjects(apiProjectsForm.Ids.ToList(), apiProjectsForm.Fields.ToList(), resultsMessageSuffix)).ToString()).ToString(Formatting.Indented);
+            string json = JToken.Parse((await api.GetProjects(apiProjectsForm.Ids.ToList(), apiProjectsForm.Fields.ToList())).ToString()).ToString(Formatting.Indented);
             jsonAsHtml = new MarkupString(SyntaxHighlightJson(json));
 
             // Field names are quoted and ids left bare so the preview reads as the JavaScript
@@ -433,7 +433,7 @@ namespace Welbetor.Pages
             var resultsMessageSuffix = string.Empty;
             // The resource type is sent as the lower-cased enum name, the same text used for the
             // radio value and shown in the preview.
-            var resourcesResult = JToken.Parse((await api.GetResources(resultsMessageSuffix, apiResourcesForm.Project, 0, apiResourcesForm.Query, apiResourcesForm.Fields, apiResourcesForm.ResourceCollection.ToString().ToLower(), apiResourcesForm.IncludeExternal)).ToString());
+            var resourcesResult = JToken.Parse((await api.GetResources(resultsMessageSuffix, apiResourcesForm.Project, apiResourcesForm.Query, apiResourcesForm.ResourceCollection.ToString().ToLower(), apiResourcesForm.IncludeExternal, true, apiResourcesForm.Fields, 0, 100, ResourceSortField.Id, ResourceSortDirection.Ascending)).ToString());
             // Indexing "results" assumes the GetResources reply is an object with a results array.
             // If that key is absent the loop gets null and throws.
             foreach (var result in resourcesResult["results"])

@@ -29,7 +29,7 @@ public partial class Crawler : ComponentBase
     private static TimeSpan autoScrollLogReleaseTimeSpan = new TimeSpan(0, 0, 3);
 
     private Welbetor.Models.Project project;
-    private Welbetor.Crawler crawler;
+    private Welbetor.Crawler.Crawler crawler;
     /// <summary>
     /// Its lowercased name is used as a CSS class on the player buttons.
     /// </summary>
@@ -77,14 +77,14 @@ public partial class Crawler : ComponentBase
             project = await projects.GetById((uint)ProjectId);
         }
 
-        crawler = Welbetor.Crawler.Instance;
+        crawler = Welbetor.Crawler.Crawler.Instance;
 
         crawlView.SetProject(project);
 
         crawlSettings = project.SettingsObject;
 
         // The logger is set up here so log events reach this page's handler subscribed below.
-        await crawler.SetProject(project, setupLogger: true);
+        await crawler.SetProject(project, primeLog: true);
 
         statusButtonPauseClass = "inactive";
         statusButtonResumeClass = "inactive";
@@ -304,7 +304,7 @@ public partial class Crawler : ComponentBase
         try
         {
             // The project is set again with a fresh logger before the crawl restarts from scratch.
-            await crawler.SetProject(project, setupLogger: true);
+            await crawler.SetProject(project, primeLog: true);
             crawler.StartCrawl();
 
             return true;

@@ -211,7 +211,7 @@ public class Exporter : ComponentBase
                 _ => ExportFileType.Csv
             };
 
-            var resourceCollection = Api.GetCollectionFromInput(collection);
+            var resourceCollection = ViewModels.Api.GetCollectionFromInput(collection);
 
             var exporter = new Export();
             // Rows are always ordered by id ascending; the selected fields are passed for every

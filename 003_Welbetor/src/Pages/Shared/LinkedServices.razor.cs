@@ -949,7 +949,7 @@ public class LinkedServices : ComponentBase, IDisposable
         this.StateHasChanged();
 
         // No error handling: a failing delete leaves Busy true until the page is reopened.
-        await new Api().DeleteAuxiliary(this.Project!.Id, family);
+        await new Api().DeleteAuxiliary(this.Project!.Id, [family]);
         await this.UpdateStored();
 
         state.Say("Cleared.");
