@@ -1,9 +1,10 @@
 // Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
-// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, a Matomo index.php, and
-// the maker's news feed (app-feeds.example/inapp/feed/) from the RSS file given with --news-feed, and the
-// connectivity probe the window's network status sends (www.gstatic.com/generate_204).
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
+// crash-report form endpoints, a Matomo index.php, the maker's news feed (app-feeds.example/inapp/feed/)
+// from the RSS file given with --news-feed, and the connectivity probe the window's network status sends
+// (www.gstatic.com/generate_204).
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -44,6 +45,7 @@ public static class StandIn
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
+        Feedback.Map(app);
         Matomo.Map(app, file);
         return app;
     }

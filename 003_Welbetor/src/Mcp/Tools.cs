@@ -165,7 +165,7 @@ internal sealed class ToolCrawls : ToolBase
     {
         // The schema lists every project by name and id in the project property, so it is built
         // from the store on each GetSchema call.
-        List<Project> projects = await new Projects().All();
+        List<Project> projects = await new Models.Projects().All();
 
         JsonObject properties = new()
         {
@@ -322,7 +322,7 @@ internal sealed class ToolDelete : ToolBase
 
     public override async Task<JsonObject> GetSchema(CancellationToken cancellationToken)
     {
-        List<Project> projects = await new Projects().All();
+        List<Project> projects = await new Models.Projects().All();
 
         JsonObject properties = new()
         {
@@ -359,7 +359,7 @@ internal sealed class ToolDelete : ToolBase
         // can pick one without a separate welbetor_projects call.
         if (string.IsNullOrWhiteSpace(arguments.GetString("project")))
         {
-            List<Project> all = await new Projects().All();
+            List<Project> all = await new Models.Projects().All();
             return ErrorResult("project is required. Projects: " + ListProjects(all) + ".");
         }
         (Project? project, string error) = await ResolveProject(arguments);

@@ -55,7 +55,7 @@ public class ReportApi : ComponentBase
         }
 
         Resources resources = new();
-        Resource? resource = await resources.GetById((uint)resourceId);
+        Models.Resource? resource = await resources.GetById((uint)resourceId);
 
         // An unknown resource id opens nothing and does not throw.
         if (resource != null)
@@ -117,7 +117,7 @@ public class ReportApi : ComponentBase
 
         ApiPluginSource pluginApi = new(ApiPluginSource.defaultApiSrc);
         ViewModels.Api api = new();
-        return await api.GetSheetSuccess(pluginApi, true);
+        return await api.GetExportSuccess(pluginApi, "ExportText", true);
     }
 
     [JSInvokable]
@@ -188,7 +188,7 @@ public class ReportApi : ComponentBase
 
         ApiPluginSource pluginApi = new(ApiPluginSource.defaultApiSrc);
         ViewModels.Api api = new();
-        return await api.GetDataUriSuccess(pluginApi, success);
+        return await api.GetExportSuccess(pluginApi, "ExportDataUri", success);
     }
 
     [JSInvokable]
@@ -214,7 +214,7 @@ public class ReportApi : ComponentBase
 
         ApiPluginSource pluginApi = new("https://app.example/reports/");
         ViewModels.Api api = new();
-        return await api.GetSheetSuccess(pluginApi, true);
+        return await api.GetExportSuccess(pluginApi, "ExportSheet", true);
     }
 
     [JSInvokable]
