@@ -30,6 +30,7 @@ internal static class RemoteStandIn
     public static readonly RSA Key = RSA.Create(2048);
 
     private static readonly string DataFile = Path.Combine(TestHome.Path, "remote-services.json");
+    private static readonly string NewsFeed = Path.Combine(TestHome.Path, "news-feed.xml");
     private static WebApplication? app;
 
     [ModuleInitializer]
@@ -66,8 +67,21 @@ internal static class RemoteStandIn
         await File.WriteAllTextAsync(DataFile, data.ToJsonString());
         if (app == null)
         {
-            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url], quiet: true);
+            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url, "--news-feed", NewsFeed], quiet: true);
             await app.StartAsync();
+        }
+    }
+
+    /// <summary>
+    /// Serves the maker's news feed, this RSS text, starting the server (with no service data) the
+    /// first time.
+    /// </summary>
+    public static async Task ServeNews(string rss)
+    {
+        await File.WriteAllTextAsync(NewsFeed, rss);
+        if (app == null)
+        {
+            await Serve([]);
         }
     }
 

@@ -113,8 +113,9 @@ public partial class Crawler : ComponentBase
         StateHasChanged();
 
         // Splitting an empty log on '\n' yields one empty entry, so one or fewer entries means
-        // nothing was logged yet, and the crawl starts automatically.
-        if (crawlLogEntries.Count <= 1)
+        // nothing was logged yet, and the crawl starts automatically, unless the project was
+        // created with "Run with Defaults" off (the projects page then appends "?autorun=0").
+        if (crawlLogEntries.Count <= 1 && System.Web.HttpUtility.ParseQueryString(new Uri(navigationManager.Uri).Query)["autorun"] != "0")
         {
             StartCrawl();
         }
