@@ -139,7 +139,7 @@ public static class ConsoleUtils
 
     public static async Task<Project?> RefreshProject(Project project)
     {
-        Projects model = new();
+        Models.Projects model = new();
         // If the lookup returns null, the stale project passed in is returned instead of null.
         return await model.GetById(project.Id) ?? project;
     }

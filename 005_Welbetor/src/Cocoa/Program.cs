@@ -79,6 +79,9 @@ internal static class Program
                 return 7;
             }
 
+            // The licence and the network status the command line reads are the host's, as the app registers them.
+            ServiceHelper.Default = new ServiceHelper(new ServiceCollection().AddSingleton<IUserLicense, UserLicense>().AddSingleton<INetworkStatus, NetworkStatus>().BuildServiceProvider());
+
             // Commands that do not write the database run without the lock, so they can run beside
             // a live app.
             return Dispatcher.RunAsync(args, new RenderGetDependencies(), new RG(), new KeychainSecretVault()).GetAwaiter().GetResult();

@@ -196,4 +196,23 @@ public class Crawls : BaseModelObjects
 
 		return crawl;
 	}
+
+	/// <summary>
+	/// The report of each project's latest crawl, by project id, read in one query. A project
+	/// without crawls has no entry; a crawl without a report gives an empty string.
+	/// </summary>
+	public async Task<Dictionary<uint, string>> LatestReportsByProject()
+	{
+		Dictionary<uint, string> reports = new();
+		using var connection = await Database.Instance.GetPooledConnection();
+		using var queryCommand = Database.Instance.GetPooledCommand(connection,
+			"SELECT Project, Report FROM Crawls WHERE Id IN (SELECT MAX(Id) FROM Crawls GROUP BY Project);");
+		using SqliteDataReader reader = await queryCommand.ExecuteReaderAsync();
+		while (await reader.ReadAsync())
+		{
+			reports[(uint)reader.GetInt64(0)] = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
+		}
+
+		return reports;
+	}
 }

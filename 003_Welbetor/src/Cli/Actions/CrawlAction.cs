@@ -42,7 +42,7 @@ internal static class CrawlAction
         var crawler = Crawler.Crawler.Instance;
         // The crawler is a shared singleton, so the project must be set before either path,
         // service or full crawl, touches it.
-        await crawler.SetProject(project, statusCheck: false);
+        await crawler.SetProject(project, primeLog: false);
 
         // Disposed after both the service path and the full crawl return, so every log line,
         // including error rows, must be written before RunAsync exits.

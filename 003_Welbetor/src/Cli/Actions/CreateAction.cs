@@ -90,7 +90,7 @@ internal static class CreateAction
         try
         {
             string? auth = null;
-            JsonObject result = await api.CreateProject(verb.Name, projectType, urlsInput, auth);
+            JsonObject result = await api.CreateProject(verb.Name, projectType, urlsInput);
             bool isJson = string.Equals(verb.Format, "json", StringComparison.OrdinalIgnoreCase);
 
             if (isJson)

@@ -76,7 +76,7 @@ internal static class UpdateAction
                             // The header echoes how the user named the project: a numeric argument
                             // shows the id, anything else shows the name.
                             var rowKey = uint.TryParse(verb.Project, out var _) ? $"updating project id {project.Id}" : $"updating project \"{project.Name}\"";
-                            ConsoleUtils.WriteSectionHeader(rowKey);
+                            ConsoleUtils.WriteSectionHeader(rowKey, Console.Out);
                             Console.Out.WriteLine($"Updated Project (ID={project.Id}) in {ConsoleUtils.FTime(sw.Elapsed)}.");
                             foreach (var node in body.Connected)
                             {
