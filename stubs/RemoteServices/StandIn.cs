@@ -37,6 +37,7 @@ public static class StandIn
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
         Feedback.Map(app);
+        Connectivity.Map(app);
         Matomo.Map(app, file);
         return app;
     }

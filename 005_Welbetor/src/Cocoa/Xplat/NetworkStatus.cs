@@ -59,7 +59,7 @@ namespace Welbetor.Cocoa.Xplat
             {
                 using var client = new Client();
                 // The generate_204 endpoint answers with an empty 204, which counts as success.
-                var response = await client.GetResult("https://www.gstatic.com/generate_204", null!);
+                var response = await client.GetResult(Settings.AtRemoteServices("https://www.gstatic.com/generate_204"), null!);
                 return response.IsSuccessStatusCode;
             }
             catch
