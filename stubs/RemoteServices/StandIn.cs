@@ -2,9 +2,8 @@
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
 // analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
-// crash-report form endpoints, a Matomo index.php, the maker's news feed (app-feeds.example/inapp/feed/)
-// from the RSS file given with --news-feed, and the connectivity probe the window's network status sends
-// (www.gstatic.com/generate_204).
+// crash-report form endpoints, a Matomo index.php, and the maker's news feed
+// (app-feeds.example/inapp/feed/) from the RSS file given with --news-feed.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -37,15 +36,18 @@ public static class StandIn
         string? newsFeed = builder.Configuration["news-feed"];
 
         WebApplication app = builder.Build();
-        app.MapGet("/inapp/feed/", () => newsFeed is not null && File.Exists(newsFeed)
-            ? Results.File(Path.GetFullPath(newsFeed), "application/rss+xml")
-            : Results.NotFound("no news feed: start the stand-in with --news-feed <RSS file>"));
-        app.MapGet("/generate_204", () => Results.StatusCode(204));
+        if (newsFeed is not null)
+        {
+            app.MapGet("/inapp/feed/", () => File.Exists(newsFeed)
+                ? Results.File(Path.GetFullPath(newsFeed), "application/rss+xml")
+                : Results.NotFound($"no news feed at {Path.GetFullPath(newsFeed)}"));
+        }
         GoogleSignIn.Map(app, file);
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
         Feedback.Map(app);
+        Connectivity.Map(app);
         Matomo.Map(app, file);
         return app;
     }

@@ -54,16 +54,19 @@ internal static class TestServices
         services.AddSingleton<IOpenInBrowser, Browser>();
     }
 
+    private static ServiceHelper? registered;
+
     public static void Register()
     {
-        if (ServiceHelper.Default != null)
+        // A command-line run replaces the provider with its own, so the test's is set again then.
+        if (registered != null && ServiceHelper.Default == registered)
         {
             return;
         }
 
         ServiceCollection services = new();
         AddPlatform(services);
-        ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+        ServiceHelper.Default = registered = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }
 }
