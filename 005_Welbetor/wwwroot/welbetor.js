@@ -34,9 +34,23 @@ window.welbetor.reportResizer = {
 };
 
 // A plugin tells its height, and the report frame takes it, so the report scrolls with the page.
+// A plugin calls the app with { id, method, args }: the call goes to its session (one of the
+// session's bridge methods, GetResources, GetPluginData, ExportSheet…) and the answer goes back to
+// the frame as { id, result } or { id, error }.
 window.addEventListener("message", function (event) {
     const bridge = window.welbetor.reportResizer;
     if (bridge.origin === null || event.origin !== bridge.origin) {
+        return;
+    }
+    if (event.data && typeof event.data.method === "string" && bridge.session !== null) {
+        const id = event.data.id;
+        const args = Array.isArray(event.data.args) ? event.data.args : [];
+        const origin = bridge.origin;
+        bridge.session.invokeMethodAsync(event.data.method, ...args).then(function (result) {
+            event.source.postMessage({ id: id, result: result === undefined ? null : result }, origin);
+        }, function (error) {
+            event.source.postMessage({ id: id, error: String(error && error.message || error) }, origin);
+        });
         return;
     }
     const height = event.data && Number(event.data.height);

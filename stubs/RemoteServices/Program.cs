@@ -1,5 +1,5 @@
 // The start of the stand-in for the remote services (stubs/RemoteServices):
-//   dotnet run --project stubs/RemoteServices -- --data stubs/RemoteServices/example-data.json [--urls http://127.0.0.1:5055]
+//   dotnet run --project stubs/RemoteServices -- --data stubs/RemoteServices/example-data.json [--urls http://127.0.0.1:5055] [--feeds <folder>]
 
 using RemoteServices;
 
@@ -14,7 +14,7 @@ for (int i = 0; i < args.Length - 1; i++)
 
 if (data is null)
 {
-    Console.Error.WriteLine("usage: RemoteServices --data <data file> [--urls http://127.0.0.1:5055]");
+    Console.Error.WriteLine("usage: RemoteServices --data <data file> [--urls http://127.0.0.1:5055] [--feeds <folder>]");
     return 2;
 }
 

@@ -1,7 +1,8 @@
 // Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
-// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, and a Matomo index.php.
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, a Matomo index.php, and the
+// maker's feeds (app-feeds.example) from the folder named by --feeds.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -12,7 +13,8 @@ public static class StandIn
 
     /// <summary>
     /// The server, answering from the data file named by <paramref name="dataFile"/>; the arguments
-    /// are the host's own (--urls, logging), with 127.0.0.1:5055 when no address is given.
+    /// are the host's own (--urls, logging), with 127.0.0.1:5055 when no address is given, and --feeds,
+    /// the folder of the feed files.
     /// </summary>
     public static WebApplication Create(string dataFile, string[] args, bool quiet = false)
     {
@@ -35,6 +37,7 @@ public static class StandIn
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
+        Feeds.Map(app, builder.Configuration["feeds"]);
         Matomo.Map(app, file);
         return app;
     }

@@ -30,6 +30,9 @@ internal static class RemoteStandIn
     public static readonly RSA Key = RSA.Create(2048);
 
     private static readonly string DataFile = Path.Combine(TestHome.Path, "remote-services.json");
+
+    /// <summary>The maker's feed files the stand-in serves (plugins.json for the plug-in directory).</summary>
+    public static readonly string FeedsFolder = Path.Combine(TestHome.Path, "feeds");
     private static WebApplication? app;
 
     [ModuleInitializer]
@@ -66,7 +69,8 @@ internal static class RemoteStandIn
         await File.WriteAllTextAsync(DataFile, data.ToJsonString());
         if (app == null)
         {
-            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url], quiet: true);
+            Directory.CreateDirectory(FeedsFolder);
+            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url, "--feeds", FeedsFolder], quiet: true);
             await app.StartAsync();
         }
     }

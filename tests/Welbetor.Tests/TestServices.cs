@@ -46,6 +46,34 @@ internal static class TestServices
         }
     }
 
+    /// <summary>
+    /// The Mac platform's answers: the Apple group, and remote plug-ins bridged through WebKit.
+    /// </summary>
+    private sealed class MacPlatform : IPlatform
+    {
+        public PlatformGroup GetPlatformGroup() => PlatformGroup.Apple;
+        public PluginBridgeGate GetPluginBridgeGate() => PluginBridgeGate.WebKit;
+    }
+
+    /// <summary>
+    /// A save dialogue whose user saves each export as a new file in <see cref="SavedFolder"/>,
+    /// numbered, under the exported file's own name.
+    /// </summary>
+    private sealed class SaveToFolder : IFileSaveDialogue
+    {
+        private int saves;
+
+        public Task<bool> Save(string sourceFilePath)
+        {
+            Directory.CreateDirectory(SavedFolder);
+            File.Copy(sourceFilePath, Path.Combine(SavedFolder, $"{Interlocked.Increment(ref saves)}-{Path.GetFileName(sourceFilePath)}"));
+            return Task.FromResult(true);
+        }
+    }
+
+    /// <summary>Where the save dialogue puts exported files.</summary>
+    public static readonly string SavedFolder = Path.Combine(TestHome.Path, "Saved");
+
     public static void Register()
     {
         if (ServiceHelper.Default != null)
@@ -57,6 +85,8 @@ internal static class TestServices
         services.AddSingleton<IUserLicense, FreeLicense>();
         services.AddSingleton<INetworkStatus, Online>();
         services.AddSingleton<IOpenInBrowser, Browser>();
+        services.AddSingleton<IPlatform, MacPlatform>();
+        services.AddSingleton<IFileSaveDialogue, SaveToFolder>();
         ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }

@@ -83,7 +83,7 @@ namespace Welbetor.ViewModels
                 getRetrieved: () => pluginItemsRetrieved,
                 setRetrieved: v => pluginItemsRetrieved = v,
                 gate: pluginsLock,
-                feedUrl: pluginsFeedUrl,
+                feedUrl: Settings.AtRemoteServices(pluginsFeedUrl),
                 onFeedRetrieved: feed =>
                 {
                     List<PluginItem>? deserializedItems = JsonSerializer.Deserialize(
