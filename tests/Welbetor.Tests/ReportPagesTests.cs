@@ -150,6 +150,22 @@ public class ReportPagesTests
     }
 
     [Fact]
+    public async Task LinkCheckPageListsTheBrokenLinks()
+    {
+        using TestSite site = PluginReportTests.FlawedSite();
+        Project project = await site.Crawl("link check page site");
+        using PageHost host = new();
+
+        var page = host.Open($"/reports/{project.Id}/linkcheck/");
+        page.WaitForAssertion(() => Assert.Equal("Link Check", page.Find("#reportMetaTitle").TextContent), Wait);
+
+        page.Find("form.main__form__linkcheck").Submit();
+
+        page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        Assert.All(Rows(page), row => Assert.Contains(site.Url("/missing").AbsoluteUri, row.TextContent));
+    }
+
+    [Fact]
     public async Task SpellCheckPageFindsMisspeltWordsAndTakesOneIntoTheDictionary()
     {
         using TestSite site = new();
