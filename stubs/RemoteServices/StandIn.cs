@@ -1,8 +1,9 @@
 // Part of the stand-in for the remote services (stubs/RemoteServices). Stands in for the remote hosts
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
-// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, a Matomo index.php, and the
-// maker's feeds (app-feeds.example) from the folder named by --feeds.
+// analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
+// crash-report form endpoints, a Matomo index.php, and the maker's feeds (app-feeds.example) from the
+// folder named by --feeds.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -37,6 +38,7 @@ public static class StandIn
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
+        Feedback.Map(app);
         Feeds.Map(app, builder.Configuration["feeds"]);
         Matomo.Map(app, file);
         return app;

@@ -110,7 +110,7 @@ internal sealed class ToolCrawler : ToolBase
 
 	public override async Task<JsonObject> GetSchema(CancellationToken cancellationToken)
 	{
-		var projects = await new Projects().All();
+		var projects = await new Models.Projects().All();
 		JsonObject optionProperties = new()
 		{
 			["action"] = new JsonObject { ["enum"] = ToJsonArray(actions), ["description"] = actionDescription },
@@ -225,8 +225,8 @@ internal sealed class ToolCrawler : ToolBase
 
 		// Several urls, one per line, make a list project.
 		ProjectType type = urls.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Length > 1
-			? ProjectType.List
-			: ProjectType.Site;
+			? ProjectType.CrawledList
+			: ProjectType.CrawledUrl;
 		var api = new ViewModels.Api();
 		JsonObject response;
 		try
@@ -332,7 +332,7 @@ internal sealed class ToolCrawler : ToolBase
 		}
 
 		// The name may have changed, re-read the project before reporting it back with the config.
-		Project updated = await new Projects().GetById(project.Id) ?? project;
+		Project updated = await new Models.Projects().GetById(project.Id) ?? project;
 		var result = await ProjectWithConfig(api, updated);
 		if (applied.Connected.Count > 0 && result["results"] is JsonArray results && results.Count > 0)
 		{
@@ -367,7 +367,7 @@ internal sealed class ToolCrawler : ToolBase
 		}
 
 		// JavaScript rendering needs Chromium.
-		if (mode.Target == CrawlTarget.Project && project.SettingsObject.JavascriptEnabled && !RenderGetProxy.IsAvailable())
+		if (mode.Target == CrawlTarget.Project && project.SettingsObject.JavascriptEnabled && !Crawler.RenderGetProxy.IsAvailable())
 		{
 			warnings.Add("JavaScript rendering is configured but Chromium is unavailable, so the crawl uses " +
 				"the HTTP crawler");

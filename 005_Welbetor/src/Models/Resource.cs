@@ -197,10 +197,20 @@ namespace Welbetor.Models
                     return "sheet";
                 case ResourceType.Deck:
                     return "deck";
+                case ResourceType.Sitemap:
+                    return "sitemap";
 
                 default:
                     return "?";
             }
+        }
+
+        /// <summary>
+        /// Every short label a type: search term takes, in the order of the types.
+        /// </summary>
+        public static List<string> GetResourceTypeQueryLabels()
+        {
+            return Enum.GetValues<ResourceType>().Select(GetResourceTypeLabel).Where(label => label != "?").ToList();
         }
 
         /// <summary>
