@@ -145,7 +145,12 @@ public unsafe class WKWebView : NSView
         int type = Interop.webkit_navigation_action_get_navigation_type(action);
         WKNavigationType navigationType = type is >= 0 and <= 4 ? (WKNavigationType)type : WKNavigationType.Other;
         NSUrlRequest request = new(new NSUrl(uri));
-        WKFrameInfo? target = newWindow ? null : new WKFrameInfo(true, request);
+        // WebKitGTK's decision doesn't say which frame navigates. A load of another site that is not
+        // a link followed (WEBKIT_NAVIGATION_TYPE_OTHER, 5) is taken as a frame of the page, an
+        // iframe's src: the app's own main frame only goes to its own address or to a link clicked.
+        bool subframe = !newWindow && type == 5
+            && (uri.StartsWith("http://", StringComparison.Ordinal) || uri.StartsWith("https://", StringComparison.Ordinal));
+        WKFrameInfo? target = newWindow ? null : new WKFrameInfo(!subframe, request);
 
         Interop.g_object_ref(decision);
         bool decided = false;
