@@ -40,6 +40,7 @@ public static class StandIn
         BingWebmaster.Map(app, file);
         Feedback.Map(app);
         Feeds.Map(app, builder.Configuration["feeds"]);
+        Connectivity.Map(app);
         Matomo.Map(app, file);
         return app;
     }

@@ -61,7 +61,7 @@ internal static class TestServices
     /// </summary>
     private sealed class SaveToFolder : IFileSaveDialogue
     {
-        private int saves;
+        private static int saves;
 
         public Task<bool> Save(string sourceFilePath)
         {
@@ -74,9 +74,12 @@ internal static class TestServices
     /// <summary>Where the save dialogue puts exported files.</summary>
     public static readonly string SavedFolder = Path.Combine(TestHome.Path, "Saved");
 
+    private static ServiceHelper? registered;
+
     public static void Register()
     {
-        if (ServiceHelper.Default != null)
+        // A command-line run replaces the provider with its own, so the test's is set again then.
+        if (registered != null && ServiceHelper.Default == registered)
         {
             return;
         }
@@ -87,7 +90,7 @@ internal static class TestServices
         services.AddSingleton<IOpenInBrowser, Browser>();
         services.AddSingleton<IPlatform, MacPlatform>();
         services.AddSingleton<IFileSaveDialogue, SaveToFolder>();
-        ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+        ServiceHelper.Default = registered = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }
 }
