@@ -36,9 +36,9 @@ internal sealed class AppWindow : IDisposable
         services.AddSingleton<Projects>();
         services.AddSingleton<Crawl>();
         services.AddSingleton<Search>();
-        services.AddSingleton<IFileSaveDialogue>(new SaveDialogue(Saved));
-        services.AddSingleton<IPlatform, ApplePlatform>();
         TestServices.AddPlatform(services);
+        services.AddSingleton<IPlatform, ApplePlatform>();
+        services.AddSingleton<IFileSaveDialogue>(new SaveDialogue(Saved));
         // Focus and the page's own script functions have no browser here; they answer nothing.
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
         ServiceHelper.Default = new ServiceHelper(Context.Services);

@@ -30,7 +30,9 @@ internal static class RemoteStandIn
     public static readonly RSA Key = RSA.Create(2048);
 
     private static readonly string DataFile = Path.Combine(TestHome.Path, "remote-services.json");
-    private static readonly string NewsFeed = Path.Combine(TestHome.Path, "news-feed.xml");
+
+    /// <summary>The maker's feed files the stand-in serves (plugins.json for the plug-in directory).</summary>
+    public static readonly string FeedsFolder = Path.Combine(TestHome.Path, "feeds");
     private static WebApplication? app;
 
     [ModuleInitializer]
@@ -67,7 +69,8 @@ internal static class RemoteStandIn
         await File.WriteAllTextAsync(DataFile, data.ToJsonString());
         if (app == null)
         {
-            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url, "--news-feed", NewsFeed], quiet: true);
+            Directory.CreateDirectory(FeedsFolder);
+            app = RemoteServices.StandIn.Create(DataFile, ["--urls", Url, "--feeds", FeedsFolder], quiet: true);
             await app.StartAsync();
         }
     }
@@ -78,7 +81,8 @@ internal static class RemoteStandIn
     /// </summary>
     public static async Task ServeNews(string rss)
     {
-        await File.WriteAllTextAsync(NewsFeed, rss);
+        Directory.CreateDirectory(FeedsFolder);
+        await File.WriteAllTextAsync(Path.Combine(FeedsFolder, "feed.xml"), rss);
         if (app == null)
         {
             await Serve([]);
