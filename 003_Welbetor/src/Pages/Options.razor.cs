@@ -416,6 +416,11 @@ public partial class Options : ComponentBase, IDisposable
             string tempFile = Path.Combine(Path.GetTempPath(), "welbetor.db");
             try
             {
+                // The database is in WAL mode: what was written since the last checkpoint is only
+                // in the -wal file, which the copy below would leave behind, so it goes in first.
+                using (var connection = await Database.Instance.GetPooledConnection())
+                using (var checkpoint = Database.Instance.GetPooledCommand(connection, "PRAGMA wal_checkpoint(TRUNCATE);"))
+                    await checkpoint.ExecuteNonQueryAsync();
                 // Overwrite replaces a leftover copy from an earlier export with the same fixed
                 // name.
                 File.Copy(databasePath, tempFile, overwrite: true);
