@@ -300,7 +300,7 @@ internal sealed class ToolSearch : ToolBase
     /// </summary>
     public override async Task<JsonObject> GetSchema(CancellationToken cancellationToken)
     {
-        var projects = await new Projects().All();
+        var projects = await new Models.Projects().All();
         var (search, analytics) = await GetAuxiliaryFamilies(projects);
 
         var fields = InputChoices.ApiResourcesFields
@@ -357,7 +357,7 @@ internal sealed class ToolSearch : ToolBase
                 {
                     ["type"] = "string",
                     ["description"] = queryDescription
-                        .Replace("{types}", string.Join(", ", Resource.GetResourceTypeQueryLabels()))
+                        .Replace("{types}", string.Join(", ", Models.Resource.GetResourceTypeQueryLabels()))
                         .Replace("{auxiliary}", queryAuxiliary)
                 },
                 ["fields"] = new JsonObject
@@ -447,7 +447,7 @@ internal sealed class ToolSearch : ToolBase
         {
             return ErrorResult(unreadableQueryMessage
                 .Replace("{query}", rawQuery)
-                .Replace("{types}", string.Join(", ", Resource.GetResourceTypeQueryLabels())));
+                .Replace("{types}", string.Join(", ", Models.Resource.GetResourceTypeQueryLabels())));
         }
 
         // Names starting with + or - are left out here because the signed-terms warning already
