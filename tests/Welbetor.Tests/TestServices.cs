@@ -46,9 +46,12 @@ internal static class TestServices
         }
     }
 
+    private static ServiceHelper? registered;
+
     public static void Register()
     {
-        if (ServiceHelper.Default != null)
+        // A command-line run replaces the provider with its own, so the test's is set again then.
+        if (registered != null && ServiceHelper.Default == registered)
         {
             return;
         }
@@ -57,7 +60,7 @@ internal static class TestServices
         services.AddSingleton<IUserLicense, FreeLicense>();
         services.AddSingleton<INetworkStatus, Online>();
         services.AddSingleton<IOpenInBrowser, Browser>();
-        ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+        ServiceHelper.Default = registered = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }
 }
