@@ -2,7 +2,8 @@
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
 // analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
-// crash-report form endpoints, and a Matomo index.php.
+// crash-report form endpoints, a Matomo index.php, and the maker's news feed
+// (app-feeds.example/inapp/feed/) from the RSS file given with --news-feed.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -31,7 +32,16 @@ public static class StandIn
             builder.Logging.ClearProviders();
         }
 
+        // Read at each request, so the feed can be edited while the stand-in runs.
+        string? newsFeed = builder.Configuration["news-feed"];
+
         WebApplication app = builder.Build();
+        if (newsFeed is not null)
+        {
+            app.MapGet("/inapp/feed/", () => File.Exists(newsFeed)
+                ? Results.File(Path.GetFullPath(newsFeed), "application/rss+xml")
+                : Results.NotFound($"no news feed at {Path.GetFullPath(newsFeed)}"));
+        }
         GoogleSignIn.Map(app, file);
         SearchConsole.Map(app, file);
         Analytics.Map(app, file);
