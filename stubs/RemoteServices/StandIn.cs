@@ -2,7 +2,8 @@
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
 // analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
-// crash-report form endpoints, and a Matomo index.php.
+// crash-report form endpoints, a Matomo index.php, and the maker's feeds (app-feeds.example) from the
+// folder named by --feeds.
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -13,7 +14,8 @@ public static class StandIn
 
     /// <summary>
     /// The server, answering from the data file named by <paramref name="dataFile"/>; the arguments
-    /// are the host's own (--urls, logging), with 127.0.0.1:5055 when no address is given.
+    /// are the host's own (--urls, logging), with 127.0.0.1:5055 when no address is given, and --feeds,
+    /// the folder of the feed files.
     /// </summary>
     public static WebApplication Create(string dataFile, string[] args, bool quiet = false)
     {
@@ -37,6 +39,8 @@ public static class StandIn
         Analytics.Map(app, file);
         BingWebmaster.Map(app, file);
         Feedback.Map(app);
+        Feeds.Map(app, builder.Configuration["feeds"]);
+        Connectivity.Map(app);
         Matomo.Map(app, file);
         return app;
     }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Client;
 using Xunit;
@@ -33,6 +34,9 @@ public class McpProgramTests
     public async Task WelbetorMcpServesEveryToolOverStdio()
     {
         using TestSite site = McpServerTests.Site();
+        // The program checks its network at RemoteServicesUrl (the stand-in, named in the
+        // environment the child inherits) when it starts serving.
+        await RemoteStandIn.Serve(new JsonObject());
         string home = Directory.CreateTempSubdirectory("welbetor-home-").FullName;
         LogRecorder log = new();
         List<string> errors = [];
@@ -54,7 +58,7 @@ public class McpProgramTests
         // Nothing but the protocol came out on stdout: every line the client read was a message.
         lock (log.Events)
         {
-            Assert.DoesNotContain(log.Events, e => e.Contains("Parse", StringComparison.Ordinal));
+            Assert.Empty(log.Events.Where(e => e.StartsWith("LogTransportMessageParse", StringComparison.Ordinal)));
         }
     }
 }

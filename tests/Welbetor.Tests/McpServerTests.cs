@@ -222,4 +222,24 @@ public class McpServerTests
         Assert.Equal([site.Url("/sitemap.xml").AbsoluteUri], found["results"]!.AsArray().Select(row => row!["url"]!.GetValue<string>()));
         Assert.Equal("sitemap", found["results"]![0]!["type"]!.GetValue<string>());
     }
+    /// <summary>
+    /// A pause that comes the moment the crawl has been started still pauses it: the crawl stops
+    /// with its queue left for a continue, rather than running on to the end.
+    /// </summary>
+    [Fact]
+    public async Task APauseRightAfterTheStartPausesTheCrawl()
+    {
+        TestServices.Register();
+        using TestSite site = Site();
+        Project project = (await new Models.Projects().GetOrCreate("mcp paused at once", ProjectType.CrawledUrl, site.Root.AbsoluteUri))!;
+        var (mode, error, _) = await Welbetor.ViewModels.CrawlMode.Resolve(project, "new");
+        Assert.Null(error);
+
+        Assert.Null(await CrawlSession.StartAsync(project, mode!));
+        Assert.True(await CrawlSession.PauseAsync());
+
+        ProjectCounts counts = new(project);
+        await counts.Get();
+        Assert.Equal(ProjectState.Paused, counts.GetProjectState());
+    }
 }

@@ -46,18 +46,57 @@ internal static class TestServices
         }
     }
 
+    /// <summary>
+    /// The Mac platform's answers: the Apple group, and remote plug-ins bridged through WebKit.
+    /// </summary>
+    private sealed class MacPlatform : IPlatform
+    {
+        public PlatformGroup GetPlatformGroup() => PlatformGroup.Apple;
+        public PluginBridgeGate GetPluginBridgeGate() => PluginBridgeGate.WebKit;
+    }
+
+    /// <summary>
+    /// A save dialogue whose user saves each export as a new file in <see cref="SavedFolder"/>,
+    /// numbered, under the exported file's own name.
+    /// </summary>
+    private sealed class SaveToFolder : IFileSaveDialogue
+    {
+        private static int saves;
+
+        public Task<bool> Save(string sourceFilePath)
+        {
+            Directory.CreateDirectory(SavedFolder);
+            File.Copy(sourceFilePath, Path.Combine(SavedFolder, $"{Interlocked.Increment(ref saves)}-{Path.GetFileName(sourceFilePath)}"));
+            return Task.FromResult(true);
+        }
+    }
+
+    /// <summary>The licence, network, browser, platform and save dialogue as above.</summary>
+    public static void AddPlatform(IServiceCollection services)
+    {
+        services.AddSingleton<IUserLicense, FreeLicense>();
+        services.AddSingleton<INetworkStatus, Online>();
+        services.AddSingleton<IOpenInBrowser, Browser>();
+        services.AddSingleton<IPlatform, MacPlatform>();
+        services.AddSingleton<IFileSaveDialogue, SaveToFolder>();
+    }
+
+    /// <summary>Where the save dialogue puts exported files.</summary>
+    public static readonly string SavedFolder = Path.Combine(TestHome.Path, "Saved");
+
+    private static ServiceHelper? registered;
+
     public static void Register()
     {
-        if (ServiceHelper.Default != null)
+        // A command-line run replaces the provider with its own, so the test's is set again then.
+        if (registered != null && ServiceHelper.Default == registered)
         {
             return;
         }
 
         ServiceCollection services = new();
-        services.AddSingleton<IUserLicense, FreeLicense>();
-        services.AddSingleton<INetworkStatus, Online>();
-        services.AddSingleton<IOpenInBrowser, Browser>();
-        ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+        AddPlatform(services);
+        ServiceHelper.Default = registered = new ServiceHelper(services.BuildServiceProvider());
         NetworkStatusInformation.Instance.UpdateConnectivity().GetAwaiter().GetResult();
     }
 }

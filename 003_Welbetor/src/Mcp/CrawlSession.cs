@@ -146,8 +146,10 @@ internal static class CrawlSession
                     RunningProjectId = project.Id;
                     RunningMode = mode;
                     // Assigned under the lock, so no observer sees the project and mode set
-                    // without a task to go with them.
-                    running = Task.Run(() => RunAsync(crawler, project.Id, mode));
+                    // without a task to go with them. Called, not queued: the crawler takes its
+                    // fresh pause token before its first await, so a pause sent as soon as this
+                    // answers reaches the crawl instead of being reset by its start.
+                    running = RunAsync(crawler, project.Id, mode);
                 }
 
                 return null;

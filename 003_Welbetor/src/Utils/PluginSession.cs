@@ -87,6 +87,6 @@ public sealed class PluginSession
         ExportedReport report = JsonSerializer.Deserialize<ExportedReport>(data)
             ?? throw new Exception("Unable to deserialize sheet data");
         bool saved = await onExport(report);
-        return await new Api().GetExportSuccess(new ApiPluginSource(PluginUri.AbsoluteUri), "ExportSheet", saved);
+        return await new ViewModels.Api().GetExportSuccess(new ApiPluginSource(PluginUri.AbsoluteUri), "ExportSheet", saved);
     }
 }

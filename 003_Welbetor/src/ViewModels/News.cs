@@ -52,7 +52,7 @@ namespace Welbetor.ViewModels
                 getRetrieved: () => newsItemsRetrieved,
                 setRetrieved: v => newsItemsRetrieved = v,
                 gate: newsLock,
-                feedUrl: "https://app-feeds.example/inapp/feed/",
+                feedUrl: Settings.AtRemoteServices("https://app-feeds.example/inapp/feed/"),
                 onFeedRetrieved: feed =>
                 {
                     // Cleared before parsing. If the XML fails to load, the list is left empty
@@ -83,7 +83,7 @@ namespace Welbetor.ViewModels
                 getRetrieved: () => pluginItemsRetrieved,
                 setRetrieved: v => pluginItemsRetrieved = v,
                 gate: pluginsLock,
-                feedUrl: pluginsFeedUrl,
+                feedUrl: Settings.AtRemoteServices(pluginsFeedUrl),
                 onFeedRetrieved: feed =>
                 {
                     List<PluginItem>? deserializedItems = JsonSerializer.Deserialize(
