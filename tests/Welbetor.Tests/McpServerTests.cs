@@ -13,7 +13,8 @@ namespace Welbetor.Tests;
 
 /// <summary>
 /// The MCP server as a client sees it: the package's own client talking to the tools that
-/// <c>Tools.CreateOptions()</c> serves, over a pair of pipes in place of stdio.
+/// <c>Tools.CreateOptions()</c> serves, over a pair of pipes in place of stdio; and the exchange
+/// with every tool that McpProgramTests holds with <c>welbetor mcp</c>.
 /// </summary>
 public class McpServerTests
 {
@@ -198,13 +199,6 @@ public class McpServerTests
         Assert.DoesNotContain(id, (await Ok(client, "welbetor_projects", new()))["results"]!.AsArray().Select(project => project!["id"]!.GetValue<uint>()));
     }
 
-    [Fact]
-    public async Task EveryToolAnswersTheClientOverTheServedOptions()
-    {
-        using TestSite site = Site();
-        await using Connection connection = await Connection.Open();
-        await ExchangeEveryTool(connection.Client, site, TestHome.Path);
-    }
     /// <summary>
     /// A crawl that asks for the sitemap stores it as a sitemap, and the search tool's own words
     /// (type: sitemap) find it.
