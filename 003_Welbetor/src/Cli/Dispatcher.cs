@@ -65,6 +65,9 @@ public static class Dispatcher
             if (host?.GetService<IUserLicense>() is { } license) services.AddSingleton(license);
             if (host?.GetService<INetworkStatus>() is { } network) services.AddSingleton(network);
             ServiceHelper.Default = new ServiceHelper(services.BuildServiceProvider());
+            // The crawler's JavaScript path renders through RGD's delegate: handed to the renderer
+            // once its browser is installed, else left unset (CrawlAction then warns).
+            RGD.RenderGetDelegate = Crawler.RenderGetProxy.IsAvailable() ? Crawler.RenderGetProxy.Invoke : null;
 
             // The crawler starts only on a known network status; the app's crawler page polls it,
             // here the verbs that crawl do.

@@ -42,6 +42,9 @@ internal sealed class AppDelegate : NSApplicationDelegate
         // The service helper is set before the host starts, so code that reaches services through
         // it during startup finds them.
         ServiceHelper.Default = new ServiceHelper(host.Services);
+        // The crawler's JavaScript path renders through RGD's delegate: handed to the renderer once
+        // its browser is installed, else left unset.
+        RGD.RenderGetDelegate = Welbetor.Crawler.RenderGetProxy.IsAvailable() ? Welbetor.Crawler.RenderGetProxy.Invoke : null;
 
         host.Start();
         // The theme provider is handed over after the host has started and before any window
