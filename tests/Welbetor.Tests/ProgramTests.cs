@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Welbetor.Crawler;
 using Welbetor.Utils;
 using Xunit;
 
@@ -31,7 +33,11 @@ public class ProgramTests
         return Path.Combine(root!.FullName, "005_Welbetor", "bin", configuration, framework, "welbetor");
     }
 
-    private static async Task<(int ExitCode, string Output, string Error)> Run(string home, params string[] args)
+    private static Task<(int ExitCode, string Output, string Error)> Run(string home, params string[] args) =>
+        Run(home, new Dictionary<string, string>(), args);
+
+    /// <summary>Runs welbetor on this HOME with these environment variables set besides.</summary>
+    private static async Task<(int ExitCode, string Output, string Error)> Run(string home, IReadOnlyDictionary<string, string> environment, params string[] args)
     {
         ProcessStartInfo start = new(Binary)
         {
@@ -43,6 +49,10 @@ public class ProgramTests
             start.ArgumentList.Add(arg);
         }
         start.Environment["HOME"] = home;
+        foreach ((string name, string value) in environment)
+        {
+            start.Environment[name] = value;
+        }
 
         using Process process = Process.Start(start)!;
         Task<string> output = process.StandardOutput.ReadToEndAsync();
@@ -79,6 +89,138 @@ public class ProgramTests
         finally
         {
             DatabaseWriteLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// A page whose only link and whose text are written by its script, and the page that link
+    /// leads to.
+    /// </summary>
+    private const string ScriptPage = """
+        <!doctype html><html><head><title>Script page</title></head><body><div id="out"></div>
+        <script>
+        var a = document.createElement('a'); a.href = '/writ' + 'ten.html'; a.textContent = 'Written ' + 'link';
+        document.getElementById('out').appendChild(a);
+        var p = document.createElement('p'); p.textContent = 'tpircs yb nettirw txeT'.split('').reverse().join('');
+        document.body.appendChild(p);
+        </script></body></html>
+        """;
+
+    [Fact]
+    public async Task InstalledChromiumRendersTheCrawlOfAScriptWrittenPage()
+    {
+        // Playwright's installer fetches from the local stand-in for its download host, and a
+        // crawl's network check asks the remote services' stand-in.
+        using ChromiumDownload download = await ChromiumDownload.Start();
+        await RemoteStandIn.Serve([]);
+        using TestSite site = new();
+        site.Page("/", ScriptPage).Page("/written.html", "<!doctype html><html><head><title>Written</title></head><body>Reached by a written link</body></html>");
+
+        string home = Directory.CreateTempSubdirectory("welbetor-home-").FullName;
+        Dictionary<string, string> environment = new() { ["PLAYWRIGHT_DOWNLOAD_HOST"] = download.Url };
+        string browsers = Path.Combine(home, "Library", "Application Support", "WelbeTor", "playwright", "browsers");
+
+        (int exitCode, string output, string error) = await Run(home, environment, "manage", "--install-chromium");
+        Assert.True(exitCode == 0, output + error);
+        Assert.Contains("Installed.", output);
+        Assert.True(PlaywrightBrowsers.Installed(browsers));
+
+        (exitCode, output, error) = await Run(home, environment, "create", "--name", "script", "--urls", site.Root.AbsoluteUri);
+        Assert.True(exitCode == 0, output + error);
+
+        // Over HTTP the script's link and text are not there.
+        (exitCode, output, error) = await Run(home, environment, "crawl", "-p", "1");
+        Assert.True(exitCode == 0, output + error);
+        Assert.Equal([site.Root.AbsoluteUri], await Urls(home, environment));
+        Assert.Empty(await Urls(home, environment, "--query", "\"written by script\""));
+
+        // JavaScript rendering is a paid feature: refused on the free level, allowed in a trial,
+        // started as the options page starts it; its validation file is the new HOME's.
+        (exitCode, _, error) = await Run(home, environment, "update", "-p", "1", "--crawler-javascript-enabled", "true");
+        Assert.Equal(1, exitCode);
+        Assert.Contains("needs a paid license", error);
+        using (LicenceTests.FreshLicence fresh = new())
+        {
+            Assert.True(LocalLicense.StartTrial());
+            File.Copy(LicenceTests.FreshLicence.ValidationFile, Path.Combine(home, ".local", "share", "WelbeTor", "validation.json"), true);
+        }
+        (exitCode, output, error) = await Run(home, environment, "update", "-p", "1", "--crawler-javascript-enabled", "true");
+        Assert.True(exitCode == 0, output + error);
+
+        // Rendered in Chromium, the crawl follows the written link and finds the written text.
+        (exitCode, output, error) = await Run(home, environment, "crawl", "-p", "1");
+        Assert.True(exitCode == 0, output + error);
+        Assert.Equal([site.Root.AbsoluteUri, site.Url("/written.html").AbsoluteUri], await Urls(home, environment));
+        Assert.Equal([site.Root.AbsoluteUri], await Urls(home, environment, "--query", "\"written by script\""));
+
+        // Removed again, the browser is gone and a JavaScript crawl says it falls back to HTTP.
+        (exitCode, output, error) = await Run(home, environment, "manage", "--uninstall-chromium");
+        Assert.True(exitCode == 0, output + error);
+        Assert.Contains("Removed.", output);
+        Assert.False(PlaywrightBrowsers.Installed(browsers));
+        Assert.Empty(Directory.EnumerateFileSystemEntries(browsers));
+        (exitCode, output, error) = await Run(home, environment, "crawl", "-p", "1");
+        Assert.True(exitCode == 0, output + error);
+        Assert.Contains("Chromium is unavailable; defaulting to the HTTP crawler.", output);
+        Assert.DoesNotContain(site.Url("/written.html").AbsoluteUri, await Urls(home, environment));
+    }
+
+    /// <summary>The urls of the project's stored resources (GetResources), by id.</summary>
+    private static async Task<List<string>> Urls(string home, IReadOnlyDictionary<string, string> environment, params string[] options)
+    {
+        (int exitCode, string output, string error) = await Run(home, environment, ["api", "-m", "GetResources", "-p", "1", "--collection", "any", .. options]);
+        Assert.True(exitCode == 0, output + error);
+        return [.. JsonNode.Parse(output)!["results"]!.AsArray().Select(result => (string)result!["url"]!)];
+    }
+
+    /// <summary>
+    /// stubs/ChromiumDownload, the stand-in for Playwright's download host, run as its README says
+    /// on a free port of 127.0.0.1, built beside this test assembly's configuration.
+    /// </summary>
+    private sealed class ChromiumDownload : IDisposable
+    {
+        private readonly Process process;
+
+        private ChromiumDownload(Process process, string url)
+        {
+            this.process = process;
+            Url = url;
+        }
+
+        public string Url { get; }
+
+        public static async Task<ChromiumDownload> Start()
+        {
+            DirectoryInfo output = new(AppContext.BaseDirectory);
+            string server = Path.Combine(Path.GetDirectoryName(Binary)!, "..", "..", "..", "..", "stubs", "ChromiumDownload", "bin", output.Parent!.Name, output.Name, "ChromiumDownload");
+            ProcessStartInfo start = new(Path.GetFullPath(server))
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            Process process = Process.Start(start)!;
+            using CancellationTokenSource timeout = new(TimeSpan.FromMinutes(1));
+            while (await process.StandardOutput.ReadLineAsync(timeout.Token) is string line)
+            {
+                Match listening = Regex.Match(line, @"^ChromiumDownload listening on (http://127\.0\.0\.1:\d+)");
+                if (listening.Success)
+                {
+                    // Its request lines are read on, so the pipe never fills.
+                    _ = process.StandardOutput.ReadToEndAsync();
+                    _ = process.StandardError.ReadToEndAsync();
+                    return new ChromiumDownload(process, listening.Groups[1].Value);
+                }
+            }
+            string error = await process.StandardError.ReadToEndAsync();
+            process.Dispose();
+            throw new InvalidOperationException("ChromiumDownload did not start: " + error);
+        }
+
+        public void Dispose()
+        {
+            process.Kill(entireProcessTree: true);
+            process.WaitForExit();
+            process.Dispose();
         }
     }
 }
