@@ -1303,9 +1303,10 @@ namespace Welbetor.Crawler
 
             sw.Start();
             var isInternalToProject = uri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
-            // JavaScript rendering applies only to URLs under the project URL. External pages
-            // always use the plain server response.
-            var response = (crawlSettings.JavascriptEnabled & isInternalToProject)
+            // JavaScript rendering applies only to URLs under the project URL, and only while a
+            // renderer is handed on; otherwise, as the crawl's warning says, pages come over HTTP.
+            // External pages always use the plain server response.
+            var response = (crawlSettings.JavascriptEnabled & isInternalToProject & RGD.RenderGetDelegate != null)
                 ? await UniformResponse.GetJsEnabledResponse(uri, Project)
                 : await UniformResponse.GetServerResponse(uri, childClient);
             // Here "external" comes from the response's own containment check rather than the

@@ -164,6 +164,8 @@ public class ProgramTests
         Assert.True(exitCode == 0, output + error);
         Assert.Contains("Chromium is unavailable; defaulting to the HTTP crawler.", output);
         Assert.DoesNotContain(site.Url("/written.html").AbsoluteUri, await Urls(home, environment));
+        // The HTTP crawl stores the start page as a page, not as an asset.
+        Assert.Contains(site.Url("/").AbsoluteUri, await Urls(home, environment, "--collection", "page"));
     }
 
     /// <summary>The urls of the project's stored resources (GetResources), by id.</summary>
