@@ -81,7 +81,7 @@ public class ReportPagesTests
         // Featured first.
         Assert.StartsWith("Page Lister", page.FindAll(".content__aside__reports__directory__item__content")[0].TextContent);
         page.Find("#pluginFilter").Input("image");
-        Assert.Equal("1 of 2 plugins", page.Find(".content__aside__reports__count").TextContent);
+        page.WaitForAssertion(() => Assert.Equal("1 of 2 plugins", page.Find(".content__aside__reports__count").TextContent), Wait);
         Assert.StartsWith("Image Checker", page.Find(".content__aside__reports__directory__item__content").TextContent);
 
         // The plug-in installed before is listed, and its delete takes it out.
