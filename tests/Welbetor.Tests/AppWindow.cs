@@ -23,19 +23,7 @@ internal sealed class AppWindow : IDisposable
     public AppWindow()
     {
         IServiceCollection services = Context.Services;
-        services.AddSingleton<ApiCrawlsForm>();
-        services.AddSingleton<ApiProjectsForm>();
-        services.AddSingleton<ApiResourcesForm>();
-        services.AddSingleton<SearchForm>();
-        services.AddSingleton<FeedbackForm>();
-        services.AddSingleton<LicenseValidationForm>();
-        services.AddSingleton<AddProjectSettingsHeaderForm>();
-        services.AddSingleton<AddProjectSettingsDisallowForm>();
-        services.AddSingleton<Menu>();
-        services.AddSingleton<News>();
-        services.AddSingleton<Projects>();
-        services.AddSingleton<Crawl>();
-        services.AddSingleton<Search>();
+        TestServices.AddViewModels(services);
         TestServices.AddPlatform(services);
         services.AddSingleton<IPlatform, ApplePlatform>();
         services.AddSingleton<IFileSaveDialogue>(new SaveDialogue(Saved));

@@ -22,19 +22,7 @@ internal sealed class PageHost : IDisposable
         Context.JSInterop.Mode = JSRuntimeMode.Loose;
 
         IServiceCollection services = Context.Services;
-        services.AddSingleton<ApiCrawlsForm>();
-        services.AddSingleton<ApiProjectsForm>();
-        services.AddSingleton<ApiResourcesForm>();
-        services.AddSingleton<SearchForm>();
-        services.AddSingleton<FeedbackForm>();
-        services.AddSingleton<LicenseValidationForm>();
-        services.AddSingleton<AddProjectSettingsHeaderForm>();
-        services.AddSingleton<AddProjectSettingsDisallowForm>();
-        services.AddSingleton<Menu>();
-        services.AddSingleton<News>();
-        services.AddSingleton<Projects>();
-        services.AddSingleton<Crawl>();
-        services.AddSingleton<Search>();
+        TestServices.AddViewModels(services);
         services.AddSingleton(ServiceHelper.Default.GetService<IOpenInBrowser>()!);
         services.AddSingleton(ServiceHelper.Default.GetService<IFileSaveDialogue>()!);
         services.AddSingleton(ServiceHelper.Default.GetService<INetworkStatus>()!);

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Welbetor.Utils;
+using Welbetor.ViewModels;
 
 namespace Welbetor.Tests;
 
@@ -69,6 +70,24 @@ internal static class TestServices
             File.Copy(sourceFilePath, Path.Combine(SavedFolder, $"{Interlocked.Increment(ref saves)}-{Path.GetFileName(sourceFilePath)}"));
             return Task.FromResult(true);
         }
+    }
+
+    /// <summary>The forms and view models the app's AppDelegate registers for the pages.</summary>
+    public static void AddViewModels(IServiceCollection services)
+    {
+        services.AddSingleton<ApiCrawlsForm>();
+        services.AddSingleton<ApiProjectsForm>();
+        services.AddSingleton<ApiResourcesForm>();
+        services.AddSingleton<SearchForm>();
+        services.AddSingleton<FeedbackForm>();
+        services.AddSingleton<LicenseValidationForm>();
+        services.AddSingleton<AddProjectSettingsHeaderForm>();
+        services.AddSingleton<AddProjectSettingsDisallowForm>();
+        services.AddSingleton<Menu>();
+        services.AddSingleton<News>();
+        services.AddSingleton<Projects>();
+        services.AddSingleton<Crawl>();
+        services.AddSingleton<Search>();
     }
 
     /// <summary>The licence, network, browser, platform and save dialogue as above.</summary>
