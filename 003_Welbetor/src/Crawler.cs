@@ -922,7 +922,7 @@ namespace Welbetor.Crawler
                 .IsCrawlable(url);
             if (!isCrawlable)
             {
-                var externalNC = !url.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                var externalNC = Project.UriIsExternal(url);
                 await CreateDummyResource(
                     "[forbidden by robots.txt]",
                     url.AbsoluteUri,
@@ -981,7 +981,7 @@ namespace Welbetor.Crawler
                 var time = (uint)sw.ElapsedMilliseconds;
                 var headers = childClient.GetContentHeaders(response);
                 var statusCode = (int)response.StatusCode;
-                var external = !url.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                var external = Project.UriIsExternal(url);
                 var redirect = url.AbsoluteUri != finalUri.AbsoluteUri;
 
                 var isNetFail = await IsNetworkFailure(statusCode, headers);
@@ -1249,7 +1249,7 @@ namespace Welbetor.Crawler
             var isAllowedInConfig = crawlSettings.IsCrawlable(uri);
             if (!isCrawlable || !isAllowedInConfig)
             {
-                var externalNm = !uri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                var externalNm = Project.UriIsExternal(uri);
                 await CreateDummyResource(
                     "[forbidden by robots.txt]",
                     uri.AbsoluteUri,
@@ -1276,7 +1276,7 @@ namespace Welbetor.Crawler
             var isPkg = uri.AbsolutePath.EndsWith(".pkg") || uri.AbsolutePath.EndsWith(".dmg");
             if (OperatingSystem.IsIOS() & isPkg)
             {
-                var externalApp = !uri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                var externalApp = Project.UriIsExternal(uri);
                 await CreateDummyResource(
                     "[skipped app installer download]",
                     uri.AbsoluteUri,
@@ -1302,17 +1302,17 @@ namespace Welbetor.Crawler
             var childClient = GetClient();
 
             sw.Start();
-            var isInternalToProject = uri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
-            // JavaScript rendering applies only to URLs under the project URL, and only while a
+            var isInternalToProject = !Project.UriIsExternal(uri);
+            // JavaScript rendering applies only to URLs under the project's URLs, and only while a
             // renderer is handed on; otherwise, as the crawl's warning says, pages come over HTTP.
             // External pages always use the plain server response.
             var response = (crawlSettings.JavascriptEnabled & isInternalToProject & RGD.RenderGetDelegate != null)
                 ? await UniformResponse.GetJsEnabledResponse(uri, Project)
                 : await UniformResponse.GetServerResponse(uri, childClient);
-            // Here "external" comes from the response's own containment check rather than the
-            // requested-URL prefix used elsewhere, so a page that redirects out of the project is
-            // external and its links and media are not extracted.
-            var external = !response.ContainedWithin(Project.Url);
+            // Here "external" is decided by where the response ended rather than the requested URL
+            // used elsewhere, so a page that redirects out of the project is external and its links
+            // and media are not extracted.
+            var external = Project.UriIsExternal(response.TerminusUri);
 
             CancellationToken.ThrowIfCancellationRequested();
 
@@ -1572,7 +1572,7 @@ namespace Welbetor.Crawler
                                 // Handle rel=nofollow
                                 if (rel.ToLower().Contains("nofollow") && !Project.SettingsObject.FollowRelNoFollow)
                                 {
-                                    var isExternalNf = !uriHref.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                                    var isExternalNf = Project.UriIsExternal(uriHref);
                                     await CreateDummyResource(
                                         "[forbidden by rel=nofollow]",
                                         uriHref.AbsoluteUri,
@@ -1612,7 +1612,7 @@ namespace Welbetor.Crawler
                     {
                         if (followLinks && hrefExistsArgs.TryGetValue(hrefNew, out Uri? hrefUri))
                         {
-                            var isExtern = !hrefUri.AbsoluteUri.StartsWith(Project.Url.AbsoluteUri);
+                            var isExtern = Project.UriIsExternal(hrefUri);
                             // External pages are requested only when the project's setting says
                             // so; with NoRobots they are stored as not requested.
                             if (isExtern && crawlSettings.ExternalPageHandling != ProjectExternalPageHandling.Get)
@@ -1791,7 +1791,7 @@ namespace Welbetor.Crawler
                 response.TimeMillis,
                 hrefsAll,
                 mediaAll,
-                response.IsRedirect ? [response.TerminusUri.AbsoluteUri] : []
+                response.IsRedirect ? response.Redirects : []
             );
 
             sw.Stop();

@@ -317,7 +317,8 @@ public class CliTests
     [Fact]
     public async Task ApiExporterAsJsonCsvAndWarc()
     {
-        using TestSite site = ReportedSite();
+        // The blog is a page with no text, which makes an empty record.
+        using TestSite site = ReportedSite().Page("/blog", "<html><body><script>document.write('Blog');</script></body></html>");
         Project project = await CreatedAndCrawled(site);
         string id = project.Id.ToString();
 
@@ -340,6 +341,29 @@ public class CliTests
         Assert.StartsWith("WARC/1.1\nWARC-Type: warcinfo", archive);
         Assert.Contains("WARC-Target-URI: " + site.Url("/blog").AbsoluteUri, archive);
         Assert.Contains("WARC-Identified-Payload-Type: text/markdown", archive);
+        // Its header ends with the blank line, and the next record follows it.
+        Assert.Matches(@"Content-Length: 0\n\n\n\n(WARC/1\.1\n|$)", archive);
+    }
+
+    [Fact]
+    public async Task AListsPagesAreItsOwnBeforeAndAfterItsUrlsAreReplaced()
+    {
+        using TestSite site = new();
+        site.Page("/about", "<title>About</title>").Page("/products", "<title>Products</title>").Page("/contact", "<title>Contact</title>");
+        string list = Unique("pages");
+        await TestCli.Run("create", "-n", list, "-u", $"{site.Url("/about")}\n{site.Url("/products")}");
+        async Task<IEnumerable<string>> Searched()
+        {
+            await TestCli.Run("crawl", "-p", list);
+            var (_, output, _) = await TestCli.Run("api", "-m", "GetResources", "-p", list);
+            return Results(output).Select(resource => (string)resource["url"]!).Order();
+        }
+
+        Assert.Equal([site.Url("/about").AbsoluteUri, site.Url("/products").AbsoluteUri], await Searched());
+
+        await TestCli.Run("update", "-p", list, "--urls", $"{site.Url("/contact")}\n{site.Url("/about")}");
+        Assert.Equal(site.Url("/contact"), (await Project(list)).Url);
+        Assert.Equal([site.Url("/about").AbsoluteUri, site.Url("/contact").AbsoluteUri], await Searched());
     }
 
     [Fact]

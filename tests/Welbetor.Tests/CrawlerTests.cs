@@ -25,12 +25,13 @@ public class CrawlerTests
     public async Task CrawlStoresTheSiteAsItIs()
     {
         using TestSite site = new();
-        site.Page("/", """<html><head><title>Home</title></head><body><a href="/about">About</a> <a href="/missing">Gone</a> <a href="/old">Old</a> <a href="/private/secret">Secret</a> <a href="http://external.invalid/page">Out</a><img src="/logo.png" alt="logo"></body></html>""")
+        site.Page("/", """<html><head><title>Home</title></head><body><a href="/about">About</a> <a href="/missing">Gone</a> <a href="/old">Old</a> <a href="/older">Older</a> <a href="/private/secret">Secret</a> <a href="http://external.invalid/page">Out</a><img src="/logo.png" alt="logo"></body></html>""")
             .Page("/about", """<html><head><title>About</title></head><body><a href="/">Home</a></body></html>""")
             .Page("/new", """<html><head><title>New</title></head><body>moved here</body></html>""")
             .Page("/from-sitemap", """<html><head><title>Only in the sitemap</title></head><body>listed</body></html>""")
             .Page("/private/secret", "<title>Secret</title>")
             .Redirect("/old", "/new")
+            .Redirect("/older", "/old")
             .Add("/logo.png", 200, "image/png", "PNG")
             .Add("/robots.txt", 200, "text/plain", "User-agent: *\nDisallow: /private/\n")
             .Add("/sitemap.xml", 200, "application/xml", $"""<?xml version="1.0"?><urlset xmlns="http://www.sitemaps.org/schemas/sitemap/0.9"><url><loc>{site.Root}from-sitemap</loc></url></urlset>""");
@@ -62,10 +63,18 @@ public class CrawlerTests
         Assert.True(crawl.Complete);
         Assert.Contains("starting new crawl", crawl.Log);
         var counts = System.Text.Json.Nodes.JsonNode.Parse(crawl.Report)!["detail"]!["counts"]!;
-        Assert.Equal(4, (int)counts["pageInternalOk"]!);
-        Assert.Equal(1, (int)counts["pageInternalRedirect"]!);
+        Assert.Equal(5, (int)counts["pageInternalOk"]!);
+        Assert.Equal(2, (int)counts["pageInternalRedirect"]!);
 
-        var chain = await new ResourcesRedirects().FilterByResources([(await new Resources().GetByHref(project.Id, site.Url("/old").AbsoluteUri))!.Id]);
-        Assert.Equal([site.Url("/new")], chain.Values.Single().Select(hop => hop.Url));
+        // A redirect's hops are the addresses passed through before it landed: one hop is an
+        // internal redirect, two a chain, and neither a loop.
+        var older = await new Resources().GetByHref(project.Id, site.Url("/older").AbsoluteUri);
+        var chain = await new ResourcesRedirects().FilterByResources([older!.Id]);
+        Assert.Equal([site.Url("/older"), site.Url("/old")], chain.Values.Single().Select(hop => hop.Url));
+        var (issues, _) = await Welbetor.ViewModels.PluginViewModels.PluginReportRunner.RunAsync(new() { Report = "issueslist", ProjectId = project.Id, Categories = ["crawl"] });
+        var found = issues.Rows.Select(row => string.Join(" ", row)).ToList();
+        Assert.Contains(found, row => row.Contains("crawl.links.internal_redirect") && row.Contains(site.Url("/old").AbsoluteUri));
+        Assert.Contains(found, row => row.Contains("crawl.redirect.chain") && row.Contains(site.Url("/older").AbsoluteUri));
+        Assert.DoesNotContain(found, row => row.Contains("crawl.redirect.loop"));
     }
 }

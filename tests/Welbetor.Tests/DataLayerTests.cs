@@ -38,8 +38,10 @@ public class DataLayerTests
         Assert.Equal(7, reread.SettingsObject.NetworkTimeout);
         Assert.Equal(ProjectAssetHandling.Ignore, reread.SettingsObject.AssetHandling);
 
-        // The same name comes back as the existing project rather than a new one.
-        Assert.Equal(project.Id, (await new Projects().GetOrCreate("two sites", ProjectType.CrawledUrl, "https://c.example/"))!.Id);
+        // The same URLs come back as the existing project; other URLs under its name are another
+        // project, with a name of its own.
+        Assert.Equal(project.Id, (await new Projects().GetOrCreate("other name", ProjectType.CrawledList, "https://a.example/docs/*\nhttps://b.example/\nnot a url"))!.Id);
+        Assert.Equal("two sites (2)", (await new Projects().GetOrCreate("two sites", ProjectType.CrawledUrl, "https://c.example/"))!.Name);
 
         Crawl crawl = await reread.GetCrawl(true);
         Assert.Equal(crawl.Id, reread.Crawl);

@@ -147,6 +147,33 @@ public class PageTests
     }
 
     [Fact]
+    public async Task ProjectsPageCreatesASecondSiteOnAHostThatHasOne()
+    {
+        using TestSite first = Site(), second = Site();
+        TestServices.Register();
+        using AppWindow window = new();
+        var page = window.Open<Welbetor.Pages.Index>("/");
+
+        List<Project> created = [];
+        foreach (TestSite site in new[] { first, second })
+        {
+            Send(() => page.Find("form[name=projectCreate] input[inputmode=url]").Change(site.Root.AbsoluteUri));
+            Send(() => page.Find(".content__main__form__body__options__autorun input").Change(false));
+            Send(() => page.Find("form[name=projectCreate]").Submit());
+            page.WaitForAssertion(() =>
+            {
+                Project? project = new Projects().All().GetAwaiter().GetResult().SingleOrDefault(project => project.Url == site.Root);
+                Assert.NotNull(project);
+                Assert.EndsWith($"/crawler/{project.Id}/?autorun=0", window.Navigation.Uri);
+                created.Add(project);
+            });
+        }
+        // Both are named from their host, and the second has a name of its own.
+        Assert.StartsWith("127.0.0.1", created[1].Name);
+        Assert.NotEqual(created[0].Name, created[1].Name);
+    }
+
+    [Fact]
     public async Task SearchPageSearchesSortsPagesAndExportsTheResults()
     {
         using TestSite site = Site();
@@ -200,7 +227,7 @@ public class PageTests
         var page = window.Open<Welbetor.Pages.Resource>($"/search/{project.Id}/resource/{about.Id}/", ("ProjectId", (int)project.Id), ("ResourceId", (int)about.Id));
         page.WaitForAssertion(() => Assert.Equal("About the garden", page.Find("h1").TextContent));
         Send(() => page.FindAll("a").Single(link => link.TextContent.StartsWith("Redirect Chain")).Click());
-        page.WaitForAssertion(() => Assert.Contains(site.Url("/about").AbsoluteUri, page.Find("table").TextContent));
+        page.WaitForAssertion(() => Assert.Equal(["1", site.Url("/old").AbsoluteUri], page.FindAll("table td").Select(cell => cell.TextContent)));
         Send(() => Button(page, "Source").Click());
         page.WaitForAssertion(() => Assert.Contains("Who grows the tomatoes.", File.ReadAllText(Assert.Single(Directory.GetFiles(window.Saved)))));
 

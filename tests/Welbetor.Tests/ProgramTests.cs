@@ -93,6 +93,40 @@ public class ProgramTests
         }
     }
 
+    [Fact]
+    public async Task ACrawlPausedByCtrlCShowsThePagesItStoredSoFar()
+    {
+        await Serve([]);
+        using TestSite site = new();
+        site.Page("/", string.Concat(Enumerable.Range(1, 30).Select(i => $"<a href=\"/{i}\">{i}</a>")));
+        foreach (int i in Enumerable.Range(1, 30))
+        {
+            site.Page($"/{i}", $"<title>Page {i}</title>");
+        }
+        string home = Directory.CreateTempSubdirectory("welbetor-home-").FullName;
+        await Run(home, "create", "-n", "slow", "--urls", site.Root.AbsoluteUri);
+        await Run(home, "update", "-p", "slow", "--crawler-crawl-delay", "1");
+
+        ProcessStartInfo start = new(Binary) { RedirectStandardOutput = true, RedirectStandardError = true, ArgumentList = { "crawl", "-p", "slow", "-f", "json" } };
+        start.Environment["HOME"] = home;
+        using Process crawl = Process.Start(start)!;
+        Task<string> output = crawl.StandardOutput.ReadToEndAsync();
+        _ = crawl.StandardError.ReadToEndAsync();
+        while (site.Requested.ToArray().Count(request => request.StartsWith("GET /") && request != "GET /robots.txt") < 4)
+        {
+            await Task.Delay(100);
+        }
+        Process.Start("kill", ["-INT", crawl.Id.ToString()])!.WaitForExit();
+        await crawl.WaitForExitAsync();
+
+        JsonNode latest = JsonNode.Parse(await output)!["results"]![0]!;
+        Assert.False((bool)latest["complete"]!);
+        int pages = (int)latest["report"]!["detail"]!["counts"]!["page"]!;
+        Assert.InRange(pages, 3, 30);
+        (_, string list, _) = await Run(home, "list");
+        Assert.Matches($@"slow .*\b{pages}\b", list);
+    }
+
     /// <summary>
     /// A page whose only link and whose text are written by its script, and the page that link
     /// leads to.

@@ -52,8 +52,9 @@ public class Projects : BaseModelObjects
     }
 
     /// <summary>
-    /// Returns the project that already has this name or these URLs, else creates one. Callers
-    /// tell a new project from an existing one by its Created time.
+    /// Returns the project that already has these URLs, else creates one, under this name or, when
+    /// another project has it, the name with the first free " (n)" after it. Callers tell a new
+    /// project from an existing one by its Created time.
     /// </summary>
     public async Task<Project?> GetOrCreate(string name, ProjectType type, string urls)
     {
@@ -65,15 +66,18 @@ public class Projects : BaseModelObjects
             return null;
         }
 
-        List<Project> existing = await Query("SELECT Id, " + Project.SqlOrderedColumns() + " FROM Projects WHERE Name = @name OR Urls = @urls ORDER BY Id ASC LIMIT 1;",
-            command =>
-            {
-                command.Parameters.AddWithValue("@name", name);
-                command.Parameters.AddWithValue("@urls", normalizedUrls);
-            });
+        List<Project> existing = await Query("SELECT Id, " + Project.SqlOrderedColumns() + " FROM Projects WHERE Urls = @urls ORDER BY Id ASC LIMIT 1;",
+            command => command.Parameters.AddWithValue("@urls", normalizedUrls));
         if (existing.Count > 0)
         {
             return existing[0];
+        }
+
+        HashSet<string> taken = [.. (await All()).Select(project => project.Name)];
+        string given = name;
+        for (int n = 2; taken.Contains(name); n++)
+        {
+            name = $"{given} ({n})";
         }
 
         string now = DateTime.UtcNow.ToString("o");

@@ -199,18 +199,27 @@ public class Crawls : BaseModelObjects
 
 	/// <summary>
 	/// The report of each project's latest crawl, by project id, read in one query. A project
-	/// without crawls has no entry; a crawl without a report gives an empty string.
+	/// without crawls has no entry; a crawl not complete, which has no report yet, gives one of
+	/// what it stored so far.
 	/// </summary>
 	public async Task<Dictionary<uint, string>> LatestReportsByProject()
 	{
-		Dictionary<uint, string> reports = new();
-		using var connection = await Database.Instance.GetPooledConnection();
-		using var queryCommand = Database.Instance.GetPooledCommand(connection,
-			"SELECT Project, Report FROM Crawls WHERE Id IN (SELECT MAX(Id) FROM Crawls GROUP BY Project);");
-		using SqliteDataReader reader = await queryCommand.ExecuteReaderAsync();
-		while (await reader.ReadAsync())
+		List<Crawl> latest = new();
+		using (var connection = await Database.Instance.GetPooledConnection())
+		using (var queryCommand = Database.Instance.GetPooledCommand(connection,
+			"SELECT Id, " + Crawl.SqlOrderedColumns().Replace(", Log", string.Empty) + " FROM Crawls WHERE Id IN (SELECT MAX(Id) FROM Crawls GROUP BY Project);"))
+		using (SqliteDataReader reader = await queryCommand.ExecuteReaderAsync())
 		{
-			reports[(uint)reader.GetInt64(0)] = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
+			while (await reader.ReadAsync())
+			{
+				latest.Add(new Crawl(reader));
+			}
+		}
+
+		Dictionary<uint, string> reports = new();
+		foreach (Crawl crawl in latest)
+		{
+			reports[crawl.Project] = crawl.Complete ? crawl.Report : (await crawl.GetReport()).ToJsonString();
 		}
 
 		return reports;

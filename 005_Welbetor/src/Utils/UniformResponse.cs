@@ -11,6 +11,7 @@ using HtmlAgilityPack;
 using Welbetor.Models;
 using RenderGet.Core;
 using Welbetor.Crawler;
+using Knapcode.SocketToMe.Http;
 
 namespace Welbetor.Utils;
 
@@ -41,6 +42,11 @@ public class UniformResponse
     public double Time { get; private set; }
     public IPAddress TerminusIp { get; private set; }
     public bool HttpFailure { get; private set; }
+    /// <summary>
+    /// The addresses passed through before landing on TerminusUri, in order; empty without a
+    /// redirect.
+    /// </summary>
+    public List<string> Redirects { get; private set; } = [];
 
     public bool IsRedirect
     {
@@ -133,6 +139,8 @@ public class UniformResponse
             // A missing terminus means no redirect, so it falls back to the request URL and
             // IsRedirect stays false.
             renderResponse.TerminusUri = renderGetResult.__meta__.requestTerminus ?? renderGetResult.__meta__.requestUrl;
+            // The renderer's chain ends at the terminus, which is no hop.
+            renderResponse.Redirects = [.. renderGetResult.__meta__.requestRedirects.SkipLast(1).Select(hop => hop.AbsoluteUri)];
             var localThis = renderResponse;
             // TerminusUri must be set before this call, since the IP lookup resolves the terminus
             // host, not the request host.
@@ -214,6 +222,10 @@ public class UniformResponse
                 // After automatic redirects this is the last URL requested, which drives
                 // IsRedirect and the terminus IP.
                 response.TerminusUri = rootResponse.RequestMessage.RequestUri;
+            }
+            if (rootResponse.RequestMessage.Options.TryGetValue(RedirectingHandler.RedirectHops, out List<Uri>? hops))
+            {
+                response.Redirects = [.. hops.Select(hop => hop.AbsoluteUri)];
             }
             var localThis = response;
             localThis.TerminusIp = await response.GetTerminusIp();

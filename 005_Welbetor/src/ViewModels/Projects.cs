@@ -205,7 +205,7 @@ namespace Welbetor.ViewModels
         /// Creates a site (one URL) or list (one URL a line) project under the given name. A site's
         /// URL is requested first, as CreateProject(inUrl) does: an address that can't be reached
         /// is refused, and a redirect to another host, or to the same path, is taken as the
-        /// project's URL. A project that already has this name or these URLs is returned as it is.
+        /// project's URL. A project that already has these URLs is returned as it is.
         /// </summary>
         public async Task<Models.Project?> CreateProject(string name, ProjectType type, string urls)
         {

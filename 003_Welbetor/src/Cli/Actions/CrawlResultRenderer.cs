@@ -45,6 +45,11 @@ internal sealed class CrawlResultRenderer
             1,
             Welbetor.Models.CrawlSortField.Created,
             Welbetor.Models.CrawlSortDirection.Descending);
+        // A crawl stopped before its end has no report yet: it shows the counts stored so far.
+        if (crawlsByProject["results"]?.AsArray().FirstOrDefault() is JsonObject latest && latest["report"] == null)
+        {
+            latest["report"] = await (await new Welbetor.Models.Crawls().GetById((uint)latest["id"]!)).GetReport();
+        }
 
         string crawlJson = crawlsByProject.ToJsonString(ConsoleUtils.PrettyJsonOptions);
 

@@ -282,7 +282,8 @@ public class ExporterPlugin : PluginBase
         }
         else
         {
-            header += $"{statusLine}\n";
+            // The header still ends with its blank line; no block follows, as its length says.
+            header += "\n\n";
         }
 
         return header;
