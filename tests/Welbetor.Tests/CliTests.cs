@@ -81,6 +81,12 @@ public class CliTests
         (code, _, string error) = await TestCli.Run("create", "-n", name, "-u", site.Root.AbsoluteUri);
         Assert.Equal(ExitCodes.ProjectAlreadyExists, code);
         Assert.Contains($"Project (ID={project.Id}) already exists", error);
+
+        // An address nothing answers at makes no project.
+        string nobody = Unique("nobody");
+        (code, _, _) = await TestCli.Run("create", "-n", nobody, "-u", "http://127.0.0.1:1/");
+        Assert.Equal(2, code);
+        Assert.DoesNotContain(await new Projects().All(), each => each.Name == nobody);
     }
 
     [Fact]
@@ -193,14 +199,6 @@ public class CliTests
 
         (code, _, _) = await TestCli.Run("delete", "-p", name);
         Assert.Equal(ExitCodes.ProjectNotFound, code);
-    }
-
-    [Fact]
-    public async Task ValidateRefusesAWrongCode()
-    {
-        var (code, _, error) = await TestCli.Run("validate", "--email", "someone@example.com", "--message", "0123abcd");
-        Assert.Equal(ExitCodes.ValidateError, code);
-        Assert.Contains("could not be validated", error);
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Welbetor.Cli;
-using Welbetor.Cli.Actions;
 using Welbetor.Utils;
 using Xunit;
 
@@ -73,8 +72,9 @@ public class LicenceTests
 
         // A code in the accepted scheme whose signature is not the maker's for this email.
         string wrong = "2.x/" + Convert.ToHexString(new byte[256]).ToLowerInvariant();
-        int exit = await ValidateAction.RunAsync(new ValidateVerb { Email = "jules@example.com", Message = wrong });
-        Assert.Equal(9, exit);
+        var (exit, _, error) = await TestCli.Run("validate", "--email", "jules@example.com", "--message", wrong);
+        Assert.Equal(ExitCodes.ValidateError, exit);
+        Assert.Contains("could not be validated", error);
         Assert.Equal(before, File.ReadAllText(FreshLicence.ValidationFile));
         LocalLicense.Reset();
         Assert.Equal(UserLicenseLevel.Free, LocalLicense.Level);

@@ -283,8 +283,13 @@ public class ProgramTests
                     ["siteUrl"] = root,
                     ["pages"] = new JsonObject
                     {
-                        [root] = Days((1, Search(10, 100, 2)), (2, Search(5, 100, 4))),
+                        // The day 40 days back is outside the 30 days asked for.
+                        [root] = Days((1, Search(10, 100, 2)), (2, Search(5, 100, 4)), (40, Search(999, 999, 1))),
                         [about] = Days((3, Search(1, 50, 8))),
+                    },
+                    ["inspections"] = new JsonObject
+                    {
+                        [root] = new JsonObject { ["verdict"] = "PASS", ["coverageState"] = "Submitted and indexed", ["lastCrawlTime"] = "2025-06-01T08:00:00Z", ["googleCanonical"] = root },
                     },
                 }),
         });
@@ -294,6 +299,11 @@ public class ProgramTests
 
         (int exitCode, string output, string error) = await Run(home, "create", "-n", "site", "--urls", root);
         Assert.True(exitCode == 0, error);
+        // A key Google doesn't know is refused in Google's words.
+        string unknownKey = Path.Combine(home, "unknown-key.json");
+        await File.WriteAllTextAsync(unknownKey, KeyJson(System.Security.Cryptography.RSA.Create(2048)));
+        (exitCode, output, error) = await Run(home, "update", "-p", "site", "--crawler-search-type", "gsc", "--crawler-search-key", "@" + unknownKey);
+        Assert.True(exitCode != 0 && (output + error).Contains("doesn't recognize this key"), output + error);
         (exitCode, output, error) = await Run(home, "update", "-p", "site", "--crawler-search-type", "gsc", "--crawler-search-key", "@" + keyFile, "-f", "json");
         Assert.True(exitCode == 0, error);
         JsonNode connected = JsonNode.Parse(output)!["results"]![0]!["connected"]![0]!;
@@ -315,6 +325,10 @@ public class ProgramTests
         Dictionary<string, JsonNode> figures = await Figures();
         Assert.Equal((15L, 200L, 3.0), ((long)figures[root]["search.clicks"]!, (long)figures[root]["search.impressions"]!, (double)figures[root]["search.position"]!));
         Assert.Equal((1L, 50L, 8.0), ((long)figures[about]["search.clicks"]!, (long)figures[about]["search.impressions"]!, (double)figures[about]["search.position"]!));
+
+        (exitCode, output, error) = await Run(home, "crawl", "-p", "site", "--mode", "inspect");
+        Assert.True(exitCode == 0, error);
+        Assert.Contains("Inspected 2 pages. All 2 pages inspected, 1 indexed.", output);
 
         (exitCode, _, error) = await Run(home, "delete", "-p", "site", "--search");
         Assert.True(exitCode == 0, error);

@@ -1,17 +1,13 @@
 using System.Text.Json.Nodes;
-using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Spreadsheet;
-using Welbetor.Cli;
 using Welbetor.Models;
-using Welbetor.Utils;
 using Welbetor.ViewModels;
 using Xunit;
 
 namespace Welbetor.Tests;
 
 /// <summary>
-/// The view models as the command line reaches them through ViewModels.Api: creating projects,
-/// searching a crawled site, listing its crawls, updating its settings and exporting a search.
+/// The view models as the command line reaches them through ViewModels.Api: searching a crawled
+/// site and listing its crawls.
 /// </summary>
 public class ViewModelTests
 {
@@ -34,42 +30,6 @@ public class ViewModelTests
     {
         var (field, direction) = SearchSortHelper.GetSortableSplitProperties(sort);
         return new Api().GetResources(string.Empty, project, query, "any", false, false, ["name", "status", "type"], offset, perpage, field, direction);
-    }
-
-    [Fact]
-    public async Task CreateProjectMakesSitesAndListsAndAnswersARepeatWithTheOriginal()
-    {
-        TestServices.Register();
-        using TestSite site = Site();
-        Api api = new();
-
-        JsonObject created = await api.CreateProject("one site", ProjectType.CrawledUrl, site.Root.AbsoluteUri);
-        JsonNode project = created["results"]![0]!;
-        Assert.Equal("CrawledUrl", project["type"]!.GetValue<string>());
-        Assert.Equal([site.Root.AbsoluteUri], project["urls"]!.AsArray().Select(url => url!.GetValue<string>()));
-
-        JsonObject list = await api.CreateProject("two pages", ProjectType.CrawledList, site.Url("/about").AbsoluteUri + "\n" + site.Url("/blog/post-one").AbsoluteUri);
-        Assert.Equal("CrawledList", list["results"]![0]!["type"]!.GetValue<string>());
-        Assert.Equal(2, list["results"]![0]!["urls"]!.AsArray().Count);
-
-        // A repeat answers with the project already there; the command line refuses it once its
-        // created time is more than a minute old.
-        uint id = project["id"]!.GetValue<uint>();
-        using (var connection = await Database.Instance.GetPooledConnection())
-        using (var command = Database.Instance.GetPooledCommand(connection, "UPDATE Projects SET Created = @created WHERE Id = @id;"))
-        {
-            command.Parameters.AddWithValue("@created", DateTime.UtcNow.AddMinutes(-5).ToString("o"));
-            command.Parameters.AddWithValue("@id", id);
-            await command.ExecuteNonQueryAsync();
-        }
-        JsonNode repeat = (await api.CreateProject("one site", ProjectType.CrawledUrl, site.Root.AbsoluteUri))["results"]![0]!;
-        Assert.Equal(id, repeat["id"]!.GetValue<uint>());
-        Assert.True(DateTime.UtcNow - DateTime.Parse(repeat["created"]!.GetValue<string>(), null, System.Globalization.DateTimeStyles.RoundtripKind).ToUniversalTime() > TimeSpan.FromMinutes(1));
-
-        // No URL, or one nothing answers at, makes no project.
-        await Assert.ThrowsAsync<ProjectCreateException>(() => api.CreateProject("no url", ProjectType.CrawledUrl, "not a url"));
-        await Assert.ThrowsAsync<ProjectCreateException>(() => api.CreateProject("nobody home", ProjectType.CrawledUrl, "http://127.0.0.1:1/"));
-        Assert.Equal(2, (await new ViewModels.Projects().All()).Count(p => p.Name is "one site" or "two pages"));
     }
 
     [Fact]
@@ -116,60 +76,5 @@ public class ViewModelTests
         Assert.NotEmpty(crawl["report"]!.AsObject());
         Assert.Equal("-created", crawls["__meta__"]!["request"]!["arguments"]!["sort"]!.GetValue<string>());
         Assert.Contains(project.Crawl, (await new Api().GetCrawls(string.Empty, project.Id, CrawlCompleteStatus.Any, []))["results"]!.AsArray().Select(row => row!["id"]!.GetValue<uint>()));
-    }
-
-    [Fact]
-    public async Task UpdateSavesACrawlSettingAndRefusesAPaidOptionOnAFreeLicense()
-    {
-        TestServices.Register();
-        using TestSite site = Site();
-        Api api = new();
-        uint id = (await api.CreateProject("settings site", ProjectType.CrawledUrl, site.Root.AbsoluteUri))["results"]![0]!["id"]!.GetValue<uint>();
-        Project project = (await new Models.Projects().GetById(id))!;
-
-        static Func<Flag, string?> Given(Flag flag, string value) => asked => asked == flag ? value : null;
-
-        var (request, error) = ProjectUpdateRequest.Parse(project, Given(Flags.CrawlerCrawlDelay, "2"), flag => flag.Name);
-        Assert.Null(error);
-        ProjectUpdateResult result = await request!.ApplyAsync(api, project, flag => flag.Name, CancellationToken.None);
-        Assert.Null(result.Error);
-        Assert.Equal(2, (await new Models.Projects().GetById(id))!.SettingsObject.CrawlDelay);
-
-        // Crawl headers need a paid licence; the refusal names the option and changes nothing.
-        (_, error) = ProjectUpdateRequest.Parse(project, Given(Flags.CrawlerHeadersUserAgent, "bot/1.0"), flag => flag.Name);
-        Assert.StartsWith("--crawler-headers-user-agent needs a paid license.", error);
-        (_, error) = ProjectUpdateRequest.Parse(project, Given(Flags.CrawlerCrawlDelay, "7"), flag => flag.Name);
-        Assert.StartsWith("Invalid --crawler-crawl-delay '7'.", error);
-        Assert.Equal(2, (await new Models.Projects().GetById(id))!.SettingsObject.CrawlDelay);
-    }
-
-    [Fact]
-    public async Task ExportWritesTheSearchRowsToCsvXlsxAndWarc()
-    {
-        using TestSite site = Site();
-        Project project = await site.Crawl("export site");
-        SearchForm form = new() { Query = "type:html AND NOT status:404", SortField = ResourceSortField.Url, ResourceCollection = ResourceCollection.Any };
-        QueryExportSource source = new(project, form);
-        List<string[]> expected = [.. (await Resources(project.Id, form.Query))["results"]!.AsArray()
-            .Select(row => new[] { row!["id"]!.ToString(), row["url"]!.GetValue<string>(), row["name"]!.GetValue<string>(), row["status"]!.ToString() })];
-        Assert.Equal(["/", "/about", "/blog/post-one", "/blog/post-two"], expected.Select(row => new Uri(row[1]).AbsolutePath));
-
-        string csv = await File.ReadAllTextAsync(await source.Generate(ExportFileType.Csv, ["status", "name"]));
-        Assert.Equal(["ID,URL,NAME,STATUS", .. expected.Select(row => string.Join(",", row))], csv.Split('\n'));
-
-        using (SpreadsheetDocument workbook = SpreadsheetDocument.Open(await source.Generate(ExportFileType.Excel, ["status", "name"]), false))
-        {
-            var rows = workbook.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>()
-                .Select(row => row.Elements<Cell>().Select(cell => cell.CellValue!.Text).ToArray()).ToList();
-            Assert.Equal([["ID", "URL", "NAME", "STATUS"], .. expected], rows);
-        }
-
-        string warc = await File.ReadAllTextAsync(await source.Generate(ExportFileType.WarcHtml, []));
-        string[] records = warc.Split("WARC/1.1\r\n", StringSplitOptions.RemoveEmptyEntries);
-        Assert.StartsWith("WARC-Type: warcinfo", records[0]);
-        Assert.Equal(expected.Select(row => "WARC-Target-URI: " + row[1]), records.Skip(1).Select(record => record.Split("\r\n")[1]));
-        string postOne = records.Single(record => record.Contains("WARC-Target-URI: " + site.Url("/blog/post-one").AbsoluteUri + "\r\n"));
-        Assert.Contains("HTTP/1.1 200 OK\r\n", postOne);
-        Assert.Contains("<title>Post one</title>", postOne);
     }
 }

@@ -174,7 +174,6 @@ internal static class Flags
         Name = "--crawler-follow-all",
         Vals = ChoiceFormatting.Join(InputChoices.CrawlerBoolean, ", "),
         Desc = "Follow links marked rel=nofollow too. Default false.",
-        Licensed = true,
     };
 
     public static readonly Flag CrawlerIndexMetaNoRobots = new()
@@ -182,7 +181,6 @@ internal static class Flags
         Name = "--crawler-index-meta-norobots",
         Vals = ChoiceFormatting.Join(InputChoices.CrawlerBoolean, ", "),
         Desc = "Index pages whose robots meta tag says noindex or nofollow. Default false.",
-        Licensed = true,
     };
 
     public static readonly Flag CrawlerRewrites = new()
@@ -190,7 +188,6 @@ internal static class Flags
         Name = "--crawler-rewrites",
         Desc = "Query arguments to drop from every url, comma-separated, a trailing * for all that start " +
             "alike (sessionid, utm_*), so the variants crawl as one page. Empty clears.",
-        Licensed = true,
     };
 
     public static readonly Flag CrawlerPathExclusions = new()

@@ -5,10 +5,6 @@ namespace Welbetor.Cli;
 /// <c>new HelpExamplesSection().AddNote(…).Add(command, writeOutput, description)…Render(writer)</c>.
 /// Everything is written in the order it was added, notes first.
 /// </summary>
-/// <remarks>
-/// Plain text for now: the colored writers (ConsoleUtils.ExamplePrompt, Cmd, Desc) don't build
-/// yet, and this class has to.
-/// </remarks>
 internal sealed class HelpExamplesSection
 {
     /// <summary>The program as an example command is typed.</summary>
@@ -45,10 +41,12 @@ internal sealed class HelpExamplesSection
     {
         if (notes.Count > 0)
         {
-            writer.WriteLine("notes");
+            ConsoleUtils.Cmd("notes", writer);
+            writer.WriteLine();
             foreach (string note in notes)
             {
-                writer.WriteLine("- " + note);
+                ConsoleUtils.Desc("- " + note, writer);
+                writer.WriteLine();
             }
             writer.WriteLine();
         }
@@ -58,17 +56,21 @@ internal sealed class HelpExamplesSection
             return;
         }
 
-        writer.WriteLine("examples");
+        ConsoleUtils.Cmd("examples", writer);
+        writer.WriteLine();
         foreach ((string? command, Action<TextWriter> writeOutput, string? description) in examples)
         {
             writer.WriteLine();
             if (!string.IsNullOrEmpty(description))
             {
-                writer.WriteLine(description);
+                ConsoleUtils.Desc(description, writer);
+                writer.WriteLine();
             }
             if (command is not null)
             {
-                writer.WriteLine(Prompt + Program + " " + command);
+                ConsoleUtils.ExamplePrompt(Prompt, writer);
+                ConsoleUtils.Cmd(Program + " " + command, writer);
+                writer.WriteLine();
             }
             writeOutput(writer);
         }

@@ -29,8 +29,14 @@ public class Projects : BaseModelObjects
             return [];
         }
 
-        // The ids are numbers, so they go into the SQL text without using up parameters.
-        return await Query("SELECT Id, " + Project.SqlOrderedColumns() + " FROM Projects WHERE Id IN (" + string.Join(", ", ids) + ") ORDER BY Id ASC;", _ => { });
+        return await Query("SELECT Id, " + Project.SqlOrderedColumns() + " FROM Projects WHERE Id IN (" + string.Join(", ", ids.Select((_, i) => "@id" + i)) + ") ORDER BY Id ASC;",
+            command =>
+            {
+                for (int i = 0; i < ids.Count; i++)
+                {
+                    command.Parameters.AddWithValue("@id" + i, ids[i]);
+                }
+            });
     }
 
     /// <summary>

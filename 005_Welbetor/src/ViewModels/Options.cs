@@ -66,8 +66,7 @@ namespace Welbetor.ViewModels
         {
             Models.Options dbOption = new ();
             Models.Option option = await dbOption.GetOrCreate("DarkMode");
-            // The value is stored as "True" or "False", which Convert.ToBoolean reads back on
-            // load.
+            // The value is stored as the option's name, which Enum.TryParse reads back on load.
             await option.UpdateValue(DarkMode.ToString());
             Models.Option crashOption = await dbOption.GetOrCreate("SendCrashData");
             await crashOption.UpdateValue(SendCrashData.ToString());
