@@ -1,6 +1,8 @@
+using System.Runtime.InteropServices;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Welbetor.Cocoa.Xplat;
 using Welbetor.Models;
 using Welbetor.Pages.Shared;
 using Welbetor.Utils;
@@ -239,6 +241,38 @@ public class PageTests
             Assert.Contains("\"About the garden\"", page.Find(".content__aside__json__content").TextContent);
         });
         Assert.Contains("query: `tomatoes`", page.Find(".content__aside__json__url").TextContent);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [DllImport("libglib-2.0.so.0")]
+    private static extern int g_main_context_iteration(IntPtr context, int mayBlock);
+
+    [Fact]
+    public async Task ALinkOpensInTheDesktopsBrowser()
+    {
+        // The desktop's browser for http, where GIO looks for it (the native environment's user data
+        // and config folders): one that writes down the address it is given.
+        string desktop = Directory.CreateTempSubdirectory("welbetor-desktop-").FullName, opened = Path.Combine(desktop, "opened"), browser = Path.Combine(desktop, "browser");
+        setenv("XDG_DATA_HOME", desktop, 1);
+        setenv("XDG_CONFIG_HOME", desktop, 1);
+        File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > {opened}.part && mv {opened}.part {opened}\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Directory.CreateDirectory(Path.Combine(desktop, "applications"));
+        File.WriteAllText(Path.Combine(desktop, "applications", "browser.desktop"), $"[Desktop Entry]\nType=Application\nName=Browser\nExec={browser} %u\n");
+        File.WriteAllText(Path.Combine(desktop, "mimeapps.list"), "[Default Applications]\nx-scheme-handler/http=browser.desktop\n");
+
+        // The program's opener hands the link to the main loop, which this test runs as the window does.
+#pragma warning disable CA1416 // the Cocoa service, which runs here on the stand-ins
+        Task open = Task.Run(() => new OpenInBrowser().Open(new Uri("http://127.0.0.1:8180/about.html")));
+#pragma warning restore CA1416
+        for (int wait = 0; wait < 500 && !(open.IsCompleted && File.Exists(opened)); wait++)
+        {
+            g_main_context_iteration(IntPtr.Zero, 0);
+            await Task.Delay(20);
+        }
+        Assert.Equal("http://127.0.0.1:8180/about.html\n", File.ReadAllText(opened));
     }
 
     [Fact]

@@ -1,4 +1,7 @@
-// Stand-in for Apple's AppKit NSWorkspace: opening a URL in another application is not done here.
+// Stand-in for Apple's AppKit NSWorkspace: OpenUrl hands the address to GIO, which launches the
+// desktop's default application for its scheme (for a web address, the x-scheme-handler/http or
+// https default of mimeapps.list).
+using AppleStubs.Native;
 using Foundation;
 
 namespace AppKit;
@@ -11,6 +14,14 @@ public class NSWorkspace : NSObject
 
     public static NSWorkspace SharedWorkspace { get; } = new();
 
-    /// <summary>Opens nothing and says so.</summary>
-    public bool OpenUrl(NSUrl url) => false;
+    /// <summary>Whether the default application for the address was launched.</summary>
+    public bool OpenUrl(NSUrl url)
+    {
+        bool launched = Interop.g_app_info_launch_default_for_uri(url.AbsoluteString!, IntPtr.Zero, out IntPtr error) != 0;
+        if (error != IntPtr.Zero)
+        {
+            Interop.g_error_free(error);
+        }
+        return launched;
+    }
 }

@@ -33,6 +33,7 @@ internal static unsafe class Interop
 
     // GIO
     [DllImport(GioLib)] public static extern IntPtr g_memory_input_stream_new_from_bytes(IntPtr bytes);
+    [DllImport(GioLib)] public static extern int g_app_info_launch_default_for_uri(string uri, IntPtr context, out IntPtr error);
 
     // GDK
     [DllImport(GdkLib)] public static extern int gdk_event_get_keyval(IntPtr evt, out uint keyval);
