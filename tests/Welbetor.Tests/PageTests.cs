@@ -1,7 +1,9 @@
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Welbetor.Auxiliary;
 using Welbetor.Cocoa.Xplat;
 using Welbetor.Models;
 using Welbetor.Pages.Shared;
@@ -87,6 +89,44 @@ public class PageTests
         Send(() => Button(page, "Do it.").Click());
         page.WaitForAssertion(() => Assert.True(site.Requested.Count(request => request == "GET /about") > fetched), Crawling);
         page.WaitForAssertion(() => Assert.StartsWith("Completed", page.FindAll(".content__main__crawler__status__content__group__value")[0].TextContent), Crawling);
+    }
+
+    [Fact]
+    public async Task CrawlerPageSignsInWithGoogleAndLoadsSearchConsole()
+    {
+        using TestSite site = Site();
+        Project project = await site.Crawl("google sign-in site");
+        string home = site.Url("/").AbsoluteUri;
+        await RemoteStandIn.Serve(new JsonObject
+        {
+            ["searchConsole"] = new JsonArray(new JsonObject
+            {
+                ["siteUrl"] = site.Root.AbsoluteUri,
+                ["access"] = new JsonArray(RemoteStandIn.SignInUser),
+                ["pages"] = new JsonObject { [home] = RemoteStandIn.Days((1, new JsonObject { ["clicks"] = 4, ["impressions"] = 40, ["position"] = 2 })) },
+            }),
+        });
+        ProjectCrawlSettings settings = project.SettingsObject;
+        settings.SearchType = SearchType.Gsc;
+        await settings.SaveConfiguration(project);
+        using AppWindow window = new();
+
+        // The linked-services panel signs in through the browser, which the sign-in page sends back. A
+        // click queued behind a render fails where it is waited for, so each is sent with its wait.
+        var page = window.Open<Welbetor.Pages.Crawler>($"/crawler/{project.Id}/", ("ProjectId", (int)project.Id));
+        Send(() => page.Find("button[title='Crawler Settings']").Click());
+        Send(() =>
+        {
+            Button(page, "Sign In with Google").Click();
+            page.WaitForAssertion(() => Assert.False(Button(page, "Refresh Data").HasAttribute("disabled")), Crawling);
+        });
+        Send(() =>
+        {
+            Button(page, "Refresh Data").Click();
+            page.WaitForAssertion(() => Assert.Contains("Loaded 1 page.", page.Markup), Crawling);
+        });
+        Assert.Equal(4L, (await new ResourcesAuxiliary().FilterByProject(project.Id)).Values.Single(row => row.Url == home).SearchClicks);
+        await Linking.Forget(project, AuxiliaryFamily.Search);
     }
 
     [Fact]

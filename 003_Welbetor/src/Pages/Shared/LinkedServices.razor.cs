@@ -1686,7 +1686,7 @@ public class LinkedServices : ComponentBase, IDisposable
         };
     }
 
-    /// <summary>The Connect button for a Google service account key, enabled once a key is given.</summary>
+    /// <summary>The Connect button for a Google service account key, enabled once a key is given, and Google sign-in when it is available.</summary>
     private RenderFragment GoogleKeyActions(AuxiliaryFamily family)
     {
         var state = this.StateFor(family);
@@ -1706,6 +1706,21 @@ public class LinkedServices : ComponentBase, IDisposable
             builder.AddContent(7, "Connect");
             builder.CloseElement();
             builder.AddMarkupContent(8, "\n");
+
+            if (GoogleSignInAvailable)
+            {
+                builder.OpenElement(9, "button");
+                builder.AddAttribute(10, "type", "button");
+                builder.AddAttribute(11, "tabindex", "7");
+                builder.AddAttribute(12, "class", "buttons__button");
+                builder.AddAttribute(13, "title", "Sign in with your Google account in the browser instead of a key");
+                builder.AddAttribute(14, "disabled", state.Busy || !this.LinkingSupported);
+                builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(
+                    this, async () => await this.SignInGoogle(family)));
+                builder.AddContent(16, "Sign In with Google");
+                builder.CloseElement();
+                builder.AddMarkupContent(17, "\n");
+            }
         };
     }
 
