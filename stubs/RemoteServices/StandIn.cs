@@ -2,8 +2,8 @@
 // themselves: one server on this machine that answers, at one address, the paths the program sends to
 // oauth2.googleapis.com, accounts.google.com, www.googleapis.com, searchconsole.googleapis.com,
 // analyticsadmin.googleapis.com, analyticsdata.googleapis.com and ssl.bing.com, the maker's feedback and
-// crash-report form endpoints, a Matomo index.php, and the maker's feeds (app-feeds.example) from the
-// folder named by --feeds.
+// crash-report form endpoints, a Matomo index.php, the maker's feeds (app-feeds.example) from the
+// folder named by --feeds, and one plain page for the maker's web pages (app-vendor.example/pages/).
 // The program is pointed at it by its RemoteServicesUrl setting (see the README).
 
 namespace RemoteServices;
@@ -41,6 +41,7 @@ public static class StandIn
         Feedback.Map(app);
         Feeds.Map(app, builder.Configuration["feeds"]);
         Connectivity.Map(app);
+        Pages.Map(app);
         Matomo.Map(app, file);
         return app;
     }

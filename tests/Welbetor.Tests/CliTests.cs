@@ -196,6 +196,18 @@ public class CliTests
     }
 
     [Fact]
+    public async Task APaidOptionsRefusalNamesTheBuyPage()
+    {
+        using TestSite site = new();
+        site.Page("/", "<title>Home</title>");
+        string name = Unique("buy");
+        await TestCli.Run("create", "-n", name, "-u", site.Root.AbsoluteUri);
+        var (code, _, error) = await TestCli.Run("update", "-p", name, "--crawler-headers-user-agent", "bot/1.0");
+        Assert.Equal(ExitCodes.ParseError, code);
+        Assert.Contains($"needs a paid license. See {RemoteStandIn.Url}/pages/buy/", error);
+    }
+
+    [Fact]
     public async Task ValidateRefusesAWrongCode()
     {
         var (code, _, error) = await TestCli.Run("validate", "--email", "someone@example.com", "--message", "0123abcd");

@@ -134,14 +134,16 @@ public static class Settings
 
     private static IUserLicense? memoUserLicense;
 
-    public static string MicrosoftStoreUrl => GetMemoizedAppSetting("MicrosoftStoreUrl");
-    public static string AppleAppStoreUrl => GetMemoizedAppSetting("AppleAppStoreUrl");
-    public static string GooglePlayUrl => GetMemoizedAppSetting("GooglePlayUrl");
-    public static string ReviewForwarderUrl => GetMemoizedAppSetting("ReviewForwarderUrl");
-    public static string WebsiteHomeUrl => GetMemoizedAppSetting("WebsiteHomeUrl");
-    public static string WebsiteBuyUrl => GetMemoizedAppSetting("WebsiteBuyUrl");
-    public static string GithubPluginUrl => GetMemoizedAppSetting("GithubPluginUrl");
-    public static string PluginDirectoryUrl => GetMemoizedAppSetting("PluginDirectoryUrl");
+    // The maker's pages the program opens in the browser (buying, the stores, reviews, home, plug-ins)
+    // are fixed remote addresses too: with RemoteServicesUrl set, the stand-in's plain page answers them.
+    public static string MicrosoftStoreUrl => AtRemoteServices(GetMemoizedAppSetting("MicrosoftStoreUrl"));
+    public static string AppleAppStoreUrl => AtRemoteServices(GetMemoizedAppSetting("AppleAppStoreUrl"));
+    public static string GooglePlayUrl => AtRemoteServices(GetMemoizedAppSetting("GooglePlayUrl"));
+    public static string ReviewForwarderUrl => AtRemoteServices(GetMemoizedAppSetting("ReviewForwarderUrl"));
+    public static string WebsiteHomeUrl => AtRemoteServices(GetMemoizedAppSetting("WebsiteHomeUrl"));
+    public static string WebsiteBuyUrl => AtRemoteServices(GetMemoizedAppSetting("WebsiteBuyUrl"));
+    public static string GithubPluginUrl => AtRemoteServices(GetMemoizedAppSetting("GithubPluginUrl"));
+    public static string PluginDirectoryUrl => AtRemoteServices(GetMemoizedAppSetting("PluginDirectoryUrl"));
     public static string GoogleOAuthClientId => GetMemoizedAppSetting("GoogleOAuthClientId");
     public static string GoogleOAuthClientSecret => GetMemoizedAppSetting("GoogleOAuthClientSecret");
 
