@@ -170,7 +170,8 @@ public class CliTests
         // JavaScript rendering needs a paid licence, which the free level doesn't have.
         (code, _, error) = await TestCli.Run("update", "-p", renamed, "--crawler-javascript-enabled", "true");
         Assert.Equal(ExitCodes.ParseError, code);
-        Assert.Contains("needs a paid license", error);
+        // The refusal names the buy page, here the remote services stand-in's.
+        Assert.Contains($"needs a paid license. See {RemoteStandIn.Url}/pages/buy/", error);
         Assert.False((await new Projects().GetById(project.Id))!.SettingsObject.JavascriptEnabled);
 
         (code, _, error) = await TestCli.Run("update", "-p", renamed, "--crawler-crawl-delay", "7");

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Welbetor.Auxiliary;
 using Welbetor.Models;
@@ -201,29 +200,5 @@ public class LinkedServicesTests
         await Linking.Forget(project, AuxiliaryFamily.Analytics);
         Assert.False(Linking.Status(project, AuxiliaryService.Matomo).Held);
         Assert.False(SecretsHold(MatomoToken));
-    }
-
-    [Fact]
-    public async Task GoogleSignInInTheBrowserLinksSearchConsole()
-    {
-        using TestSite site = Site();
-        await Serve(new JsonObject
-        {
-            ["searchConsole"] = new JsonArray(new JsonObject { ["siteUrl"] = site.Root.AbsoluteUri, ["access"] = new JsonArray(SignInUser) }),
-        });
-        Project project = await site.Crawl("signed-in site");
-
-        // The browser opens the authorization page, which sends it back to the program's loopback
-        // address with a code, redeemed with the PKCE verifier for a refresh token that is kept.
-        AuthGoogle google = AuthGoogle.For(project.Id, AuxiliaryFamily.Search);
-        Assert.True(await google.SignIn(default));
-        Assert.True(google.IsSignedIn);
-        Assert.Equal("gsc, linked", Linking.StatusSaid(project, AuxiliaryService.Gsc));
-
-        List<AuxiliaryProperty> properties = await new SearchGsc(project).GetProperties(default);
-        Assert.Equal([site.Root.AbsoluteUri], properties.Select(property => property.Id));
-
-        await Linking.Forget(project, AuxiliaryFamily.Search);
-        Assert.False(google.IsSignedIn);
     }
 }

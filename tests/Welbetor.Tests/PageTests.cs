@@ -1,6 +1,10 @@
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Welbetor.Auxiliary;
+using Welbetor.Cocoa.Xplat;
 using Welbetor.Models;
 using Welbetor.Pages.Shared;
 using Welbetor.Utils;
@@ -85,6 +89,44 @@ public class PageTests
         Send(() => Button(page, "Do it.").Click());
         page.WaitForAssertion(() => Assert.True(site.Requested.Count(request => request == "GET /about") > fetched), Crawling);
         page.WaitForAssertion(() => Assert.StartsWith("Completed", page.FindAll(".content__main__crawler__status__content__group__value")[0].TextContent), Crawling);
+    }
+
+    [Fact]
+    public async Task CrawlerPageSignsInWithGoogleAndLoadsSearchConsole()
+    {
+        using TestSite site = Site();
+        Project project = await site.Crawl("google sign-in site");
+        string home = site.Url("/").AbsoluteUri;
+        await RemoteStandIn.Serve(new JsonObject
+        {
+            ["searchConsole"] = new JsonArray(new JsonObject
+            {
+                ["siteUrl"] = site.Root.AbsoluteUri,
+                ["access"] = new JsonArray(RemoteStandIn.SignInUser),
+                ["pages"] = new JsonObject { [home] = RemoteStandIn.Days((1, new JsonObject { ["clicks"] = 4, ["impressions"] = 40, ["position"] = 2 })) },
+            }),
+        });
+        ProjectCrawlSettings settings = project.SettingsObject;
+        settings.SearchType = SearchType.Gsc;
+        await settings.SaveConfiguration(project);
+        using AppWindow window = new();
+
+        // The linked-services panel signs in through the browser, which the sign-in page sends back. A
+        // click queued behind a render fails where it is waited for, so each is sent with its wait.
+        var page = window.Open<Welbetor.Pages.Crawler>($"/crawler/{project.Id}/", ("ProjectId", (int)project.Id));
+        Send(() => page.Find("button[title='Crawler Settings']").Click());
+        Send(() =>
+        {
+            Button(page, "Sign In with Google").Click();
+            page.WaitForAssertion(() => Assert.False(Button(page, "Refresh Data").HasAttribute("disabled")), Crawling);
+        });
+        Send(() =>
+        {
+            Button(page, "Refresh Data").Click();
+            page.WaitForAssertion(() => Assert.Contains("Loaded 1 page.", page.Markup), Crawling);
+        });
+        Assert.Equal(4L, (await new ResourcesAuxiliary().FilterByProject(project.Id)).Values.Single(row => row.Url == home).SearchClicks);
+        await Linking.Forget(project, AuxiliaryFamily.Search);
     }
 
     [Fact]
@@ -266,6 +308,38 @@ public class PageTests
             Assert.Contains("\"About the garden\"", page.Find(".content__aside__json__content").TextContent);
         });
         Assert.Contains("query: `tomatoes`", page.Find(".content__aside__json__url").TextContent);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [DllImport("libglib-2.0.so.0")]
+    private static extern int g_main_context_iteration(IntPtr context, int mayBlock);
+
+    [Fact]
+    public async Task ALinkOpensInTheDesktopsBrowser()
+    {
+        // The desktop's browser for http, where GIO looks for it (the native environment's user data
+        // and config folders): one that writes down the address it is given.
+        string desktop = Directory.CreateTempSubdirectory("welbetor-desktop-").FullName, opened = Path.Combine(desktop, "opened"), browser = Path.Combine(desktop, "browser");
+        setenv("XDG_DATA_HOME", desktop, 1);
+        setenv("XDG_CONFIG_HOME", desktop, 1);
+        File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > {opened}.part && mv {opened}.part {opened}\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Directory.CreateDirectory(Path.Combine(desktop, "applications"));
+        File.WriteAllText(Path.Combine(desktop, "applications", "browser.desktop"), $"[Desktop Entry]\nType=Application\nName=Browser\nExec={browser} %u\n");
+        File.WriteAllText(Path.Combine(desktop, "mimeapps.list"), "[Default Applications]\nx-scheme-handler/http=browser.desktop\n");
+
+        // The program's opener hands the link to the main loop, which this test runs as the window does.
+#pragma warning disable CA1416 // the Cocoa service, which runs here on the stand-ins
+        Task open = Task.Run(() => new OpenInBrowser().Open(new Uri("http://127.0.0.1:8180/about.html")));
+#pragma warning restore CA1416
+        for (int wait = 0; wait < 500 && !(open.IsCompleted && File.Exists(opened)); wait++)
+        {
+            g_main_context_iteration(IntPtr.Zero, 0);
+            await Task.Delay(20);
+        }
+        Assert.Equal("http://127.0.0.1:8180/about.html\n", File.ReadAllText(opened));
     }
 
     [Fact]
