@@ -84,7 +84,7 @@ public sealed record FieldQuery(SearchField Field,
 
     /// <summary>The storage a declaration's value is kept as.</summary>
     private static string? ReadYesNo(string typed)
-        => typed == "1" || typed.Equals("true", StringComparison.OrdinalIgnoreCase) ? "1" : "0";
+        => typed.ToLower() switch { "1" or "true" or "yes" => "1", "0" or "false" or "no" => "0", _ => null };
 
     /// <summary>
     /// A canonical hint the storage holds as a flag - true when the canonical page
