@@ -36,8 +36,8 @@ public static class CliCommand
 
     private static string Quote(string value)
     {
-        // Values without whitespace, quotes, backticks or pipes are passed through unquoted.
-        if (!value.Any(static c => char.IsWhiteSpace(c) || c is '"' or '\'' or '`' or '|'))
+        // Values without whitespace, quotes, backticks, pipes or other shell metacharacters are passed through unquoted.
+        if (!value.Any(static c => char.IsWhiteSpace(c) || c is '"' or '\'' or '`' or '|' or '&' or ';' or '$' or '<' or '>'))
         {
             return value;
         }
@@ -45,8 +45,8 @@ public static class CliCommand
         if (OperatingSystem.IsWindows())
         {
             // On Windows the value is wrapped in double quotes, with backticks doubled and double
-            // quotes backtick-escaped, PowerShell style.
-            return "\"" + value.Replace("`", "``").Replace("\"", "`\"") + "\"";
+            // quotes and dollar signs backtick-escaped, PowerShell style.
+            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$") + "\"";
         }
 
         // On other systems the value is single-quoted, and each embedded single quote becomes '\''
