@@ -159,12 +159,29 @@ namespace Welbetor.Common.Utils
                 }
             }
 
-            // Only surplus ')' at the very end are removed. Any other stray ')' stays and is
-            // consumed by ParseTerm as an empty term.
+            // Surplus ')' at the very end are removed here; any other stray ')' is removed below.
             while (balance < 0 && tokens.Count > 0 && tokens[^1].Type == TokenType.RParen)
             {
                 tokens.RemoveAt(tokens.Count - 1);
                 balance++;
+            }
+
+            // Drop any ')' that has no '(' before it to close.
+            int depth = 0;
+            for (int i = 0; i < tokens.Count; i++)
+            {
+                if (tokens[i].Type == TokenType.LParen)
+                    depth++;
+                else if (tokens[i].Type == TokenType.RParen)
+                {
+                    if (depth == 0)
+                    {
+                        tokens.RemoveAt(i);
+                        i--;
+                        continue;
+                    }
+                    depth--;
+                }
             }
 
             return tokens;
@@ -336,9 +353,11 @@ namespace Welbetor.Common.Utils
 
             public override string Normalize()
             {
-                // The output never contains parentheses, so the grouping in the input is not kept.
-                // "(a OR b) AND c" comes out as "a OR b AND c".
-                return "NOT " + _operand.Normalize();
+                // Parentheses are written where needed, so the grouping in the input is kept.
+                // "(a OR b) AND c" comes out as "(a OR b) AND c".
+                return _operand is BinaryNode
+                    ? "NOT (" + _operand.Normalize() + ")"
+                    : "NOT " + _operand.Normalize();
             }
         }
 
@@ -359,6 +378,14 @@ namespace Welbetor.Common.Utils
             {
                 string left = _left.Normalize();
                 string right = _right.Normalize();
+
+                if (_operator != "OR")
+                {
+                    if (_left is BinaryNode { _operator: "OR" })
+                        left = "(" + left + ")";
+                    if (_right is BinaryNode { _operator: "OR" })
+                        right = "(" + right + ")";
+                }
 
                 return _operator == "OR"
                     ? left + " OR " + right
