@@ -26,6 +26,8 @@ namespace Welbetor.Crawler
         private static readonly Crawler SingletonInstance = new Crawler();
         private SemaphoreSlim totalThreadsSemaphore;
         private SemaphoreSlim docThreadsSemaphore;
+        private int totalThreadsLimit = DEFAULT_TOTAL_THREADS;
+        private int docThreadsLimit = DEFAULT_DOC_THREADS;
         private readonly ConcurrentDictionary<string, byte> activeUrls = new ConcurrentDictionary<string, byte>();
         private readonly IProgress<CrawlUpdateEventArgs> progressUpdateInterface;
         private readonly CrawlerProgress progress;
@@ -436,9 +438,11 @@ namespace Welbetor.Crawler
             var newTotal = Project.SettingsObject.GetTotalThreadCount();
             var newDoc = Project.SettingsObject.GetDocumentThreadCount();
 
-            if (totalThreadsSemaphore == null || totalThreadsSemaphore.CurrentCount != newTotal ||
-                docThreadsSemaphore == null || docThreadsSemaphore.CurrentCount != newDoc)
+            if (totalThreadsSemaphore == null || totalThreadsLimit != newTotal ||
+                docThreadsSemaphore == null || docThreadsLimit != newDoc)
             {
+                totalThreadsLimit = newTotal;
+                docThreadsLimit = newDoc;
                 totalThreadsSemaphore?.Dispose();
                 docThreadsSemaphore?.Dispose();
                 totalThreadsSemaphore = new SemaphoreSlim(newTotal);
@@ -682,12 +686,13 @@ namespace Welbetor.Crawler
                 // Task.WhenAll then throws, and the pause path runs.
                 throw;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // Log the failure
-                var errorMessage = $"Error processing {queuer.Url}";
+                var errorMessage = $"Error processing {queuer.Url}: {ex.Message}";
                 CrawlLogEventArgs eve = new CrawlLogEventArgs(errorMessage);
                 progressLogInterface.Report(eve);
+                await queuers.Delete(queuer);
             }
             finally
             {
@@ -990,7 +995,7 @@ namespace Welbetor.Crawler
                     var netOk = await WaitForNetworkPostFailure();
                     if (netOk)
                     {
-                        IndexAsset(url, fallbackType);
+                        await IndexAsset(url, fallbackType);
                         return;
                     }
                     else
@@ -1325,7 +1330,7 @@ namespace Welbetor.Crawler
                 var netOk = await WaitForNetworkPostFailure();
                 if (netOk)
                 {
-                    IndexPage(uri);
+                    await IndexPage(uri);
                     return;
                 }
                 else
@@ -1355,7 +1360,6 @@ namespace Welbetor.Crawler
                 CrawlLogEventArgs evhf = new CrawlLogEventArgs($" ☇ http request failure", sw.ElapsedMilliseconds);
                 progressLogInterface.Report(evhf);
                 await UpdateCounts();
-                childClient?.Dispose();
                 return;
             }
 
@@ -1477,7 +1481,7 @@ namespace Welbetor.Crawler
                         var lname = link.Name.ToLower();
                         string attribHref = lname switch
                         {
-                            "link" => attributes["src"] != null ? attributes["src"].Value : string.Empty,
+                            "link" => attributes["href"] != null ? attributes["href"].Value : string.Empty,
                             "meta" => attributes["content"] != null ? attributes["content"].Value : string.Empty,
                             _ => attributes["href"] != null ? attributes["href"].Value : string.Empty
                         };
