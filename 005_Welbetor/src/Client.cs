@@ -322,8 +322,9 @@ namespace Welbetor
         }
 
         /// <summary>
-        /// Maps only HttpRequestException, cancellation or timeout, SocketException and
-        /// NotSupportedException to error responses. Any other exception propagates to the caller.
+        /// Maps HttpRequestException, cancellation or timeout, SocketException,
+        /// NotSupportedException, ArgumentException and InvalidOperationException to error
+        /// responses, as GetResult does. Any other exception propagates to the caller.
         /// </summary>
         public async Task<HttpResponseMessage> GetHead(string url, Uri context)
         {
@@ -369,6 +370,14 @@ namespace Welbetor
             catch (NotSupportedException ex)
             {
                 return GetSchemeErrorResponse(ex);
+            }
+            catch (ArgumentException ex)
+            {
+                return GetNetworkErrorResponse(ex);
+            }
+            catch (InvalidOperationException ex)
+            {
+                return GetRedirectErrorResponse(ex);
             }
         }
 

@@ -539,6 +539,14 @@ public class Client : IDisposable
             {
                 result = GetSchemeErrorResponse(exception);
             }
+            catch (ArgumentException exception)
+            {
+                result = GetNetworkErrorResponse(exception);
+            }
+            catch (InvalidOperationException exception)
+            {
+                result = GetRedirectErrorResponse(exception);
+            }
 
             return result;
         }
