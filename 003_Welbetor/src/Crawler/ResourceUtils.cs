@@ -281,7 +281,7 @@ internal class ResourceUtils
             switch (element.Name.ToLower())
             {
                 case "link":
-                    scheme = attributes["src"]?.Value ?? string.Empty;
+                    scheme = attributes["href"]?.Value ?? string.Empty;
                     break;
                 case "meta":
                     scheme = attributes["content"]?.Value ?? string.Empty;
