@@ -64,8 +64,7 @@ public class Option : BaseModel
     /// <param name="fieldValue"></param>
     public async Task UpdateValue(string fieldValue)
     {
-        // The in-memory Value is not refreshed here, so this object keeps the old value after the
-        // update.
+        // The in-memory Value is refreshed once the database update completes.
         var updateCommandText = $"UPDATE Options SET {nameof(Value)} = @{nameof(fieldValue)} WHERE {nameof(Id)} = @id";
 
         // Use pooled commands for better performance
@@ -77,5 +76,6 @@ public class Option : BaseModel
         updateCommand.Parameters.AddWithValue("@id", Id);
 
         await updateCommand.ExecuteNonQueryAsync();
+        Value = fieldValue;
     }
 }

@@ -57,7 +57,7 @@ namespace Welbetor.Models
 
         /// <summary>
         /// Updates by Id, so if the row was replaced in the meantime, no row changes and no error
-        /// is raised. The Value property on this object is not updated.
+        /// is raised. The Value property on this object is refreshed once the update completes.
         /// </summary>
         public async Task UpdateValue(string fieldValue)
         {
@@ -67,6 +67,7 @@ namespace Welbetor.Models
             updateCommand.Parameters.AddWithValue("@fieldValue", fieldValue);
             updateCommand.Parameters.AddWithValue("@id", Id);
             await updateCommand.ExecuteNonQueryAsync();
+            Value = fieldValue;
             Database.Instance.PutPooledConnection(connection);
             Database.Instance.PutPooledCommand(updateCommand);
         }
