@@ -45,8 +45,8 @@ public class Resources : BaseModelObjects
         var bindParameters = new string[hrefs.Count];
         for (var i = 0; i < hrefs.Count; i++)
         {
-            // Blank hrefs leave a null slot in bindParameters. string.Join writes null as empty
-            // text, which leaves a gap in the IN list.
+            // Blank hrefs leave a null slot in bindParameters. Null slots are skipped when the
+            // IN list is joined.
             if (hrefs[i].Trim() != string.Empty)
             {
                 bindParameters[i] = "@href" + i;
@@ -58,7 +58,7 @@ public class Resources : BaseModelObjects
         queryCommand.Command.CommandText = @"
                 SELECT Href
                 FROM Resources
-                WHERE Href IN (" + string.Join(", ", bindParameters) + @")
+                WHERE Href IN (" + string.Join(", ", bindParameters.Where(p => p != null)) + @")
                 AND Project = @project
                 AND NoRobots = @norobots
             ;";
@@ -516,7 +516,7 @@ public class Resources : BaseModelObjects
                 SELECT Id, " + Resource.SqlOrderedColumns() + @"
                 FROM Resources
                 WHERE Project = @project
-                AND Href IN (" + String.Join(", ", bindParameters) + @")
+                AND Href IN (" + String.Join(", ", bindParameters.Where(p => p != null)) + @")
                 ORDER BY Type ASC
             ;";
 

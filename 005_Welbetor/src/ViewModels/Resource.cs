@@ -488,7 +488,7 @@ public class Resource : INotifyPropertyChanged, IDisposable
 @"  
                 SELECT Id, Name, Href, Url, Type, Status, NoRobots
                 FROM Resources
-                WHERE Href IN (" + string.Join(", ", strHref2) + @")
+                WHERE Href IN (" + string.Join(", ", strHref2.Where(x => x != null)) + @")
                     AND Project = @project
                 ORDER BY Type DESC, Status DESC
                 LIMIT @limit
