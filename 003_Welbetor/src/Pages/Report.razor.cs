@@ -164,6 +164,11 @@ public class Report : ComponentBase, IDisposable
             pluginSynopsis = plugin.Synopsis;
             pluginDescription = plugin.Description;
         }
+        else
+        {
+            pluginTitle = pluginCategory = pluginVersion = "";
+            pluginAuthor = pluginSynopsis = pluginDescription = "";
+        }
 
         base.OnParametersSet();
     }
