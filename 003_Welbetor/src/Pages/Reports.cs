@@ -195,6 +195,11 @@ namespace Welbetor.Pages
 
         protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
         {
+            // Nothing is rendered until the project and its view have been loaded.
+            if (project == null || view == null)
+            {
+                return;
+            }
             // Sequence numbers are tied to each call site rather than to each iteration. The
             // render diff depends on them staying constant, so the same numbers repeating inside a
             // loop is expected.
