@@ -425,7 +425,7 @@ public class Resource : ComponentBase, IDisposable {
 
 		builder.OpenElement(65, "div");
 		builder.AddAttribute(66, "class", "content__aside__resource__pagination");
-		foreach (var tab in asidePanels) {
+		foreach (var tab in asidePanels ?? new Dictionary<string, RangeObservableCollection<ResourceOrbital>>()) {
 			var panelName = tab.Key;
 			var panelKeyLower = panelName.ToLower();
 			builder.OpenElement(67, "a");
