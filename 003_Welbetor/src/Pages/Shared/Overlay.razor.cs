@@ -150,6 +150,7 @@ public class Overlay : ComponentBase
         DialogMessage = string.Empty;
         okAlertButtonClass = "hide";
         okConfirmButtonClass = "hide";
+        _shouldFocusModal = true;
         mainLayout.AddWrapClass("wrap__overlay__modal");
         StateHasChanged();
     }
