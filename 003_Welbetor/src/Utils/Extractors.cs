@@ -96,8 +96,8 @@ namespace Welbetor.Utils
             
         /// <summary>
         /// Each w:p paragraph ends with a newline, so a document with only empty paragraphs still
-        /// returns non-empty text and skips the fallback. Only a package OpenXML rejects leaves the
-        /// result empty.
+        /// returns non-empty text and skips the fallback. Only a package OpenXML rejects or cannot
+        /// read as a Word document leaves the result empty.
         /// </summary>
         private static string WordDocxToText(byte[] bytes)
         {
@@ -109,6 +109,10 @@ namespace Welbetor.Utils
                 {
                     using (var doc = WordprocessingDocument.Open(stream, false))
                     {
+                        // A zip of another kind opens with no main document part and is left to
+                        // the fallback scan.
+                        if (doc.MainDocumentPart == null)
+                            return sb.ToString();
 
                         var nameTable = new System.Xml.NameTable();
                         var mgr = new System.Xml.XmlNamespaceManager(nameTable);
@@ -141,6 +145,8 @@ namespace Welbetor.Utils
             }
             catch (System.IO.InvalidDataException) { } // not a valid OpenXML format
             catch (System.IO.FileFormatException) { } 
+            catch (OpenXmlPackageException) { }
+            catch (System.Xml.XmlException) { }
             return sb.ToString();
         }
 

@@ -59,12 +59,16 @@ public class Extractors
     {
         var fulltext = string.Empty;
         var output = new StringBuilder();
-        // Only InvalidDataException and FileFormatException are caught here; any other failure
-        // propagates to the caller.
+        // A package OpenXML rejects, a zip with no main document part, or malformed document XML
+        // gives an empty string, so the caller falls back to the byte scan.
         try
         {
             using var mem = new MemoryStream(bytes);
             using var document = WordprocessingDocument.Open(mem, false);
+            if (document.MainDocumentPart == null)
+            {
+                return string.Empty;
+            }
             var nt = new System.Xml.NameTable();
             var nsManager = new System.Xml.XmlNamespaceManager(nt);
             nsManager.AddNamespace("w",
@@ -95,6 +99,12 @@ public class Extractors
         {
         }
         catch (FileFormatException)
+        {
+        }
+        catch (OpenXmlPackageException)
+        {
+        }
+        catch (System.Xml.XmlException)
         {
         }
 
