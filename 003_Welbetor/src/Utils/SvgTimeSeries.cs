@@ -181,8 +181,8 @@ public class SvgTimeSeries
         double maxval = 0;
         for (int i = 0; i < Dates.Count; i++)
         {
-            // Counts compare both ok and error values, while timings and sizes compare only p90.
-            // p50 is never higher than p90, so p90 alone bounds the stats plot.
+            // Counts compare both ok and error values, while timings and sizes compare p50 and p90.
+            // Either may be missing, so both are checked to bound the stats plot.
             if (ChartMetric == Metric.Counts)
             {
                 if (Display is DisplayData.Pages or DisplayData.Any)
@@ -221,6 +221,10 @@ public class SvgTimeSeries
                         {
                             maxval = Math.Max(maxval, s.P90);
                         }
+                        if (s is not null && !double.IsNaN(s.P50))
+                        {
+                            maxval = Math.Max(maxval, s.P50);
+                        }
                     }
                 }
                 if (Display is DisplayData.Assets or DisplayData.Any)
@@ -231,6 +235,10 @@ public class SvgTimeSeries
                         if (s is not null && !double.IsNaN(s.P90))
                         {
                             maxval = Math.Max(maxval, s.P90);
+                        }
+                        if (s is not null && !double.IsNaN(s.P50))
+                        {
+                            maxval = Math.Max(maxval, s.P50);
                         }
                     }
                 }
@@ -328,11 +336,11 @@ public class SvgTimeSeries
             }
             else
             {
-                // The x position is measured back from the last date. For example, with dates at 0
-                // ms and 1000 ms, the last date gets ratio 0 and sits at Left (318), and the first
+                // The x position is measured forward from the first date. For example, with dates at 0
+                // ms and 1000 ms, the first date gets ratio 0 and sits at Left (318), and the last
                 // gets ratio 1 and sits at Right (1725). A zero range (identical timestamps)
                 // centres everything at ratio 0.5.
-                double ratio = range > 0 ? (double)(maxMs - dates[i].ToUnixTimeMilliseconds()) / range : 0.5;
+                double ratio = range > 0 ? (double)(dates[i].ToUnixTimeMilliseconds() - minMs) / range : 0.5;
                 circleX = ratio * Width + Left;
             }
 
@@ -354,8 +362,8 @@ public class SvgTimeSeries
             {
                 continue;
             }
-            // Points are collected in crawl order, which runs right to left; sorting by x keeps
-            // the line from doubling back.
+            // Points are collected in crawl order; sorting by x keeps the line from doubling
+            // back if crawls arrive out of date order.
             var ordered = kvp.Value.OrderBy(p => p.x);
             string lineEl = string.Join(" ", ordered.Select(p => F(p.x) + "," + F(p.y)));
             linesSb.Append($"<polyline class=\"{kvp.Key}\" points=\"{lineEl}\"/>");
