@@ -384,7 +384,7 @@ namespace Welbetor.ViewModels
 
             // Build request object
             var jaFields = new JsonArray();
-            fields.ForEach(f => jaFields.Add(f));
+            fields?.ForEach(f => jaFields.Add(f));
             var requestArgs = new JsonObject
             {
                 ["project"] = projectId,
