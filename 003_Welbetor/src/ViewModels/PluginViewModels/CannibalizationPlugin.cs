@@ -131,7 +131,9 @@ public class CannibalizationPlugin : PluginBase
                 {
                     foreach (var node in textNodes)
                     {
-                        string txt = node.InnerText ?? node.GetAttributeValue("content", "") ?? "";
+                        string txt = node.NodeType == HtmlAgilityPack.HtmlNodeType.Text
+                            ? node.InnerText ?? ""
+                            : node.GetAttributeValue(node.Name == "meta" ? "content" : "alt", "");
                         if (!string.IsNullOrWhiteSpace(txt))
                         {
                             allTextWords.AddRange(NormalizeContentWords(txt, stemmer, stopwords));
