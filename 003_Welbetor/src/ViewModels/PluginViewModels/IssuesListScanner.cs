@@ -135,6 +135,9 @@ internal sealed class IssuesListScanner
         private string html = string.Empty;
         private PageFacts facts = new PageFacts();
         private readonly List<Frame> stack = new(64);
+        /// <summary>Where each open element's tag name sits in the source, index for index with
+        /// <see cref="stack"/>.</summary>
+        private readonly List<(int Start, int Length)> openNames = new(64);
         private readonly List<NameCollector> collectors = new(8);
         private readonly AttributeSpans attributes = new();
         private readonly List<ControlPending> controls = new(16);
@@ -246,6 +249,7 @@ internal sealed class IssuesListScanner
             // it.
             facts = new PageFacts { ContentHash = FnvOffset };
             stack.Clear();
+            openNames.Clear();
             collectors.Clear();
             controls.Clear();
             labelledIds.Clear();
@@ -515,6 +519,9 @@ internal sealed class IssuesListScanner
 
             if (tag == Tag.Label) flags |= Frame.IsLabel;
 
+            // The name is a span into the source, so its offset is kept rather than a copy.
+            html.AsSpan().Overlaps(name, out var nameOffset);
+            openNames.Add((nameOffset, name.Length));
             // ControlStart is taken after any control this tag added itself, so a label frame
             // covers only the controls recorded inside it.
             Push(new Frame(tag, flags, collector, controls.Count, hiddenContext));
@@ -737,9 +744,17 @@ internal sealed class IssuesListScanner
             var tag = tagLookup.TryGetValue(name, out var info) ? info.Tag : Tag.Other;
             if (tag == Tag.Other)
             {
-                // An unknown end tag closes the innermost element only when that one is
-                // unknown too.
-                if (stack.Count > 0 && stack[^1].Tag == Tag.Other) PopTo(stack.Count - 1);
+                // An unknown end tag closes back to the nearest open unknown element with the
+                // same name, ignoring case.
+                for (var i = stack.Count - 1; i >= 0; i--)
+                {
+                    if (stack[i].Tag == Tag.Other &&
+                        html.AsSpan(openNames[i].Start, openNames[i].Length).Equals(name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        PopTo(i);
+                        break;
+                    }
+                }
                 return;
             }
 
@@ -779,6 +794,7 @@ internal sealed class IssuesListScanner
             {
                 var frame = stack[i];
                 stack.RemoveAt(i);
+                openNames.RemoveAt(i);
                 if ((frame.Flags & Frame.InHead) != 0) headDepth--;
                 if ((frame.Flags & Frame.Foreign) != 0) foreignDepth--;
                 if ((frame.Flags & Frame.Hidden) != 0) hiddenDepth--;
