@@ -346,10 +346,10 @@ namespace Welbetor
                 {
                     AddHeadersPreRequest(request, cleanContextUri);
                     var response = await HttpClient.SendAsync(request);
-                    // Clearing the Authorization default right after the send keeps it from
+                    // Clearing any Authorization default right after the send keeps it from
                     // reaching the next request on this pooled client, which may target another
-                    // host. If SendAsync throws, this line is not reached and the header stays set
-                    // until the next successful request.
+                    // host. The project Authorization header is set on the request itself, so it
+                    // does not remain on the client if SendAsync throws.
                     RemoveHeadersPostRequest();
                     updateLastSuccessfulConnection();
                     return response;
@@ -623,7 +623,7 @@ namespace Welbetor
 
                         if (scheme == "Basic" || scheme == "Bearer")
                         {
-                            HttpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(get[0], get[1]);
+                            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(get[0], get[1]);
                         }
                     }
                 }
