@@ -164,7 +164,10 @@ internal sealed class AppDelegate : NSApplicationDelegate
             host.Services.GetRequiredService<IUserLicense>().Supports(AppFeature.DeveloperTools));
 
         window.ContentView = webView;
-        window.Center();
+        if (!window.SetFrameUsingName(window.FrameAutosaveName))
+        {
+            window.Center();
+        }
         window.MakeKeyAndOrderFront(null);
     }
 

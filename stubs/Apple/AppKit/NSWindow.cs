@@ -57,6 +57,9 @@ public unsafe class NSWindow : NSObject
     /// <summary>Kept only: the frame is not saved between launches.</summary>
     public string FrameAutosaveName { get; set; } = string.Empty;
 
+    /// <summary>No frame is saved between launches, so there is none to restore.</summary>
+    public bool SetFrameUsingName(string name) => false;
+
     public NSView? ContentView
     {
         get => contentView;
