@@ -774,6 +774,7 @@ namespace Welbetor {
                 progressLogInterface.Report(new($" ☇ http request failure", stopwatch.ElapsedMilliseconds));
                 await UpdateCounts();
                 client?.Dispose();
+                this.client = null;
                 return;
             }
 
@@ -859,7 +860,7 @@ namespace Welbetor {
                     HtmlAttributeCollection attributes = pageLinkNode.Attributes;
                     string nodeName = pageLinkNode.Name.ToLower();
                     string nodeHref = nodeName switch {
-                        "link" => attributes["src"] != null ? attributes["src"].Value : string.Empty,
+                        "link" => attributes["href"] != null ? attributes["href"].Value : string.Empty,
                         "meta" => attributes["content"] != null ? attributes["content"].Value : string.Empty,
                         _ => attributes["href"] != null ? attributes["href"].Value : string.Empty
                     };
