@@ -268,11 +268,11 @@ public class Crawl : BaseModel
 		int bonusRss = (int)(hasRss ? baseBonus : 0);
 		// The bonus is the share of resources fetched over https times 21500. If 3 of 4 are https,
 		// the bonus is 16125.
-		int bonusSsl = (int)Math.Round(anySsl.Average() * baseBonus);
-		int bonusCaching = (int)Math.Round(anyExpires.Average() * baseBonus);
+		int bonusSsl = (int)Math.Round(anySsl.DefaultIfEmpty(0).Average() * baseBonus);
+		int bonusCaching = (int)Math.Round(anyExpires.DefaultIfEmpty(0).Average() * baseBonus);
 		// The redirect share is magnified tenfold. A 5% share gives 0.5 * 21500 = 10750, and a
 		// share of 10% or more gives 0.
-		int bonusRedirect = (int)Math.Round(Math.Max(0, (1 - anyRedirect.Average() * 10) * baseBonus));
+		int bonusRedirect = (int)Math.Round(Math.Max(0, (1 - anyRedirect.DefaultIfEmpty(1).Average() * 10) * baseBonus));
 		// Final counts
 		ProjectCounts counts = new ProjectCounts(project);
 		await counts.Get();
