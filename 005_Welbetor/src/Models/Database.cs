@@ -278,8 +278,8 @@ public class Database
 
     /// <summary>
     /// Copies data from an older v1 file into the current file. This runs only when the v1 file
-    /// exists and the current Projects table is empty. It returns true whenever the copy was
-    /// attempted, and the v1 files are deleted afterwards whether the copy succeeded or not.
+    /// exists and the current Projects table is empty. It returns true when the copy succeeded,
+    /// and only then are the v1 files deleted afterwards.
     /// </summary>
     public async Task<bool> UpdateSchemaOneToTwo(SqliteConnection connection)
     {
@@ -345,19 +345,46 @@ public class Database
         SqliteCommand copyDatabaseCommand = GetPooledCommand(connection, copyDatabaseCommandText);
         copyDatabaseCommand.Parameters.AddWithValue("@versionOneDbFilepath", versionOneDbFilepath);
 
+        bool copied = true;
+
         try
         {
-            // Errors here are swallowed, and the v1 files are still deleted below.
+            // Errors here are swallowed; the v1 files are kept when the copy fails.
             await copyDatabaseCommand.ExecuteNonQueryAsync();
         }
         catch
         {
             // "Not an issue if this fails; it means the first time.
+            copied = false;
         }
 
         PutPooledCommand(copyDatabaseCommand);
+
+        if (!copied)
+        {
+            await ExecuteIgnoringErrors(connection, "ROLLBACK;");
+            await ExecuteIgnoringErrors(connection, "PRAGMA foreign_keys = ON;");
+            await ExecuteIgnoringErrors(connection, "DETACH versionOne;");
+            return false;
+        }
+
         DeleteDatabaseFiles("v1");
         return true;
+    }
+
+    private async Task ExecuteIgnoringErrors(SqliteConnection connection, string commandText)
+    {
+        SqliteCommand command = GetPooledCommand(connection, commandText);
+
+        try
+        {
+            await command.ExecuteNonQueryAsync();
+        }
+        catch (SqliteException)
+        {
+        }
+
+        PutPooledCommand(command);
     }
 
     /// <summary>
