@@ -130,6 +130,10 @@ public class Plugin : BaseModel
             {
 
             }
+            catch (JsonException)
+            {
+
+            }
 
         }
 
