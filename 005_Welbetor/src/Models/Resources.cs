@@ -42,8 +42,8 @@ namespace Welbetor.Models
             // create the query command client
             SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
 
-            // Blank hrefs leave a null slot here, and string.Join writes null as an empty string,
-            // so the IN list can end up with stray commas between names.
+            // Blank hrefs leave a null slot here, and null slots are skipped when the IN list
+            // is built.
             string[] p = new string[hrefs.Count];
             // run the query for each row/table
             for (int i = 0; i < hrefs.Count; i++)
@@ -59,7 +59,7 @@ namespace Welbetor.Models
             queryCommand.CommandText = @"
                 SELECT Href
                 FROM Resources
-                WHERE Href IN (" + string.Join(", ", p) +
+                WHERE Href IN (" + string.Join(", ", p.Where(x => x != null)) +
                 @")
                 AND Project = @project
                 AND NoRobots = @norobots
@@ -418,8 +418,8 @@ namespace Welbetor.Models
             // create the query command client
             SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandText);
 
-            // Empty or whitespace hrefs leave null slots in this array, and those turn into empty
-            // entries in the IN list.
+            // Empty or whitespace hrefs leave null slots in this array, and those are skipped
+            // when the IN list is built.
             string[] p = new string[hrefs.Length];
             bool hasResults = false;
             // run the query for each row/table
@@ -440,7 +440,7 @@ namespace Welbetor.Models
             queryCommand.CommandText = @"
                 SELECT Id, " + Resource.SqlOrderedColumns() + @"
                 FROM Resources
-                WHERE Href IN (" + string.Join(", ", p) +
+                WHERE Href IN (" + string.Join(", ", p.Where(x => x != null)) +
                 @")
                 ORDER BY Type ASC
             ;";
@@ -648,9 +648,8 @@ namespace Welbetor.Models
                 // create the query command client
                 SqliteCommand queryCommand = Database.Instance.GetPooledCommand(connection, queryCommandTextFTS, transaction);
                 queryCommand.Parameters.AddWithValue("@unknownHealth", (uint)ResourceHealth.Unknown);
-                // The filter names AssetsHealth on both sides of the OR, so only the asset health
-                // of the full-text row is used to pick rows here.
-                queryCommand.Parameters.AddWithValue("@fulltextFilter", string.Format("Project:{0} AND Collection:{1} AND (AssetsHealth:{2} OR AssetsHealth:{2})", project.Id, (uint)ResourceCollection.Pages, (uint)ResourceHealth.Unknown));
+                // The filter picks full-text rows whose links or asset health is still unknown.
+                queryCommand.Parameters.AddWithValue("@fulltextFilter", string.Format("Project:{0} AND Collection:{1} AND (LinksHealth:{2} OR AssetsHealth:{2})", project.Id, (uint)ResourceCollection.Pages, (uint)ResourceHealth.Unknown));
                 try
                 {
                     await queryCommand.ExecuteNonQueryAsync();
