@@ -111,7 +111,7 @@ namespace Welbetor.Pages
             builder.CloseElement();
         }
 
-        protected override void OnInitialized()
+        protected override void OnParametersSet()
         {
             this.mainLayout?.SetMainClass("reports");
             var darkmode = Welbetor.ViewModels.Options.Instance.DarkMode ? "1" : "0";
@@ -135,7 +135,7 @@ namespace Welbetor.Pages
                 iframeSrc = string.Format("/reports/{0}/?project={1}&mode={2}", PluginSlug, ProjectId, darkmode);
             }
 
-            base.OnInitialized();
+            base.OnParametersSet();
         
         }
 
