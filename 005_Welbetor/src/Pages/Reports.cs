@@ -50,6 +50,11 @@ namespace Welbetor.Pages
         /// </summary>
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
+            if (project == null || view == null || pluginList == null)
+            {
+                return;
+            }
+
             builder.OpenElement(0, "div");
             builder.AddAttribute(1, "class", "content__main");
             builder.OpenElement(2, "div");
@@ -338,6 +343,7 @@ namespace Welbetor.Pages
             NavigationManager.LocationChanged += LocationChanged;
 
             base.OnInitialized();
+            StateHasChanged();
         }
 
         /// <summary>
