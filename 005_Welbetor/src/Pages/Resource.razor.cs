@@ -111,6 +111,10 @@ namespace Welbetor.Pages
             outlinksOrbitalList.CollectionChanged += new NotifyCollectionChangedEventHandler(OrbitalsChanged);
             inlinksOrbitalList.CollectionChanged += new NotifyCollectionChangedEventHandler(OrbitalsChanged);
             navigationManager.LocationChanged += LocationChanged;   
+
+            // Loads the data if the first parameter set ran before the fields above existed.
+            await OnParametersSetAsync();
+            await InvokeAsync(StateHasChanged);
         }
 
         // Forced re-rendering for new data
