@@ -267,7 +267,7 @@ namespace Welbetor.Pages
             // counts.
             if (searchQueryBackLog.Count > 0)
             {
-                await UpdateSearch();
+                await InvokeAsync(() => UpdateSearch());
             }
         }
 
