@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -318,7 +319,8 @@ public class Export
             }
 
             // Columns must come before SheetData in a worksheet, so they are appended first.
-            part.Worksheet.Append(new OpenXmlElement[] { columns });
+            if (columns.HasChildren)
+                part.Worksheet.Append(new OpenXmlElement[] { columns });
 
             // Table sheet
             var sheet = new Sheet
@@ -347,9 +349,11 @@ public class Export
                 uint valNum = 0;
                 foreach (var val in inRow)
                 {
-                    // Anything float.TryParse accepts, such as "200" or "0.35", becomes a Number
-                    // cell; all other text becomes a String cell.
-                    var dataType = float.TryParse(val, out _)
+                    // A finite plain number in invariant form, such as "200" or "0.35", becomes a
+                    // Number cell; all other text becomes a String cell.
+                    var dataType = double.TryParse(val,
+                        NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
+                        CultureInfo.InvariantCulture, out var parsed) && double.IsFinite(parsed)
                         ? CellValues.Number
                         : CellValues.String;
 
@@ -438,14 +442,15 @@ public class Export
                 GetHealthCsvString(result.AssetsHealth)));
 
 
-        // UnicodeEncoding produces UTF-16 little-endian bytes, and GetBytes adds no byte order
-        // mark.
+        // UnicodeEncoding produces UTF-16 little-endian bytes; its byte order mark is written
+        // ahead of them.
         var encoding = new UnicodeEncoding();
         var dataContent = string.Join("\n", data);
 
         // A file already at this path is left as it is and nothing is written.
         if (!File.Exists(filePath))
-            await File.WriteAllBytesAsync(filePath, encoding.GetBytes(dataContent));
+            await File.WriteAllBytesAsync(filePath,
+                encoding.GetPreamble().Concat(encoding.GetBytes(dataContent)).ToArray());
     }
 
     private async Task GenerateExcelResults(SearchResults results, string filePath)
