@@ -30,7 +30,15 @@ public class NetworkStatusInformation
         // disposing the old one.
         poller = new Timer(async ev =>
         {
-            await UpdateConnectivity();
+            try
+            {
+                await UpdateConnectivity();
+            }
+            catch (Exception ex)
+            {
+                // Keep the last known state; the next tick tries again.
+                System.Diagnostics.Debug.WriteLine(ex);
+            }
         }, null, TimeSpan.Zero, ts);
     }
 
