@@ -176,10 +176,10 @@ public class UniformResponse
         // get content
         try {
             response.Content = await rootResponse.Content.ReadAsStringAsync();
-            // Re-decodes as Latin-1 when the page declares iso-8859-1 in its body and the header
-            // check below finds nothing.
+            // Re-decodes as Latin-1 when the page declares iso-8859-1 in its body and the
+            // Content-Type header names no charset.
             if (response.Content.Contains("charset=iso-8859-1")) {
-                if (rootResponse.Content.Headers.Where(i => i.Key == "ContentType").Count() == 0) {
+                if (rootResponse.Content.Headers.ContentType?.CharSet == null) {
                     var Latin1Content = await rootResponse.Content.ReadAsByteArrayAsync();
                     response.Content = Encoding.Latin1.GetString(Latin1Content);
                 }
