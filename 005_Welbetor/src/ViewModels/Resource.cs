@@ -455,12 +455,12 @@ public class Resource : INotifyPropertyChanged, IDisposable
         // to match within relationships table.
         string sqlQuery = @"";
         SqliteCommand queryCommand = Welbetor.Models.Database.Instance.GetPooledCommand(connection, sqlQuery);
-        // Only the first MaxParameters hrefs are matched for the rows, so the listed orbitals can
+        // Only the first MaxParameters - 2 hrefs are matched for the rows, so the listed orbitals can
         // come from a subset of what the count covered.
-        if (hrefs.Length > Welbetor.Models.Database.MaxParameters)
+        if (hrefs.Length > Welbetor.Models.Database.MaxParameters - 2)
         {
             List<string> t = hrefs.ToList();
-            hrefs = t.GetRange(0, Welbetor.Models.Database.MaxParameters).ToArray();
+            hrefs = t.GetRange(0, Welbetor.Models.Database.MaxParameters - 2).ToArray();
         }
         // Build SQL.
         string[] strHref2 = new string[hrefs.Length];
@@ -477,6 +477,8 @@ public class Resource : INotifyPropertyChanged, IDisposable
         // With no usable href the method returns an empty list before the query runs.
         if (hrefSearch == false)
         {
+            Welbetor.Models.Database.Instance.PutPooledConnection(connection);
+            Welbetor.Models.Database.Instance.PutPooledCommand(queryCommand);
             return resourceOrbitals;
         }
         // Rows are sorted by Type and then Status, both descending, before LIMIT applies, so the
