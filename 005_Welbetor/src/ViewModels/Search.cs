@@ -357,9 +357,9 @@ namespace Welbetor.ViewModels
             Stopwatch sw = new Stopwatch();
             sw.Start();
 
-            // The key is built after the linked-from rewrite. It uses SearchQueryPartial.ToString,
-            // which covers field, op, type and value but not Boolean or Id.
-            string memoKey = $"{string.Join<SearchQueryPartial>("~", partials)}|{type}|{includeExternal}|{project?.Id??0}";
+            // The key is built after the linked-from rewrite. It uses each partial's Boolean and
+            // SearchQueryPartial.ToString, which covers field, op, type and value but not Id.
+            string memoKey = $"{string.Join("~", partials.Select(p => $"{p.Boolean}:{p}"))}|{type}|{includeExternal}|{project?.Id??0}";
             
             if (MemoizedCounts.ContainsKey(memoKey))
                 count = MemoizedCounts[memoKey];
