@@ -86,6 +86,7 @@ namespace Welbetor.Wpf
                     MessageBoxButton.OK, MessageBoxImage.Information);
 
                 Application.Current.Shutdown();
+                System.Environment.Exit(0);
                 return;
             }
         }
