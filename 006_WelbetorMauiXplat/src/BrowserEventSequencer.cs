@@ -179,7 +179,7 @@ namespace Welbetor.Maui.Xplat
             }
             // Redirects are passed over so the handler keeps waiting; the first non-redirect http
             // or https response supplies the status code and headers, then the handler detaches.
-            List<int> redirectResponses = new() { 301, 302 };
+            List<int> redirectResponses = new() { 301, 302, 303, 307, 308 };
             if (!(redirectResponses.Contains(args.Response.StatusCode)))
             {
                 webView2.CoreWebView2.WebResourceResponseReceived -= WebviewForm_WebResourceResponseReceived;
@@ -200,8 +200,8 @@ namespace Welbetor.Maui.Xplat
             {
                 string ready = string.Empty;
                 // Navigation completion can precede a fully loaded document, so readyState is
-                // polled about every 64 ms; this loop has no timeout of its own.
-                while (ready != "complete")
+                // polled about every 64 ms until complete or the configured timeout has elapsed.
+                while (ready != "complete" && !(bws.GetRequestSeconds() > bws.GetRenderGetOptions().timeout))
                 {
                     await Task.Delay(32); // Task Quantum for 32 ms
                     await Task.Delay(32); // Task Quantum for 32 ms
@@ -227,8 +227,9 @@ namespace Welbetor.Maui.Xplat
                 // i.e. the document.location.* will force a return to the previous page as the document state
                 //       be sure to follow up with an asynchronous request back to fully set state to the terminal page
                 string documentUrl = await webView2.ExecuteScriptAsync("location.toString()");
-                // The script result is a quoted JSON string, so TryCreate may fail and leave
-                // TerminalUri unset.
+                // The script result is a quoted JSON string, so the quotes are removed before
+                // TryCreate.
+                documentUrl = documentUrl.Trim('\"');
                 if (Uri.TryCreate(documentUrl, UriKind.Absolute, out Uri terminalUri))
                 {
                     bws.TerminalUri = terminalUri;
