@@ -33,12 +33,12 @@ namespace Welbetor.Maui.Xplat
         }
 
         /// <summary>
-        /// A negative platform answer is trusted; a positive one is checked by a recent fetch, DNS,
+        /// A positive platform answer is trusted; a negative one is checked by a recent fetch, DNS,
         /// or HTTP.
         /// </summary>
         public async Task<bool> HasInternetAndroid(bool connectivityResult)
         {
-            if (!connectivityResult)
+            if (connectivityResult)
             {
                 return connectivityResult;
             }
