@@ -161,7 +161,7 @@ namespace Welbetor.Maui.Xplat
                                 jsCrawlWindow = null;
                                 window.Close();
                             }
-                        });
+                        }, TaskScheduler.FromCurrentSynchronizationContext());
 
                     await seq.InitializeWebview();
 
@@ -238,7 +238,18 @@ namespace Welbetor.Maui.Xplat
                 }
                 dispatcher.DispatchAsync(async () =>
                 {
-                    result = await RenderGetAsync(rgo);
+                    try
+                    {
+                        result = await RenderGetAsync(rgo);
+                    }
+                    catch (Exception)
+                    {
+                        if (jsCrawlWindow != null)
+                        {
+                            jsCrawlWindow.Close();
+                            jsCrawlWindow = null;
+                        }
+                    }
                     complete = true;
                 });
             });
