@@ -25,14 +25,15 @@ public class CrawlerTests
     public async Task CrawlStoresTheSiteAsItIs()
     {
         using TestSite site = new();
-        site.Page("/", """<html><head><title>Home</title></head><body><a href="/about">About</a> <a href="/missing">Gone</a> <a href="/old">Old</a> <a href="/older">Older</a> <a href="/private/secret">Secret</a> <a href="http://external.invalid/page">Out</a><img src="/logo.png" alt="logo"></body></html>""")
-            .Page("/about", """<html><head><title>About</title></head><body><a href="/">Home</a></body></html>""")
+        site.Page("/", """<html><head><title>Home</title><link rel="alternate" type="application/rss+xml" href="/feed.xml"></head><body><a href="/about">About</a> <a href="/missing">Gone</a> <a href="/old">Old</a> <a href="/older">Older</a> <a href="/private/secret">Secret</a> <a href="http://external.invalid/page">Out</a><img src="/logo.png" alt="logo"></body></html>""")
+            .Page("/about", """<html><head><meta http-equiv="Content-Type" content="text/html; charset=iso-8859-1"><title>About café</title></head><body><a href="/">Home</a></body></html>""")
             .Page("/new", """<html><head><title>New</title></head><body>moved here</body></html>""")
             .Page("/from-sitemap", """<html><head><title>Only in the sitemap</title></head><body>listed</body></html>""")
             .Page("/private/secret", "<title>Secret</title>")
             .Redirect("/old", "/new")
             .Redirect("/older", "/old")
             .Add("/logo.png", 200, "image/png", "PNG")
+            .Add("/feed.xml", 200, "application/rss+xml", "<rss><channel><title>News</title></channel></rss>")
             .Add("/robots.txt", 200, "text/plain", "User-agent: *\nDisallow: /private/\n")
             .Add("/sitemap.xml", 200, "application/xml", $"""<?xml version="1.0"?><urlset xmlns="http://www.sitemaps.org/schemas/sitemap/0.9"><url><loc>{site.Root}from-sitemap</loc></url></urlset>""");
 
@@ -50,6 +51,10 @@ public class CrawlerTests
         Assert.True(redirected.Redirect);
         Assert.Equal(site.Url("/new").AbsoluteUri, redirected.Url);
         Assert.Equal(ResourceCollection.Asset, stored[site.Url("/logo.png").AbsoluteUri].Collection);
+        // The feed named by a link element's href is crawled.
+        Assert.Equal(200, stored[site.Url("/feed.xml").AbsoluteUri].Status);
+        // A page sent as UTF-8 keeps its text, whatever charset its body names.
+        Assert.Equal("About café", (await new Resources().GetByHref(project.Id, site.Url("/about").AbsoluteUri))!.Name);
         // The sitemap is honoured: a page only it lists is crawled.
         Assert.Equal(200, stored[site.Url("/from-sitemap").AbsoluteUri].Status);
         // robots.txt is honoured: the disallowed page is recorded, never requested.

@@ -95,6 +95,10 @@ public class ReportPagesTests
         page.Find("form.content__main__form").Submit();
         string slug = Convert.ToBase64String(Encoding.UTF8.GetBytes(site.Url("/plugin/").AbsoluteUri));
         page.WaitForAssertion(() => Assert.EndsWith($"/reports/{project.Id}/{slug}/", host.Navigation.Uri), Wait);
+
+        // The reports of a project that isn't there show nothing rather than failing.
+        var missing = host.Open($"/reports/{project.Id + 1000}/");
+        missing.WaitForAssertion(() => Assert.Empty(missing.FindAll(".heading__title")), Wait);
     }
 
     [Fact]
@@ -163,6 +167,10 @@ public class ReportPagesTests
 
         page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
         Assert.All(Rows(page), row => Assert.Contains(site.Url("/missing").AbsoluteUri, row.TextContent));
+
+        // A remote plug-in opened next on the same page keeps none of Link Check's details.
+        host.Navigation.NavigateTo($"/reports/{project.Id}/{Convert.ToBase64String(Encoding.UTF8.GetBytes(site.Url("/about").AbsoluteUri))}/");
+        page.WaitForAssertion(() => Assert.Equal("", page.Find("#reportMetaTitle").TextContent), Wait);
     }
 
     [Fact]
@@ -206,7 +214,8 @@ public class ReportPagesTests
     public async Task CannibalizationPageRanksThePagesForEachPhrase()
     {
         using TestSite site = new();
-        site.Page("/", Head + """<title>Garden tools</title></head><body><h1>Garden tools</h1><p>Garden tools for every garden. <a href="/spades">Spades</a> <a href="/forks">Forks</a></p></body></html>""")
+        site.Page("/", Head + """<title>Garden tools</title></head><body><h1>Garden tools</h1><p>Garden tools for every garden. <a href="/spades">Spades</a> <a href="/forks">Forks</a> <a href="/rakes">Rakes</a></p></body></html>""")
+            .Page("/rakes", Head + """<title>Rakes</title></head><body><h1>Rakes</h1><img src="/rake.png" alt="Garden tools: a rake"></body></html>""")
             .Page("/spades", Head + """<title>Spades</title></head><body><h1>Spades</h1><p>Garden tools: spades, the best garden tools.</p></body></html>""")
             .Page("/forks", Head + """<title>Forks</title></head><body><h1>Forks</h1><p>Forks for digging.</p></body></html>""");
         Project project = await site.Crawl("cannibalization page site");
@@ -220,7 +229,7 @@ public class ReportPagesTests
 
         page.WaitForAssertion(() => Assert.Equal("garden tools", page.Find(".results__header .keywords").TextContent), Wait);
         var urls = page.FindAll("table.results__table tbody td").Select(cell => cell.TextContent).Where(text => text.StartsWith("http")).ToList();
-        Assert.Equal([site.Url("/").AbsoluteUri, site.Url("/spades").AbsoluteUri], urls.Order());
+        Assert.Equal([site.Url("/").AbsoluteUri, site.Url("/rakes").AbsoluteUri, site.Url("/spades").AbsoluteUri], urls.Order());
     }
 
     [Fact]
@@ -266,6 +275,15 @@ public class ReportPagesTests
         ExportThroughTheForm(page);
         string csv = SavedSince(before, page);
         Assert.StartsWith("ID,COMPLETED,TYPE,OK,ERROR,NOROBOTS,REDIRECT,TOT,Δ", csv.TrimStart('\uFEFF'));
+
+        // As a workbook its sheet is valid, though none of its headings gets a column width.
+        before = Saved();
+        page.Find(".charts.counts .results__export").Click();
+        page.Find("form.export__form select[name=format]").Change("xlsx");
+        ExportThroughTheForm(page);
+        page.WaitForAssertion(() => Assert.Single(Saved().Except(before)), Wait);
+        using var workbook = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(Saved().Except(before).Single(), false);
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(workbook.WorkbookPart!.WorksheetParts.Single()));
     }
 
     [Fact]

@@ -61,6 +61,8 @@ public class ViewModelTests
         // everything.
         Assert.Empty(Urls(await Resources(project.Id, "name:>5")));
         Assert.Equal(6, (await Resources(project.Id, string.Empty))["__meta__"]!["results"]!["total"]!.GetValue<int>());
+        // yes on a yes/no field means yes: none of these resources has search data.
+        Assert.Equal(6, (await Resources(project.Id, "NOT search.data: yes"))["__meta__"]!["results"]!["total"]!.GetValue<int>());
     }
 
     [Fact]
