@@ -23,7 +23,7 @@ namespace Welbetor.Pages
         /// Both families are false until OnInitializedAsync loads them, so the first render shows
         /// only the base fields, sort options and canned buttons.
         /// </summary>
-        private (bool hasFamily1, bool hasFamily8) auxiliaryFamilies = (false, false);
+        private (bool hasSearch, bool hasAnalytics) auxiliaryFamilies = (false, false);
         private List<SearchResult> searchResults { get; set; } = new List<SearchResult>();
         private List<SearchPage> searchPages { get; set; } = new List<SearchPage>();
         private Snippets.HighlightTerms highlightTerms { get; set; } = Snippets.HighlightTerms.None;
@@ -360,15 +360,15 @@ namespace Welbetor.Pages
                 __builder2.AddMarkupContent(79, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Integer Datatype\"><span class=\"icon\" aria-hidden=\"true\">1</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Size (bytes)</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">size:</span> &gt;1000000</div></a>\r\n                            ");
                 __builder2.AddMarkupContent(80, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Integer Datatype\"><span class=\"icon\" aria-hidden=\"true\">1</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Download<span class=\"nonessential\"> Time</span> (ms)</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">time:</span> &gt;=1000</div></a>\r\n                            ");
                 __builder2.AddMarkupContent(81, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Boolean Datatype\"><span class=\"icon\" aria-hidden=\"true\">2</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Redirect</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">redirect:</span> true</div></a>");
-                // Search click, impression and canonical fields are listed only when family 1 data
-                // exists for the project. Analytics views need family 8.
-                if (auxiliaryFamilies.hasFamily1)
+                // Search click, impression and canonical fields are listed only when search data
+                // exists for the project. Analytics views need analytics data.
+                if (auxiliaryFamilies.hasSearch)
                 {
                     __builder2.AddMarkupContent(82, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Integer Datatype\"><span class=\"icon\" aria-hidden=\"true\">1</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Search Clicks</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">search.clicks:</span> &gt;0</div></a>\r\n                            ");
                     __builder2.AddMarkupContent(83, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Integer Datatype\"><span class=\"icon\" aria-hidden=\"true\">1</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Search Impressions</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">search.impressions:</span> &gt;=100</div></a>");
                     __builder2.AddMarkupContent(84, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"String Datatype\"><span class=\"icon\" aria-hidden=\"true\">q</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Search Canonical</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">search.canonical:</span> other</div></a>");
                 }
-                if (auxiliaryFamilies.hasFamily8)
+                if (auxiliaryFamilies.hasAnalytics)
                 {
                     __builder2.AddMarkupContent(85, "<a class=\"content__main__form__suggest__guide__field\"><div class=\"content__main__form__suggest__guide__field__type\" aria-label=\"Integer Datatype\"><span class=\"icon\" aria-hidden=\"true\">1</span></div>\r\n                                <div class=\"content__main__form__suggest__guide__field__name\">Analytics Views</div>\r\n                                <div class=\"content__main__form__suggest__guide__field__eg\"><span class=\"content__main__form__suggest__guide__field__eg__field\">analytics.views:</span> &gt;=100</div></a>");
                 }
@@ -444,7 +444,7 @@ namespace Welbetor.Pages
                 __builder2.AddAttribute(130, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, OnSortChange));
                 // Stops the select's clicks from reaching the enclosing form elements.
                 __builder2.AddEventStopPropagationAttribute(131, "onclick", true);
-                foreach (DictionaryEntry option in SearchSortHelper.GetSortableOptions(false, auxiliaryFamilies.hasFamily1, auxiliaryFamilies.hasFamily8))
+                foreach (DictionaryEntry option in SearchSortHelper.GetSortableOptions(false, auxiliaryFamilies.hasSearch, auxiliaryFamilies.hasAnalytics))
                 {
                     __builder2.OpenElement(132, "option");
                     __builder2.AddAttribute(133, "value", option.Value);
@@ -509,9 +509,9 @@ namespace Welbetor.Pages
             }));
             __builder.AddMarkupContent(164, "\r\n                        Server Errors\r\n                    ");
             __builder.CloseElement();
-            // Shown only when family 1 data exists. It limits the search to pages and excludes
+            // Shown only when search data exists. It limits the search to pages and excludes
             // external resources.
-            if (auxiliaryFamilies.hasFamily1)
+            if (auxiliaryFamilies.hasSearch)
             {
                 __builder.OpenElement(165, "button");
                 __builder.AddAttribute(166, "class", "buttons__button");
@@ -553,7 +553,7 @@ namespace Welbetor.Pages
             }));
             __builder.AddMarkupContent(184, "\r\n                        Missing Media\r\n                    ");
             __builder.CloseElement();
-            if (auxiliaryFamilies.hasFamily1)
+            if (auxiliaryFamilies.hasSearch)
             {
                 __builder.OpenElement(185, "button");
                 __builder.AddAttribute(186, "class", "buttons__button");
@@ -827,8 +827,8 @@ namespace Welbetor.Pages
             QueryExportSource exportSource = new QueryExportSource(
                 project,
                 searchForm,
-                auxiliaryFamilies.hasFamily1,
-                auxiliaryFamilies.hasFamily8
+                auxiliaryFamilies.hasSearch,
+                auxiliaryFamilies.hasAnalytics
             );
             // The recall key is per project, so export settings are recalled per project for this
             // search page.

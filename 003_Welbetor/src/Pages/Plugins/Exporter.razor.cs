@@ -43,13 +43,13 @@ public class Exporter : ComponentBase
     protected override async Task OnInitializedAsync()
     {
         var auxiliary = new ResourcesAuxiliary();
-        var (hasExternal, hasNoRobots) = await auxiliary.GetFamilies((uint)ProjectId);
+        var (hasSearch, hasAnalytics) = await auxiliary.GetFamilies((uint)ProjectId);
 
         // Available spreadsheet fields depend on which resource families exist in this project, so
         // they are rebuilt before saved selections are matched against them.
         resourceFields = Welbetor.Utils.Export.GetResourceFields(
-            hasExternal,
-            hasNoRobots);
+            hasSearch,
+            hasAnalytics);
 
         var defaults = new JsonObject { ["target"] = "html" };
         // The plugin version is passed along with the defaults, and target falls back to "html"
@@ -64,7 +64,7 @@ public class Exporter : ComponentBase
 
         var savedFields = _autoform.GetPiped("fields");
         // Saved field names are filtered against the fields available now, so a field saved when
-        // the project had external or robots-excluded resources is dropped if those families are
+        // the project had search or analytics data is dropped if those families are
         // gone; an empty saved list keeps the default status and time selection.
         if (savedFields.Count > 0)
         {
