@@ -549,8 +549,8 @@ internal sealed class ToolSearch : ToolBase
         foreach (var project in projects)
         {
             var families = await resources.GetFamilies(project.Id);
-            search |= families.Item1;
-            analytics |= families.Item2;
+            search |= families.hasSearchFamily;
+            analytics |= families.hasAnalyticsFamily;
 
             if (search && analytics)
             {
