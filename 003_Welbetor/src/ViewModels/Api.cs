@@ -533,12 +533,12 @@ namespace Welbetor.ViewModels
             var projRepo = new Projects();
             var search = new Search();
             search.SetSearchLimits(perpage, offset);
-            var projKlin = await projRepo.GetById(projectId);
-            search.SetProject(projKlin);
+            var project = await projRepo.GetById(projectId);
+            search.SetProject(project);
 
             // Matomo "unique users over N days" is unknowable. A data field, a query reference
             // or the sort flag all point at the same gap: say so once.
-            if (AsksMatomoUsers(projKlin.SettingsObject.AnalyticsType, fields, query, sortField))
+            if (AsksMatomoUsers(project.SettingsObject.AnalyticsType, fields, query, sortField))
             {
                 AddWarn(MatomoUsersNotice);
             }
@@ -649,9 +649,9 @@ namespace Welbetor.ViewModels
                         // A row without an auxiliary record leaves resourceAux null, and it is
                         // still passed to Fields.GetJson for each requested aux field.
                         auxModels.TryGetValue(q.Id, out resourceAux);
-                        foreach (var dudeField in needsAuxFields)
+                        foreach (var auxField in needsAuxFields)
                         {
-                            resultItem[dudeField] = Fields.GetJson(resourceAux, dudeField);
+                            resultItem[auxField] = Fields.GetJson(resourceAux, auxField);
                         }
                     }
                 }
