@@ -973,8 +973,7 @@ namespace Welbetor.ViewModels
             // copy is made inside WrapMeta. It was read before Delete ran.
             requestObjArgs["name"] = projectName;
             var extraMeta = new JsonObject { ["deleted"] = true };
-            var result = WrapMeta(requestObj, extraMeta);
-            return result;
+            return WrapMeta(requestObj, extraMeta);
         }
 
         /// <summary>
