@@ -410,8 +410,7 @@ public class Resources : BaseModelObjects
     {
         try
         {
-            var resource = await GetById(id);
-            return resource;
+            return await GetById(id);
         }
         catch (KeyNotFoundException)
         {
