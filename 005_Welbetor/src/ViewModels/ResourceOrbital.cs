@@ -11,7 +11,7 @@ public class ResourceOrbital : IDisposable
 {
     private static uint innerRingModulo = 0;
     private static uint middleRingModulo = 0;
-    private static uint muterRingModulo = 0;
+    private static uint outerRingModulo = 0;
 
     public static bool InnerRingOverflow { get; set; } = false;
     public static bool MiddleRingOverflow { get; set; } = false;
@@ -101,7 +101,7 @@ public class ResourceOrbital : IDisposable
     {
         innerRingModulo = 0;
         middleRingModulo = 0;
-        muterRingModulo = 0;
+        outerRingModulo = 0;
         InnerRingOverflow = false;
         MiddleRingOverflow = false;
         OuterRingOverflow = false;
@@ -186,7 +186,7 @@ public class ResourceOrbital : IDisposable
             case ResourceOrbitalRing.Middle:
                 return MiddleRingOverflow ? (middleRingModulo++ % 2 == 1 ? 0.6f : 0.7f) : 0.7f;
             case ResourceOrbitalRing.Outer:
-                return OuterRingOverflow ? (muterRingModulo++ % 2 == 1 ? 0.9f : 1f) : 1f;
+                return OuterRingOverflow ? (outerRingModulo++ % 2 == 1 ? 0.9f : 1f) : 1f;
             default:
                 return 0.2f;
         }
