@@ -18,7 +18,7 @@ namespace Welbetor.ViewModels
             string searchStatement = queryFragment.Trim();
             // The field must be lowercase letters followed by a colon, so "Title:x" or a bare word
             // falls through to full-text. The operator is any run of <, =, > or ∈.
-            Regex regexParseSearch = new Regex(@"^(?:(?<boolean>AND|OR)\b)?\s*(?<field>[a-z]+(?=\s*\:))?(?<garbagio>\s*\:)?\s*(?<op>[<=>∈]+)?\s*(?<value>.+)$");
+            Regex regexParseSearch = new Regex(@"^(?:(?<boolean>AND|OR)\b)?\s*(?<field>[a-z]+(?=\s*\:))?(?<colon>\s*\:)?\s*(?<op>[<=>∈]+)?\s*(?<value>.+)$");
             Match matches = regexParseSearch.Match(searchStatement);
 
             string query = matches.Groups["value"].Value.Trim();
