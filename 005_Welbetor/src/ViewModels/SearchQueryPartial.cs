@@ -12,30 +12,30 @@ namespace Welbetor.ViewModels
     /// </summary>
     public class SearchQueryPartial
     {
-        public SearchQueryPartial(string queryFragment, int arg) 
+        public SearchQueryPartial(string queryFragment, int id) 
         {
-            Id = arg;
+            Id = id;
             string searchStatement = queryFragment.Trim();
             // The field must be lowercase letters followed by a colon, so "Title:x" or a bare word
             // falls through to full-text. The operator is any run of <, =, > or ∈.
             Regex regexParseSearch = new Regex(@"^(?:(?<boolean>AND|OR)\b)?\s*(?<field>[a-z]+(?=\s*\:))?(?<colon>\s*\:)?\s*(?<op>[<=>∈]+)?\s*(?<value>.+)$");
-            Match matches = regexParseSearch.Match(searchStatement);
+            Match match = regexParseSearch.Match(searchStatement);
 
-            string query = matches.Groups["value"].Value.Trim();
+            string query = match.Groups["value"].Value.Trim();
             // Keeps the operator characters with the value. Only headers, content and the exploded
             // fields use this form.
-            string value = (matches.Groups["op"].Value + matches.Groups["value"].Value).Trim();
+            string value = (match.Groups["op"].Value + match.Groups["value"].Value).Trim();
             
             Value = query;
 
-            Boolean = matches.Groups["boolean"].ToString() switch
+            Boolean = match.Groups["boolean"].ToString() switch
             {
                 "AND" => SearchBoolean.And,
                 "OR" => SearchBoolean.Or,
                 _ => SearchBoolean.None,
             };
 
-            (Type, Field) = matches.Groups["field"].ToString().ToLower() switch
+            (Type, Field) = match.Groups["field"].ToString().ToLower() switch
             {
                 "headers" => (SearchFieldType.Search, SearchField.Headers),
                 "title" or "name" => (SearchFieldType.Search, SearchField.NameExploded),
@@ -73,7 +73,7 @@ namespace Welbetor.ViewModels
                         { ">", SearchOperator.GreaterThan },
                         { "<", SearchOperator.LessThan },
                     };
-                    if (numericOperatorDictionary.TryGetValue(matches.Groups["op"].ToString(), out SearchOperator numericOperatorValue))
+                    if (numericOperatorDictionary.TryGetValue(match.Groups["op"].ToString(), out SearchOperator numericOperatorValue))
                         Op = numericOperatorValue;
                     else
                         Op = SearchOperator.Equals;
@@ -83,7 +83,7 @@ namespace Welbetor.ViewModels
                     {
                         { "=", SearchOperator.Equals },
                     };
-                    if (textOperatorDictionary.TryGetValue(matches.Groups["op"].ToString(), out SearchOperator textOperatorValue))
+                    if (textOperatorDictionary.TryGetValue(match.Groups["op"].ToString(), out SearchOperator textOperatorValue))
                         Op = textOperatorValue;
                     else
                     {
