@@ -653,8 +653,8 @@ namespace Welbetor.ViewModels
             
             if (offset > 0)
             {
-                pages.Add(new SearchPage("◀", (uint)(offset - limit), (uint)limit, false, false));
-                pages.Add(new SearchPage("◀◀", 0, (uint)limit, false, false));
+                pages.Add(new SearchPage("◀", offset - limit, limit, false, false));
+                pages.Add(new SearchPage("◀◀", 0, limit, false, false));
             }
 
             // The list was built outwards from the current page, so reversing it puts ◀◀ first and
@@ -666,7 +666,7 @@ namespace Welbetor.ViewModels
             if (countSigned > limitSigned)
             {
                 string linkText = (offset == 0) ? "1" : (offset / limit + 1).ToString();
-                pages.Add(new SearchPage(linkText, offset, (uint)limit, true, false));
+                pages.Add(new SearchPage(linkText, offset, limit, true, false));
             }
             
             // Pages to the right of centre
@@ -689,13 +689,13 @@ namespace Welbetor.ViewModels
             
             if (count > offset + limit)
             {
-                pages.Add(new SearchPage("▶", (uint)(offset + limit), (uint)limit, false, false));
+                pages.Add(new SearchPage("▶", offset + limit, limit, false, false));
                 // Offset of the last page. For count 95 and limit 10 this is 90. When count
                 // divides exactly, for example 100, the full multiple would be an empty page, so
                 // one limit is taken off to give 90.
-                uint extraOffset = (uint)(count - (count % limit));
+                uint extraOffset = count - (count % limit);
                 extraOffset = (extraOffset == count) ? extraOffset - limit : extraOffset;
-                pages.Add(new SearchPage("▶▶", extraOffset, (uint)limit, false, false));
+                pages.Add(new SearchPage("▶▶", extraOffset, limit, false, false));
             }
 
             return pages;
