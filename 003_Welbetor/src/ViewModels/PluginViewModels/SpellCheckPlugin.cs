@@ -171,7 +171,7 @@ namespace Welbetor.ViewModels.PluginViewModels
               {
                 // The raw token is passed, not the cleaned one, because the teaser search matches
                 // exact entries of allWords; "word," is found where "word" would not be.
-                string teaser = GetTerrainSnippet(allWords, word);
+                string teaser = GetContextSnippet(allWords, word);
                 docWord = new SpellCheckDocumentWord(searchResult.Id, cleanedWord, searchResult.Url, teaser);
                 documentWordResults.Add(docWord);
                 pageWords[cleanedWord] = docWord;
@@ -280,10 +280,10 @@ namespace Welbetor.ViewModels.PluginViewModels
       return false;
     }
 
-    private static string GetTerrainSnippet(string[] allWords, string targetWord)
+    private static string GetContextSnippet(string[] allWords, string targetWord)
     {
       List<string> teases = [];
-      GetTerrainSnippetRecursive(allWords, targetWord, teases, 0);
+      CollectContextSnippets(allWords, targetWord, teases, 0);
 
       if (teases.Count > 0)
       {
@@ -293,7 +293,7 @@ namespace Welbetor.ViewModels.PluginViewModels
       return targetWord;
     }
 
-    private static void GetTerrainSnippetRecursive(string[] words, string targetWord, List<string> teases, int startIndex)
+    private static void CollectContextSnippets(string[] words, string targetWord, List<string> teases, int startIndex)
     {
       int targetIndex = Array.IndexOf(words, targetWord, startIndex);
       // Stops at three excerpts or when no further exact match of the token exists after
@@ -316,7 +316,7 @@ namespace Welbetor.ViewModels.PluginViewModels
 
       if (teases.Count < 3 && targetIndex + 1 < words.Length)
       {
-        GetTerrainSnippetRecursive(words, targetWord, teases, targetIndex + 1);
+        CollectContextSnippets(words, targetWord, teases, targetIndex + 1);
       }
     }
 
