@@ -105,9 +105,9 @@ public partial class Crawler : ComponentBase
         await Task.Delay(30);
 
         // The stored log is loaded after the first render so the page appears before the log text.
-        using (Welbetor.Models.Crawl crawlV = await project.GetCrawl(false))
+        using (Welbetor.Models.Crawl crawl = await project.GetCrawl(false))
         {
-            crawlLogEntries = crawlV.Log.Split('\n').ToList();
+            crawlLogEntries = crawl.Log.Split('\n').ToList();
         }
 
         StateHasChanged();
@@ -262,11 +262,11 @@ public partial class Crawler : ComponentBase
             await crawler.Counts.Get();
             // This is the stored state, read after the UI was set to Active above, so it still
             // reflects what the crawler was doing before the click.
-            var cstate = crawler.Counts.GetProjectState();
+            var projectState = crawler.Counts.GetProjectState();
 
             projectsView.ClearCache();
 
-            switch (cstate)
+            switch (projectState)
             {
                 // Returning here skips the final status refresh, so the UI keeps the Active
                 // override.
