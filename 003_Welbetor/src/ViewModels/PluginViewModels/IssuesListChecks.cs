@@ -178,9 +178,9 @@ internal static partial class IssuesListChecks
 	{
 		// Up to three items are shown. For example, five items show three and end with "and 2
 		// more"; three or fewer add nothing.
-		var more = items.Count - 3;
+		var more = items.Count - IssuesListCatalog.DetailExamples;
 
-		var shown = string.Join(ListSeparator, items.Take(3).Select
+		var shown = string.Join(ListSeparator, items.Take(IssuesListCatalog.DetailExamples).Select
 			(item => item.Contains("://", StringComparison.Ordinal) ? item : IssuesListScanner.Truncate(item, 100)));
 
 		return lead + ": " + shown + (more > 0 ? $" and {more:N0} more" : "");
@@ -670,11 +670,11 @@ internal static partial class IssuesListChecks
 		CheckHreflangFacts(page, facts, WithoutFragment(pageUri), baseUri, summary, sink);
 
 		// the text sketch is only needed when alternates exist to compare against
-		var text = facts.MainText.Letters >= 200 ? facts.MainText : facts.Text;
+		var text = facts.MainText.Letters >= IssuesListCatalog.LanguageMinimumLetters ? facts.MainText : facts.Text;
 
 		// The sketch is stored only for pages with alternates and at least 50 words, to keep
 		// memory down on other pages.
-		if (summary.Hreflangs.Count > 0 && text.Words >= 50)
+		if (summary.Hreflangs.Count > 0 && text.Words >= IssuesListCatalog.TranslationMinimumWords)
 			summary.TextSketch = text.Sketch;
 
 		CheckDeclaredLanguages(page, lang, parsed, WithoutFragment(pageUri), text, summary, sink);
@@ -779,7 +779,7 @@ internal static partial class IssuesListChecks
 		}
 
 		// Below 200 letters the writing-script share is too noisy to call a mismatch.
-		if (text.Letters >= 200)
+		if (text.Letters >= IssuesListCatalog.LanguageMinimumLetters)
 		{
 			// script detection needs enough text to be reliable
 			foreach (var declaration in declarations.DistinctBy(declaration => declaration.Language))
@@ -804,7 +804,7 @@ internal static partial class IssuesListChecks
 
 		// The declared scripts must make up at least 10% of the letters. For example, with 1,000
 		// letters and 80 in the expected script the check fails and the dominant script is named.
-		if (scripts.Sum(script => text.ScriptLetters[(int)script]) >= text.Letters * 0.1)
+		if (scripts.Sum(script => text.ScriptLetters[(int)script]) >= text.Letters * IssuesListCatalog.DeclaredScriptMinimumShare)
 			return null;
 
 		// The dominant script is the index of the largest count; ties go to the lowest index.
@@ -1018,7 +1018,7 @@ internal static partial class IssuesListChecks
 			// zoom, 2 does not.
 			if (parts[0].Equals("maximum-scale", StringComparison.OrdinalIgnoreCase) &&
 				double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var scale) &&
-				scale < 2)
+				scale < IssuesListCatalog.MinimumMaximumScale)
 			{
 				return true;
 			}
@@ -1168,7 +1168,7 @@ internal static partial class IssuesListChecks
 
 		// uncompressed text payloads of at least 1400 bytes; records without headers are left out
 		if ((resource.IsHtmlPage || resource.Type is ResourceType.CSS or ResourceType.Script) &&
-			resource.Headers.Length > 0 && resource.Size >= 1400 &&
+			resource.Headers.Length > 0 && resource.Size >= IssuesListCatalog.CompressionMinimumBytes &&
 			!HeaderValues(resource.Headers, "Content-Encoding").Any())
 		{
 			sink.Add(IssuesListCatalog.NoCompression, resource, 1,
@@ -1177,18 +1177,18 @@ internal static partial class IssuesListChecks
 
 		if (resource.IsHtmlPage)
 		{
-			if (resource.Time >= 3000)
+			if (resource.Time >= IssuesListCatalog.SlowResponseMilliseconds)
 				sink.Add(IssuesListCatalog.SlowResponse, resource, 1,
-					Sentences($"Responded in {resource.Time:N0} ms, over the {3000:N0} ms budget"));
+					Sentences($"Responded in {resource.Time:N0} ms, over the {IssuesListCatalog.SlowResponseMilliseconds:N0} ms budget"));
 
-			if (resource.Size >= 512000)
+			if (resource.Size >= IssuesListCatalog.LargeDocumentBytes)
 				sink.Add(IssuesListCatalog.LargeDocument, resource, 1,
-					Sentences($"The HTML is {Kilobytes(resource.Size)}, over the {Kilobytes(512000)} budget"));
+					Sentences($"The HTML is {Kilobytes(resource.Size)}, over the {Kilobytes(IssuesListCatalog.LargeDocumentBytes)} budget"));
 		}
-		else if (resource.Type == ResourceType.Image && resource.Size >= 1000000)
+		else if (resource.Type == ResourceType.Image && resource.Size >= IssuesListCatalog.LargeImageBytes)
 		{
 			sink.Add(IssuesListCatalog.LargeImage, resource, resource.Inlinks,
-				Sentences($"The image is {Kilobytes(resource.Size)}, over the {Kilobytes(1000000)} budget", linked));
+				Sentences($"The image is {Kilobytes(resource.Size)}, over the {Kilobytes(IssuesListCatalog.LargeImageBytes)} budget", linked));
 		}
 	}
 
@@ -1216,7 +1216,7 @@ internal static partial class IssuesListChecks
 			sink.Add(IssuesListCatalog.RedirectBroken, resource, resource.Inlinks,
 				Sentences($"Redirects {times} to {resource.Url} and then {Outcome(resource)}", linked));
 		}
-		else if (hops >= 2)
+		else if (hops >= IssuesListCatalog.RedirectChainMinimum)
 		{
 			sink.Add(IssuesListCatalog.RedirectChain, resource, resource.Inlinks,
 				Sentences($"Reaches {resource.Url} only after {hops:N0} redirects", linked));
@@ -1512,7 +1512,7 @@ internal static partial class IssuesListChecks
 
 						// 0.4 means 40%; for example, an overlap of 0.437 is shown as "44%
 						// overlap".
-						if (overlap >= 0.4)
+						if (overlap >= IssuesListCatalog.UntranslatedMinimumOverlap)
 							partials.Add(pair + " at " + Percent(overlap) + " overlap");
 					}
 				}
@@ -1618,11 +1618,11 @@ internal static partial class IssuesListChecks
 
 			// 1,000,000 bytes in total. For example, scripts of 600,000 and 450,000 transferred
 			// bytes give 1,050,000 and report "1,050 KB across 2 scripts".
-			if (bytes >= 1000000)
+			if (bytes >= IssuesListCatalog.LargeJavaScriptBytes)
 			{
 				sink.Add(IssuesListCatalog.LargeJavaScript, page, loaded,
 					Sentences($"Loads {Kilobytes((uint)Math.Min(bytes, uint.MaxValue))} of JavaScript " +
-						$"across {Plural(loaded, "script")}, over the {Kilobytes(1000000)} budget"));
+						$"across {Plural(loaded, "script")}, over the {Kilobytes(IssuesListCatalog.LargeJavaScriptBytes)} budget"));
 			}
 		}
 	}
@@ -1764,11 +1764,11 @@ internal static partial class IssuesListChecks
 	private static void CheckSitemap(ResourceInfo sitemap, string xml, SiteIndex site, IssueSink sink)
 	{
 		var entries = ReadSitemapEntries(xml, out var isIndex);
-		var limit = 50000;
+		var limit = IssuesListCatalog.SitemapMaximumLocs;
 
 		// Either bound trips the finding: more than 50,000 entries, or a body over 52,428,800
 		// bytes (50 × 1024 × 1024).
-		if (entries.Count > limit || sitemap.Size > 52428800)
+		if (entries.Count > limit || sitemap.Size > IssuesListCatalog.SitemapMaximumBytes)
 		{
 			sink.Add(IssuesListCatalog.SitemapOverLimit, sitemap, entries.Count,
 				Sentences($"The sitemap has {entries.Count:N0} entries in {Kilobytes(sitemap.Size)}, " +
