@@ -601,7 +601,7 @@ internal sealed class IssuesListScanner
                 {
                     var anchorName = attributes.Get("name");
                     if (anchorName is { Length: > 0 }) facts.AnchorNames.Add(anchorName);
-                    collector = OpenCollector(1, name, attributes, 0);
+                    collector = OpenCollector(Frame.KindAnchor, name, attributes, 0);
                     break;
                 }
 
@@ -619,18 +619,18 @@ internal sealed class IssuesListScanner
                     break;
 
                 case Tag.Button:
-                    collector = OpenCollector(2, name, attributes, 0);
+                    collector = OpenCollector(Frame.KindButton, name, attributes, 0);
                     break;
 
                 case Tag.Label:
                     // The label names the controls it wraps and the one its for attribute points at.
-                    collector = OpenCollector(4, name, attributes, 0);
+                    collector = OpenCollector(Frame.KindLabel, name, attributes, 0);
                     break;
 
                 case Tag.Heading:
                     // For heading tag names, which are always "h1" to "h6", the second character
                     // gives the level. For example, "h3" gives 3.
-                    collector = OpenCollector(3, name, attributes, name[1] - '0');
+                    collector = OpenCollector(Frame.KindHeading, name, attributes, name[1] - '0');
                     break;
 
                 case Tag.Iframe:
@@ -708,15 +708,15 @@ internal sealed class IssuesListScanner
             var attributes = this.attributes;
             if (firstRole.Equals("heading", StringComparison.OrdinalIgnoreCase))
             {
-                collector = OpenCollector(3, name, attributes, 0);
+                collector = OpenCollector(Frame.KindHeading, name, attributes, 0);
             }
             else if (firstRole.Equals("button", StringComparison.OrdinalIgnoreCase) && tag != Tag.Input)
             {
-                collector = OpenCollector(2, name, attributes, 0);
+                collector = OpenCollector(Frame.KindButton, name, attributes, 0);
             }
             else if (firstRole.Equals("link", StringComparison.OrdinalIgnoreCase))
             {
-                collector = OpenCollector(1, name, attributes, 0);
+                collector = OpenCollector(Frame.KindAnchor, name, attributes, 0);
             }
             else if (firstRole.Equals("main", StringComparison.OrdinalIgnoreCase) && tag != Tag.Main &&
                      !attributes.Has("hidden"))
@@ -1249,19 +1249,19 @@ internal sealed class IssuesListScanner
             var levelText = attributes.Get("aria-level");
             if (levelText is not null && int.TryParse(levelText.Trim(), out var ariaLevel)) level = ariaLevel;
             // A role="heading" without aria-level defaults to level 2, as ARIA specifies.
-            else if (kind == 3 && level == 0) level = 2;
+            else if (kind == Frame.KindHeading && level == 0) level = 2;
 
             collectors.Add(new NameCollector
             {
                 Kind = kind,
-                IsLink = kind == 1 && name.Equals("a", StringComparison.OrdinalIgnoreCase),
+                IsLink = kind == Frame.KindAnchor && name.Equals("a", StringComparison.OrdinalIgnoreCase),
                 Label = Describe(name, attributes),
                 ExplicitName = explicitName,
                 Title = NonEmpty(attributes.Get("title")),
-                Href = kind == 1 ? attributes.Get("href") : null,
-                Rel = kind == 1 ? attributes.Get("rel") : null,
+                Href = kind == Frame.KindAnchor ? attributes.Get("href") : null,
+                Rel = kind == Frame.KindAnchor ? attributes.Get("rel") : null,
                 HasOnClick = attributes.Has("onclick"),
-                LabelFor = kind == 4 ? attributes.Get("for")?.Trim() : null,
+                LabelFor = kind == Frame.KindLabel ? attributes.Get("for")?.Trim() : null,
                 HiddenDepth = hiddenDepth,
                 Level = level,
             });
@@ -1297,7 +1297,7 @@ internal sealed class IssuesListScanner
 
             switch (collector.Kind)
             {
-                case 1:
+                case Frame.KindAnchor:
                     facts.Anchors.Add(new AnchorFact(collector.IsLink, collector.Href, label, collector.Rel,
                         collector.HasOnClick, hiddenContext));
                     // An in-page fragment is a reference from this link to an id, checked once
@@ -1310,15 +1310,15 @@ internal sealed class IssuesListScanner
                             Uri.UnescapeDataString(href[1..])));
                     break;
 
-                case 2:
+                case Frame.KindButton:
                     facts.Buttons.Add(new NamedFact(collector.Label, label.Length > 0, hiddenContext));
                     break;
 
-                case 3:
+                case Frame.KindHeading:
                     facts.Headings.Add(new HeadingFact(collector.Level, label, hiddenContext));
                     break;
 
-                case 4:
+                case Frame.KindLabel:
                     // A named label names the controls it wraps and the one its for attribute
                     // points at.
                     var named = text.Length > 0 || collector.ExplicitName is not null;
