@@ -10,7 +10,7 @@ namespace Welbetor.Crawler;
 /// be mistaken for - or rewritten onto - a newer entry in a reused slot.
 /// </para>
 /// </summary>
-internal class CrawlLogBuffer(int capacity = 262_144)
+internal class CrawlLogBuffer(int capacity = CrawlLogBuffer.DefaultCapacity)
 {
     /// <summary>
     /// Maximum number of entries retained
