@@ -76,7 +76,7 @@ internal static class Program
                     "to " + args[0] + " from the command line"));
                 // Exit code 7 means another instance holds the lock. The app refusal below uses
                 // the same code.
-                return 7;
+                return ExitCodes.AlreadyRunning;
             }
 
             // The licence and the network status the command line reads are the host's, as the app registers them.
@@ -91,7 +91,7 @@ internal static class Program
         {
             Console.Error.WriteLine("WelbeTor is already running. Check for MCP/CLI crawling activity.");
             Console.Error.Flush();
-            return 7;
+            return ExitCodes.AlreadyRunning;
         }
 
         NSApplication.Init();
@@ -100,7 +100,7 @@ internal static class Program
         // exit.
         NSApplication.Main(args);
 
-        return 0;
+        return ExitCodes.Success;
     }
 
     // The single-instance gate for the database: held for the whole lifetime of the process, so
