@@ -133,7 +133,7 @@ internal static class CrawlAction
             // The crawl log ends where the terminal output ends.
             logger.Log("0.00s", "");
             if (!string.IsNullOrEmpty(warnLogLine)) logger.WriteRaw(warnLogLine);
-            return 0;
+            return ExitCodes.Success;
         }
         catch (CliExitException)
         {
@@ -146,7 +146,7 @@ internal static class CrawlAction
             Console.Error.WriteLine($"Error: {ex.Message}");
             logger.FlushOpenConnections();
             logger.Log("ERROR", ex.Message);
-            return 4;
+            return ExitCodes.CrawlError;
         }
     }
 
