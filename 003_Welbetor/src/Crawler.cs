@@ -303,8 +303,7 @@ namespace Welbetor.Crawler
             var networkOk = await StartOrResumeHasNetwork(false);
             if (!networkOk)
             {
-                CrawlLogEventArgs netOffArgs = new CrawlLogEventArgs("🤖 network connection unavailable");
-                progressLogInterface.Report(netOffArgs);
+                progressLogInterface.Report(new CrawlLogEventArgs("🤖 network connection unavailable"));
                 return;
             }
             // A fresh token source is needed because a paused crawl left the old one cancelled.
@@ -321,8 +320,7 @@ namespace Welbetor.Crawler
                     watch.ElapsedTimeSpan = ts;
                     progressTimerInterface.Report(new CrawlTimerEventArgs(ts));
                     watch.Start();
-                    CrawlLogEventArgs eva = new CrawlLogEventArgs("🤖 starting new crawl");
-                    progressLogInterface.Report(eva);
+                    progressLogInterface.Report(new CrawlLogEventArgs("🤖 starting new crawl"));
 
                     var sw = new Stopwatch();
                     sw.Start();
@@ -332,8 +330,7 @@ namespace Welbetor.Crawler
                     sw.Stop();
 
                     string logMessageCleaned = "⚡ cleared project, starting new crawl";
-                    CrawlLogEventArgs evaq = new CrawlLogEventArgs(logMessageCleaned, sw.ElapsedMilliseconds);
-                    progressLogInterface.Report(evaq);
+                    progressLogInterface.Report(new CrawlLogEventArgs(logMessageCleaned, sw.ElapsedMilliseconds));
 
                     StartOrResumeResetState();
 
@@ -361,8 +358,7 @@ namespace Welbetor.Crawler
             var networkOk = await StartOrResumeHasNetwork(false);
             if (!networkOk)
             {
-                CrawlLogEventArgs netOffArgs = new CrawlLogEventArgs("🤖 network connection unavailable");
-                progressLogInterface.Report(netOffArgs);
+                progressLogInterface.Report(new CrawlLogEventArgs("🤖 network connection unavailable"));
                 return;
             }
 
@@ -401,27 +397,23 @@ namespace Welbetor.Crawler
         {
             if (Project == null)
             {
-                CrawlLogEventArgs eva = new CrawlLogEventArgs("⚡ error pausing crawl.");
-                progressLogInterface.Report(eva);
+                progressLogInterface.Report(new CrawlLogEventArgs("⚡ error pausing crawl."));
                 return;
             }
 
             if (!complete)
             {
-                CrawlLogEventArgs eva = new CrawlLogEventArgs("⚡ crawl paused, computing link integrity.");
-                progressLogInterface.Report(eva);
+                progressLogInterface.Report(new CrawlLogEventArgs("⚡ crawl paused, computing link integrity."));
             }
             else
             {
-                CrawlLogEventArgs eva = new CrawlLogEventArgs("⚡ crawl complete, computing link integrity.");
-                progressLogInterface.Report(eva);
+                progressLogInterface.Report(new CrawlLogEventArgs("⚡ crawl complete, computing link integrity."));
             }
             var sw = new Stopwatch();
             sw.Start();
             await GetResources().UpdatePageHealth(Project);
             sw.Stop();
-            CrawlLogEventArgs evaq = new CrawlLogEventArgs("⚡ link integrity computed", sw.ElapsedMilliseconds);
-            progressLogInterface.Report(evaq);
+            progressLogInterface.Report(new CrawlLogEventArgs("⚡ link integrity computed", sw.ElapsedMilliseconds));
             Models.Crawl crawl = await Project.GetCrawl(false);
             if (crawl != null)
             {
@@ -610,8 +602,7 @@ namespace Welbetor.Crawler
                         {
                             if (activeTasks[i].Exception?.InnerException != null)
                             {
-                                CrawlLogEventArgs evf = new CrawlLogEventArgs($"Task failed: {activeTasks[i].Exception?.InnerException?.Message ?? "Unknown error"}");
-                                progressLogInterface.Report(evf);
+                                progressLogInterface.Report(new CrawlLogEventArgs($"Task failed: {activeTasks[i].Exception?.InnerException?.Message ?? "Unknown error"}"));
                             }
                         }
                         activeTasks.RemoveAt(i);
@@ -690,8 +681,7 @@ namespace Welbetor.Crawler
             {
                 // Log the failure
                 var errorMessage = $"Error processing {queuer.Url}: {ex.Message}";
-                CrawlLogEventArgs eve = new CrawlLogEventArgs(errorMessage);
-                progressLogInterface.Report(eve);
+                progressLogInterface.Report(new CrawlLogEventArgs(errorMessage));
                 await queuers.Delete(queuer);
             }
             finally
@@ -781,10 +771,8 @@ namespace Welbetor.Crawler
         {
             if (status == 429)
             {
-                CrawlLogEventArgs eva1 = new CrawlLogEventArgs("🚫 429 Too Many Requests");
-                progressLogInterface.Report(eva1);
-                CrawlLogEventArgs eva2 = new CrawlLogEventArgs("  ☇ consider a crawl delay or path exclusion");
-                progressLogInterface.Report(eva2);
+                progressLogInterface.Report(new CrawlLogEventArgs("🚫 429 Too Many Requests"));
+                progressLogInterface.Report(new CrawlLogEventArgs("  ☇ consider a crawl delay or path exclusion"));
                 return true;
             }
             return false;
@@ -819,8 +807,7 @@ namespace Welbetor.Crawler
         /// </summary>
         private async Task<bool> WaitForNetworkPostFailure()
         {
-            CrawlLogEventArgs eva = new CrawlLogEventArgs("🤖 network failure, waiting");
-            progressLogInterface.Report(eva);
+            progressLogInterface.Report(new CrawlLogEventArgs("🤖 network failure, waiting"));
             int cycleMillis = 100;
             Stopwatch swTotal = Stopwatch.StartNew();
             Stopwatch swCycle = Stopwatch.StartNew();
@@ -837,16 +824,14 @@ namespace Welbetor.Crawler
                 // Failure time reaches threshold, stop
                 if (swTotal.Elapsed.TotalMinutes >= 5)
                 {
-                    CrawlLogEventArgs netf = new CrawlLogEventArgs("🤖 offline for 5 min, pausing crawl");
-                    progressLogInterface.Report(netf);
+                    progressLogInterface.Report(new CrawlLogEventArgs("🤖 offline for 5 min, pausing crawl"));
                     return false;
                 }
 
                 // Report wait status every minute
                 if (swCycle.Elapsed.TotalSeconds >= 60)
                 {
-                    CrawlLogEventArgs netf = new CrawlLogEventArgs("🤖 waiting for network", (long) swCycle.Elapsed.TotalMilliseconds);
-                    progressLogInterface.Report(netf);
+                    progressLogInterface.Report(new CrawlLogEventArgs("🤖 waiting for network", (long) swCycle.Elapsed.TotalMilliseconds));
                     swCycle.Restart();
                 }
             }
@@ -920,8 +905,7 @@ namespace Welbetor.Crawler
             UpdateThreadLimits();
 
             string logMessage = $"💎 {url.ToString()}";
-            var evd = new CrawlLogEventArgs(logMessage, -1);
-            progressLogInterface.Report(evd);
+            progressLogInterface.Report(new CrawlLogEventArgs(logMessage, -1));
 
             var isCrawlable = await Roboto.Instance
                 .IsCrawlable(url);
@@ -942,10 +926,8 @@ namespace Welbetor.Crawler
                     0,
                     0
                 );
-                CrawlLogEventArgs evNC1 = new CrawlLogEventArgs(logMessage, 0);
-                progressLogInterface.Report(evNC1);
-                CrawlLogEventArgs evNC2 = new CrawlLogEventArgs($" 🚫 forbidden by robots.txt");
-                progressLogInterface.Report(evNC2);
+                progressLogInterface.Report(new CrawlLogEventArgs(logMessage, 0));
+                progressLogInterface.Report(new CrawlLogEventArgs($" 🚫 forbidden by robots.txt"));
                 return;
             }
 
@@ -980,8 +962,7 @@ namespace Welbetor.Crawler
                 CancellationToken.ThrowIfCancellationRequested();
 
                 sw.Stop();
-                CrawlLogEventArgs evd1 = new CrawlLogEventArgs(logMessage, sw.ElapsedMilliseconds);
-                progressLogInterface.Report(evd1);
+                progressLogInterface.Report(new CrawlLogEventArgs(logMessage, sw.ElapsedMilliseconds));
 
                 var time = (uint)sw.ElapsedMilliseconds;
                 var headers = childClient.GetContentHeaders(response);
@@ -1034,8 +1015,7 @@ namespace Welbetor.Crawler
                         xSig = values.First();
                     }
                     await IndexFailureState(xSig, ResourceCollection.Asset, fallbackType, url, external, time);
-                    CrawlLogEventArgs evdff = new CrawlLogEventArgs($" ☇ http request failure", sw.ElapsedMilliseconds);
-                    progressLogInterface.Report(evdff);
+                    progressLogInterface.Report(new CrawlLogEventArgs($" ☇ http request failure", sw.ElapsedMilliseconds));
                     await UpdateCounts();
                     return;
                 }
@@ -1096,8 +1076,7 @@ namespace Welbetor.Crawler
                             }
                         }
                         sw.Stop();
-                        CrawlLogEventArgs evdv = new CrawlLogEventArgs("  ☇ GET to aquire file size", sw.ElapsedMilliseconds);
-                        progressLogInterface.Report(evdv);
+                        progressLogInterface.Report(new CrawlLogEventArgs("  ☇ GET to aquire file size", sw.ElapsedMilliseconds));
                     }
                 }
 
@@ -1241,8 +1220,7 @@ namespace Welbetor.Crawler
 
             // An elapsed time of -1 marks the line as still in progress.
             string logMessage = $"📄 {uri.ToString()}";
-            CrawlLogEventArgs eva = new CrawlLogEventArgs(logMessage, -1);
-            progressLogInterface.Report(eva);
+            progressLogInterface.Report(new CrawlLogEventArgs(logMessage, -1));
 
             // Skipped request configuration exemptions
             var crawlSettings = Project.SettingsObject;
@@ -1269,10 +1247,8 @@ namespace Welbetor.Crawler
                     0,
                     0
                 );
-                CrawlLogEventArgs evNC1 = new CrawlLogEventArgs($"📄 {uri.ToString()}", 0);
-                progressLogInterface.Report(evNC1);
-                CrawlLogEventArgs evNC2 = new CrawlLogEventArgs($"  🚫 forbidden by robots.txt");
-                progressLogInterface.Report(evNC2);
+                progressLogInterface.Report(new CrawlLogEventArgs($"📄 {uri.ToString()}", 0));
+                progressLogInterface.Report(new CrawlLogEventArgs($"  🚫 forbidden by robots.txt"));
                 return;
             }
 
@@ -1296,10 +1272,8 @@ namespace Welbetor.Crawler
                     0,
                     0
                 );
-                CrawlLogEventArgs evNC1 = new CrawlLogEventArgs($"📄 {uri.ToString()}", 0);
-                progressLogInterface.Report(evNC1);
-                CrawlLogEventArgs evNC2 = new CrawlLogEventArgs($"  🚫 skipped app installer download");
-                progressLogInterface.Report(evNC2);
+                progressLogInterface.Report(new CrawlLogEventArgs($"📄 {uri.ToString()}", 0));
+                progressLogInterface.Report(new CrawlLogEventArgs($"  🚫 skipped app installer download"));
                 return;
             }
 
@@ -1357,8 +1331,7 @@ namespace Welbetor.Crawler
             {
                 var customStatusSignal = response.GetHeader("X-WelbeTor") ?? string.Empty;
                 await IndexFailureState(customStatusSignal, ResourceCollection.Page, ResourceType.Unknown, uri, external, response.TimeMillis);
-                CrawlLogEventArgs evhf = new CrawlLogEventArgs($" ☇ http request failure", sw.ElapsedMilliseconds);
-                progressLogInterface.Report(evhf);
+                progressLogInterface.Report(new CrawlLogEventArgs($" ☇ http request failure", sw.ElapsedMilliseconds));
                 await UpdateCounts();
                 return;
             }
@@ -1389,8 +1362,7 @@ namespace Welbetor.Crawler
             {
                 CancellationToken.ThrowIfCancellationRequested();
 
-                CrawlLogEventArgs eve = new CrawlLogEventArgs($" ☇ not a page, attempting to store as asset", 0);
-                progressLogInterface.Report(eve);
+                progressLogInterface.Report(new CrawlLogEventArgs($" ☇ not a page, attempting to store as asset", 0));
 
                 await IndexAsset(uri, contentType);
 
@@ -1515,8 +1487,7 @@ namespace Welbetor.Crawler
                                     if ((IPAddress.TryParse(hrefHost, out IPAddress? hihIp) && hihIp != null && IPAddress.IsLoopback(hihIp)) || hih)
                                     {
                                         // Ignore loopback on an external domain
-                                        CrawlLogEventArgs eLoop = new CrawlLogEventArgs($" ☇ ignoring loopback href {href}", 0);
-                                        progressLogInterface.Report(eLoop);
+                                        progressLogInterface.Report(new CrawlLogEventArgs($" ☇ ignoring loopback href {href}", 0));
                                         continue;
                                     }
                                 }
@@ -1645,8 +1616,7 @@ namespace Welbetor.Crawler
 
                 if (!external)
                 {
-                    CrawlLogEventArgs eva1 = new CrawlLogEventArgs($" ☇ processed links, {linksQueued} queued, {linksMalformed} malformed", sw.ElapsedMilliseconds);
-                    progressLogInterface.Report(eva1);
+                    progressLogInterface.Report(new CrawlLogEventArgs($" ☇ processed links, {linksQueued} queued, {linksMalformed} malformed", sw.ElapsedMilliseconds));
                 }
                 sw.Restart();
             }
@@ -1810,8 +1780,7 @@ namespace Welbetor.Crawler
                 sw.Restart();
                 await Task.Delay(TimeSpan.FromSeconds(crawlSettings.CrawlDelay), CancellationToken);
                 sw.Stop();
-                CrawlLogEventArgs eve = new CrawlLogEventArgs("  🕒 crawl delay", sw.ElapsedMilliseconds);
-                progressLogInterface.Report(eve);
+                progressLogInterface.Report(new CrawlLogEventArgs("  🕒 crawl delay", sw.ElapsedMilliseconds));
             }
         }
     }
