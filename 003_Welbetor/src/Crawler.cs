@@ -1483,8 +1483,8 @@ namespace Welbetor.Crawler
                                 // project's are logged and dropped without a record.
                                 if (hrefHost != Project.Url.Host)
                                 {
-                                    bool hih = (hrefHost.ToLower() == "localhost");
-                                    if ((IPAddress.TryParse(hrefHost, out IPAddress? hihIp) && hihIp != null && IPAddress.IsLoopback(hihIp)) || hih)
+                                    bool isLocalhost = (hrefHost.ToLower() == "localhost");
+                                    if ((IPAddress.TryParse(hrefHost, out IPAddress? hostIp) && hostIp != null && IPAddress.IsLoopback(hostIp)) || isLocalhost)
                                     {
                                         // Ignore loopback on an external domain
                                         progressLogInterface.Report(new CrawlLogEventArgs($" ☇ ignoring loopback href {href}", 0));
