@@ -911,7 +911,7 @@ namespace Welbetor.Crawler
                 .IsCrawlable(url);
             if (!isCrawlable)
             {
-                var externalNC = Project.UriIsExternal(url);
+                var isExternal = Project.UriIsExternal(url);
                 await CreateDummyResource(
                     "[forbidden by robots.txt]",
                     url.AbsoluteUri,
@@ -919,7 +919,7 @@ namespace Welbetor.Crawler
                     ResourceCollection.Asset,
                     ResourceType.Unknown,
                     -403,
-                    externalNC,
+                    isExternal,
                     false,
                     true,
                     string.Empty,
@@ -1232,7 +1232,7 @@ namespace Welbetor.Crawler
             var isAllowedInConfig = crawlSettings.IsCrawlable(uri);
             if (!isCrawlable || !isAllowedInConfig)
             {
-                var externalNm = Project.UriIsExternal(uri);
+                var isExternal = Project.UriIsExternal(uri);
                 await CreateDummyResource(
                     "[forbidden by robots.txt]",
                     uri.AbsoluteUri,
@@ -1240,7 +1240,7 @@ namespace Welbetor.Crawler
                     ResourceCollection.Page,
                     ResourceType.Unknown,
                     -403,
-                    externalNm,
+                    isExternal,
                     false,
                     true,
                     string.Empty,
@@ -1547,7 +1547,7 @@ namespace Welbetor.Crawler
                                 // Handle rel=nofollow
                                 if (rel.ToLower().Contains("nofollow") && !Project.SettingsObject.FollowRelNoFollow)
                                 {
-                                    var isExternalNf = Project.UriIsExternal(uriHref);
+                                    var isExternal = Project.UriIsExternal(uriHref);
                                     await CreateDummyResource(
                                         "[forbidden by rel=nofollow]",
                                         uriHref.AbsoluteUri,
@@ -1555,7 +1555,7 @@ namespace Welbetor.Crawler
                                         ResourceCollection.Page,
                                         ResourceType.Unknown,
                                         -403,
-                                        isExternalNf,
+                                        isExternal,
                                         false,
                                         true,
                                         string.Empty,
@@ -1587,10 +1587,10 @@ namespace Welbetor.Crawler
                     {
                         if (followLinks && hrefExistsArgs.TryGetValue(hrefNew, out Uri? hrefUri))
                         {
-                            var isExtern = Project.UriIsExternal(hrefUri);
+                            var isExternal = Project.UriIsExternal(hrefUri);
                             // External pages are requested only when the project's setting says
                             // so; with NoRobots they are stored as not requested.
-                            if (isExtern && crawlSettings.ExternalPageHandling != ProjectExternalPageHandling.Get)
+                            if (isExternal && crawlSettings.ExternalPageHandling != ProjectExternalPageHandling.Get)
                             {
                                 if (crawlSettings.ExternalPageHandling == ProjectExternalPageHandling.NoRobots)
                                 {
@@ -1603,7 +1603,7 @@ namespace Welbetor.Crawler
                                 Project.Crawl,
                                 hrefUri,
                                 QueuerTypes.Page,
-                                isExtern
+                                isExternal
                             );
                             linksQueued += 1;
                         }
