@@ -130,7 +130,7 @@ namespace Welbetor.Models
                         while (await reader.ReadAsync())
                         {
                             instance = (T)Activator.CreateInstance(typeof(T), [reader])!;
-                            ((BaseModel)instance)?.Freshy = true;
+                            instance.Freshy = true;
                             break;
                         }
                     }
