@@ -42,9 +42,8 @@ namespace Welbetor.Models
         {
             if (string.IsNullOrEmpty(value)) return value;
 
-            string step1 = value.Trim();
             // Turns each run of whitespace, including tabs and newlines, into a single space.
-            return Regex.Replace(step1, @"\s+", " ");
+            return Regex.Replace(value.Trim(), @"\s+", " ");
         }
 
         public static string IndexDeQuote(string str)
