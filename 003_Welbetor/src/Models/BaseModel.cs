@@ -13,7 +13,7 @@ namespace Welbetor.Models
         /// </summary>
         protected const string Iso8601Format = "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK";
 
-        public bool Freshy { get; set; } = false;
+        public bool IsNewlyInserted { get; set; } = false;
 
         /// <summary>
         /// A row holds nothing to release; this lets callers scope one with using.

@@ -74,7 +74,7 @@ namespace Welbetor.Models
 
         /// <summary>
         /// Fetches one record with queryCommand. If none comes back, it runs insertCommand inside a
-        /// transaction, fetches again and sets Freshy on the result. Returns null when the second
+        /// transaction, fetches again and sets IsNewlyInserted on the result. Returns null when the second
         /// fetch also finds nothing.
         /// </summary>
         public async Task<T?> GetOrCreateGeneric<[DynamicallyAccessedMembers(DynamicallyAccessedMemberTypes.PublicConstructors)] T>(
@@ -130,7 +130,7 @@ namespace Welbetor.Models
                         while (await reader.ReadAsync())
                         {
                             instance = (T)Activator.CreateInstance(typeof(T), [reader])!;
-                            instance.Freshy = true;
+                            instance.IsNewlyInserted = true;
                             break;
                         }
                     }

@@ -13,7 +13,7 @@ public class BaseModel : IDisposable
     /// </summary>
     protected const string Iso8601Format = "yyyy-MM-dd'T'HH:mm:ss.FFFFFFFK";
 
-    public bool Freshy { get; set; }
+    public bool IsNewlyInserted { get; set; }
     
     public static DateTimeOffset Iso8601ToDateTime(string iso8601String)
     {

@@ -54,7 +54,7 @@ public class BaseModelObjects : IDisposable
 
     /// <summary>
     /// Reads first and inserts only on a miss, then re-reads so the returned object reflects
-    /// database defaults. Freshy marks an object that was just inserted. The model type must have a
+    /// database defaults. IsNewlyInserted marks an object that was just inserted. The model type must have a
     /// constructor taking a SqliteDataReader.
     /// </summary>
     public async Task<T?> GetOrCreateGeneric<T>(SqliteConnection connection, SqliteCommand queryCommand, SqliteCommand insertCommand) where T : BaseModel {
@@ -104,7 +104,7 @@ public class BaseModelObjects : IDisposable
                         if (instance == null) {
                             break;
                         }
-                        instance.Freshy = true;
+                        instance.IsNewlyInserted = true;
                         break; // idempotent
                     }
                 }

@@ -123,7 +123,7 @@ public class Plugins : BaseModelObjects
             }
         }
 
-        // Src is UNIQUE, so INSERT OR IGNORE does nothing when the row already exists. Freshy is
+        // Src is UNIQUE, so INSERT OR IGNORE does nothing when the row already exists. IsNewlyInserted is
         // read below to decide whether an overwrite is needed.
         var plugin = await GetOrCreateGeneric<Plugin>(connection, queryCommand, insertCommand);
         // @id can only be added here, once the row's Id is known. Of the commands built here, only
@@ -135,7 +135,7 @@ public class Plugins : BaseModelObjects
 
         // A row that was not freshly created gets every stored field except Id and Created
         // replaced by the values passed in.
-        if (plugin.Freshy == false) // overwrite everything
+        if (plugin.IsNewlyInserted == false) // overwrite everything
         {
             string updateCommandText = $"""
                     UPDATE Plugins

@@ -253,7 +253,7 @@ namespace Welbetor.Models
             Database.Instance.PutPooledCommand(insertCommand);
 
             // optionally insert/update ResourceFullText table
-            if (resource.Freshy)
+            if (resource.IsNewlyInserted)
             {
                 string insertFullTextCommandText = @"
                     INSERT OR IGNORE INTO ResourcesFullText (Id, Project, Name, NameExploded, Href, HrefExploded, Url, Collection, Type, Status, External, Redirect, NoRobots, Headers, Content, Time, Links, Assets, LinksHealth, AssetsHealth)
@@ -270,7 +270,7 @@ namespace Welbetor.Models
                 await insertFullTextCommand.ExecuteNonQueryAsync();
                 Database.Instance.PutPooledCommand(insertFullTextCommand);
             }
-            else if (!resource.Freshy && resource.NoRobots == true && norobots == false && resource.Id > 0)
+            else if (!resource.IsNewlyInserted && resource.NoRobots == true && norobots == false && resource.Id > 0)
             {
                 // the resource existed but was being skipped due to no robots checking, but we are checking it, so upgrade this
                 string updateRobotsFullTextCommand = @"
