@@ -38,7 +38,7 @@ namespace Welbetor.Models
                 : $"{value.AsSpan(0, maxLength)}{"…".AsSpan()}";
         }
 
-        public static string Triminal(string value)
+        public static string TrimAndCollapseWhitespace(string value)
         {
             if (string.IsNullOrEmpty(value)) return value;
 

@@ -42,7 +42,7 @@ public class BaseModel : IDisposable
         return value.Length <= maxLength ? value : value.Substring(0, maxLength) + "…";
     }
 
-    public static string Triminal(string? value) {
+    public static string TrimAndCollapseWhitespace(string? value) {
         // replaces all whitespace with a single space
         if (string.IsNullOrEmpty(value)) return value;
         return System.Text.RegularExpressions.Regex.Replace(value.Trim(), @"\s+", " ");

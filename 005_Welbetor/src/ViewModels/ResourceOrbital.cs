@@ -131,7 +131,7 @@ public class ResourceOrbital : IDisposable
         Label = href;
         Selected = false;
         Id = id;
-        Name = BaseModel.Triminal(name);
+        Name = BaseModel.TrimAndCollapseWhitespace(name);
         Href = href;
         Url = url;
         Type = type;
