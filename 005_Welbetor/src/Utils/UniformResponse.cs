@@ -141,10 +141,9 @@ public class UniformResponse
             renderResponse.TerminusUri = renderGetResult.__meta__.requestTerminus ?? renderGetResult.__meta__.requestUrl;
             // The renderer's chain ends at the terminus, which is no hop.
             renderResponse.Redirects = [.. renderGetResult.__meta__.requestRedirects.SkipLast(1).Select(hop => hop.AbsoluteUri)];
-            var localThis = renderResponse;
             // TerminusUri must be set before this call, since the IP lookup resolves the terminus
             // host, not the request host.
-            localThis.TerminusIp = await renderResponse.GetTerminusIp();
+            renderResponse.TerminusIp = await renderResponse.GetTerminusIp();
             renderResponse.Content = renderGetResult.response.content;
             renderResponse.StatusCode = renderGetResult.response.code;
             renderResponse.Headers = new List<KeyValuePair<string, string>>();
@@ -227,8 +226,7 @@ public class UniformResponse
             {
                 response.Redirects = [.. hops.Select(hop => hop.AbsoluteUri)];
             }
-            var localThis = response;
-            localThis.TerminusIp = await response.GetTerminusIp();
+            response.TerminusIp = await response.GetTerminusIp();
         }
 
         return response;
