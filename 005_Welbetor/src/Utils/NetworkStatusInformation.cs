@@ -67,7 +67,6 @@ public class NetworkStatusInformation
             throw new Exception("GetConnectivity, missing service");
         }
 
-        bool result = await connectivityService.HasInternet();
-        return result;
+        return await connectivityService.HasInternet();
     }
 }
