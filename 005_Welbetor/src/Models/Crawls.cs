@@ -44,8 +44,7 @@ public class Crawls : BaseModelObjects
 			{
 				while (await reader.ReadAsync())
 				{
-					Crawl queue = new Crawl(reader);
-					crawls.Add(queue);
+					crawls.Add(new Crawl(reader));
 				}
 			}
 
