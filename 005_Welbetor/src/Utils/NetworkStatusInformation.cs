@@ -50,11 +50,11 @@ public class NetworkStatusInformation
 
     public async Task UpdateConnectivity()
     {
-        Boolean actuality = await GetConnectivity();
-        if (actuality != internetConnected)
+        Boolean isConnected = await GetConnectivity();
+        if (isConnected != internetConnected)
         {
-            internetConnected = actuality;
-            NetworkStatus.Instance.Update(new NetworkStatusEventArgs(actuality));
+            internetConnected = isConnected;
+            NetworkStatus.Instance.Update(new NetworkStatusEventArgs(isConnected));
         }
     }
 
