@@ -257,9 +257,9 @@ namespace Welbetor.Crawler
             try
             {
                 var loader = new Loader(Project, progressLogInterface);
-                outcome = await loader.Inspect((asked, of) =>
+                outcome = await loader.Inspect((asked, total) =>
                 {
-                    run.Update(asked, of);
+                    run.Update(asked, total);
                     InspectionChanged?.Invoke();
                 }, inspectionCancellation.Token);
             }

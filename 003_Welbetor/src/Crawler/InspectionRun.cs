@@ -14,7 +14,7 @@ namespace Welbetor.Crawler
         }
 
         private int asked;
-        private int of;
+        private int total;
 
         /// <summary>
         /// The project being inspected
@@ -32,7 +32,7 @@ namespace Welbetor.Crawler
         public Auxiliary.AuxiliaryOutcome? Outcome { get; private set; }
 
         /// <summary>
-        /// The message to show - the outcome's once set, <c>asked</c> of <c>of</c> routes until then,
+        /// The message to show - the outcome's once set, <c>asked</c> of <c>total</c> routes until then,
         /// and a plain "inspecting" conveys the same information as a determinate bar with a zero maximum
         /// </summary>
         public string Message
@@ -44,8 +44,8 @@ namespace Welbetor.Crawler
 
                 // Read the total once into a local, so the zero check and the text shown use the
                 // same value even if Update writes in between.
-                var of = Volatile.Read(ref this.of);
-                return of != 0 ? $"Inspecting {Volatile.Read(ref asked):N0} of {of:N0}." : "Inspecting.";
+                var total = Volatile.Read(ref this.total);
+                return total != 0 ? $"Inspecting {Volatile.Read(ref asked):N0} of {total:N0}." : "Inspecting.";
             }
         }
 
@@ -58,10 +58,10 @@ namespace Welbetor.Crawler
         /// Record the latest progress.
         /// Safe to call from worker threads. Values can arrive out of order, so the asked count only ever rises
         /// </summary>
-        public void Update(int asked, int of)
+        public void Update(int asked, int total)
         {
             // The total is simply overwritten. Only the asked count is kept from going backwards.
-            Volatile.Write(ref this.of, of);
+            Volatile.Write(ref this.total, total);
 
             // Retry until the stored count is at least the new one. The loop exits at once when
             // the value is not higher, and otherwise only when this thread's exchange wins. For
