@@ -233,8 +233,8 @@ public class Crawl : BaseModel
 
         // Per-category indexed, ok, error and NoRobots totals come from here rather than from the
         // loop above.
-        ProjectCounts projectCountse = new ProjectCounts(p);
-        await projectCountse.Get();
+        ProjectCounts projectCounts = new ProjectCounts(p);
+        await projectCounts.Get();
 
         /* Timings */
         JsonObject timings = new JsonObject
@@ -298,30 +298,30 @@ public class Crawl : BaseModel
         // example, 40 internal and 12 external assets give "asset" = 52.
         JsonObject counts = new JsonObject
         {
-            ["asset"] = projectCountse.InternalAssetsIndexed + projectCountse.ExternalAssetsIndexed,
-            ["assetInternal"] = projectCountse.InternalAssetsIndexed,
-            ["assetInternalOk"] = projectCountse.AssetsInternalOk,
-            ["assetInternalError"] = projectCountse.AssetsInternalError,
-            ["assetInternalNoRobots"] = projectCountse.AssetsInternalNoRobots,
+            ["asset"] = projectCounts.InternalAssetsIndexed + projectCounts.ExternalAssetsIndexed,
+            ["assetInternal"] = projectCounts.InternalAssetsIndexed,
+            ["assetInternalOk"] = projectCounts.AssetsInternalOk,
+            ["assetInternalError"] = projectCounts.AssetsInternalError,
+            ["assetInternalNoRobots"] = projectCounts.AssetsInternalNoRobots,
             ["assetInternalRedirect"] = redirectCounts[(ResourceCollection.Asset, false)],
             ["assetInternalSsl"] = sslCounts[(ResourceCollection.Asset, false)],
-            ["assetExternal"] = projectCountse.ExternalAssetsIndexed,
-            ["assetExternalOk"] = projectCountse.AssetsExternalOk,
-            ["assetExternalError"] = projectCountse.AssetsExternalError,
-            ["assetExternalNoRobots"] = projectCountse.AssetsExternalNoRobots,
+            ["assetExternal"] = projectCounts.ExternalAssetsIndexed,
+            ["assetExternalOk"] = projectCounts.AssetsExternalOk,
+            ["assetExternalError"] = projectCounts.AssetsExternalError,
+            ["assetExternalNoRobots"] = projectCounts.AssetsExternalNoRobots,
             ["assetExternalRedirect"] = redirectCounts[(ResourceCollection.Asset, true)],
             ["assetExternalSsl"] = sslCounts[(ResourceCollection.Asset, true)],
-            ["page"] = projectCountse.InternalPagesIndexed + projectCountse.ExternalPagesIndexed,
-            ["pageInternal"] = projectCountse.InternalPagesIndexed,
-            ["pageInternalOk"] = projectCountse.PagesInternalOk,
-            ["pageInternalError"] = projectCountse.PagesInternalError,
-            ["pageInternalNoRobots"] = projectCountse.PagesInternalNoRobots,
+            ["page"] = projectCounts.InternalPagesIndexed + projectCounts.ExternalPagesIndexed,
+            ["pageInternal"] = projectCounts.InternalPagesIndexed,
+            ["pageInternalOk"] = projectCounts.PagesInternalOk,
+            ["pageInternalError"] = projectCounts.PagesInternalError,
+            ["pageInternalNoRobots"] = projectCounts.PagesInternalNoRobots,
             ["pageInternalRedirect"] = redirectCounts[(ResourceCollection.Page, false)],
             ["pageInternalSsl"] = sslCounts[(ResourceCollection.Page, false)],
-            ["pageExternal"] = projectCountse.ExternalPagesIndexed,
-            ["pageExternalOk"] = projectCountse.PagesExternalOk,
-            ["pageExternalError"] = projectCountse.PagesExternalError,
-            ["pageExternalNoRobots"] = projectCountse.PagesExternalNoRobots,
+            ["pageExternal"] = projectCounts.ExternalPagesIndexed,
+            ["pageExternalOk"] = projectCounts.PagesExternalOk,
+            ["pageExternalError"] = projectCounts.PagesExternalError,
+            ["pageExternalNoRobots"] = projectCounts.PagesExternalNoRobots,
             ["pageExternalRedirect"] = redirectCounts[(ResourceCollection.Page, true)],
             ["pageExternalSsl"] = sslCounts[(ResourceCollection.Page, true)]
         };
