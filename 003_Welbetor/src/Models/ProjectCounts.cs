@@ -4,7 +4,7 @@ namespace Welbetor.Models
     {
         private readonly Project project;
 
-        private bool got = false;
+        private bool loaded = false;
 
         public ProjectCounts(Project project)
         {
@@ -55,7 +55,7 @@ namespace Welbetor.Models
         {
             // Before Get, GetForProjects or Snapshot has filled the counts, every field is still
             // 0. Without this check, that would read as Uninitialized.
-            if (!got) return ProjectState.Unknown;
+            if (!loaded) return ProjectState.Unknown;
             // A running crawl wins over everything else. Queued links with no crawl running mean
             // Paused, indexed resources with an empty queue mean Completed, and nothing at all
             // means Uninitialized.
@@ -134,7 +134,7 @@ namespace Welbetor.Models
                             // project has Id 0.
                             uint projectId = (uint)(reader.IsDBNull(0) ? 0 : reader.GetInt32(0));
                             // A project with no Resources rows returns no group here, so its
-                            // counts stay 0. It is still marked got further down.
+                            // counts stay 0. It is still marked loaded further down.
                             if (countsByProject.TryGetValue(projectId, out var counts))
                             {
                                 counts.PagesInternalOk = (uint)(reader.IsDBNull(1) ? 0 : reader.GetInt32(1));
@@ -180,7 +180,7 @@ namespace Welbetor.Models
             // no dictionary at all.
             foreach (var counts in countsByProject.Values)
             {
-                counts.got = true;
+                counts.loaded = true;
             }
 
             return countsByProject;
@@ -252,7 +252,7 @@ namespace Welbetor.Models
                         }
                         // Set even when no row was read, so the project then reports from its
                         // current field values rather than Unknown.
-                        got = true;
+                        loaded = true;
                         return this;
                     }
                 }
@@ -371,7 +371,7 @@ namespace Welbetor.Models
 
             public ProjectCounts Snapshot(Project project) => new ProjectCounts(project)
             {
-                got = true,
+                loaded = true,
                 TotalQueuerQueued = (uint)Math.Max(0, Volatile.Read(ref queued)),
                 PagesInternalOk = (uint)Bucket(0),
                 PagesInternalError = (uint)Bucket(1),

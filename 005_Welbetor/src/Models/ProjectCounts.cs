@@ -13,7 +13,7 @@ public class ProjectCounts
     /// Stays false until Get finishes, so GetProjectState does not treat the default zeros as real
     /// counts.
     /// </summary>
-    private bool got = false;
+    private bool loaded = false;
 
     public ProjectCounts(Project project)
     {
@@ -64,7 +64,7 @@ public class ProjectCounts
     /// </summary>
     public ProjectState GetProjectState()
     {
-        if (!got) 
+        if (!loaded) 
         { 
             return ProjectState.Unknown; 
         }
@@ -173,7 +173,7 @@ public class ProjectCounts
         Database.Instance.PutPooledCommand(queryCommand);
         // Set only after the read completes, so an exception above leaves the state reported as
         // Unknown.
-        got = true;
+        loaded = true;
         // Returns this instance so callers can await Get and use the filled counts directly.
         return this;
     }
