@@ -1,5 +1,5 @@
 // A stand-in for the Knapcode.SocketToMe.Http package, which no registry here serves. It was written
-// from its callers (003_Welbetor/src/Crawler/Client.cs), not from the package's own source. This file
+// from its callers (Welbetor.Common/src/Crawler/Client.cs), not from the package's own source. This file
 // holds the decoders DecompressingHandler reads a body through; none of it is public.
 
 using System.IO.Compression;

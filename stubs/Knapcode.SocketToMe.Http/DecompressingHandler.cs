@@ -1,5 +1,5 @@
 // A stand-in for the Knapcode.SocketToMe.Http package, which no registry here serves. It was written
-// from its callers (003_Welbetor/src/Crawler/Client.cs), not from the package's own source, and holds
+// from its callers (Welbetor.Common/src/Crawler/Client.cs), not from the package's own source, and holds
 // only what they use: a parameterless constructor with InnerHandler set by an object initializer.
 
 using System.Net;

@@ -15,7 +15,7 @@ namespace Welbetor.Tests;
 public class ProgramTests
 {
     /// <summary>
-    /// 005_Welbetor/bin/&lt;configuration&gt;/net10.0/welbetor, built in the same configuration as
+    /// Welbetor/bin/&lt;configuration&gt;/net10.0/welbetor, built in the same configuration as
     /// this test assembly (bin/&lt;configuration&gt;/net10.0 of the test project).
     /// </summary>
     internal static readonly string Binary = FindBinary();
@@ -31,7 +31,7 @@ public class ProgramTests
             root = root.Parent;
         }
 
-        return Path.Combine(root!.FullName, "005_Welbetor", "bin", configuration, framework, "welbetor");
+        return Path.Combine(root!.FullName, "Welbetor", "bin", configuration, framework, "welbetor");
     }
 
     private static Task<(int ExitCode, string Output, string Error)> Run(string home, params string[] args) =>
