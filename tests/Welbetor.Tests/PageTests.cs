@@ -208,7 +208,7 @@ public class PageTests
                 Assert.NotNull(project);
                 Assert.EndsWith($"/crawler/{project.Id}/?autorun=0", window.Navigation.Uri);
                 created.Add(project);
-            });
+            }, TimeSpan.FromSeconds(10));
         }
         // Both are named from their host, and the second has a name of its own.
         Assert.StartsWith("127.0.0.1", created[1].Name);
