@@ -135,9 +135,6 @@ internal sealed class IssuesListScanner
         private string html = string.Empty;
         private PageFacts facts = new PageFacts();
         private readonly List<Frame> stack = new(64);
-        /// <summary>Where each open element's tag name sits in the source, index for index with
-        /// <see cref="stack"/>.</summary>
-        private readonly List<(int Start, int Length)> openNames = new(64);
         private readonly List<NameCollector> collectors = new(8);
         private readonly AttributeSpans attributes = new();
         private readonly List<ControlPending> controls = new(16);
@@ -149,7 +146,7 @@ internal sealed class IssuesListScanner
 
         /// <summary>An open element: the context flags it set, the name collector it fills and
         /// the first control recorded inside it.</summary>
-        private readonly record struct Frame(Tag Tag, int Flags, int Collector, int ControlStart, bool HiddenContext)
+        private readonly record struct Frame(Tag Tag, int Flags, int Collector, int ControlStart, bool HiddenContext, int NameStart, int NameLength)
         {
             /// <summary>
             /// The flags are distinct bits, so a frame can hold any combination.
@@ -186,6 +183,11 @@ internal sealed class IssuesListScanner
 
             /// <summary>Whether the element or an ancestor hides it from assistive technology.</summary>
             public bool HiddenContext { get; init; } = HiddenContext;
+
+            /// <summary>Where the element's tag name sits in the source.</summary>
+            public int NameStart { get; init; } = NameStart;
+
+            public int NameLength { get; init; } = NameLength;
         }
 
         /// <summary>Scans <paramref name="content"/> and returns its facts; <paramref name="sketchText"/>
@@ -249,7 +251,6 @@ internal sealed class IssuesListScanner
             // it.
             facts = new PageFacts { ContentHash = FnvOffset };
             stack.Clear();
-            openNames.Clear();
             collectors.Clear();
             controls.Clear();
             labelledIds.Clear();
@@ -521,10 +522,9 @@ internal sealed class IssuesListScanner
 
             // The name is a span into the source, so its offset is kept rather than a copy.
             html.AsSpan().Overlaps(name, out var nameOffset);
-            openNames.Add((nameOffset, name.Length));
             // ControlStart is taken after any control this tag added itself, so a label frame
             // covers only the controls recorded inside it.
-            Push(new Frame(tag, flags, collector, controls.Count, hiddenContext));
+            Push(new Frame(tag, flags, collector, controls.Count, hiddenContext, nameOffset, name.Length));
         }
 
         /// <summary>Records the per-element facts for a tag that has just opened and returns the
@@ -749,7 +749,7 @@ internal sealed class IssuesListScanner
                 for (var i = stack.Count - 1; i >= 0; i--)
                 {
                     if (stack[i].Tag == Tag.Other &&
-                        html.AsSpan(openNames[i].Start, openNames[i].Length).Equals(name, StringComparison.OrdinalIgnoreCase))
+                        html.AsSpan(stack[i].NameStart, stack[i].NameLength).Equals(name, StringComparison.OrdinalIgnoreCase))
                     {
                         PopTo(i);
                         break;
@@ -794,7 +794,6 @@ internal sealed class IssuesListScanner
             {
                 var frame = stack[i];
                 stack.RemoveAt(i);
-                openNames.RemoveAt(i);
                 if ((frame.Flags & Frame.InHead) != 0) headDepth--;
                 if ((frame.Flags & Frame.Foreign) != 0) foreignDepth--;
                 if ((frame.Flags & Frame.Hidden) != 0) hiddenDepth--;
