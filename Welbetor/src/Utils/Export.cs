@@ -442,15 +442,14 @@ public class Export
                 GetHealthCsvString(result.AssetsHealth)));
 
 
-        // UnicodeEncoding produces UTF-16 little-endian bytes; its byte order mark is written
-        // ahead of them.
+        // UnicodeEncoding produces UTF-16 little-endian bytes; WriteAllTextAsync writes its byte
+        // order mark ahead of them.
         var encoding = new UnicodeEncoding();
         var dataContent = string.Join("\n", data);
 
         // A file already at this path is left as it is and nothing is written.
         if (!File.Exists(filePath))
-            await File.WriteAllBytesAsync(filePath,
-                encoding.GetPreamble().Concat(encoding.GetBytes(dataContent)).ToArray());
+            await File.WriteAllTextAsync(filePath, dataContent, encoding);
     }
 
     private async Task GenerateExcelResults(SearchResults results, string filePath)
