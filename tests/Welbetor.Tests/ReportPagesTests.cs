@@ -33,12 +33,15 @@ public class ReportPagesTests
     private static HashSet<string> Saved() =>
         Directory.Exists(TestServices.SavedFolder) ? [.. Directory.GetFiles(TestServices.SavedFolder)] : [];
 
-    private static string SavedSince(HashSet<string> before, IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page)
+    private static string SavedFileSince(HashSet<string> before, IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page)
     {
         string? file = null;
         page.WaitForAssertion(() => file = Assert.Single(Saved().Except(before)), Wait);
-        return File.ReadAllText(file!);
+        return file!;
     }
+
+    private static string SavedSince(HashSet<string> before, IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page) =>
+        File.ReadAllText(SavedFileSince(before, page));
 
     /// <summary>The export form, once it has read its fields, sent with what it offers.</summary>
     private static void ExportThroughTheForm(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page)
@@ -281,8 +284,7 @@ public class ReportPagesTests
         page.Find(".charts.counts .results__export").Click();
         page.Find("form.export__form select[name=format]").Change("xlsx");
         ExportThroughTheForm(page);
-        page.WaitForAssertion(() => Assert.Single(Saved().Except(before)), Wait);
-        using var workbook = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(Saved().Except(before).Single(), false);
+        using var workbook = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(SavedFileSince(before, page), false);
         Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(workbook.WorkbookPart!.WorksheetParts.Single()));
     }
 
