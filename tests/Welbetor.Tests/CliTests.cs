@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Welbetor.Cli;
 using Welbetor.Models;
+using Welbetor.Utils;
 using Xunit;
 
 namespace Welbetor.Tests;
@@ -157,6 +158,8 @@ public class CliTests
         project = (await new Projects().GetById(project.Id))!;
         Assert.Equal(renamed, project.Name);
         Assert.Equal(1, project.SettingsObject.CrawlDelay);
+        // With no thread model chosen, the delay slows Standard to Gentle.
+        Assert.Equal(ProjectCrawlThreadModel.Gentle, project.SettingsObject.CrawlThreadModel);
 
         (code, _, _) = await TestCli.Run("update", "-p", list, "--urls", $"{site.Url("/b")}\n{site.Url("/a")}");
         Assert.Equal(ExitCodes.Success, code);

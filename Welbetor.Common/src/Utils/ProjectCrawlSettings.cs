@@ -350,14 +350,13 @@ public class ProjectCrawlSettings
     {
         get
         {
-            // An unset model reads as Standard. It returns early, so it skips the crawl delay
-            // check below and stays Standard even when a delay is set.
-            if (crawlThreadModel == ProjectCrawlThreadModel.Unknown)
+            // An unset model reads as Standard, and so goes through the crawl delay check below.
+            ProjectCrawlThreadModel threadModel = crawlThreadModel;
+            if (threadModel == ProjectCrawlThreadModel.Unknown)
             {
-                return ProjectCrawlThreadModel.Standard;
+                threadModel = ProjectCrawlThreadModel.Standard;
             }
 
-            ProjectCrawlThreadModel threadModel = crawlThreadModel;
             IUserLicense license = Settings.GetUserLicense()!;
             if (threadModel == ProjectCrawlThreadModel.Turbo && !license.Supports(AppFeature.TurboThreads))
             {
