@@ -20,5 +20,8 @@ public class DataLayerTests
         // project, with a name of its own.
         Assert.Equal(project.Id, (await new Projects().GetOrCreate("other name", ProjectType.CrawledList, "https://a.example/docs/*\nhttps://b.example/\nnot a url"))!.Id);
         Assert.Equal("two sites (2)", (await new Projects().GetOrCreate("two sites", ProjectType.CrawledUrl, "https://c.example/"))!.Name);
+
+        // A read on the thread of a write whose transaction is open has a connection of its own.
+        await Database.Instance.Write(async (connection, transaction) => Assert.Equal("two sites", (await new Projects().GetById(project.Id))!.Name));
     }
 }

@@ -388,17 +388,18 @@ public class Database
     }
 
     /// <summary>
-    /// Returns this thread's cached connection, opened, and creates it if there is none. On the
-    /// first call, or after an import, it also creates tables and runs the upgrades.
+    /// Takes this thread's cached connection out of the cache, opened, and creates one if there is
+    /// none; PutPooledConnection caches it again. On the first call, or after an import, it also
+    /// creates tables and runs the upgrades.
     /// </summary>
     public async Task<PooledConnection> GetPooledConnection()
     {
         string dbPath = Path.Combine(ApplicationDataDirectory, GetCurrentVersionedFilename());
         int currentThreadId = Environment.CurrentManagedThreadId;
 
-        // The key is the managed thread id. After an await the code may resume on another thread,
-        // so one logical operation can end up using different connections.
-        connectionThreadAffinityDictionary.TryGetValue(currentThreadId, out TimeStampedConnection? tsConnection);
+        // The key is the managed thread id. A connection in use is out of the cache, so another
+        // operation that runs on this thread while the first awaits gets a connection of its own.
+        connectionThreadAffinityDictionary.TryRemove(currentThreadId, out TimeStampedConnection? tsConnection);
 
         SqliteConnection connection;
 
@@ -411,8 +412,6 @@ public class Database
         {
             connection = new SqliteConnection($"Filename={dbPath}");
             tsConnection = new TimeStampedConnection(connection);
-            // GetOrAdd keeps an entry already present for this id rather than replacing it.
-            connectionThreadAffinityDictionary.GetOrAdd(currentThreadId, tsConnection);
         }
 
         if (firstRun)
@@ -445,7 +444,6 @@ public class Database
                         DeleteDatabaseFiles(CurrentVersion);
                         connection = new SqliteConnection($"Filename={dbPath}");
                         tsConnection = new TimeStampedConnection(connection);
-                        connectionThreadAffinityDictionary.GetOrAdd(currentThreadId, tsConnection);
                         await InitializeDatabase(connection);
                     }
 
@@ -508,10 +506,15 @@ public class Database
     }
 
     /// <summary>
-    /// Connections stay cached per thread, so nothing is done when one is returned.
+    /// Caches the returned connection for the thread that returns it; when that thread has one
+    /// already, the returned one is closed.
     /// </summary>
     public void PutPooledConnection(SqliteConnection connection)
     {
+        if (connectionThreadAffinityDictionary.GetOrAdd(Environment.CurrentManagedThreadId, id => new TimeStampedConnection(connection)).Connection != connection)
+        {
+            connection.Dispose();
+        }
     }
 
     /// <summary>
