@@ -68,8 +68,8 @@ public class ProjectCounts
         { 
             return ProjectState.Unknown; 
         }
-        // IsIndexing takes no project argument, so this check does not look at this project's id.
-        if (Crawler.Instance.IsIndexing())
+        // Active only while the crawler is indexing this project.
+        if (Crawler.Instance.Project?.Id == project.Id && Crawler.Instance.IsIndexing())
         {
             return ProjectState.Active;
         }
