@@ -119,7 +119,9 @@ namespace Welbetor.Pages
             try
             {
                 var raw = Convert.FromBase64String(PluginSlug);
-                var decode = System.Text.Encoding.Default.GetString(raw);
+                // Strict UTF-8: a plain slug that is also valid base64 decodes to bytes that are
+                // seldom UTF-8, so it throws and lands in the catch below.
+                var decode = new System.Text.UTF8Encoding(false, true).GetString(raw);
                 if (IsFrameSource(decode))
                 {
                     iframeSrc = string.Format("{0}?project={1}&mode={2}", decode, ProjectId, darkmode);
