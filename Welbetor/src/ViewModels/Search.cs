@@ -342,7 +342,7 @@ namespace Welbetor.ViewModels
                         }
                         else
                         { 
-                            var newPartial = new SearchQueryPartial("href: <>", p.Id);
+                            var newPartial = new SearchQueryPartial("href: <>", p.Id) { Boolean = p.Boolean };
                             newPartials.Add(newPartial);
                         }
                     }
